@@ -1,0 +1,11 @@
+using UnityEngine;
+
+/// <summary>
+/// Uses only the base Skill behaviour.
+/// </summary>
+public class SkillFire : Skill
+{
+    public SkillFire()
+        : base()
+    { }
+}
