@@ -392,7 +392,7 @@ public class Battle {
 						// A player death, or any death once m_startTime has passed, resets an
 						// unfinished chain to zero. Because m_startTime is 0 while idle, this is
 						// true at almost every kill.
-						if (e.m_control == eControl.Player || Time.time > obj.m_startTime) {
+						if (e.m_control == UnitControl.Player || Time.time > obj.m_startTime) {
 							if (obj.m_value < obj.m_aim) {
 								obj.m_value = 0;
 								obj.m_startTime = 0;
@@ -449,7 +449,7 @@ public class Battle {
 						EventUnitDied e = (EventUnitDied)in_evnt;
 						bool needHero = obj.m_objectType == Objective.ObjectType.Hero ? true : false;
 						// Only deaths on the non-player side count.
-						if (e.m_isHero != needHero || e.m_control == eControl.Player) {
+						if (e.m_isHero != needHero || e.m_control == UnitControl.Player) {
 							continue;
 						}
 						switch(obj.m_object) {
@@ -627,25 +627,25 @@ public class Battle {
 						if (obj.m_aimType == Objective.ValueType.Number) {
 							switch(obj.m_object) {
 								case Objective.Objects.Class_Archer:
-									if (e.m_control == eControl.Player && e.m_class == UnitClass.Archer) { obj.m_value++; }
+									if (e.m_control == UnitControl.Player && e.m_class == UnitClass.Archer) { obj.m_value++; }
 									break;
 								case Objective.Objects.Class_Swordman:
-									if (e.m_control == eControl.Player && e.m_class == UnitClass.Swordman) { obj.m_value++; }
+									if (e.m_control == UnitControl.Player && e.m_class == UnitClass.Swordman) { obj.m_value++; }
 									break;
 								case Objective.Objects.Class_Heavy:
-									if (e.m_control == eControl.Player && e.m_class == UnitClass.Heavy) { obj.m_value++; }
+									if (e.m_control == UnitControl.Player && e.m_class == UnitClass.Heavy) { obj.m_value++; }
 									break;
 								case Objective.Objects.Class_Infantry:
-									if (e.m_control == eControl.Player && e.m_class == UnitClass.Infantry) { obj.m_value++; }
+									if (e.m_control == UnitControl.Player && e.m_class == UnitClass.Infantry) { obj.m_value++; }
 									break;
 								case Objective.Objects.Class_Lancer:
-									if (e.m_control == eControl.Player && e.m_class == UnitClass.Lancer) { obj.m_value++; }
+									if (e.m_control == UnitControl.Player && e.m_class == UnitClass.Lancer) { obj.m_value++; }
 									break;
 								case Objective.Objects.Class_Thrower:
-									if (e.m_control == eControl.Player && e.m_class == UnitClass.Thrower) { obj.m_value++; }
+									if (e.m_control == UnitControl.Player && e.m_class == UnitClass.Thrower) { obj.m_value++; }
 									break;
 								case Objective.Objects.All:
-									if (e.m_control == eControl.Player) {
+									if (e.m_control == UnitControl.Player) {
 										obj.m_value++;
 									}
 									break;
@@ -656,39 +656,39 @@ public class Battle {
 						} else {
 							switch(obj.m_object) {
 							case Objective.Objects.Class_Archer:
-								if (e.m_control == eControl.Player && e.m_class == UnitClass.Archer) {
+								if (e.m_control == UnitControl.Player && e.m_class == UnitClass.Archer) {
 									// A Total of zero divides to infinity or NaN before the
 									// rounding.
 									obj.m_value = Mathf.RoundToInt((System.Convert.ToSingle(unitbreakdown.archer_s) + System.Convert.ToSingle(unitbreakdown.archer_d)) / unitbreakdown.Total() * 100 );
 								}
 								break;
 							case Objective.Objects.Class_Swordman:
-								if (e.m_control == eControl.Player && e.m_class == UnitClass.Swordman) {
+								if (e.m_control == UnitControl.Player && e.m_class == UnitClass.Swordman) {
 									obj.m_value = Mathf.RoundToInt((System.Convert.ToSingle(unitbreakdown.swordman_s) + System.Convert.ToSingle(unitbreakdown.swordman_d)) / unitbreakdown.Total() * 100 );
 								}
 								break;
 							case Objective.Objects.Class_Heavy:
-								if (e.m_control == eControl.Player && e.m_class == UnitClass.Heavy) {
+								if (e.m_control == UnitControl.Player && e.m_class == UnitClass.Heavy) {
 									obj.m_value = Mathf.RoundToInt((System.Convert.ToSingle(unitbreakdown.heavy_s) + System.Convert.ToSingle(unitbreakdown.heavy_d)) / unitbreakdown.Total() * 100 );
 								}
 								break;
 							case Objective.Objects.Class_Infantry:
-								if (e.m_control == eControl.Player && e.m_class == UnitClass.Infantry) {
+								if (e.m_control == UnitControl.Player && e.m_class == UnitClass.Infantry) {
 									obj.m_value = Mathf.RoundToInt((System.Convert.ToSingle(unitbreakdown.infantry_s) + System.Convert.ToSingle(unitbreakdown.infantry_d)) / unitbreakdown.Total() * 100 );
 								}
 								break;
 							case Objective.Objects.Class_Lancer:
-								if (e.m_control == eControl.Player && e.m_class == UnitClass.Lancer) {
+								if (e.m_control == UnitControl.Player && e.m_class == UnitClass.Lancer) {
 									obj.m_value = Mathf.RoundToInt((System.Convert.ToSingle(unitbreakdown.lancer_s) + System.Convert.ToSingle(unitbreakdown.lancer_d)) / unitbreakdown.Total() * 100 );
 								}
 								break;
 							case Objective.Objects.Class_Thrower:
-								if (e.m_control == eControl.Player && e.m_class == UnitClass.Thrower) {
+								if (e.m_control == UnitControl.Player && e.m_class == UnitClass.Thrower) {
 									obj.m_value = Mathf.RoundToInt((System.Convert.ToSingle(unitbreakdown.thrower_s) + System.Convert.ToSingle(unitbreakdown.thrower_d)) / unitbreakdown.Total() * 100 );
 								}
 								break;
 							case Objective.Objects.All:
-								if (e.m_control == eControl.Player) {
+								if (e.m_control == UnitControl.Player) {
 									obj.m_value = 100;
 								}
 								break;

@@ -129,16 +129,16 @@ public class BattleManager : MonoBehaviour {
                 _battle.m_objectives[ii].m_condition = ObjConditionEnum(data[34 + nextObjNum][i]);
                 _battle.m_objectives[ii].m_action = ObjActionEnum(data[35 + nextObjNum][i]);
                 int _len = data[36 + nextObjNum][i].Length;
-                // A trailing '%' marks a percentage aim; "25%" becomes Percentage with aim 25,
-                // while "25" becomes Amount with aim 25. An empty cell is treated as Amount with
+                // A trailing '%' marks a percentage aim; "25%" becomes Percent with aim 25,
+                // while "25" becomes Number with aim 25. An empty cell is treated as Number with
                 // aim 0.
-                _battle.m_objectives[ii].m_aimType = (_len > 0 && data[36 + nextObjNum][i][_len - 1] == '%') ? Objective.ValueType.Percentage : Objective.ValueType.Amount;
-                if (_battle.m_objectives[ii].m_aimType == Objective.ValueType.Percentage)
+                _battle.m_objectives[ii].m_aimType = (_len > 0 && data[36 + nextObjNum][i][_len - 1] == '%') ? Objective.ValueType.Percent : Objective.ValueType.Number;
+                if (_battle.m_objectives[ii].m_aimType == Objective.ValueType.Percent)
                     data[36 + nextObjNum][i] = data[36 + nextObjNum][i].Remove(_len - 1);
                 int.TryParse(data[36 + nextObjNum][i], out _battle.m_objectives[ii].m_aim);
                 _battle.m_objectives[ii].m_object = ObjObjectEnum(data[37 + nextObjNum][i]);
-                // Any text other than exactly "Hero" makes the objective a gem objective.
-                _battle.m_objectives[ii].m_objectType = (data[38 + nextObjNum][i] == "Hero") ? Objective.ObjectType.Unit : Objective.ObjectType.Gem;
+                // Any text other than exactly "Hero" makes the objective a unit objective.
+                _battle.m_objectives[ii].m_objectType = (data[38 + nextObjNum][i] == "Hero") ? Objective.ObjectType.Hero : Objective.ObjectType.Unit;
                 float.TryParse(data[39 + nextObjNum][i], out _battle.m_objectives[ii].m_time);
             }
             
@@ -436,6 +436,16 @@ public class BattleManager : MonoBehaviour {
             else parseHolder += str[i];
         }
         int.TryParse(parseHolder, out a2);
+    }
+
+    /// <summary>
+    /// Reads "p(min,max)" into a unit's probability and level range, for example "20(1,3)".
+    /// </summary>
+    private void ReadValues(string str, out float a1, out Vector2 a2) {
+        int p, min, max;
+        ReadValues(str, out p, out min, out max);
+        a1 = p;
+        a2 = new Vector2(min, max);
     }
 
     //Singleton

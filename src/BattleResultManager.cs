@@ -1,4 +1,5 @@
 using UnityEngine;
+using Briteto;
 
 public class BattleResultManager : MonoBehaviour {
 

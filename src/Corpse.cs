@@ -1,7 +1,7 @@
 using UnityEngine;
 
 [RequireComponent(typeof(PoolObject))]
-public class Corpse : Entity {
+public class Corpse : Entity, ICollectible {
 
 	public UnitControl m_controller;
 

@@ -1005,7 +1005,7 @@ public class Effectable : MonoBehaviour
 
 			eIn.m_potency = 20.0f;
             		m_maxGravityHeight = 100f;
-			if(m_master.Unit.Controller == eController.Player)
+			if(m_master.Unit.Controller == UnitControl.Player)
 				ArmyManager.Instance.m_army.Remove(m_master.Unit);
 			else
 				ArmyManager.Instance.m_enemyArmy.Remove(m_master.Unit);
@@ -1261,7 +1261,7 @@ public class Effectable : MonoBehaviour
 			handtopWidth = shadowDimentions.x;
 			handtopHeight = shadowDimentions.y * 2;
 
-            EventManager.Instance.AddEvent(new EventAudio("Dialog/Battle/" + ((m_master.Unit.Controller == eController.Player) ? "Human/" : "Troll/") + "Hurt", m_master.m_entity.transform));
+            EventManager.Instance.AddEvent(new EventAudio("Dialog/Battle/" + ((m_master.Unit.Controller == UnitControl.Player) ? "Human/" : "Troll/") + "Hurt", m_master.m_entity.transform));
 		}
 
 		float distanceToTravel = eIn.m_potency * (1.5f - d);
@@ -1539,7 +1539,7 @@ public class Effectable : MonoBehaviour
         Vector3 pushBackDirection = Vector3.right;
 
         // Player units are pushed toward -X and other units toward +X.
-        if (m_master.Unit.Controller == eController.Player)
+        if (m_master.Unit.Controller == UnitControl.Player)
 			pushBackDirection = -pushBackDirection;
 		Vector3 toApply = new Vector3(e.m_potency * Time.deltaTime, 0, 0);
 

@@ -18,6 +18,6 @@ public class TapJerk : MonoBehaviour {
 	
 
 	void JerkClicked(){
-		eventM.AddEvent( new Briteto.Event( eEvent.TapJerk ) );
+		eventM.AddEvent( new EventTapJerk() );
 	}
 }

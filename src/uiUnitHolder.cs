@@ -1,4 +1,5 @@
 using UnityEngine;
+using Briteto;
 
 /// <summary>
 /// A display slot for one unit model. Non-player units are flipped to face the other way, and

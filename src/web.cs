@@ -523,11 +523,11 @@ public class Web
 		str += user.m_blueUnitLevel + "," + user.m_blueHeroLevel + "," + user.m_blueDownTime + "," +
 			(int)user.GetSpell(0, UnitClass.Infantry) + "," + (int)user.GetSpell(1, UnitClass.Infantry) + "," + (int)user.GetSpell(2, UnitClass.Infantry) + "," + fragData[2] + ".";
 		str += user.m_purpleUnitLevel + "," + user.m_purpleHeroLevel + "," + user.m_purpleDownTime + "," +
-			(int)user.GetSpell(0, UnitClass.Heavy) + "," + (int)user.GetSpell(1, UnitClass.Heavy) + "," + (int)user.GetSpell(2, UnitClass.Heavy) + "," + fragData[3] + ".";
+			(int)user.GetSpell(0, UnitClass.Heavy) + "," + (int)user.GetSpell(1, UnitClass.Heavy) + "," + (int)user.GetSpell(2, UnitClass.Heavy) + "," + fragData[(int)UnitClass.Heavy] + ".";
 		str += user.m_yellowUnitLevel + "," + user.m_yellowHeroLevel + "," + user.m_yellowDownTime + "," +
 			(int)user.GetSpell(0, UnitClass.Thrower) + "," + (int)user.GetSpell(1, UnitClass.Thrower) + "," + (int)user.GetSpell(2, UnitClass.Thrower) + "," + fragData[4] + ".";
 		str += user.m_cyanUnitLevel + "," + user.m_cyanHeroLevel + "," + user.m_cyanDownTime + "," +
-			(int)user.GetSpell(0, UnitClass.Lancer) + "," + (int)user.GetSpell(1, UnitClass.Lancer) + "," + (int)user.GetSpell(2, UnitClass.Lancer) + "," + fragData[5] + ".";
+			(int)user.GetSpell(0, UnitClass.Lancer) + "," + (int)user.GetSpell(1, UnitClass.Lancer) + "," + (int)user.GetSpell(2, UnitClass.Lancer) + "," + fragData[(int)UnitClass.Lancer] + ".";
 
 		gemData = GemManager.Instance.SaveString();
 		

@@ -1,19 +1,31 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
+// The pooled objects' component is PoolObject; this file knew it as InstanceObject.
+using InstanceObject = PoolObject;
 
 /// <summary>
 /// Owns one fixed-size pool per InstanceType and empties some pools when game state events report
 /// that a war or battle phase has ended.
+/// Every pool is also found by its prefab's name (Get), including the prefabs in m_prefabs that
+/// have no InstanceType; the audio sources have a pool of their own.
 /// </summary>
-public class InstanceManager : MonoBehaviour
+public class PoolManager : MonoBehaviour
 {
-    public static InstanceManager Instance { get; private set; }
+    public static PoolManager Instance { get; private set; }
 
     public static float OFF_SCREEN_X = -10F;
     public static float OFF_SCREEN_Y = 10F;
     public GameObject[] m_instances;
+    // Prefabs pooled by name only; each carries a PoolObject with its pool size.
+    public GameObject[] m_prefabs;
+    // Audio source prefabs, pooled on request (PrepareAudioPool).
+    public GameObject[] m_audioPrefabs;
+    // The battle field's background texture.
+    public Texture battleTexture;
     private Dictionary<InstanceType, InstanceHolder> m_dictionary = new Dictionary<InstanceType, InstanceHolder>();
+    private Dictionary<string, InstanceHolder> m_named = new Dictionary<string, InstanceHolder>();
+    private InstanceHolder m_audioHolder = null;
 
     private bool m_initialized = false;
     private Briteto.EventManager m_eventManager;
@@ -39,6 +51,18 @@ public class InstanceManager : MonoBehaviour
             }
 
             m_dictionary.Add(holder.m_type, holder);
+            m_named[holder.m_name] = holder;
+        }
+
+        for (int i = 0; m_prefabs != null && i < m_prefabs.Length; i++)
+        {
+            if (m_named.ContainsKey(m_prefabs[i].name))
+            {
+                TDebug.LogWarning("Two pooled prefabs share the name: " + m_prefabs[i].name);
+                continue;
+            }
+
+            m_named.Add(m_prefabs[i].name, new InstanceHolder(m_prefabs[i], this.transform));
         }
 
         m_initialized = true;
@@ -98,7 +122,14 @@ public class InstanceManager : MonoBehaviour
             return;
         }
 
-        m_dictionary[obj.m_type].Return(obj.gameObject);
+        InstanceHolder holder = HolderOf(obj);
+        if (holder == null)
+        {
+            Destroy(obj.gameObject);
+            return;
+        }
+
+        holder.Return(obj.gameObject);
     }
 
     public void Return(GameObject obj)
@@ -112,10 +143,40 @@ public class InstanceManager : MonoBehaviour
             return;
         }
 
-        m_dictionary[instObj.m_type].Return(obj);
+        InstanceHolder holder = HolderOf(instObj);
+        if (holder == null)
+        {
+            Destroy(obj);
+            return;
+        }
+
+        holder.Return(obj);
     }
 
-    public GameObject GetModel(UnitClass Class, bool isHero = false)
+    /// <summary>
+    /// Takes an object from the pool of the prefab with this name; null when there is no such
+    /// pool or it is empty.
+    /// </summary>
+    public GameObject Get(string name)
+    {
+        if (!m_initialized)
+            return null;
+
+        InstanceHolder holder;
+        if (!m_named.TryGetValue(name, out holder))
+        {
+            TDebug.LogWarning("No pool for: " + name);
+            return null;
+        }
+
+        return holder.Get();
+    }
+
+    /// <summary>
+    /// A unit's model for the class (UnitClass.AsPoolName names the ones with no InstanceType).
+    /// With in_alwaysGet an empty pool is given one more model, as menus must show theirs.
+    /// </summary>
+    public GameObject GetModel(UnitClass Class, bool isHero = false, bool in_alwaysGet = false)
     {
         if (!m_initialized)
             return null;
@@ -133,9 +194,129 @@ public class InstanceManager : MonoBehaviour
             case UnitClass.Heavy: obj = isHero ? m_dictionary[InstanceType.Hero_Purple].Get() : m_dictionary[InstanceType.Unit_Purple].Get(); break;
             case UnitClass.Lancer: obj = isHero ? m_dictionary[InstanceType.Hero_Cyan].Get() : m_dictionary[InstanceType.Unit_Cyan].Get(); break;
             case UnitClass.Thrower: obj = isHero ? m_dictionary[InstanceType.Hero_Yellow].Get() : m_dictionary[InstanceType.Unit_Yellow].Get(); break;
+            default: obj = Get(Briteto.Extensions.AsPoolName(Class, isHero)); break;
+        }
+
+        if (obj == null && in_alwaysGet)
+        {
+            InstanceHolder holder = ModelHolder(Class, isHero);
+            if (holder != null)
+                obj = holder.Grow();
         }
 
         return obj;
+    }
+
+    #region Audio
+
+    public bool AudioPoolReady
+    {
+        get { return m_audioHolder != null; }
+    }
+
+    /// <summary>
+    /// Builds the audio source pool from the prefab of that name in m_audioPrefabs.
+    /// </summary>
+    public void PrepareAudioPool(string prefabName, int count)
+    {
+        GameObject prefab = null;
+        for (int i = 0; m_audioPrefabs != null && i < m_audioPrefabs.Length; i++)
+        {
+            if (m_audioPrefabs[i].name == prefabName)
+                prefab = m_audioPrefabs[i];
+        }
+
+        if (prefab == null)
+        {
+            TDebug.LogError("No audio source prefab named: " + prefabName);
+            return;
+        }
+
+        InstanceHolder holder = new InstanceHolder();
+        holder.m_gameObject = prefab;
+        holder.m_name = prefabName;
+        holder.Setup(InstanceType.None, this.transform, count);
+        holder.Populate();
+        m_audioHolder = holder;
+    }
+
+    public GameObject GetAudio()
+    {
+        if (m_audioHolder == null)
+            return null;
+
+        return m_audioHolder.Get();
+    }
+
+    public void ReturnAudio(GameObject obj)
+    {
+        if (m_audioHolder == null)
+        {
+            Destroy(obj);
+            return;
+        }
+
+        m_audioHolder.Return(obj);
+    }
+
+    /// <summary>
+    /// Destroys every audio source, in use or not.
+    /// </summary>
+    public void CleanUpAudioPool()
+    {
+        if (m_audioHolder == null)
+            return;
+
+        foreach (InstanceObject obj in m_audioHolder.m_usedInstances)
+        {
+            if (obj)
+                Destroy(obj.gameObject);
+        }
+
+        if (m_audioHolder.m_holder)
+            Destroy(m_audioHolder.m_holder.gameObject);
+
+        m_audioHolder = null;
+    }
+
+    #endregion
+
+    private InstanceHolder HolderOf(InstanceObject obj)
+    {
+        InstanceHolder holder;
+
+        if (obj.m_type != InstanceType.None && m_dictionary.TryGetValue(obj.m_type, out holder))
+            return holder;
+
+        if (m_audioHolder != null && obj.m_poolName == m_audioHolder.m_name)
+            return m_audioHolder;
+
+        if (obj.m_poolName != null && m_named.TryGetValue(obj.m_poolName, out holder))
+            return holder;
+
+        return null;
+    }
+
+    private InstanceHolder ModelHolder(UnitClass Class, bool isHero)
+    {
+        InstanceType type = InstanceType.None;
+
+        switch (Class)
+        {
+            case UnitClass.HeroUnitClassCount: type = InstanceType.Unit_Skelly; break;
+            case UnitClass.Swordman: type = isHero ? InstanceType.Hero_Red : InstanceType.Unit_Red; break;
+            case UnitClass.Archer: type = isHero ? InstanceType.Hero_Green : InstanceType.Unit_Green; break;
+            case UnitClass.Infantry: type = isHero ? InstanceType.Hero_Blue : InstanceType.Unit_Blue; break;
+            case UnitClass.Heavy: type = isHero ? InstanceType.Hero_Purple : InstanceType.Unit_Purple; break;
+            case UnitClass.Lancer: type = isHero ? InstanceType.Hero_Cyan : InstanceType.Unit_Cyan; break;
+            case UnitClass.Thrower: type = isHero ? InstanceType.Hero_Yellow : InstanceType.Unit_Yellow; break;
+        }
+
+        InstanceHolder holder;
+        if (type != InstanceType.None)
+            return m_dictionary.TryGetValue(type, out holder) ? holder : null;
+
+        return m_named.TryGetValue(Briteto.Extensions.AsPoolName(Class, isHero), out holder) ? holder : null;
     }
 }
 
@@ -144,6 +325,7 @@ public class InstanceHolder
 {
     public int m_count;
     public InstanceType m_type = InstanceType.None;
+    public string m_name;
     public GameObject m_gameObject;
     public Transform m_holder;
     public List<InstanceObject> m_freeInstances = new List<InstanceObject>();
@@ -160,6 +342,7 @@ public class InstanceHolder
     public InstanceHolder(GameObject in_obj, Transform in_trans)
     {
         m_gameObject = in_obj;
+        m_name = in_obj.name;
         InstanceObject component = m_gameObject.GetComponent<InstanceObject>();
 
         // Sanity checking.
@@ -186,7 +369,7 @@ public class InstanceHolder
 
     public void Populate()
     {
-        Vector3 pos = new Vector3(InstanceManager.OFF_SCREEN_X, InstanceManager.OFF_SCREEN_Y, 0F);
+        Vector3 pos = new Vector3(PoolManager.OFF_SCREEN_X, PoolManager.OFF_SCREEN_Y, 0F);
         Quaternion rot = Quaternion.identity;
 
         // Create instances.
@@ -194,9 +377,26 @@ public class InstanceHolder
         {
             InstanceObject obj = ((GameObject)UnityEngine.Object.Instantiate(m_gameObject, pos, rot)).GetComponent<InstanceObject>();
             obj.transform.parent = m_holder;
+            obj.m_poolName = m_name;
             obj.Active(false);
             m_freeInstances.Add(obj);
         }
+    }
+
+    /// <summary>
+    /// Makes one more instance and takes it, for an empty pool that must still give one.
+    /// </summary>
+    public GameObject Grow()
+    {
+        Vector3 pos = new Vector3(PoolManager.OFF_SCREEN_X, PoolManager.OFF_SCREEN_Y, 0F);
+        InstanceObject obj = ((GameObject)UnityEngine.Object.Instantiate(m_gameObject, pos, Quaternion.identity)).GetComponent<InstanceObject>();
+        obj.transform.parent = m_holder;
+        obj.m_poolName = m_name;
+        m_count++;
+
+        obj.Active(true);
+        m_usedInstances.Add(obj);
+        return obj.gameObject;
     }
 
     public GameObject Get()
@@ -253,7 +453,7 @@ public class InstanceHolder
             obj.transform.parent = m_holder;
 
         // The z coordinate is kept, so only x and y move the object off screen.
-        obj.transform.position = new Vector3(InstanceManager.OFF_SCREEN_X, InstanceManager.OFF_SCREEN_Y, obj.transform.position.z);
+        obj.transform.position = new Vector3(PoolManager.OFF_SCREEN_X, PoolManager.OFF_SCREEN_Y, obj.transform.position.z);
         obj.transform.eulerAngles = Vector3.zero;
         obj.transform.parent = m_holder;
 

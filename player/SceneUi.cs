@@ -1,0 +1,377 @@
+using System;
+using UnityEngine;
+using Briteto;
+
+// The screens: HUD, popups, map with its nodes, battle inspect, prebattle, post round and results.
+public static partial class Scene
+{
+	// How many map nodes there are (node i shows the battle with id i; ids beyond the sheet stay
+	// greyed).
+	public static int NodeCount = 30;
+
+	static uiBuyPopup BuyPopup( Transform parent )
+	{
+		uiBuyPopup p = Child<uiBuyPopup>( parent, "uiBuyPopup" );
+		Transform t = p.transform;
+		p.m_buyBtn = Button( t, "Button_Buy", "Buy" );
+		p.m_cancelBtn = Button( t, "Button_Cancel", "Cancel" );
+		p.m_screenFadeBtn = Button( t, "ScreenFade" );
+		p.m_costText = Text( t, "Text - Cost" );
+		p.m_descriptionText = Shadow( t, "Description" );
+		return p;
+	}
+
+	static uiPlayerInfo PlayerInfo( Transform parent )
+	{
+		uiPlayerInfo p = Child<uiPlayerInfo>( parent, "uiPlayerInfo" );
+		Transform t = p.transform;
+		p.m_goldParent = Make( "Gold", t );
+		p.m_goldDisplay = Text( p.m_goldParent.transform, "Text - Gold" );
+		p.m_goldTrayPulse = Sprite( p.m_goldParent.transform, "GoldTrayPulse", "Icon_Gold" );
+		p.m_medallionParent = Make( "Medallions", t );
+		p.m_medallionDisplay = Text( p.m_medallionParent.transform, "Text - Medallions" );
+		p.m_medallionTrayPulse = Sprite( p.m_medallionParent.transform, "MedallionTrayPulse", "Icon_Medallion" );
+		p.m_buyMedallionButton = Button( p.m_medallionParent.transform, "Button_BuyMedallions" );
+		p.m_medallionPlus = Make( "Plus", p.m_buyMedallionButton.transform );
+		p.m_starDisplay = Make( "Stars", t );
+		p.m_starText = Text( p.m_starDisplay.transform, "Text - Stars" );
+		return p;
+	}
+
+	static void BuildTooltip()
+	{
+		GameObject go = Root( "TooltipManager" );
+		TooltipManager tm = Add<TooltipManager>( go );
+		tm.m_tooltip = Make( "Tooltip", go.transform );
+		tm.m_text = Text( tm.m_tooltip.transform, "Text" );
+		tm.m_displayTime = 2f;
+	}
+
+	static void BuildErrorMessage()
+	{
+		GameObject go = Root( "uiErrorMessage" );
+		uiErrorMessage em = Add<uiErrorMessage>( go );
+		em.m_content = Make( "Content", go.transform );
+		em.m_title = Shadow( em.m_content.transform, "Title" );
+		em.m_body = Text( em.m_content.transform, "Body" );
+		em.m_closeButton = Button( em.m_content.transform, "Button_Close", "Close" );
+	}
+
+	static void BuildGoldRushBar()
+	{
+		GameObject go = Root( "GoldRushBar" );
+		uiGoldRushBar bar = Add<uiGoldRushBar>( go );
+		bar.m_goldRush = Make( "GoldRush", go.transform );
+		bar.m_goldRush.SetActive( false );
+		bar.m_idle = Make( "Idle", go.transform );
+	}
+
+	// ---- pooled UI prefabs ----
+
+	static void BuildUiPrefabs()
+	{
+		// The message popup (tutorial messages, ad offers).
+		GameObject msg = Prefab( uiPopupMessage.PoolObjectName );
+		uiPopupMessage pm = Add<uiPopupMessage>( msg );
+		pm.m_body = Text( msg.transform, "Body" );
+		pm.m_title = Shadow( msg.transform, "Title" );
+		pm.m_acceptButton = Button( msg.transform, "Button_Accept", "OK" );
+		pm.m_extraButton = Button( msg.transform, "Button_Extra", "" );
+		pm.m_cancelButton = Button( msg.transform, "Button_Cancel", "Cancel" );
+		pm.m_fadeButton = Button( msg.transform, "ScreenFade" );
+		Pooled( msg, InstanceType.None, 3 );
+		Register( msg );
+
+		// The library's buttons (spells and fragments in the equip popups).
+		GameObject lib = Button<uiLibraryButton>( s_prefabs, "UI_LibraryButton" ).gameObject;
+		uiLibraryButton lb = lib.GetComponent<uiLibraryButton>();
+		lb.m_art = Sprite( lib.transform, "Art" );
+		lb.m_costParent = Make( "Cost", lib.transform );
+		lb.m_currencySprite = Sprite( lb.m_costParent.transform, "Currency" );
+		lb.m_costText = Shadow( lb.m_costParent.transform, "CostText" );
+		lb.m_equipSprite = Make( "Equipped", lib.transform );
+		lb.m_glow = Make( "Glow", lib.transform );
+		lb.m_new = Make( "New", lib.transform );
+		lb.m_attributes = new tk2dSprite[] { Sprite( lib.transform, "Attribute0" ), Sprite( lib.transform, "Attribute1" ), Sprite( lib.transform, "Attribute2" ) };
+		Pooled( lib, InstanceType.None, 24 );
+		Register( lib );
+
+		GameObject spell = Prefab( "Popup_SpellEquipMenu" );
+		uiPopupSpellEquip se = Add<uiPopupSpellEquip>( spell );
+		PopupMenu( se );
+		se.m_purchaseGroup = Make( "Purchase", spell.transform );
+		se.m_buyButton = Button( se.m_purchaseGroup.transform, "Button_Buy", "Buy" );
+		se.m_purchaseIcon = Sprite( se.m_purchaseGroup.transform, "Icon" );
+		Pooled( spell, InstanceType.None, 1 );
+		Register( spell );
+
+		GameObject frag = Prefab( "Popup_FragmentEquipMenu" );
+		uiPopupFragmentEquip fe = Add<uiPopupFragmentEquip>( frag );
+		PopupMenu( fe );
+		fe.m_purchaseGroup = Make( "Purchase", frag.transform );
+		fe.m_buyButton = Button( fe.m_purchaseGroup.transform, "Button_Buy", "Buy" );
+		fe.m_purchaseIcon = Sprite( fe.m_purchaseGroup.transform, "Icon" );
+		fe.fragmentScroll = fe.m_scrollArea;
+		Pooled( frag, InstanceType.None, 1 );
+		Register( frag );
+	}
+
+	static void PopupMenu( uiPopupMenu m )
+	{
+		Transform t = m.transform;
+		m.m_buttonClose = Button( t, "Button_Close", "Close" );
+		m.m_buttonAccept = Button( t, "Button_Accept", "Equip" );
+		m.m_menuTitleText = Shadow( t, "Title" );
+		m.m_itemNameText = Shadow( t, "ItemName" );
+		m.m_itemDescriptionText = Text( t, "ItemDescription" );
+		GameObject scroll = Make( "ScrollArea", t, typeof( tk2dUIItem ), typeof( BoxCollider ) );
+		m.m_scrollArea = Add<tk2dUIScrollableArea>( scroll );
+		m.m_content2DUIParent = scroll.GetComponent<tk2dUIItem>();
+		m.m_contentParent = Make( "Content", scroll.transform ).transform;
+		m.m_scrollArea.contentContainer = m.m_contentParent.gameObject;
+		m.m_unavailableReasonText = Text( t, "UnavailableReason" );
+		m.m_screenFade = Make( "ScreenFade", t );
+	}
+
+	// ---- the map ----
+
+	static void BuildMap()
+	{
+		GameObject go = Root( "ScreenMap" );
+		ScreenMap map = Add<ScreenMap>( go );
+		PanZoom pz = Add<PanZoom>( go );
+		MeshRenderer bg = Make( "Map_Background", go.transform, typeof( MeshRenderer ) ).GetComponent<MeshRenderer>();
+		bg.localBounds = new Bounds( Vector3.zero, new Vector3( 40f, 24f, 0f ) );
+		pz.background = bg;
+
+		Transform nodes = Make( "Nodes", go.transform ).transform;
+		map.m_nodes = new uiBattleButton[NodeCount];
+		for( int i = 0; i < NodeCount; i++ )
+		{
+			uiBattleButton b = Button<uiBattleButton>( nodes, "Node_" + i );
+			b.transform.localPosition = new Vector3( -8f + ( i % 10 ) * 1.6f, -2f + ( i / 10 ) * 2f, 0f );
+			b.m_mapNode = Make( "MapNode", b.transform );
+			GameObject burst = Make( "Effect_StarBurst", b.m_mapNode.transform );
+			burst.SetActive( false );
+			b.m_stars = new GameObject[3];
+			for( int s = 0; s < 3; s++ )
+			{
+				b.m_stars[s] = Sprite( b.transform, "Star" + s, "Icon_Star" ).gameObject;
+				b.m_stars[s].SetActive( false );
+			}
+			map.m_nodes[i] = b;
+		}
+	}
+
+	// ---- battle inspect ----
+
+	static void BuildBattleInspect()
+	{
+		GameObject go = Root( "uiBattleInspect" );
+		uiBattleInspect bi = Add<uiBattleInspect>( go );
+		GameObject c = Make( "Content", go.transform );
+		bi.m_content = c;
+		Transform t = c.transform;
+		bi.m_start = Button( t, "Button_Start", "Start" );
+		bi.m_back = Button( t, "Button_Back", "Back" );
+		bi.m_unlock = Button( t, "Button_Unlock", "Unlock" );
+		bi.m_fadeBtn = Button( t, "ScreenFade" );
+		bi.m_title = Shadow( t, "Title" );
+		bi.m_heroTitle = Shadow( t, "HeroTitle" );
+		bi.m_starsParent = Make( "Stars", t );
+		bi.m_starText = Shadow( bi.m_starsParent.transform, "StarText" );
+
+		BattleInspectGameModeHolder gm = Child<BattleInspectGameModeHolder>( t, "GameModes" );
+		gm.m_slots = new uiButtonTooltip[8];
+		for( int i = 0; i < gm.m_slots.Length; i++ )
+		{
+			gm.m_slots[i] = Button<uiButtonTooltip>( gm.transform, "GameMode" + i );
+		}
+		bi.m_gameModeHolder = gm;
+
+		bi.m_heroBtnsParent = Make( "Heroes", t );
+		UnitClass[] heroes = { UnitClass.Swordman, UnitClass.Archer, UnitClass.Infantry, UnitClass.Heavy, UnitClass.Lancer, UnitClass.Thrower };
+		bi.m_heroButtons = new uiHeroButton[heroes.Length];
+		for( int i = 0; i < heroes.Length; i++ )
+		{
+			uiHeroButton h = Button<uiHeroButton>( bi.m_heroBtnsParent.transform, "Hero_" + heroes[i] );
+			h.m_class = heroes[i];
+			h.m_allyHero = false;
+			bi.m_heroButtons[i] = h;
+		}
+
+		bi.m_objectivesParent = Make( "Objectives", t );
+		bi.m_objectives = new UIObjective[3];
+		for( int i = 0; i < 3; i++ )
+		{
+			bi.m_objectives[i] = Objective( bi.m_objectivesParent.transform, "Objective" + i );
+		}
+	}
+
+	static UIObjective Objective( Transform parent, string name )
+	{
+		UIObjective o = Child<UIObjective>( parent, name );
+		o.m_icon = Sprite( o.transform, "Icon" );
+		o.m_star = Sprite( o.transform, "Star", "Icon_Star" );
+		o.m_text = Text( o.transform, "Text" );
+		return o;
+	}
+
+	// ---- prebattle ----
+
+	static readonly UnitClass[] PickerClasses = { UnitClass.Swordman, UnitClass.Archer, UnitClass.Infantry, UnitClass.Heavy, UnitClass.Thrower, UnitClass.Lancer };
+	static readonly GemType[] SlotGems = { GemType.Red, GemType.Blue, GemType.Green, GemType.Yellow, GemType.Purple, GemType.Orange };
+
+	static void UnitHolder( uiUnitHolder h, UnitControl control )
+	{
+		Transform t = h.transform;
+		h.m_unitControl = control;
+		h.m_unitAnchor = Make( "UnitAnchor", t ).transform;
+		h.m_classIcon = Sprite( t, "ClassIcon" );
+		h.m_back1 = Sprite( t, "Back1" );
+		h.m_back2 = Sprite( t, "Back2" );
+		h.m_thisIcon = Make( "ThisIcon", t, typeof( MeshRenderer ) ).GetComponent<MeshRenderer>();
+		h.m_weakIcon = Make( "WeakIcon", t, typeof( MeshRenderer ) ).GetComponent<MeshRenderer>();
+	}
+
+	static void BuildPrebattle()
+	{
+		GameObject go = Root( "ScreenPrebattle" );
+		ScreenPrebattle sp = Add<ScreenPrebattle>( go );
+		Transform t = go.transform;
+
+		sp.m_bBattle = Button( t, "Button_Battle", "Battle" );
+		sp.m_bCancel = Button( t, "Button_Back", "Back" );
+		sp.m_bFade = Button( t, "ScreenFade" );
+		sp.m_playerArmySizeText = Text( t, "Text - PlayerArmySize" );
+		sp.m_enemyArmySizeText = Text( t, "Text - EnemyArmySize" );
+		sp.m_playerHeroNameText = Shadow( t, "PlayerHeroName" );
+		sp.m_enemyHeroNameText = Shadow( t, "EnemyHeroName" );
+		sp.m_playerAnchor = Make( "PlayerHeroAnchor", t ).transform;
+		sp.m_enemyAnchor = Make( "EnemyHeroAnchor", t ).transform;
+		sp.m_heroSelectAnchor = Make( "HeroSelect", t ).transform;
+
+		GameObject heroBtn = Button<uiPrebattleHeroSelectButton>( s_prefabs, "Button_PrebattleHero" ).gameObject;
+		sp.m_heroSelectBtnPrefab = heroBtn;
+
+		sp.m_playerArmyDisplay = Make( "PlayerArmy", t );
+		sp.m_playerUI = new uiGemButton[SlotGems.Length];
+		for( int i = 0; i < SlotGems.Length; i++ )
+		{
+			uiGemButton g = Button<uiGemButton>( sp.m_playerArmyDisplay.transform, "Gem_" + SlotGems[i] );
+			g.m_gemType = SlotGems[i];
+			UnitHolder( Add<uiUnitHolder>( g.gameObject ), UnitControl.Player );
+			sp.m_playerUI[i] = g;
+		}
+
+		sp.m_enemyArmyDisplay = Make( "EnemyArmy", t );
+		sp.m_enemyUI = new GameObject[SlotGems.Length];
+		for( int i = 0; i < SlotGems.Length; i++ )
+		{
+			uiButtonTooltip tip = Button<uiButtonTooltip>( sp.m_enemyArmyDisplay.transform, "Enemy_" + i );
+			UnitHolder( Add<uiUnitHolder>( tip.gameObject ), UnitControl.Enemy );
+			sp.m_enemyUI[i] = tip.gameObject;
+		}
+
+		sp.m_goClassSelect = Make( "ClassSelect", t );
+		sp.m_selectClassUI = new uiUnitHolder[PickerClasses.Length];
+		for( int i = 0; i < PickerClasses.Length; i++ )
+		{
+			uiClassButton cb = Button<uiClassButton>( sp.m_goClassSelect.transform, "Class_" + PickerClasses[i] );
+			uiUnitHolder h = Add<uiUnitHolder>( cb.gameObject );
+			UnitHolder( h, UnitControl.Player );
+			h.m_unitClass = PickerClasses[i];
+			sp.m_selectClassUI[i] = h;
+		}
+
+		Transform spells = Make( "Spells", t ).transform;
+		sp.m_playerSpellButtons = new uiSpellButton[3];
+		for( int i = 0; i < 3; i++ )
+		{
+			uiSpellButton s = Button<uiSpellButton>( spells, "Spell_" + i );
+			s.m_spellIndex = i;
+			s.m_spellIcon = Sprite( s.transform, "SpellIcon" );
+			s.m_lockedGroup = Make( "Locked", s.transform );
+			s.m_costText = Text( s.m_lockedGroup.transform, "Text - Cost" );
+			sp.m_playerSpellButtons[i] = s;
+		}
+
+		uiFragmentButton f = Button<uiFragmentButton>( t, "Fragment_0" );
+		f.m_fragmentType = Fragment.Type.Combat;
+		f.m_fragmentIcon = Sprite( f.transform, "FragmentIcon" );
+		f.m_fragmentBack = Sprite( f.transform, "FragmentBack" );
+		sp.m_playerFragments = new uiFragmentButton[] { f };
+	}
+
+	// ---- post round: progression and results ----
+
+	static void BuildPostRound()
+	{
+		GameObject go = Root( "ScreenPostRound" );
+		ScreenPostRound pr = Add<ScreenPostRound>( go );
+		Transform t = go.transform;
+
+		pr.m_goBattleProgression = Make( "BattleProgression", t );
+		BattleProgressionManager bp = Add<BattleProgressionManager>( pr.m_goBattleProgression );
+		ValueBar bar = Child<ValueBar>( pr.m_goBattleProgression.transform, "ProgressBar" );
+		bar.m_barValue = Sprite( bar.transform, "Bar" ).transform;
+		bp.m_bar = bar;
+		pr.m_nextButton = Button( t, "Button_Next", "Next" );
+
+		pr.m_goBattleResults = Make( "BattleResults", t );
+		BattleResultManager br = Add<BattleResultManager>( pr.m_goBattleResults );
+		Transform r = pr.m_goBattleResults.transform;
+		br.m_content = Make( "Content", r );
+		Transform c = br.m_content.transform;
+		br.m_animator = Anim( br.m_content );
+		br.m_bannerAnimator = Anim( Make( "Banner", c ) );
+		br.m_sBannerMiddle = Sprite( br.m_bannerAnimator.transform, "BannerMiddle" );
+		br.m_sBannerTipLeft = Sprite( br.m_bannerAnimator.transform, "BannerTipLeft" );
+		br.m_sBannerTipRight = Sprite( br.m_bannerAnimator.transform, "BannerTipRight" );
+		br.m_tmResult = Shadow( br.m_bannerAnimator.transform, "Result" );
+		br.m_sBackground = Child<tk2dSlicedSprite>( c, "Background" );
+		Add<MeshRenderer>( br.m_sBackground.gameObject );
+
+		br.m_objectiveContainter = Make( "Objectives", c );
+		br.m_stars = new UIObjective[3];
+		for( int i = 0; i < 3; i++ )
+		{
+			br.m_stars[i] = Objective( br.m_objectiveContainter.transform, "Objective" + i );
+		}
+		br.m_goldHolder = Make( "Gold", c );
+		br.m_goldText = Shadow( br.m_goldHolder.transform, "GoldText" );
+		br.m_medallionHolder = Make( "Medallions", c );
+		br.m_medallionText = Shadow( br.m_medallionHolder.transform, "MedallionText" );
+
+		br.m_rewardContent = Make( "Rewards", c );
+		br.m_rewardsHolder = Make( "RewardsHolder", br.m_rewardContent.transform );
+		br.m_heroNameText = Shadow( br.m_rewardContent.transform, "HeroName" );
+		br.m_spellNameText = Shadow( br.m_rewardContent.transform, "SpellName" );
+		br.m_spellSprite = Sprite( br.m_rewardContent.transform, "SpellSprite" );
+		br.m_fragment = Make( "Fragment", br.m_rewardContent.transform );
+		br.m_fragmentSprite = Sprite( br.m_fragment.transform, "FragmentSprite" );
+		br.m_fragmentNameText = Shadow( br.m_fragment.transform, "FragmentName" );
+
+		GameObject tray = Prefab( "RewardTray", typeof( tk2dSprite ) );
+		br.m_rewardsTrayPrefab = tray;
+
+		br.m_btContinue = Make( "Button_Continue", c, typeof( tk2dUIItem ), typeof( BoxCollider ) ).GetComponent<tk2dUIItem>();
+		Text( br.m_btContinue.transform, "Label", "Continue" );
+
+		uiUnlockBig ub = Child<uiUnlockBig>( r, "UnlockBig" );
+		ub.m_backgroundAnim = Anim( Make( "Background", ub.transform ) );
+		ub.m_panelAnim = Anim( Make( "Panel", ub.transform ) );
+		ub.m_unlocked = Make( "Unlocked", ub.m_panelAnim.transform );
+		ub.m_unlockHolder = Make( "UnlockHolder", ub.m_panelAnim.transform ).transform;
+		ub.m_fadeBtn = Button( ub.transform, "ScreenFade" );
+		br.m_unlockBig = ub;
+	}
+
+	static void BuildShop()
+	{
+		GameObject go = Root( "ScreenShop" );
+		ScreenShop shop = Add<ScreenShop>( go );
+		shop.m_content = Make( "Content", go.transform );
+		shop.m_closeButton = Button( shop.m_content.transform, "Button_Close", "Close" );
+	}
+}

@@ -1,0 +1,5 @@
+public enum AttackType
+{
+	Melee,
+	Ranged,
+}

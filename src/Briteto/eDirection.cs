@@ -1,0 +1,11 @@
+namespace Briteto
+{
+	public enum eDirection
+	{
+		None,
+		Up,
+		Down,
+		Left,
+		Right,
+	}
+}

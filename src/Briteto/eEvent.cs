@@ -1,0 +1,106 @@
+namespace Briteto
+{
+	/// <summary>
+	/// Every kind of event EventManager carries. Each Event subclass posts under its own kind.
+	/// </summary>
+	public enum eEvent
+	{
+		// Connection and saving
+		ConnectionOnline,
+		ConnectionOffline,
+		GameMaintenance,
+		ServerIssues,
+		GameOffline,
+		GameCanSave,
+		GameCannotSave,
+		FragmentsLoaded,
+		BackButtonPressed,
+
+		// Game flow
+		GameState,
+		GameStateTransitionComplete,
+		GamePaused,
+		GameUnPaused,
+		EnterPrebattle,
+		RoundAssert,
+		RoundDisable,
+		RoundResult,
+		BattleResult,
+		BattleUIHide,
+		RetryBattleGems,
+		BattleUnlocked,
+		ObjectiveCompleted,
+		GateBeat,
+
+		// Gem board
+		GemCombo,
+		GemMatched,
+		RainbowGemCombo,
+		ComboEnd,
+		GemGooed,
+		GemBombExpire,
+		GemBoardWrongMove,
+		ExplodeSpecialGem,
+		BoardReset,
+		BoardTimeFinish,
+		BoardAnimFinish,
+		AddTime,
+		SkipGems,
+		GoldRush,
+		UnitLimitReached,
+		ImpulseAdPopup,
+
+		// Army and battle
+		Reinforce,
+		UnitBuff,
+		UnitSpawned,
+		UnitDied,
+		HeroSpawn,
+		HeroSpawned,
+		HeroDied,
+		BossSpawned,
+		BossDied,
+		SpawnSkelly,
+		ProjectileShot,
+		SpellCast,
+
+		// Currency and unlocks
+		GoldAdd,
+		GoldAccum,
+		MedallionAdd,
+		MedallionAccum,
+		MedallionSpend,
+		ManaAdd,
+		UnitUnlocked,
+		HeroUnlocked,
+		UnitLevelUp,
+		SpellUnlock,
+		FragmentUnlocked,
+
+		// Screens, popups and map
+		Audio,
+		HeroSelect,
+		PrebattleHeroSelect,
+		InspectBattle,
+		CashShop,
+		PurchasePopup,
+		ShowTooltip,
+		ClosePopups,
+		MapEnable,
+		MapDisable,
+		MoveMap,
+		ReviveHero,
+		ReviveFriend,
+		RecieveMedallionsClosed,
+		SpellPopupMenu,
+		FragmentPopUpMenu,
+		SpellLibrarySelected,
+		FragmentLibrarySelected,
+		UnitSelectShow,
+		UnitSelectHide,
+		TutorialShow,
+		TutorialHide,
+		Credits,
+		TapJerk,
+	}
+}

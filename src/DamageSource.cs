@@ -1,0 +1,11 @@
+/// <summary>
+/// The kind of hit a Damage comes from.
+/// </summary>
+public enum DamageSource
+{
+	Slash,
+	Thrust,
+	Blunt,
+	Projectile,
+	Spell,
+}

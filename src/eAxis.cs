@@ -1,0 +1,6 @@
+public enum eAxis
+{
+	None,
+	Horizontal,
+	Vertical,
+}

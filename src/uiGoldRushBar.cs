@@ -1,0 +1,44 @@
+using UnityEngine;
+
+/// <summary>
+/// The gold rush banner beside the board. The board shows and hides it with the board, and turns
+/// its gold rush look on when the army cap is reached.
+/// </summary>
+public class uiGoldRushBar : MonoBehaviour
+{
+    public static uiGoldRushBar Instance { get; private set; }
+
+    public GameObject m_goldRush;   // shown while a gold rush runs
+    public GameObject m_idle;       // shown otherwise
+
+    private bool m_isGoldRush = false;
+
+    void Awake()
+    {
+        Instance = this;
+        SetGoldRush(false);
+    }
+
+    void OnDestroy()
+    {
+        if (Instance == this)
+        {
+            Instance = null;
+        }
+    }
+
+    public void SetGoldRush(bool goldRush)
+    {
+        m_isGoldRush = goldRush;
+
+        if (m_goldRush != null)
+        {
+            m_goldRush.SetActive(m_isGoldRush);
+        }
+
+        if (m_idle != null)
+        {
+            m_idle.SetActive(!m_isGoldRush);
+        }
+    }
+}

@@ -1,0 +1,18 @@
+// Stand-in for the Android native plug-in: AndroidMessage, a native message box with one OK button.
+// Prints the message instead of showing it.
+using UnityEngine;
+
+public class AndroidMessage
+{
+	public string title;
+	public string message;
+
+	public static AndroidMessage Create(string title, string message)
+	{
+		Debug.Log("AndroidMessage: " + title + ": " + message);
+		AndroidMessage popup = new AndroidMessage();
+		popup.title = title;
+		popup.message = message;
+		return popup;
+	}
+}

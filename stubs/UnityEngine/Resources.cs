@@ -1,0 +1,83 @@
+// A plain stand-in for Unity's engine (UnityEngine.Resources, TextAsset, AsyncOperation): text assets
+// are read from Engine.ResourcesPath; art and audio come back as blank placeholders of the asked type.
+using System;
+using System.IO;
+using System.Text;
+
+namespace UnityEngine
+{
+	public static partial class Resources
+	{
+		static readonly string[] s_textExtensions = { ".txt", ".csv", ".json", ".bytes" };
+
+		public static Object Load(string path)
+		{
+			return LoadText(path);
+		}
+
+		public static Object Load(string path, Type systemTypeInstance)
+		{
+			if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset))) return LoadText(path);
+			if (!typeof(Object).IsAssignableFrom(systemTypeInstance) || systemTypeInstance.IsAbstract) return null;
+			Object placeholder;
+			try
+			{
+				placeholder = (Object)Activator.CreateInstance(systemTypeInstance, true);
+			}
+			catch (MissingMethodException)
+			{
+				return null;
+			}
+			placeholder.name = Path.GetFileName(path);
+			return placeholder;
+		}
+
+		public static T Load<T>(string path) where T : Object
+		{
+			return Load(path, typeof(T)) as T;
+		}
+
+		static TextAsset LoadText(string path)
+		{
+			foreach (string ext in s_textExtensions)
+			{
+				string file = Path.Combine(Engine.ResourcesPath, path + ext);
+				if (File.Exists(file))
+					return new TextAsset(File.ReadAllBytes(file)) { name = Path.GetFileName(path) };
+			}
+			return null;
+		}
+
+		public static ResourceRequest LoadAsync(string path)
+		{
+			return new ResourceRequest { asset = Load(path) };
+		}
+
+		public static void UnloadAsset(Object assetToUnload) { }
+
+		public static AsyncOperation UnloadUnusedAssets() { return new AsyncOperation(); }
+	}
+
+	public partial class TextAsset : Object
+	{
+		readonly byte[] m_bytes;
+
+		public TextAsset() : this(new byte[0]) { }
+
+		internal TextAsset(byte[] bytes) { m_bytes = bytes; }
+
+		public string text { get { return Encoding.UTF8.GetString(m_bytes); } }
+		public byte[] bytes { get { return m_bytes; } }
+	}
+
+	// Loads here finish at once.
+	public partial class AsyncOperation : YieldInstruction
+	{
+		public bool isDone { get { return true; } }
+	}
+
+	public partial class ResourceRequest : AsyncOperation
+	{
+		public Object asset { get; internal set; }
+	}
+}
