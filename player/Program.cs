@@ -17,6 +17,8 @@ public static class Program
 				server = args[++i];
 			else if (args[i] == "--prefs")
 				prefs = args[++i];
+			else if (args[i] == "--seed")
+				UnityEngine.Random.InitState (int.Parse (args[++i]));
 		}
 		Engine.ResourcesPath = Path.Combine (AppContext.BaseDirectory, "Resources");
 		PlayerPrefs.FilePath = prefs;
@@ -44,7 +46,7 @@ public static class Program
 	public static bool Run (string line)
 	{
 		string[] w = line.Split (new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-		if (w.Length == 0)
+		if (w.Length == 0 || w[0].StartsWith ("#"))
 			return true;
 		switch (w[0])
 		{
@@ -58,6 +60,9 @@ public static class Program
 				break;
 			case "show":
 				Console.Write (Show (w.Length > 1 ? w[1] : null));
+				break;
+			case "board":
+				Console.Write (Scene.BoardText ());
 				break;
 			case "click":
 				Click (w[1]);
@@ -94,7 +99,8 @@ public static class Program
 			Console.WriteLine ("no clickable item at " + path);
 			return;
 		}
-		item.SimulateClick ();
+		if (!item.Click ())
+			Console.WriteLine ("not clickable now (hidden or greyed out): " + path);
 		Engine.RunFrames (2);
 	}
 
@@ -144,6 +150,12 @@ public static class Program
 		tk2dBaseSprite sprite = t.GetComponent<tk2dBaseSprite> ();
 		if (sprite && sprite.CurrentSprite != null)
 			sb.Append (" [").Append (sprite.CurrentSprite.name).Append (']');
+		tk2dUIItem item = t.GetComponent<tk2dUIItem> ();
+		if (item)
+		{
+			Collider hit = t.GetComponent<Collider> ();
+			sb.Append (item.enabled && (hit == null || hit.enabled) ? " <click>" : " <click: off>");
+		}
 		sb.AppendLine ();
 		for (int i = 0; i < t.childCount; i++)
 			if (t.GetChild (i).gameObject.activeSelf)

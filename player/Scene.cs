@@ -46,9 +46,12 @@ public static partial class Scene
 		Root( "CoroutineManager", typeof( CoroutineManager ) );
 		BuildLocalisation();
 		BuildPool();
+		Root( "VersionManager", typeof( VersionManager ) ).GetComponent<VersionManager>().version = "1.0";
 		Root( "ConnectionChecker", typeof( ConnectionChecker ) );
 		Root( "NetworkManager", typeof( Briteto.NetworkManager ) );
-		Root( "User", typeof( User ) );
+		// A new player starts with the Swordman hero: the scene's User holds its level before the
+		// profile is loaded (ScreenPrebattle.Awake makes one hero button per available hero).
+		Root( "User", typeof( User ) ).GetComponent<User>().m_redHeroLevel = 1;
 		BuildBattleManager();
 		BuildUnitManager();
 		BuildFragments();
@@ -58,7 +61,10 @@ public static partial class Scene
 		Root( "GemManager", typeof( GemManager ) );
 		Root( "AchievementManager", typeof( AchievementManager ) );
 		Root( "ArmyManager", typeof( ArmyManager ) );
-		Root( "SkillManager", typeof( SkillManager ) );
+		GameObject skills = Root( "SkillManager", typeof( SkillManager ) );
+		SpriteRenderer fade = Child<SpriteRenderer>( skills.transform, "ScreenFade" );
+		fade.localBounds = new Bounds( Vector3.zero, new Vector3( 40f, 24f, 0f ) );
+		skills.GetComponent<SkillManager>().m_screenFade = fade;	// darkens the screen while a spell is aimed
 		Root( "ImpulseAdvertisementSettings", typeof( ImpulseAdvertisementSettings ) );
 
 		// The game manager before every uiObject (they anchor themselves in Awake).
@@ -69,6 +75,7 @@ public static partial class Scene
 		Root( "StoreManager", typeof( StoreManager ) );
 		BuildTooltip();
 		BuildErrorMessage();
+		BuildConnectMessage();
 		BuildGoldRushBar();
 
 		BuildUiPrefabs();
@@ -113,7 +120,6 @@ public static partial class Scene
 		s.m_mRainbow = 1;
 		s.m_lRainbow = 2;
 		s.m_mMedallion = 3;
-		s.m_logMessages = true;
 	}
 
 	// A sheet read from its bundled file only (the sheets' URLs are not used by the player).
@@ -145,15 +151,15 @@ public static partial class Scene
 	static void BuildBattleManager()
 	{
 		GameObject go = Root( "BattleManager", typeof( BattleManager ) );
-		go.GetComponent<BattleManager>().mapFetcher = Sheet( go.transform, "Battles", "Battles", SheetFetcher.CropStyle.None, 0, 0 );
+		go.GetComponent<BattleManager>().mapFetcher = Sheet( go.transform, "Battles", "Battles", SheetFetcher.CropStyle.Fallback, 1, 0 );
 	}
 
 	static void BuildUnitManager()
 	{
 		GameObject go = Root( "UnitManager", typeof( UnitManager ) );
 		UnitManager um = go.GetComponent<UnitManager>();
-		um.m_statFetcher = Sheet( go.transform, "Stats", "Stats", SheetFetcher.CropStyle.None, 0, 0 );
-		um.m_levelFetcher = Sheet( go.transform, "Levels", "Levels", SheetFetcher.CropStyle.None, 0, 0 );
+		um.m_statFetcher = Sheet( go.transform, "UnitStats", "UnitStats", SheetFetcher.CropStyle.None, 0, 0 );
+		um.m_levelFetcher = Sheet( go.transform, "UnitLevels", "UnitLevels", SheetFetcher.CropStyle.None, 0, 0 );
 		um.m_baseMaterial = new Material();
 		um.m_baseSpriteMaterial = new Material();
 	}
@@ -176,18 +182,18 @@ public static partial class Scene
 			int slash = path.LastIndexOf( '/' );
 			Transform holder = Path( go.transform, path.Substring( 0, slash ) );
 			AudioClipPackageHolder h = holder.GetComponent<AudioClipPackageHolder>() ?? Add<AudioClipPackageHolder>( holder.gameObject );
-			AudioEventPackage p = NewAudioEvent( path.Substring( slash + 1 ), path.StartsWith( "Music/" ) );
+			AudioEventPackage p = NewAudioEvent( path, path.Substring( slash + 1 ), path.StartsWith( "Music/" ) );
 			List<AudioEventPackage> list = new List<AudioEventPackage>( h.m_audioClipPackages ?? new AudioEventPackage[0] );
 			list.Add( p );
 			h.m_audioClipPackages = list.ToArray();
 		}
 	}
 
-	static AudioEventPackage NewAudioEvent( string name, bool music )
+	static AudioEventPackage NewAudioEvent( string path, string name, bool music )
 	{
 		// AudioEventPackage has only a copy constructor: copy from a blank one.
 		AudioEventPackage blank = (AudioEventPackage)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject( typeof( AudioEventPackage ) );
-		blank.m_audioFiles = new string[] { "Audio/" + name };
+		blank.m_audioFiles = new string[] { "Audio/" + path };
 		blank.m_eventName = name;
 		blank.m_maxInstances = 1;
 		blank.m_volume = 1f;
@@ -198,14 +204,39 @@ public static partial class Scene
 		return p;
 	}
 
-	// The audio events the code plays by a fixed name (the rest are built from names at run time
-	// and play nothing if absent).
-	static readonly string[] AudioEvents =
+	// The audio events the code plays: its fixed names, plus the ones it builds from a region or
+	// a side (each plays a blank placeholder clip).
+	static string[] AudioEvents
 	{
-		"SFX/UI/Click", "SFX/UI/Beep", "SFX/Gems/Break", "SFX/Gems/RainbowColourBreak", "SFX/Gems/DoubleRainbow",
-		"SFX/Gems/GooSpread", "SFX/Gems/BombExplosion", "SFX/GoldRush/Event", "SFX/Characters/Attack/Shoot",
-		"SFX/Characters/Attack/Clang", "SFX/Characters/Spawn/Skeleton", "Ambience/Battle",
-	};
+		get
+		{
+			List<string> names = new List<string>
+			{
+				"SFX/UI/Click", "SFX/UI/Beep", "SFX/UI/Battle/ReinforcementsHorn", "SFX/UI/PostBattleScreen/ObjectiveComplete",
+				"SFX/Gems/Break", "SFX/Gems/Smash", "SFX/Gems/Reward", "SFX/Gems/RainbowColourBreak", "SFX/Gems/DoubleRainbow",
+				"SFX/Gems/GooSpread", "SFX/Gems/BombExplosion", "SFX/GoldRush/Event", "SFX/Coins/Cascade", "SFX/Coins/SmallExplosion",
+				"SFX/Stings/PostBattleBigReward", "SFX/Stings/PostBattleReward", "SFX/Characters/Attack/Shoot",
+				"SFX/Characters/Attack/Clang", "SFX/Characters/Spawn/Skeleton", "SFX/Spells/Gravity/ImpactHeavy",
+				"SFX/Spells/Gravity/ImpactMedium", "SFX/Spells/Gravity/ImpactLight", "Ambience/Battle",
+				"Dialog/Battle/Boss/Growl", "Dialog/Battle/Boss/GrowlLong",
+				"Music/BattleWin", "Music/BattleLost", "Music/GoldRush",
+			};
+			foreach( string side in new[] { "Human", "Troll" } )
+			{
+				foreach( string line in new[] { "BattleCry", "Happy", "Hurt", "Dead", "FewShoutOneShot" } )
+				{
+					names.Add( "Dialog/Battle/" + side + "/" + line );
+				}
+			}
+			foreach( string region in Enum.GetNames( typeof( eRegion ) ) )
+			{
+				names.Add( "Music/" + region + "/Gemboard/Start" );
+				names.Add( "Music/" + region + "/Gemboard/End" );
+				names.Add( "Music/" + region + "/Battle" );
+			}
+			return names.ToArray();
+		}
+	}
 
 	static void BuildPool()
 	{
@@ -378,12 +409,27 @@ public static partial class Scene
 	static T Button<T>( Transform parent, string name, string label = null ) where T : uiButton
 	{
 		GameObject go = Make( name, parent, typeof( tk2dUIItem ), typeof( BoxCollider ) );
-		Sprite( go.transform, "Sprite" );
+		tk2dSprite sprite = Sprite( go.transform, "Sprite" );
 		if( label != null )
 		{
 			Text( go.transform, "Label", label );
 		}
-		return Add<T>( go );
+		T button = Add<T>( go );
+		button.m_baseSprite = sprite;	// set in the inspector: code may use it before the button wakes
+		return button;
+	}
+
+	// A popup's button: a sliced sprite, a text and a symbol (uiPopupMessage resizes and relabels
+	// them).
+	static uiButton SlicedButton( Transform parent, string name, string label )
+	{
+		GameObject go = Make( name, parent, typeof( tk2dUIItem ), typeof( BoxCollider ) );
+		tk2dSlicedSprite sprite = Add<tk2dSlicedSprite>( Make( "Sprite", go.transform, typeof( MeshRenderer ) ) );
+		uiButton button = Add<uiButton>( go );
+		button.m_baseSprite = sprite;
+		button.m_btnText = Text( go.transform, "Label", label );
+		button.m_symbol = Make( "Symbol", go.transform, typeof( MeshRenderer ) ).GetComponent<MeshRenderer>();
+		return button;
 	}
 
 	static uiButton Button( Transform parent, string name, string label = null )

@@ -5,9 +5,15 @@ using Briteto;
 // The screens: HUD, popups, map with its nodes, battle inspect, prebattle, post round and results.
 public static partial class Scene
 {
-	// How many map nodes there are (node i shows the battle with id i; ids beyond the sheet stay
-	// greyed).
-	public static int NodeCount = 30;
+	// One map node per battle column of the bundled battle sheet (node i shows the battle with id i).
+	static int NodeCount
+	{
+		get
+		{
+			TextAsset sheet = Resources.Load( "Battles" ) as TextAsset;
+			return sheet == null ? 0 : sheet.text.Split( '\n' )[0].Split( ',' ).Length - 1;
+		}
+	}
 
 	static uiBuyPopup BuyPopup( Transform parent )
 	{
@@ -57,6 +63,16 @@ public static partial class Scene
 		em.m_closeButton = Button( em.m_content.transform, "Button_Close", "Close" );
 	}
 
+	// Shown while the game retries a lost server (NetworkManager).
+	static void BuildConnectMessage()
+	{
+		GameObject go = Root( "uiConnectMessage" );
+		uiConnectMessage cm = Add<uiConnectMessage>( go );
+		cm.content = Make( "Content", go.transform );
+		cm.attemptLbl = Text( cm.content.transform, "Text - Attempts" );
+		cm.messageLbl = Text( cm.content.transform, "Text - Message" );
+	}
+
 	static void BuildGoldRushBar()
 	{
 		GameObject go = Root( "GoldRushBar" );
@@ -75,9 +91,9 @@ public static partial class Scene
 		uiPopupMessage pm = Add<uiPopupMessage>( msg );
 		pm.m_body = Text( msg.transform, "Body" );
 		pm.m_title = Shadow( msg.transform, "Title" );
-		pm.m_acceptButton = Button( msg.transform, "Button_Accept", "OK" );
-		pm.m_extraButton = Button( msg.transform, "Button_Extra", "" );
-		pm.m_cancelButton = Button( msg.transform, "Button_Cancel", "Cancel" );
+		pm.m_acceptButton = SlicedButton( msg.transform, "Button_Accept", "OK" );
+		pm.m_extraButton = SlicedButton( msg.transform, "Button_Extra", "" );
+		pm.m_cancelButton = SlicedButton( msg.transform, "Button_Cancel", "Cancel" );
 		pm.m_fadeButton = Button( msg.transform, "ScreenFade" );
 		Pooled( msg, InstanceType.None, 3 );
 		Register( msg );
@@ -145,8 +161,9 @@ public static partial class Scene
 		pz.background = bg;
 
 		Transform nodes = Make( "Nodes", go.transform ).transform;
-		map.m_nodes = new uiBattleButton[NodeCount];
-		for( int i = 0; i < NodeCount; i++ )
+		int count = NodeCount;
+		map.m_nodes = new uiBattleButton[count];
+		for( int i = 0; i < count; i++ )
 		{
 			uiBattleButton b = Button<uiBattleButton>( nodes, "Node_" + i );
 			b.transform.localPosition = new Vector3( -8f + ( i % 10 ) * 1.6f, -2f + ( i / 10 ) * 2f, 0f );
@@ -186,6 +203,7 @@ public static partial class Scene
 		for( int i = 0; i < gm.m_slots.Length; i++ )
 		{
 			gm.m_slots[i] = Button<uiButtonTooltip>( gm.transform, "GameMode" + i );
+			gm.m_slots[i].gameObject.SetActive( false );	// AddGameMode shows the used ones
 		}
 		bi.m_gameModeHolder = gm;
 
@@ -241,8 +259,6 @@ public static partial class Scene
 		Transform t = go.transform;
 
 		sp.m_bBattle = Button( t, "Button_Battle", "Battle" );
-		sp.m_bCancel = Button( t, "Button_Back", "Back" );
-		sp.m_bFade = Button( t, "ScreenFade" );
 		sp.m_playerArmySizeText = Text( t, "Text - PlayerArmySize" );
 		sp.m_enemyArmySizeText = Text( t, "Text - EnemyArmySize" );
 		sp.m_playerHeroNameText = Shadow( t, "PlayerHeroName" );
@@ -273,7 +289,11 @@ public static partial class Scene
 			sp.m_enemyUI[i] = tip.gameObject;
 		}
 
+		// The class picker (a gem slot's click opens it); its cancel and fade close it. The screen
+		// itself is left with the back button (Escape).
 		sp.m_goClassSelect = Make( "ClassSelect", t );
+		sp.m_bCancel = Button( sp.m_goClassSelect.transform, "Button_Cancel", "Cancel" );
+		sp.m_bFade = Button( sp.m_goClassSelect.transform, "ScreenFade" );
 		sp.m_selectClassUI = new uiUnitHolder[PickerClasses.Length];
 		for( int i = 0; i < PickerClasses.Length; i++ )
 		{
@@ -324,7 +344,10 @@ public static partial class Scene
 		br.m_content = Make( "Content", r );
 		Transform c = br.m_content.transform;
 		br.m_animator = Anim( br.m_content );
+		Clip( br.m_animator, "Idle", 1f, true );
+		Clip( br.m_animator, "ShowRewards", 0.5f, false );
 		br.m_bannerAnimator = Anim( Make( "Banner", c ) );
+		Clip( br.m_bannerAnimator, "BannerIn", 0.5f, false );
 		br.m_sBannerMiddle = Sprite( br.m_bannerAnimator.transform, "BannerMiddle" );
 		br.m_sBannerTipLeft = Sprite( br.m_bannerAnimator.transform, "BannerTipLeft" );
 		br.m_sBannerTipRight = Sprite( br.m_bannerAnimator.transform, "BannerTipRight" );
@@ -361,6 +384,11 @@ public static partial class Scene
 		uiUnlockBig ub = Child<uiUnlockBig>( r, "UnlockBig" );
 		ub.m_backgroundAnim = Anim( Make( "Background", ub.transform ) );
 		ub.m_panelAnim = Anim( Make( "Panel", ub.transform ) );
+		foreach( Animator a in new[] { ub.m_backgroundAnim, ub.m_panelAnim } )
+		{
+			Clip( a, "Open", 0.5f, false );
+			Clip( a, "Exit", 0.5f, false );
+		}
 		ub.m_unlocked = Make( "Unlocked", ub.m_panelAnim.transform );
 		ub.m_unlockHolder = Make( "UnlockHolder", ub.m_panelAnim.transform ).transform;
 		ub.m_fadeBtn = Button( ub.transform, "ScreenFade" );

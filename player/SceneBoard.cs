@@ -1,0 +1,222 @@
+using System;
+using UnityEngine;
+using Briteto;
+
+// The gem board (board-scene.md): the template GameManager clones per round, and the board's pools.
+public static partial class Scene
+{
+	static GameObject BoardPrefab()
+	{
+		GameObject go = Prefab( "GemBoard" );
+		Transform t = go.transform;
+
+		Make( "Sprite - Background", t, typeof( MeshRenderer ) );
+		Make( "Board_DirectionSpinner", t );
+		Transform left = Make( "LeftBound", t ).transform;
+		left.localPosition = new Vector3( -4.5f, 0f, 0f );
+		Transform right = Make( "RightBound", t ).transform;
+		right.localPosition = new Vector3( 4.5f, 0f, 0f );
+
+		GameObject timer = Make( "TimerBackground", t, typeof( MeshRenderer ), typeof( tk2dSprite ) );
+		timer.GetComponent<tk2dSprite>().SetSprite( "Board_TimeCounter" );
+		Animator ta = Anim( timer );
+		Clip( ta, "idle", 1f, true );
+		Clip( ta, "blitz", 1f, true );
+		Text( timer.transform, "Text - Timer" );
+		tk2dTextMesh display = Text( t, "Text - BoardDisplay" );
+
+		Transform board = Make( "Board", t ).transform;
+		Add<GemBoardSpriteManager>( Make( "Gem Board", board ) );
+
+		GameObject gate = Make( "Gem Board Gate", board );
+		Animator ga = Anim( gate );
+		Clip( ga, "BoardGate_Closed", 1f, true );
+		Clip( ga, "BoardGate_Transition", 2f, false, "BoardAnimFinish@1.0" );
+		Add<BoardAnimationEvent>( gate );
+		GameObject gateLock = Make( "BoardGate_Lock", gate.transform );
+		Animator la = Anim( gateLock );
+		Clip( la, "BoardGate Idle", 1f, true );
+		Clip( la, "CountDown", 3f, false, "BoardTimeFinish@3.0" );
+		Clip( la, "BoardGate Pause", 0.5f, false );
+		Clip( la, "Fight", 1f, false );
+		Add<BoardAnimationEvent>( gateLock );
+
+		GameObject statues = Make( "BoardStatues", board );
+		Animator sa = Anim( statues );
+		Clip( sa, "BoardStatue_Expand", 0.5f, false );
+		Clip( sa, "BoardStatue_Collapse", 0.5f, false );
+		GameObject pause = Make( "Button_Pause", Make( "Statue_Dragon", statues.transform ).transform, typeof( tk2dUIItem ), typeof( BoxCollider ) );
+		Sprite( pause.transform, "Sprite", "Button_Pause" );
+
+		Transform rush = Make( "Gold Rush", board ).transform;
+		Make( "GoldRush", rush );
+		Make( "GoldRush_BoardBling", rush );
+
+		Clip( Anim( Make( "ScrambleBoard", board ) ), "GoldRush_SlideCompile", 1f, false );
+
+		GameObject timeUp = Make( "TimeUp", board );
+		Clip( Anim( timeUp ), "TimeUp", 1.5f, false, "Hide@1.5" );
+		Add<BoardAnimationEvent>( timeUp );
+
+		GameObject panelL = Make( "ComboPanel_Left", board );
+		ComboPanelClips( Anim( panelL ) );
+		Transform pl = Sprite( panelL.transform, "Panel", "ComboPanel_Right" ).transform;
+		Text( pl, "goldtext" );
+		Text( pl, "medalliontext" );
+		Text( pl, "bufftext" );
+		GameObject panelR = Make( "ComboPanel_Right", board );
+		ComboPanelClips( Anim( panelR ) );
+		Transform pr = Sprite( panelR.transform, "Panel", "ComboPanel_Right" ).transform;
+		Text( pr, "combo" );
+
+		// BoardManager last, its fields set before the clone's Awake.
+		BoardManager bm = Add<BoardManager>( go );
+		bm.gemSpacer = 0f;
+		bm.gemOffset = new Vector2( -3.5f, 3.5f );
+		bm.inputLimit = true;
+		bm.onlyMatches = true;
+		bm.timerBackground = timer;
+		bm.boardDisplay = display;
+		bm.leftBound = left;
+		bm.rightBound = right;
+		return go;
+	}
+
+	static void ComboPanelClips( Animator a )
+	{
+		Clip( a, "Idle", 1f, true );
+		Clip( a, "Expand", 0.5f, false );
+		Clip( a, "Collapse", 0.5f, false );
+		Clip( a, "Shake", 0.3f, false );
+	}
+
+	static void BuildBoardPrefabs()
+	{
+		// The gems: 64 cells and a spare.
+		GameObject gem = Prefab( "BattleGem" );
+		BattleGem bg = Add<BattleGem>( gem );
+		bg.m_sprite = Sprite( gem.transform, "Sprite" );
+		bg.m_subTypeSprite = Sprite( gem.transform, "SubType" );
+		bg.m_subTypeSprite.gameObject.SetActive( false );
+		bg.m_countText = Text( gem.transform, "Count" );
+		bg.m_countText.gameObject.SetActive( false );
+		bg.m_highlight = Make( "Highlight", gem.transform );
+		bg.m_highlight.SetActive( false );
+		bg.m_gooSpread = Make( "GooSpread", gem.transform );
+		bg.m_gooSpread.SetActive( false );
+		bg.m_gooSpreadTime = 0.5f;
+		Pooled( gem, InstanceType.None, 65 );
+		Register( gem );
+
+		GameObject sel = Prefab( "Effect_GemSelected" );
+		Add<AnimRendererController>( sel );
+		Sprite( sel.transform, "Marker" );
+		Pooled( sel, InstanceType.None, 5 );
+		Register( sel );
+
+		GameObject combo = Prefab( "Effect_GemCombo" );
+		Effect_Combo ec = Add<Effect_Combo>( combo );
+		ec.m_text = Text( combo.transform, "Text" );
+		ec.m_lifeTime = 1f;
+		Pooled( combo, InstanceType.None, 5 );
+		Register( combo );
+
+		GameObject shock = Prefab( "Effect_GemCombo_Explosion" );
+		GemShockwave gs = Add<GemShockwave>( shock );
+		gs.m_horizontal = Make( "Horizontal", shock.transform );
+		gs.m_vertical = Make( "Vertical", shock.transform );
+		gs.m_lifeTime = 0.5f;
+		Pooled( shock, InstanceType.None, 3 );
+		Register( shock );
+
+		TimedEffect( "Effect_GemExplode_DoubleRainbow", 2, 0.5f );
+		TimedEffect( "Effect_BombDebris", 2, 0.5f );
+
+		GameObject icon = Prefab( "Effect_UnitSpawnIcon" );
+		Effect_Move move = Add<Effect_Move>( icon );
+		move.m_moveTime = 0.5f;
+		UnitSpawnIcon usi = Add<UnitSpawnIcon>( icon );
+		usi.moveEfx = move;
+		usi.classIcon = Sprite( icon.transform, "Icon" );
+		Animator ia = Anim( icon );
+		Clip( ia, "Idle", 1f, true );
+		Clip( ia, "Vanish", 0.3f, false, "Return@0.3" );
+		Pooled( icon, InstanceType.None, 10 );
+		Register( icon );
+
+		GameObject hole = Prefab( "BoardHole" );
+		Sprite( hole.transform, "Sprite", "BoardHole" );
+		Pooled( hole, InstanceType.None, 8 );
+		Register( hole );
+	}
+
+	// A plain pooled effect that goes back by itself after seconds.
+	static GameObject TimedEffect( string name, int count, float seconds, InstanceType type = InstanceType.None )
+	{
+		GameObject go = Prefab( name );
+		EffectReturn er = Add<EffectReturn>( go );
+		er.m_returnTime = seconds;
+		Pooled( go, type, count );
+		Register( go );
+		return go;
+	}
+
+	// The `board` command: the gem grid as letters (row 0 at the top), with the screen point at
+	// the centre of every row and column, for `drag` and `touch`.
+	public static string BoardText()
+	{
+		BoardManager board = BoardManager.Instance;
+		Camera cam = Camera.main;
+		if( board == null || cam == null )
+		{
+			return "no board\n";
+		}
+		BattleGem[] gems = board.GetComponentsInChildren<BattleGem>();
+		int rows = 0, cols = 0;
+		foreach( BattleGem g in gems )
+		{
+			rows = Mathf.Max( rows, g.m_row + 1 );
+			cols = Mathf.Max( cols, g.m_column + 1 );
+		}
+		string[,] grid = new string[rows, cols];
+		float[] xs = new float[cols], ys = new float[rows];
+		float halfW = Screen.width / 2f, halfH = Screen.height / 2f;
+		float aspect = (float)Screen.width / Screen.height;
+		foreach( BattleGem g in gems )
+		{
+			if( g.m_row < 0 || g.m_column < 0 )
+			{
+				continue;
+			}
+			string type = g.m_gemType.ToString();
+			string letter = g.m_gemType == GemType.Rainbow ? "*" : g.m_gemType == GemType.Goo ? "~" : type.Substring( 0, 1 );
+			if( g.m_subType != GemSubType.Standard )
+			{
+				letter = letter.ToLower();
+			}
+			grid[g.m_row, g.m_column] = letter;
+			Vector3 p = g.transform.position - cam.transform.position;
+			xs[g.m_column] = halfW + p.x / ( cam.orthographicSize * aspect ) * halfW;
+			ys[g.m_row] = halfH + p.y / cam.orthographicSize * halfH;
+		}
+		System.Text.StringBuilder sb = new System.Text.StringBuilder();
+		sb.Append( "      x:" );
+		for( int c = 0; c < cols; c++ )
+		{
+			sb.Append( ( (int)xs[c] ).ToString().PadLeft( 5 ) );
+		}
+		sb.AppendLine();
+		for( int r = 0; r < rows; r++ )
+		{
+			sb.Append( "y:" ).Append( ( (int)ys[r] ).ToString().PadLeft( 4 ) ).Append( "  " );
+			for( int c = 0; c < cols; c++ )
+			{
+				sb.Append( ( grid[r, c] ?? "." ).PadLeft( 5 ) );
+			}
+			sb.AppendLine();
+		}
+		sb.AppendLine( "(R red, G green, B blue, Y yellow, P purple, O orange, * rainbow, T time, D rock, F ice, ~ goo, " +
+			"lower case: carries a coin/medallion/buff/bomb)" );
+		return sb.ToString();
+	}
+}

@@ -1,0 +1,20 @@
+using Xunit;
+
+public class LocalisationTests : SceneTest
+{
+	[Fact]
+	public void StringsComeFromTheBundledSheetAndAMissingKeyComesBackAsItself()
+	{
+		LocalisationManager localisation = LocalisationManager.Instance;
+		Assert.Equal("Victory!", localisation.GetString("UI_Title_Victory"));
+		Assert.Equal("no_such_key", localisation.GetString("No_Such_Key"));
+	}
+
+	[Fact]
+	public void ALanguageIsReadFromItsOwnColumn()
+	{
+		LocalisationManager localisation = LocalisationManager.Instance;
+		localisation.SetLanguage("fr");
+		Assert.Equal("Victoire !", localisation.GetString("ui_title_victory"));
+	}
+}

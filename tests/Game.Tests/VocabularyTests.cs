@@ -1,0 +1,65 @@
+using Briteto;
+using UnityEngine;
+using Xunit;
+using Event = Briteto.Event;
+
+public class VocabularyTests : SceneTest
+{
+	public VocabularyTests() : base(false) { }
+
+	[Fact]
+	public void EachListenerReadsEveryEventOnceInOrder()
+	{
+		EventManager events = new GameObject("EventManager").AddComponent<EventManager>();
+		events.AddEvent(new EventGemCombo(GemType.Red, 3, 1, true, false, false, 0).AsEvent);
+		events.AddEvent(new EventGemCombo(GemType.Blue, 4, 2, false, false, false, 0));
+
+		foreach (int listener in new[] { 1, 2 })
+		{
+			Assert.True(events.HasEvent(eEvent.GemCombo, listener));
+			EventGemCombo first = events.NextEvent(eEvent.GemCombo, listener) as EventGemCombo;
+			EventGemCombo second = events.NextEvent(eEvent.GemCombo, listener) as EventGemCombo;
+			Assert.Equal(GemType.Red, first.m_gemType);
+			Assert.Equal(4, second.m_combo);
+			Assert.False(events.HasEvent(eEvent.GemCombo, listener));
+		}
+		Assert.False(events.HasEvent(eEvent.GemMatched, 1));
+	}
+
+	[Fact]
+	public void EventsAreDroppedAfterTheNextFrame()
+	{
+		EventManager events = new GameObject("EventManager").AddComponent<EventManager>();
+		events.AddEvent(new Event(eEvent.BoardTimeFinish));
+		Engine.RunFrames(1);
+		Assert.True(events.HasEvent(eEvent.BoardTimeFinish, 1));
+		Engine.RunFrames(1);
+		Assert.False(events.HasEvent(eEvent.BoardTimeFinish, 2));
+	}
+
+	[Fact]
+	public void HeroClassesAreTheUsersAlliedHeroBits()
+	{
+		User user = new GameObject("User").AddComponent<User>();
+		UnitClass[] heroes = { UnitClass.Swordman, UnitClass.Archer, UnitClass.Infantry, UnitClass.Lancer, UnitClass.Thrower, UnitClass.Heavy };
+		foreach (UnitClass hero in heroes)
+		{
+			user.ResetAlliedHeroes();
+			user.AddAlliedHero(hero);
+			Assert.Contains(hero, user.Heroes);
+			foreach (UnitClass other in heroes)
+				if (other != hero && other != user.Heroes[0])
+					Assert.DoesNotContain(other, user.Heroes);
+		}
+	}
+
+	[Fact]
+	public void PlayerSpellsSurviveTheUnlockMask()
+	{
+		Spell[] spells = { Spell.Fire, Spell.Freeze, Spell.Lightning, Spell.Meteor, Spell.SummonSkeletons, Spell.Whirlwind,
+			Spell.BlackHole, Spell.Gravity, Spell.Snowball, Spell.GaleForceWinds, Spell.FireRain, Spell.ChainLightning };
+		Assert.Equal(spells, spells.AsBitMask().AsSpellArray());
+		Assert.Equal(1, Spell.Fire.AsBitMask());
+		Assert.Empty(Spell.None.AsBitMask().AsSpellArray());
+	}
+}
