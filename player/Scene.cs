@@ -122,13 +122,13 @@ public static partial class Scene
 		s.m_mMedallion = 3;
 	}
 
-	// A sheet read from its bundled file only (the sheets' URLs are not used by the player).
+	// A sheet read from its bundled file; with --server it is downloaded from the server too.
 	static SheetFetcher Sheet( Transform parent, string name, string resource, SheetFetcher.CropStyle crop, int cropX, int cropY )
 	{
 		SheetFetcher f = Add<SheetFetcher>( Make( name + "Fetcher", parent ) );
 		f.Name = name;
-		f.splitCode = SheetFetcher.SplitCode.N;
-		f.fallbackOnly = true;
+		f.fallbackOnly = Web.serverSite == OfflineServer;
+		f.URL = Web.serverSite + "/" + resource + ".csv";
 		f.cropStyle = crop;
 		f.cropX = cropX;
 		f.cropY = cropY;
@@ -151,7 +151,7 @@ public static partial class Scene
 	static void BuildBattleManager()
 	{
 		GameObject go = Root( "BattleManager", typeof( BattleManager ) );
-		go.GetComponent<BattleManager>().mapFetcher = Sheet( go.transform, "Battles", "Battles", SheetFetcher.CropStyle.Fallback, 1, 0 );
+		go.GetComponent<BattleManager>().mapFetcher = Sheet( go.transform, "Battles", "Battles", SheetFetcher.CropStyle.All, 1, 0 );
 	}
 
 	static void BuildUnitManager()

@@ -383,11 +383,14 @@ public static partial class Scene
 
 		uiUnlockBig ub = Child<uiUnlockBig>( r, "UnlockBig" );
 		ub.m_backgroundAnim = Anim( Make( "Background", ub.transform ) );
-		ub.m_panelAnim = Anim( Make( "Panel", ub.transform ) );
+		// The panel's Animator sits on the uiUnlockBig itself: its Exit clip ends with the animation
+		// event Cleanup (Unity sends clip events to the Animator's own object), which gives the
+		// shown model back to the pool.
+		ub.m_panelAnim = Anim( ub.gameObject );
 		foreach( Animator a in new[] { ub.m_backgroundAnim, ub.m_panelAnim } )
 		{
 			Clip( a, "Open", 0.5f, false );
-			Clip( a, "Exit", 0.5f, false );
+			Clip( a, "Exit", 0.5f, false, a == ub.m_panelAnim ? new[] { "Cleanup@0.5" } : new string[0] );
 		}
 		ub.m_unlocked = Make( "Unlocked", ub.m_panelAnim.transform );
 		ub.m_unlockHolder = Make( "UnlockHolder", ub.m_panelAnim.transform ).transform;

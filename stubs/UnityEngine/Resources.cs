@@ -10,9 +10,12 @@ namespace UnityEngine
 	{
 		static readonly string[] s_textExtensions = { ".txt", ".csv", ".json", ".bytes" };
 
+		// Unity's untyped Load returns whatever asset sits at the path. Here only text files exist; any
+		// other path is missing art or audio, and the only kind the game loads without naming a type is
+		// audio (AudioEventPackage: `Load(path) as AudioClip`), so a blank AudioClip stands in for it.
 		public static Object Load(string path)
 		{
-			return LoadText(path);
+			return (Object)LoadText(path) ?? Load(path, typeof(AudioClip));
 		}
 
 		public static Object Load(string path, Type systemTypeInstance)
