@@ -49,9 +49,12 @@ public static partial class Scene
 		Root( "VersionManager", typeof( VersionManager ) ).GetComponent<VersionManager>().version = "1.0";
 		Root( "ConnectionChecker", typeof( ConnectionChecker ) );
 		Root( "NetworkManager", typeof( Briteto.NetworkManager ) );
-		// A new player starts with the Swordman hero: the scene's User holds its level before the
-		// profile is loaded (ScreenPrebattle.Awake makes one hero button per available hero).
-		Root( "User", typeof( User ) ).GetComponent<User>().m_redHeroLevel = 1;
+		// The scene's User counts all six heroes as available until the profile load sets their levels:
+		// ScreenPrebattle.Awake makes one hero button per available hero, and a gate brings every
+		// hero the player owns, so it needs a button for each.
+		User sceneUser = Root( "User", typeof( User ) ).GetComponent<User>();
+		sceneUser.m_redHeroLevel = sceneUser.m_greenHeroLevel = sceneUser.m_blueHeroLevel = 1;
+		sceneUser.m_purpleHeroLevel = sceneUser.m_yellowHeroLevel = sceneUser.m_cyanHeroLevel = 1;
 		BuildBattleManager();
 		BuildUnitManager();
 		BuildFragments();
@@ -87,6 +90,7 @@ public static partial class Scene
 		BuildPrebattle();
 		BuildPostRound();
 		BuildShop();
+		BuildCredits();
 
 		// Switched on in creation order: Awake and OnEnable run now, Start at the first frame.
 		foreach( GameObject root in s_roots )

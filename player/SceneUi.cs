@@ -105,8 +105,9 @@ public static partial class Scene
 		lb.m_costParent = Make( "Cost", lib.transform );
 		lb.m_currencySprite = Sprite( lb.m_costParent.transform, "Currency" );
 		lb.m_costText = Shadow( lb.m_costParent.transform, "CostText" );
-		lb.m_equipSprite = Make( "Equipped", lib.transform );
+		lb.m_equipSprite = Sprite( lib.transform, "Equipped" ).gameObject;	// SetLayer sorts its renderer
 		lb.m_glow = Make( "Glow", lib.transform );
+		Sprite( lb.m_glow.transform, "GlowSprite" );	// SetLayer sorts the glow's first child
 		lb.m_new = Make( "New", lib.transform );
 		lb.m_attributes = new tk2dSprite[] { Sprite( lib.transform, "Attribute0" ), Sprite( lib.transform, "Attribute1" ), Sprite( lib.transform, "Attribute2" ) };
 		Pooled( lib, InstanceType.None, 24 );
@@ -396,6 +397,28 @@ public static partial class Scene
 		ub.m_unlockHolder = Make( "UnlockHolder", ub.m_panelAnim.transform ).transform;
 		ub.m_fadeBtn = Button( ub.transform, "ScreenFade" );
 		br.m_unlockBig = ub;
+	}
+
+	// The credits: Credits.txt rolled in a window 8 units high centred on the UI camera, one entry
+	// prefab per line kind (Company, Title, Person, Sprite), behind a screen fade.
+	static void BuildCredits()
+	{
+		Credits cr = Add<Credits>( Root( "Credits" ) );
+		cr.credits = Resources.Load( "Credits" ) as TextAsset;
+		cr.creditsScrollSpeed = 2f;
+		cr.creditsGroup = Make( "CreditsGroup", cr.transform );
+		cr.screenFade = Sprite( cr.creditsGroup.transform, "ScreenFade" );
+		cr.screenFade.color = new Color( 0f, 0f, 0f, 0.8f );
+		cr.scrollableWindow = Make( "Window", cr.creditsGroup.transform, typeof( BoxCollider ) );
+		cr.scrollableWindow.GetComponent<BoxCollider>().size = new Vector3( 10f, 8f, 1f );
+		cr.scrollableContent = Make( "Content", cr.scrollableWindow.transform );
+		cr.creditObjectPrefabs = new GameObject[]
+		{
+			Shadow( s_prefabs, "Credit_Company" ).gameObject,
+			Shadow( s_prefabs, "Credit_Title" ).gameObject,
+			Text( s_prefabs, "Credit_Person" ).gameObject,
+			Sprite( s_prefabs, "Credit_Sprite" ).gameObject,
+		};
 	}
 
 	static void BuildShop()

@@ -1833,8 +1833,8 @@ public class BoardManager : MonoBehaviour
             case State.Inactive:
                 EventGameState eEvent4 = new EventGameState(EventGameState.eGameState.BoardEnd, 0, 0);
                 eventM.AddEvent(eEvent4.AsEvent);
-                // The board's child objects are hidden, and the pooled selection effects may go
-                // back to the pool from now on.
+                // The board's child objects are hidden, and the pooled selection effects and gems
+                // go back to the pool (as the board's children, the gems would die with it).
                 SetBoardActive(false);
 
                 Transform board = transform.FindChild("Board");
@@ -1844,6 +1844,15 @@ public class BoardManager : MonoBehaviour
                 {
                     cacheSelectedGemEfx[i].m_canReturn = true;
                     cacheSelectedGemEfx[i].ReturnDel -= HideGemSelect;
+                    cacheSelectedGemEfx[i].Return();
+                }
+
+                for (int i = 0; i < gems.Length; i++)
+                {
+                    if (gems[i] != null)
+                    {
+                        poolM.Return(gems[i].gameObject);
+                    }
                 }
                 break;
         }

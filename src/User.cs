@@ -1607,9 +1607,9 @@ public class User : MonoBehaviour {
 			} else {
 				frag = GetEquippedFragment( c, Fragment.Type.Combat ).longID;
 			}
-			// The third field stores the remaining seconds from HeroDownTime, while LoadClass
-			// assigns that field directly to the down-time timestamp.
-			data = ClassToLevel( c ) + "," + HeroToLevel( c )+ "," + HeroDownTime( c ) + "," +
+			// The third field is the down-time timestamp that LoadClass reads back (as the web save
+			// sends it): now plus the remaining seconds, or 0 for a hero who is up.
+			data = ClassToLevel( c ) + "," + HeroToLevel( c )+ "," + ( HeroDownTime( c ) > 0 ? Briteto.NetworkManager.Instance.GetCurrentTime() + HeroDownTime( c ) : 0 ) + "," +
 				(int)GetSpell( 0, c ) + "," +
 				(int)GetSpell( 1, c ) + "," +
 				(int)GetSpell( 2, c ) + "," +

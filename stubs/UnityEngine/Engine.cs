@@ -71,6 +71,9 @@ namespace UnityEngine
 
 		public static void Step()
 		{
+			// As on a device, a frame takes real time while a request is out (until it is answered),
+			// so a reply is timed by the game's own timeouts as it would be there.
+			System.Threading.SpinWait.SpinUntil(() => WWW.s_pending == 0, (int)(FrameTime * 1000f));
 			Time.Advance(FrameTime);
 			s_behaviours.RemoveAll(b => b.m_destroyed);
 

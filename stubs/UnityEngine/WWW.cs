@@ -12,6 +12,9 @@ namespace UnityEngine
 	{
 		static readonly HttpClient s_client = new HttpClient();
 
+		// Requests still out; while any is, a frame takes its real time (Engine.Step).
+		internal static int s_pending;
+
 		volatile bool m_isDone;
 		string m_error;
 		byte[] m_bytes = new byte[0];
@@ -22,6 +25,7 @@ namespace UnityEngine
 
 		void Send(string url, WWWForm form)
 		{
+			System.Threading.Interlocked.Increment(ref s_pending);
 			Task.Run(async () =>
 			{
 				try
@@ -38,6 +42,7 @@ namespace UnityEngine
 					m_error = e.Message;
 				}
 				m_isDone = true;
+				System.Threading.Interlocked.Decrement(ref s_pending);
 			});
 		}
 
