@@ -18,6 +18,8 @@ public abstract class SceneTest : IDisposable
 		PlayerPrefs.FilePath = m_prefs;
 		if (buildScene)
 		{
+			// Seeded before the scene, whose managers draw from Random in their first frames.
+			UnityEngine.Random.InitState(1);
 			Scene.Build(null);
 			Engine.RunFrames(2);
 		}

@@ -11,15 +11,6 @@ public class WarTests : SceneTest
 {
 	const int Listener = 5005;
 
-	// Seeded before the scene is made: its managers draw from the generator from their first
-	// frame on (ArmyManager's first taunt time, ...), so a seed set later would leave them unseeded.
-	public WarTests() : base(false)
-	{
-		UnityEngine.Random.InitState(1);
-		Scene.Build(null);
-		Engine.RunFrames(2);
-	}
-
 	// The profile loads once the connection check against the (offline) server address has
 	// failed; the map has settled a moment later.
 	static void LoadProfile()
