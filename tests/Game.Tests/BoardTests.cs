@@ -15,7 +15,7 @@ public class BoardTests : SceneTest
 	static GemType Base(int r, int c) { return (GemType)((r + 2 * c) % 6); }
 
 	BoardManager m_board;
-	EventLog m_log;
+	BoardWatch m_watch;
 	int m_explosionsSeen;
 	bool m_spareMove = true;
 
@@ -32,7 +32,7 @@ public class BoardTests : SceneTest
 
 		Engine.RunSeconds(2f);
 		Assert.Equal(64, Gems().Count(g => g.m_alive && g.transform.position == Centre(g.m_row, g.m_column)));
-		EventGemCombo combo = m_log.Of<EventGemCombo>().Single(e => e.m_isPlayer);
+		EventGemCombo combo = m_watch.Of<EventGemCombo>().Single(e => e.m_isPlayer);
 		Assert.Equal(GemType.Orange, combo.m_gemType);
 		Assert.Equal(3, combo.m_combo);
 		Assert.Equal(army + 1, ArmyManager.Instance.m_army.Count);
@@ -47,8 +47,8 @@ public class BoardTests : SceneTest
 		Swipe(5, 5, 5, 6);
 		Engine.RunSeconds(1f);
 
-		Assert.Single(m_log.Of<Event>(), e => e.m_type == eEvent.GemBoardWrongMove);
-		Assert.DoesNotContain(m_log.Of<EventGemCombo>(), e => e.m_isPlayer);
+		Assert.Single(m_watch.Of<Event>(), e => e.m_type == eEvent.GemBoardWrongMove);
+		Assert.DoesNotContain(m_watch.Of<EventGemCombo>(), e => e.m_isPlayer);
 		Assert.All(Gems(), g => Assert.Equal(before[g], (g.m_row, g.m_column, g.m_gemType)));
 		Assert.All(Gems(), g => Assert.Equal(Centre(g.m_row, g.m_column), g.transform.position));
 	}
@@ -80,14 +80,14 @@ public class BoardTests : SceneTest
 		List<(int, int, GemType)> oranges = Gems().Where(g => g.m_gemType == GemType.Orange).Select(g => (g.m_row, g.m_column, g.m_gemType)).ToList();
 		Swipe(2, 2, 3, 2);
 		Assert.Equal(oranges.Append((3, 2, GemType.Rainbow)).OrderBy(x => x), Exploded());
-		Assert.Equal(1, m_log.Of<EventRainbowGemCombo>().Last().m_rainbowCount);
+		Assert.Equal(1, m_watch.Of<EventRainbowGemCombo>().Last().m_rainbowCount);
 
 		Settle();
 		// Row 3: O * G ..., a second rainbow above the green.
 		Layout((3, 0, GemType.Orange), (3, 1, GemType.Rainbow), (2, 2, GemType.Rainbow));
 		Swipe(2, 2, 3, 2);
 		Assert.Equal(64, Exploded().Count);
-		Assert.Equal(2, m_log.Of<EventRainbowGemCombo>().Last().m_rainbowCount);
+		Assert.Equal(2, m_watch.Of<EventRainbowGemCombo>().Last().m_rainbowCount);
 		Settle();
 		Assert.Equal(64, Gems().Count(g => g.m_alive));
 	}
@@ -104,7 +104,7 @@ public class BoardTests : SceneTest
 		Swipe(1, 2, 0, 2);
 		Engine.RunSeconds(3f);
 
-		Assert.Contains(m_log.Of<Event>(), e => e.m_type == eEvent.BoardReset);
+		Assert.Contains(m_watch.Of<Event>(), e => e.m_type == eEvent.BoardReset);
 		Assert.Equal(GemType.Time, Gem(1, 2).m_gemType);
 		Assert.All(new[] { Gem(0, 3), Gem(1, 0), Gem(1, 1), Gem(1, 3), Gem(2, 2) }, g => Assert.Equal(GemType.Frozen, g.m_gemType));
 		Assert.Contains(Gems(), g => g.m_row > 2 && g.m_gemType != Base(g.m_row, g.m_column));
@@ -154,7 +154,7 @@ public class BoardTests : SceneTest
 			Swipe(2, 2, 3, 2);
 			Settle();
 			Assert.True(m_board.isGoldRush);
-			Assert.Single(m_log.Of<EventGoldRush>());
+			Assert.Single(m_watch.Of<EventGoldRush>());
 			Assert.True(m_board.transform.Find("Board/Gold Rush/GoldRush").gameObject.activeSelf);
 
 			int army = ArmyManager.Instance.m_army.Count;
@@ -178,7 +178,7 @@ public class BoardTests : SceneTest
 		UnityEngine.Random.InitState(1);
 		if (fromMap)
 		{
-			m_log = new GameObject("EventLog").AddComponent<EventLog>();
+			m_watch = new GameObject("BoardWatch").AddComponent<BoardWatch>();
 			Engine.RunSeconds(3f);
 			Program.Click("ScreenMap/Nodes/Node_0");
 			Engine.RunFrames(5);
@@ -216,7 +216,7 @@ public class BoardTests : SceneTest
 
 	void Swipe(int r1, int c1, int r2, int c2)
 	{
-		m_explosionsSeen = m_log.Explosions.Count;
+		m_explosionsSeen = m_watch.Explosions.Count;
 		Program.Drag(Point(r1, c1).x, Point(r1, c1).y, Point(r2, c2).x, Point(r2, c2).y);
 	}
 
@@ -224,9 +224,9 @@ public class BoardTests : SceneTest
 	// the cells and types they had.
 	List<(int r, int c, GemType type)> Exploded()
 	{
-		for (int i = 0; i < 300 && m_log.Explosions.Count == m_explosionsSeen; i++)
+		for (int i = 0; i < 300 && m_watch.Explosions.Count == m_explosionsSeen; i++)
 			Engine.Step();
-		return m_log.Explosions[m_explosionsSeen];
+		return m_watch.Explosions[m_explosionsSeen];
 	}
 
 	static IEnumerable<(int, int)> Cells(IEnumerable<(int r, int c, GemType type)> cells)
@@ -256,12 +256,12 @@ public class BoardTests : SceneTest
 	static Vector3 Centre(int r, int c) { return new Vector3(-3.5f + c, 3.5f - r, -29f); }
 	static Vector2 Point(int r, int c) { return new Vector2(388 + 72 * c, 612 - 72 * r); }
 
-	int BoardEnds() { return m_log.Of<EventGameState>().Count(e => e.m_state == EventGameState.eGameState.BoardEnd); }
+	int BoardEnds() { return m_watch.Of<EventGameState>().Count(e => e.m_state == EventGameState.eGameState.BoardEnd); }
 }
 
 // Keeps every event the board's tests look at (events live for a frame, so it reads them each
 // frame), and every blast: the cells and types of the gems the board takes back to the top.
-public class EventLog : MonoBehaviour
+public class BoardWatch : MonoBehaviour
 {
 	static readonly eEvent[] Kinds = { eEvent.GemCombo, eEvent.GemBoardWrongMove, eEvent.RainbowGemCombo,
 		eEvent.BoardReset, eEvent.GoldRush, eEvent.GameState };
