@@ -114,20 +114,13 @@ public static partial class Scene
 		Pooled( sel, InstanceType.None, 5 );
 		Register( sel );
 
-		GameObject combo = Prefab( "Effect_GemCombo" );
-		Effect_Combo ec = Add<Effect_Combo>( combo );
-		ec.m_text = Text( combo.transform, "Text" );
-		ec.m_lifeTime = 1f;
-		Pooled( combo, InstanceType.None, 5 );
-		Register( combo );
+		GameObject combo = TimedEffect( "Effect_GemCombo", 5, 1f );
+		Add<Effect_Combo>( combo ).m_text = Text( combo.transform, "Text" );
 
-		GameObject shock = Prefab( "Effect_GemCombo_Explosion" );
+		GameObject shock = TimedEffect( "Effect_GemCombo_Explosion", 3, 0.5f );
 		GemShockwave gs = Add<GemShockwave>( shock );
 		gs.m_horizontal = Make( "Horizontal", shock.transform );
 		gs.m_vertical = Make( "Vertical", shock.transform );
-		gs.m_lifeTime = 0.5f;
-		Pooled( shock, InstanceType.None, 3 );
-		Register( shock );
 
 		TimedEffect( "Effect_GemExplode_DoubleRainbow", 2, 0.5f );
 		TimedEffect( "Effect_BombDebris", 2, 0.5f );

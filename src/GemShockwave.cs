@@ -2,7 +2,7 @@ using UnityEngine;
 
 /// <summary>
 /// The pooled blast of a 4 or 5 gem combo: a beam along the cleared row, the cleared column, or
-/// both for the cross of a 5 combo. It goes back to the pool after its life time.
+/// both for the cross of a 5 combo. Its EffectReturn gives it back to the pool.
 /// </summary>
 public class GemShockwave : MonoBehaviour
 {
@@ -16,10 +16,8 @@ public class GemShockwave : MonoBehaviour
 
     public GameObject m_horizontal;
     public GameObject m_vertical;
-    public float m_lifeTime = 0.5f;
 
     private Mode m_mode = Mode.Horizontal;
-    private float m_timer = 0f;
 
     public void SetMode(Mode mode)
     {
@@ -33,22 +31,6 @@ public class GemShockwave : MonoBehaviour
         if (m_vertical != null)
         {
             m_vertical.SetActive(m_mode == Mode.Vertical || m_mode == Mode.Cross);
-        }
-
-        m_timer = m_lifeTime;
-    }
-
-    void Update()
-    {
-        if (m_timer <= 0f)
-        {
-            return;
-        }
-
-        m_timer -= Time.deltaTime;
-        if (m_timer <= 0f)
-        {
-            PoolManager.Instance.Return(gameObject);
         }
     }
 }
