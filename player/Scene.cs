@@ -19,6 +19,7 @@ public static partial class Scene
 
 	static Transform s_prefabs;	// inactive root holding every prefab
 	static readonly List<GameObject> s_roots = new List<GameObject>();
+	static PoolManager s_pool;
 
 	public static void Build( string serverUrl )
 	{
@@ -129,7 +130,7 @@ public static partial class Scene
 	// A sheet read from its bundled file; with --server it is downloaded from the server too.
 	static SheetFetcher Sheet( Transform parent, string name, string resource, SheetFetcher.CropStyle crop, int cropX, int cropY )
 	{
-		SheetFetcher f = Add<SheetFetcher>( Make( name + "Fetcher", parent ) );
+		SheetFetcher f = Make( name + "Fetcher", parent ).AddComponent<SheetFetcher>();
 		f.Name = name;
 		f.fallbackOnly = Web.serverSite == OfflineServer;
 		f.URL = Web.serverSite + "/" + resource + ".csv";
@@ -137,10 +138,6 @@ public static partial class Scene
 		f.cropX = cropX;
 		f.cropY = cropY;
 		f.fallBackFile = Resources.Load( resource ) as TextAsset;
-		if( f.fallBackFile == null )
-		{
-			Debug.LogWarning( "scene: no bundled sheet Resources/" + resource );
-		}
 		return f;
 	}
 
@@ -185,7 +182,7 @@ public static partial class Scene
 		{
 			int slash = path.LastIndexOf( '/' );
 			Transform holder = Path( go.transform, path.Substring( 0, slash ) );
-			AudioClipPackageHolder h = holder.GetComponent<AudioClipPackageHolder>() ?? Add<AudioClipPackageHolder>( holder.gameObject );
+			AudioClipPackageHolder h = holder.GetComponent<AudioClipPackageHolder>() ?? holder.gameObject.AddComponent<AudioClipPackageHolder>();
 			AudioEventPackage p = NewAudioEvent( path, path.Substring( slash + 1 ), path.StartsWith( "Music/" ) );
 			List<AudioEventPackage> list = new List<AudioEventPackage>( h.m_audioClipPackages ?? new AudioEventPackage[0] );
 			list.Add( p );
@@ -247,43 +244,27 @@ public static partial class Scene
 		// Filled with the prefabs in BuildUnitPrefabs / BuildBoardPrefabs / BuildUiPrefabs.
 		GameObject go = Root( "PoolManager", typeof( PoolManager ) );
 		PoolManager pm = go.GetComponent<PoolManager>();
+		s_pool = pm;
 		pm.m_instances = new GameObject[0];
 		pm.m_prefabs = new GameObject[0];
 		pm.battleTexture = new Texture();
-		GameObject audio = Prefab( "AudioSourcePackage", typeof( AudioSource ), typeof( AudioSourcePackage ) );
-		Pooled( audio, InstanceType.None, 20 );
+		// The audio sources' pool (m_audioPrefabs, not m_prefabs).
+		GameObject audio = Prefab( "AudioSourcePackage", typeof( AudioSource ), typeof( AudioSourcePackage ), typeof( PoolObject ) );
+		audio.GetComponent<PoolObject>().m_count = 20;
 		pm.m_audioPrefabs = new GameObject[] { audio };
 	}
 
-	static PoolManager Pool { get { return PoolObjectRoot( "PoolManager" ).GetComponent<PoolManager>(); } }
-
-	static GameObject PoolObjectRoot( string name )
-	{
-		foreach( GameObject r in s_roots )
-		{
-			if( r.name == name ) return r;
-		}
-		return null;
-	}
-
 	// A pooled prefab: typed ones go to m_instances, the rest (found by name) to m_prefabs.
-	static PoolObject Pooled( GameObject prefab, InstanceType type, int count )
+	static GameObject Pooled( GameObject prefab, InstanceType type, int count )
 	{
-		PoolObject po = prefab.GetComponent<PoolObject>() ?? Add<PoolObject>( prefab );
+		PoolObject po = prefab.GetComponent<PoolObject>() ?? prefab.AddComponent<PoolObject>();
 		po.m_type = type;
 		po.m_count = count;
-		po.m_resetScale = false;
-		po.m_canReturn = true;
-		return po;
-	}
-
-	static void Register( GameObject prefab )
-	{
-		PoolManager pm = Pool;
-		if( prefab.GetComponent<PoolObject>().m_type != InstanceType.None )
-			pm.m_instances = Append( pm.m_instances, prefab );
+		if( type != InstanceType.None )
+			s_pool.m_instances = Append( s_pool.m_instances, prefab );
 		else
-			pm.m_prefabs = Append( pm.m_prefabs, prefab );
+			s_pool.m_prefabs = Append( s_pool.m_prefabs, prefab );
+		return prefab;
 	}
 
 	static GameObject[] Append( GameObject[] a, GameObject g )
@@ -347,20 +328,12 @@ public static partial class Scene
 	static GameObject Make( string name, Transform parent, params Type[] comps )
 	{
 		GameObject go = new GameObject( name );
-		if( parent != null )
-		{
-			go.transform.SetParent( parent, false );
-		}
+		go.transform.SetParent( parent, false );
 		foreach( Type t in comps )
 		{
 			go.AddComponent( t );
 		}
 		return go;
-	}
-
-	static T Add<T>( GameObject go ) where T : Component
-	{
-		return go.AddComponent<T>();
 	}
 
 	// A child with a component T.
@@ -384,7 +357,7 @@ public static partial class Scene
 	static tk2dTextMesh Text( Transform parent, string name, string text = "" )
 	{
 		GameObject go = Make( name, parent, typeof( MeshRenderer ) );
-		tk2dTextMesh t = Add<tk2dTextMesh>( go );
+		tk2dTextMesh t = go.AddComponent<tk2dTextMesh>();
 		t.text = text;
 		return t;
 	}
@@ -392,7 +365,7 @@ public static partial class Scene
 	static tk2dSprite Sprite( Transform parent, string name, string sprite = null )
 	{
 		GameObject go = Make( name, parent, typeof( MeshRenderer ) );
-		tk2dSprite s = Add<tk2dSprite>( go );
+		tk2dSprite s = go.AddComponent<tk2dSprite>();
 		if( sprite != null )
 		{
 			s.SetSprite( sprite );
@@ -418,7 +391,7 @@ public static partial class Scene
 		{
 			Text( go.transform, "Label", label );
 		}
-		T button = Add<T>( go );
+		T button = go.AddComponent<T>();
 		button.m_baseSprite = sprite;	// set in the inspector: code may use it before the button wakes
 		return button;
 	}
@@ -428,8 +401,8 @@ public static partial class Scene
 	static uiButton SlicedButton( Transform parent, string name, string label )
 	{
 		GameObject go = Make( name, parent, typeof( tk2dUIItem ), typeof( BoxCollider ) );
-		tk2dSlicedSprite sprite = Add<tk2dSlicedSprite>( Make( "Sprite", go.transform, typeof( MeshRenderer ) ) );
-		uiButton button = Add<uiButton>( go );
+		tk2dSlicedSprite sprite = Make( "Sprite", go.transform, typeof( MeshRenderer ) ).AddComponent<tk2dSlicedSprite>();
+		uiButton button = go.AddComponent<uiButton>();
 		button.m_baseSprite = sprite;
 		button.m_btnText = Text( go.transform, "Label", label );
 		button.m_symbol = Make( "Symbol", go.transform, typeof( MeshRenderer ) ).GetComponent<MeshRenderer>();
@@ -464,17 +437,6 @@ public static partial class Scene
 	// Sets a private [SerializeField] field.
 	static void SetField( object target, string field, object value )
 	{
-		Type t = target.GetType();
-		while( t != null )
-		{
-			FieldInfo f = t.GetField( field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly );
-			if( f != null )
-			{
-				f.SetValue( target, value );
-				return;
-			}
-			t = t.BaseType;
-		}
-		throw new MissingFieldException( target.GetType().Name, field );
+		target.GetType().GetField( field, BindingFlags.Instance | BindingFlags.NonPublic ).SetValue( target, value );
 	}
 }

@@ -26,20 +26,20 @@ public static partial class Scene
 		tk2dTextMesh display = Text( t, "Text - BoardDisplay" );
 
 		Transform board = Make( "Board", t ).transform;
-		Add<GemBoardSpriteManager>( Make( "Gem Board", board ) );
+		Make( "Gem Board", board ).AddComponent<GemBoardSpriteManager>();
 
 		GameObject gate = Make( "Gem Board Gate", board );
 		Animator ga = Anim( gate );
 		Clip( ga, "BoardGate_Closed", 1f, true );
 		Clip( ga, "BoardGate_Transition", 2f, false, "BoardAnimFinish@1.0" );
-		Add<BoardAnimationEvent>( gate );
+		gate.AddComponent<BoardAnimationEvent>();
 		GameObject gateLock = Make( "BoardGate_Lock", gate.transform );
 		Animator la = Anim( gateLock );
 		Clip( la, "BoardGate Idle", 1f, true );
 		Clip( la, "CountDown", 3f, false, "BoardTimeFinish@3.0" );
 		Clip( la, "BoardGate Pause", 0.5f, false );
 		Clip( la, "Fight", 1f, false );
-		Add<BoardAnimationEvent>( gateLock );
+		gateLock.AddComponent<BoardAnimationEvent>();
 
 		GameObject statues = Make( "BoardStatues", board );
 		Animator sa = Anim( statues );
@@ -56,21 +56,13 @@ public static partial class Scene
 
 		GameObject timeUp = Make( "TimeUp", board );
 		Clip( Anim( timeUp ), "TimeUp", 1.5f, false, "Hide@1.5" );
-		Add<BoardAnimationEvent>( timeUp );
+		timeUp.AddComponent<BoardAnimationEvent>();
 
-		GameObject panelL = Make( "ComboPanel_Left", board );
-		ComboPanelClips( Anim( panelL ) );
-		Transform pl = Sprite( panelL.transform, "Panel", "ComboPanel_Right" ).transform;
-		Text( pl, "goldtext" );
-		Text( pl, "medalliontext" );
-		Text( pl, "bufftext" );
-		GameObject panelR = Make( "ComboPanel_Right", board );
-		ComboPanelClips( Anim( panelR ) );
-		Transform pr = Sprite( panelR.transform, "Panel", "ComboPanel_Right" ).transform;
-		Text( pr, "combo" );
+		ComboPanel( board, "ComboPanel_Left", "goldtext", "medalliontext", "bufftext" );
+		ComboPanel( board, "ComboPanel_Right", "combo" );
 
 		// BoardManager last, its fields set before the clone's Awake.
-		BoardManager bm = Add<BoardManager>( go );
+		BoardManager bm = go.AddComponent<BoardManager>();
 		bm.gemSpacer = 0f;
 		bm.gemOffset = new Vector2( -3.5f, 3.5f );
 		bm.inputLimit = true;
@@ -82,19 +74,28 @@ public static partial class Scene
 		return go;
 	}
 
-	static void ComboPanelClips( Animator a )
+	// A combo panel: its animator clips, and its texts on the panel sprite (the board reads them
+	// from the panel's first child).
+	static void ComboPanel( Transform board, string name, params string[] texts )
 	{
+		GameObject panel = Make( name, board );
+		Animator a = Anim( panel );
 		Clip( a, "Idle", 1f, true );
 		Clip( a, "Expand", 0.5f, false );
 		Clip( a, "Collapse", 0.5f, false );
 		Clip( a, "Shake", 0.3f, false );
+		Transform sprite = Sprite( panel.transform, "Panel", "ComboPanel_Right" ).transform;
+		foreach( string text in texts )
+		{
+			Text( sprite, text );
+		}
 	}
 
 	static void BuildBoardPrefabs()
 	{
 		// The gems: 64 cells and a spare.
 		GameObject gem = Prefab( "BattleGem" );
-		BattleGem bg = Add<BattleGem>( gem );
+		BattleGem bg = gem.AddComponent<BattleGem>();
 		bg.m_sprite = Sprite( gem.transform, "Sprite" );
 		bg.m_subTypeSprite = Sprite( gem.transform, "SubType" );
 		bg.m_subTypeSprite.gameObject.SetActive( false );
@@ -106,19 +107,17 @@ public static partial class Scene
 		bg.m_gooSpread.SetActive( false );
 		bg.m_gooSpreadTime = 0.5f;
 		Pooled( gem, InstanceType.None, 65 );
-		Register( gem );
 
 		GameObject sel = Prefab( "Effect_GemSelected" );
-		Add<AnimRendererController>( sel );
+		sel.AddComponent<AnimRendererController>();
 		Sprite( sel.transform, "Marker" );
 		Pooled( sel, InstanceType.None, 5 );
-		Register( sel );
 
 		GameObject combo = TimedEffect( "Effect_GemCombo", 5, 1f );
-		Add<Effect_Combo>( combo ).m_text = Text( combo.transform, "Text" );
+		combo.AddComponent<Effect_Combo>().m_text = Text( combo.transform, "Text" );
 
 		GameObject shock = TimedEffect( "Effect_GemCombo_Explosion", 3, 0.5f );
-		GemShockwave gs = Add<GemShockwave>( shock );
+		GemShockwave gs = shock.AddComponent<GemShockwave>();
 		gs.m_horizontal = Make( "Horizontal", shock.transform );
 		gs.m_vertical = Make( "Vertical", shock.transform );
 
@@ -126,32 +125,28 @@ public static partial class Scene
 		TimedEffect( "Effect_BombDebris", 2, 0.5f );
 
 		GameObject icon = Prefab( "Effect_UnitSpawnIcon" );
-		Effect_Move move = Add<Effect_Move>( icon );
+		Effect_Move move = icon.AddComponent<Effect_Move>();
 		move.m_moveTime = 0.5f;
-		UnitSpawnIcon usi = Add<UnitSpawnIcon>( icon );
+		UnitSpawnIcon usi = icon.AddComponent<UnitSpawnIcon>();
 		usi.moveEfx = move;
 		usi.classIcon = Sprite( icon.transform, "Icon" );
 		Animator ia = Anim( icon );
 		Clip( ia, "Idle", 1f, true );
 		Clip( ia, "Vanish", 0.3f, false, "Return@0.3" );
 		Pooled( icon, InstanceType.None, 10 );
-		Register( icon );
 
 		GameObject hole = Prefab( "BoardHole" );
 		Sprite( hole.transform, "Sprite", "BoardHole" );
 		Pooled( hole, InstanceType.None, 8 );
-		Register( hole );
 	}
 
 	// A plain pooled effect that goes back by itself after seconds.
 	static GameObject TimedEffect( string name, int count, float seconds, InstanceType type = InstanceType.None )
 	{
 		GameObject go = Prefab( name );
-		EffectReturn er = Add<EffectReturn>( go );
+		EffectReturn er = go.AddComponent<EffectReturn>();
 		er.m_returnTime = seconds;
-		Pooled( go, type, count );
-		Register( go );
-		return go;
+		return Pooled( go, type, count );
 	}
 
 	// The `board` command: the gem grid as letters (row 0 at the top), with the screen point at

@@ -11,7 +11,7 @@ public static partial class Scene
 		get
 		{
 			TextAsset sheet = Resources.Load( "Battles" ) as TextAsset;
-			return sheet == null ? 0 : sheet.text.Split( '\n' )[0].Split( ',' ).Length - 1;
+			return sheet.text.Split( '\n' )[0].Split( ',' ).Length - 1;
 		}
 	}
 
@@ -47,7 +47,7 @@ public static partial class Scene
 	static void BuildTooltip()
 	{
 		GameObject go = Root( "TooltipManager" );
-		TooltipManager tm = Add<TooltipManager>( go );
+		TooltipManager tm = go.AddComponent<TooltipManager>();
 		tm.m_tooltip = Make( "Tooltip", go.transform );
 		tm.m_text = Text( tm.m_tooltip.transform, "Text" );
 		tm.m_displayTime = 2f;
@@ -56,7 +56,7 @@ public static partial class Scene
 	static void BuildErrorMessage()
 	{
 		GameObject go = Root( "uiErrorMessage" );
-		uiErrorMessage em = Add<uiErrorMessage>( go );
+		uiErrorMessage em = go.AddComponent<uiErrorMessage>();
 		em.m_content = Make( "Content", go.transform );
 		em.m_title = Shadow( em.m_content.transform, "Title" );
 		em.m_body = Text( em.m_content.transform, "Body" );
@@ -67,7 +67,7 @@ public static partial class Scene
 	static void BuildConnectMessage()
 	{
 		GameObject go = Root( "uiConnectMessage" );
-		uiConnectMessage cm = Add<uiConnectMessage>( go );
+		uiConnectMessage cm = go.AddComponent<uiConnectMessage>();
 		cm.content = Make( "Content", go.transform );
 		cm.attemptLbl = Text( cm.content.transform, "Text - Attempts" );
 		cm.messageLbl = Text( cm.content.transform, "Text - Message" );
@@ -76,7 +76,7 @@ public static partial class Scene
 	static void BuildGoldRushBar()
 	{
 		GameObject go = Root( "GoldRushBar" );
-		uiGoldRushBar bar = Add<uiGoldRushBar>( go );
+		uiGoldRushBar bar = go.AddComponent<uiGoldRushBar>();
 		bar.m_goldRush = Make( "GoldRush", go.transform );
 		bar.m_goldRush.SetActive( false );
 		bar.m_idle = Make( "Idle", go.transform );
@@ -88,7 +88,7 @@ public static partial class Scene
 	{
 		// The message popup (tutorial messages, ad offers).
 		GameObject msg = Prefab( uiPopupMessage.PoolObjectName );
-		uiPopupMessage pm = Add<uiPopupMessage>( msg );
+		uiPopupMessage pm = msg.AddComponent<uiPopupMessage>();
 		pm.m_body = Text( msg.transform, "Body" );
 		pm.m_title = Shadow( msg.transform, "Title" );
 		pm.m_acceptButton = SlicedButton( msg.transform, "Button_Accept", "OK" );
@@ -96,7 +96,6 @@ public static partial class Scene
 		pm.m_cancelButton = SlicedButton( msg.transform, "Button_Cancel", "Cancel" );
 		pm.m_fadeButton = Button( msg.transform, "ScreenFade" );
 		Pooled( msg, InstanceType.None, 3 );
-		Register( msg );
 
 		// The library's buttons (spells and fragments in the equip popups).
 		GameObject lib = Button<uiLibraryButton>( s_prefabs, "UI_LibraryButton" ).gameObject;
@@ -111,29 +110,17 @@ public static partial class Scene
 		lb.m_new = Make( "New", lib.transform );
 		lb.m_attributes = new tk2dSprite[] { Sprite( lib.transform, "Attribute0" ), Sprite( lib.transform, "Attribute1" ), Sprite( lib.transform, "Attribute2" ) };
 		Pooled( lib, InstanceType.None, 24 );
-		Register( lib );
 
-		GameObject spell = Prefab( "Popup_SpellEquipMenu" );
-		uiPopupSpellEquip se = Add<uiPopupSpellEquip>( spell );
-		PopupMenu( se );
-		se.m_purchaseGroup = Make( "Purchase", spell.transform );
-		se.m_buyButton = Button( se.m_purchaseGroup.transform, "Button_Buy", "Buy" );
-		se.m_purchaseIcon = Sprite( se.m_purchaseGroup.transform, "Icon" );
-		Pooled( spell, InstanceType.None, 1 );
-		Register( spell );
+		uiPopupSpellEquip se = Prefab( "Popup_SpellEquipMenu" ).AddComponent<uiPopupSpellEquip>();
+		PopupMenu( se, out se.m_purchaseGroup, out se.m_buyButton, out se.m_purchaseIcon );
 
-		GameObject frag = Prefab( "Popup_FragmentEquipMenu" );
-		uiPopupFragmentEquip fe = Add<uiPopupFragmentEquip>( frag );
-		PopupMenu( fe );
-		fe.m_purchaseGroup = Make( "Purchase", frag.transform );
-		fe.m_buyButton = Button( fe.m_purchaseGroup.transform, "Button_Buy", "Buy" );
-		fe.m_purchaseIcon = Sprite( fe.m_purchaseGroup.transform, "Icon" );
+		uiPopupFragmentEquip fe = Prefab( "Popup_FragmentEquipMenu" ).AddComponent<uiPopupFragmentEquip>();
+		PopupMenu( fe, out fe.m_purchaseGroup, out fe.m_buyButton, out fe.m_purchaseIcon );
 		fe.fragmentScroll = fe.m_scrollArea;
-		Pooled( frag, InstanceType.None, 1 );
-		Register( frag );
 	}
 
-	static void PopupMenu( uiPopupMenu m )
+	// An equip popup, pooled once: the menu's parts and its purchase group (a buy button and an icon).
+	static void PopupMenu( uiPopupMenu m, out GameObject purchaseGroup, out uiButton buyButton, out tk2dSprite purchaseIcon )
 	{
 		Transform t = m.transform;
 		m.m_buttonClose = Button( t, "Button_Close", "Close" );
@@ -142,12 +129,16 @@ public static partial class Scene
 		m.m_itemNameText = Shadow( t, "ItemName" );
 		m.m_itemDescriptionText = Text( t, "ItemDescription" );
 		GameObject scroll = Make( "ScrollArea", t, typeof( tk2dUIItem ), typeof( BoxCollider ) );
-		m.m_scrollArea = Add<tk2dUIScrollableArea>( scroll );
+		m.m_scrollArea = scroll.AddComponent<tk2dUIScrollableArea>();
 		m.m_content2DUIParent = scroll.GetComponent<tk2dUIItem>();
 		m.m_contentParent = Make( "Content", scroll.transform ).transform;
 		m.m_scrollArea.contentContainer = m.m_contentParent.gameObject;
 		m.m_unavailableReasonText = Text( t, "UnavailableReason" );
 		m.m_screenFade = Make( "ScreenFade", t );
+		purchaseGroup = Make( "Purchase", t );
+		buyButton = Button( purchaseGroup.transform, "Button_Buy", "Buy" );
+		purchaseIcon = Sprite( purchaseGroup.transform, "Icon" );
+		Pooled( m.gameObject, InstanceType.None, 1 );
 	}
 
 	// ---- the map ----
@@ -155,8 +146,8 @@ public static partial class Scene
 	static void BuildMap()
 	{
 		GameObject go = Root( "ScreenMap" );
-		ScreenMap map = Add<ScreenMap>( go );
-		PanZoom pz = Add<PanZoom>( go );
+		ScreenMap map = go.AddComponent<ScreenMap>();
+		PanZoom pz = go.AddComponent<PanZoom>();
 		MeshRenderer bg = Make( "Map_Background", go.transform, typeof( MeshRenderer ) ).GetComponent<MeshRenderer>();
 		bg.localBounds = new Bounds( Vector3.zero, new Vector3( 40f, 24f, 0f ) );
 		pz.background = bg;
@@ -186,7 +177,7 @@ public static partial class Scene
 	static void BuildBattleInspect()
 	{
 		GameObject go = Root( "uiBattleInspect" );
-		uiBattleInspect bi = Add<uiBattleInspect>( go );
+		uiBattleInspect bi = go.AddComponent<uiBattleInspect>();
 		GameObject c = Make( "Content", go.transform );
 		bi.m_content = c;
 		Transform t = c.transform;
@@ -256,7 +247,7 @@ public static partial class Scene
 	static void BuildPrebattle()
 	{
 		GameObject go = Root( "ScreenPrebattle" );
-		ScreenPrebattle sp = Add<ScreenPrebattle>( go );
+		ScreenPrebattle sp = go.AddComponent<ScreenPrebattle>();
 		Transform t = go.transform;
 
 		sp.m_bBattle = Button( t, "Button_Battle", "Battle" );
@@ -277,7 +268,7 @@ public static partial class Scene
 		{
 			uiGemButton g = Button<uiGemButton>( sp.m_playerArmyDisplay.transform, "Gem_" + SlotGems[i] );
 			g.m_gemType = SlotGems[i];
-			UnitHolder( Add<uiUnitHolder>( g.gameObject ), UnitControl.Player );
+			UnitHolder( g.gameObject.AddComponent<uiUnitHolder>(), UnitControl.Player );
 			sp.m_playerUI[i] = g;
 		}
 
@@ -286,7 +277,7 @@ public static partial class Scene
 		for( int i = 0; i < SlotGems.Length; i++ )
 		{
 			uiButtonTooltip tip = Button<uiButtonTooltip>( sp.m_enemyArmyDisplay.transform, "Enemy_" + i );
-			UnitHolder( Add<uiUnitHolder>( tip.gameObject ), UnitControl.Enemy );
+			UnitHolder( tip.gameObject.AddComponent<uiUnitHolder>(), UnitControl.Enemy );
 			sp.m_enemyUI[i] = tip.gameObject;
 		}
 
@@ -299,7 +290,7 @@ public static partial class Scene
 		for( int i = 0; i < PickerClasses.Length; i++ )
 		{
 			uiClassButton cb = Button<uiClassButton>( sp.m_goClassSelect.transform, "Class_" + PickerClasses[i] );
-			uiUnitHolder h = Add<uiUnitHolder>( cb.gameObject );
+			uiUnitHolder h = cb.gameObject.AddComponent<uiUnitHolder>();
 			UnitHolder( h, UnitControl.Player );
 			h.m_unitClass = PickerClasses[i];
 			sp.m_selectClassUI[i] = h;
@@ -329,18 +320,18 @@ public static partial class Scene
 	static void BuildPostRound()
 	{
 		GameObject go = Root( "ScreenPostRound" );
-		ScreenPostRound pr = Add<ScreenPostRound>( go );
+		ScreenPostRound pr = go.AddComponent<ScreenPostRound>();
 		Transform t = go.transform;
 
 		pr.m_goBattleProgression = Make( "BattleProgression", t );
-		BattleProgressionManager bp = Add<BattleProgressionManager>( pr.m_goBattleProgression );
+		BattleProgressionManager bp = pr.m_goBattleProgression.AddComponent<BattleProgressionManager>();
 		ValueBar bar = Child<ValueBar>( pr.m_goBattleProgression.transform, "ProgressBar" );
 		bar.m_barValue = Sprite( bar.transform, "Bar" ).transform;
 		bp.m_bar = bar;
 		pr.m_nextButton = Button( t, "Button_Next", "Next" );
 
 		pr.m_goBattleResults = Make( "BattleResults", t );
-		BattleResultManager br = Add<BattleResultManager>( pr.m_goBattleResults );
+		BattleResultManager br = pr.m_goBattleResults.AddComponent<BattleResultManager>();
 		Transform r = pr.m_goBattleResults.transform;
 		br.m_content = Make( "Content", r );
 		Transform c = br.m_content.transform;
@@ -354,7 +345,7 @@ public static partial class Scene
 		br.m_sBannerTipRight = Sprite( br.m_bannerAnimator.transform, "BannerTipRight" );
 		br.m_tmResult = Shadow( br.m_bannerAnimator.transform, "Result" );
 		br.m_sBackground = Child<tk2dSlicedSprite>( c, "Background" );
-		Add<MeshRenderer>( br.m_sBackground.gameObject );
+		br.m_sBackground.gameObject.AddComponent<MeshRenderer>();
 
 		br.m_objectiveContainter = Make( "Objectives", c );
 		br.m_stars = new UIObjective[3];
@@ -403,7 +394,7 @@ public static partial class Scene
 	// prefab per line kind (Company, Title, Person, Sprite), behind a screen fade.
 	static void BuildCredits()
 	{
-		Credits cr = Add<Credits>( Root( "Credits" ) );
+		Credits cr = Root( "Credits" ).AddComponent<Credits>();
 		cr.credits = Resources.Load( "Credits" ) as TextAsset;
 		cr.creditsScrollSpeed = 2f;
 		cr.creditsGroup = Make( "CreditsGroup", cr.transform );
@@ -424,7 +415,7 @@ public static partial class Scene
 	static void BuildShop()
 	{
 		GameObject go = Root( "ScreenShop" );
-		ScreenShop shop = Add<ScreenShop>( go );
+		ScreenShop shop = go.AddComponent<ScreenShop>();
 		shop.m_content = Make( "Content", go.transform );
 		shop.m_closeButton = Button( shop.m_content.transform, "Button_Close", "Close" );
 	}

@@ -36,52 +36,47 @@ public static partial class Scene
 
 		// Corpses.
 		GameObject corpse = Prefab( "Corpse" );
-		Add<Effectable>( corpse );
-		Add<OnClick>( corpse );
-		Add<BoxCollider2D>( corpse ).size = new Vector2( 0.6f, 0.4f );
+		corpse.AddComponent<Effectable>();
+		corpse.AddComponent<OnClick>();
+		corpse.AddComponent<BoxCollider2D>().size = new Vector2( 0.6f, 0.4f );
 		Animator ca = Anim( corpse );
 		Clip( ca, "Appear", 0.3f, false );
 		Clip( ca, "Idle", 1f, true );
 		Clip( ca, "Collect", 0.6f, false, "Collected@0.6" );
 		ca.AddTransition( "Appear", "Idle" );
-		Corpse cp = Add<Corpse>( corpse );
+		Corpse cp = corpse.AddComponent<Corpse>();
 		cp.m_skull = Child<SpriteRenderer>( corpse.transform, "Skull" );
 		cp.m_skullExtra = Child<SpriteRenderer>( corpse.transform, "SkullExtra" );
 		SetField( cp, "goldLabel", Text( corpse.transform, "GoldLabel" ) );
 		cp.SkullHuman = new Sprite { name = "SkullHuman" };
 		cp.SkullTroll = new Sprite { name = "SkullTroll" };
 		Pooled( corpse, InstanceType.Corpse, 40 );
-		Register( corpse );
 
 		// Spawn and hit effects.
 		foreach( string n in new[] { "Effect_SpawnGood", "Effect_SpawnBad" } )
 		{
 			GameObject e = Prefab( n );
-			Add<AnimationManager>( e );
+			e.AddComponent<AnimationManager>();
 			Clip( Anim( e ), "Spawn", 0.6f, false, "Spawn@0.3", "Return@0.6" );
 			Pooled( e, InstanceType.None, 20 );
-			Register( e );
 		}
 		foreach( string n in new[] { "Effect_Hit_Blunt_01", "Effect_Hit_Slash_01", "Effect_Hit_Thrust_01" } )
 		{
 			GameObject e = Prefab( n );
-			Add<PlayAnimation>( e ).m_stateName = "Play";
+			e.AddComponent<PlayAnimation>().m_stateName = "Play";
 			Clip( Anim( e ), "Play", 0.3f, false, "Return@0.3" );
 			Pooled( e, InstanceType.None, 20 );
-			Register( e );
 		}
 		GameObject attr = Prefab( "Effect_AttributeGained" );
-		Add<uiAttributeDisplay>( attr ).m_icon = Sprite( attr.transform, "Icon" );
+		attr.AddComponent<uiAttributeDisplay>().m_icon = Sprite( attr.transform, "Icon" );
 		Clip( Anim( attr ), "Show", 1f, false, "Return@1.0" );
 		Pooled( attr, InstanceType.None, 10 );
-		Register( attr );
 
 		GameObject chat = Prefab( "ChatBubble" );
-		ChatBubble cb = Add<ChatBubble>( chat );
+		ChatBubble cb = chat.AddComponent<ChatBubble>();
 		cb.m_text = Text( chat.transform, "Text" );
 		cb.m_showTime = 2f;
 		Pooled( chat, InstanceType.None, 6 );
-		Register( chat );
 
 		TimedEffect( "Effect_Daze", 10, 1f );
 		TimedEffect( "Effect_Casting_Icon", 4, 1f );
@@ -97,15 +92,14 @@ public static partial class Scene
 		}
 		foreach( string n in new[] { "Effect_FrozenBig_01", "Effect_FrozenSmall_01", "Effect_FrozenSmall_02" } )
 		{
-			Add<RenderLayerOrdererTK2D>( PoolOnly( n, 20 ) );
+			PoolOnly( n, 20 ).AddComponent<RenderLayerOrdererTK2D>();
 		}
 
 		// Projectile.
 		GameObject arrow = Prefab( "Projectile_Arrow" );
-		Projectile p = Add<Projectile>( arrow );
+		Projectile p = arrow.AddComponent<Projectile>();
 		p.m_sprite = Child<SpriteRenderer>( arrow.transform, "Sprite" );
 		Pooled( arrow, InstanceType.Arrow, 30 );
-		Register( arrow );
 
 		BuildSpells();
 	}
@@ -115,14 +109,13 @@ public static partial class Scene
 		GameObject go = Prefab( name );
 		Transform center = Make( "Pivot_Center", go.transform ).transform;
 		Transform feet = Make( "Pivot_Feet", center ).transform;
-		Add<Effectable>( go );
-		Add<UnitManipulator>( go );
-		Add<RenderLayerOrderer>( go );
-		T u = Add<T>( go );
+		go.AddComponent<Effectable>();
+		go.AddComponent<UnitManipulator>();
+		go.AddComponent<RenderLayerOrderer>();
+		T u = go.AddComponent<T>();
 		u.m_pivotCenter = center;
 		u.m_pivotFeet = feet;
 		Pooled( go, InstanceType.None, count );
-		Register( go );
 		return u;
 	}
 
@@ -138,11 +131,11 @@ public static partial class Scene
 	{
 		GameObject go = Prefab( name );
 		Transform t = go.transform;
-		Skeleton sk = Add<Skeleton>( go );
+		Skeleton sk = go.AddComponent<Skeleton>();
 		Animator a = Anim( go );
-		Add<AnimationManager>( go );
-		Add<UnitCollider>( go );
-		BoxCollider col = Add<BoxCollider>( go );
+		go.AddComponent<AnimationManager>();
+		go.AddComponent<UnitCollider>();
+		BoxCollider col = go.AddComponent<BoxCollider>();
 		col.size = new Vector3( 0.5f, 0.8f, 0.2f );
 		col.center = new Vector3( 0f, 0.4f, 0f );
 
@@ -197,17 +190,16 @@ public static partial class Scene
 				Clip( a, "Charge", 0.5f, false, "BossSpikyBeastCharge@0.3" );
 				a.AddTransition( "Charge", "Idle", "Charge", false );
 				GameObject charge = Make( "ChargeVolume", t );
-				BoxCollider cc = Add<BoxCollider>( charge );
+				BoxCollider cc = charge.AddComponent<BoxCollider>();
 				cc.isTrigger = true;
 				cc.size = new Vector3( 1.5f, 1f, 1f );
-				DamageVolume dv = Add<DamageVolume>( charge );
+				DamageVolume dv = charge.AddComponent<DamageVolume>();
 				dv.m_effects = new Effect[] { Fx( eEffect.Damage, 15f, 0f ), Fx( eEffect.Knockback, 2f, 0f, 3f, 1.5f ) };
 				sk.m_damageVolume = dv;
 			}
 		}
 
 		Pooled( go, type, count );
-		Register( go );
 	}
 
 	static Transform At( Transform parent, string name, float x, float y )
@@ -227,12 +219,9 @@ public static partial class Scene
 		return e;
 	}
 
-	static GameObject PoolOnly( string name, int count, InstanceType type = InstanceType.None )
+	static GameObject PoolOnly( string name, int count )
 	{
-		GameObject go = Prefab( name );
-		Pooled( go, type, count );
-		Register( go );
-		return go;
+		return Pooled( Prefab( name ), InstanceType.None, count );
 	}
 
 	// ---- spells ----
@@ -240,16 +229,17 @@ public static partial class Scene
 	static T MakeSpell<T>( string name, Spell spell, float rx, float ry, float duration, Effect[] effects, bool star = true ) where T : Skill
 	{
 		GameObject go = Prefab( name );
+		GameObject starObject = null;
 		if( star )
 		{
-			GameObject s = Make( "Star", go.transform );
-			Clip( Anim( s ), "Star", 0.4f, false );
-			Add<EffectReturn>( s ).m_returnTime = 0.4f;
+			starObject = Make( "Star", go.transform );
+			Clip( Anim( starObject ), "Star", 0.4f, false );
+			starObject.AddComponent<EffectReturn>().m_returnTime = 0.4f;
 		}
 		GameObject animation = Make( "Animation", go.transform );
 		SpriteRenderer aoe = Child<SpriteRenderer>( go.transform, "AOE" );
-		T sk = Add<T>( go );
-		sk.m_star = star ? go.transform.Find( "Star" ).gameObject : null;
+		T sk = go.AddComponent<T>();
+		sk.m_star = starObject;
 		sk.m_animation = animation;
 		sk.m_AOESprite = aoe;
 		sk.m_spell = spell;
@@ -260,7 +250,6 @@ public static partial class Scene
 		sk.m_autoApply = true;
 		sk.m_effect = effects;
 		Pooled( go, InstanceType.None, 2 );
-		Register( go );
 		return sk;
 	}
 
@@ -269,7 +258,7 @@ public static partial class Scene
 		SkillWhirlwindParent ww = MakeSpell<SkillWhirlwindParent>( "Spell_Whirlwind", global::Spell.Whirlwind, 3f, 1.5f, 4f, new Effect[0] );
 		GameObject child = Make( "Whirlwind", ww.transform );
 		child.SetActive( false );
-		SkillWhirlwind sw = Add<SkillWhirlwind>( child );
+		SkillWhirlwind sw = child.AddComponent<SkillWhirlwind>();
 		sw.m_autoCast = true;
 		sw.m_autoApply = false;
 		sw.m_dimentions = new Vector2( 1f, 0.5f );

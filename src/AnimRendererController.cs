@@ -20,19 +20,13 @@ public class AnimRendererController : MonoBehaviour
     {
         for (int i = 0; i < m_renderers.Length; i++)
         {
-            if (m_renderers[i] != null)
-            {
-                m_renderers[i].enabled = active;
-            }
+            m_renderers[i].enabled = active;
         }
 
         // Turning an animator off and on again starts its default state from the beginning.
         for (int i = 0; i < m_animators.Length; i++)
         {
-            if (m_animators[i] != null)
-            {
-                m_animators[i].enabled = active;
-            }
+            m_animators[i].enabled = active;
         }
     }
 }

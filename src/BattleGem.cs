@@ -112,7 +112,7 @@ public class BattleGem : MonoBehaviour
             m_selectEfx.transform.position = new Vector3(pos.x, pos.y, pos.z - 0.1f);
         }
 
-        if (m_gooSpread != null && m_gooSpread.activeSelf)
+        if (m_gooSpread.activeSelf)
         {
             m_gooSpreadTimer += dt;
             if (m_gooSpreadTimer >= m_gooSpreadTime)
@@ -128,7 +128,7 @@ public class BattleGem : MonoBehaviour
     /// </summary>
     public void IsInvisibleCheck()
     {
-        if (m_alive && m_sprite != null && !m_sprite.gameObject.activeSelf)
+        if (m_alive && !m_sprite.gameObject.activeSelf)
         {
             m_burst = false;
             ShowArt(true);
@@ -137,11 +137,6 @@ public class BattleGem : MonoBehaviour
 
     public void Highlight()
     {
-        if (m_highlight == null)
-        {
-            return;
-        }
-
         // The hint points the way the gem has to be swiped.
         float angle = 0f;
         switch (m_matchDir)
@@ -156,10 +151,7 @@ public class BattleGem : MonoBehaviour
 
     public void Dehighlight()
     {
-        if (m_highlight != null)
-        {
-            m_highlight.SetActive(false);
-        }
+        m_highlight.SetActive(false);
     }
 
     public void SetMatchDir(eDirection dir)
@@ -207,15 +199,8 @@ public class BattleGem : MonoBehaviour
                 break;
         }
 
-        if (m_sprite != null)
-        {
-            m_sprite.SetSprite(SpriteFor(m_gemType).ToString());
-        }
-
-        if (m_gooSpread != null)
-        {
-            m_gooSpread.SetActive(false);
-        }
+        m_sprite.SetSprite(SpriteFor(m_gemType).ToString());
+        m_gooSpread.SetActive(false);
 
         Dehighlight();
         ShowArt(true);
@@ -242,11 +227,7 @@ public class BattleGem : MonoBehaviour
         {
             Vector3 pos = transform.position;
             efx.transform.position = new Vector3(pos.x, pos.y, pos.z - 0.1f);
-            AnimRendererController arc = efx.GetComponent<AnimRendererController>();
-            if (arc != null)
-            {
-                arc.SetActive(true);
-            }
+            efx.GetComponent<AnimRendererController>().SetActive(true);
         }
     }
 
@@ -254,11 +235,7 @@ public class BattleGem : MonoBehaviour
     {
         if (m_selectEfx != null)
         {
-            AnimRendererController arc = m_selectEfx.GetComponent<AnimRendererController>();
-            if (arc != null)
-            {
-                arc.SetActive(false);
-            }
+            m_selectEfx.GetComponent<AnimRendererController>().SetActive(false);
         }
 
         m_selected = false;
@@ -376,26 +353,20 @@ public class BattleGem : MonoBehaviour
 
     private void ShowArt(bool show)
     {
-        if (m_sprite != null)
-        {
-            m_sprite.gameObject.SetActive(show);
-        }
+        m_sprite.gameObject.SetActive(show);
 
-        if (m_subTypeSprite != null)
+        bool hasSub = show && m_subType != GemSubType.Standard;
+        m_subTypeSprite.gameObject.SetActive(hasSub);
+        if (hasSub)
         {
-            bool hasSub = show && m_subType != GemSubType.Standard;
-            m_subTypeSprite.gameObject.SetActive(hasSub);
-            if (hasSub)
-            {
-                m_subTypeSprite.SetSprite("Gem" + m_subType.ToString());
-            }
+            m_subTypeSprite.SetSprite("Gem" + m_subType.ToString());
         }
 
         if (show)
         {
             UpdateCount();
         }
-        else if (m_countText != null)
+        else
         {
             m_countText.gameObject.SetActive(false);
         }
@@ -403,11 +374,6 @@ public class BattleGem : MonoBehaviour
 
     private void UpdateCount()
     {
-        if (m_countText == null)
-        {
-            return;
-        }
-
         if (m_subType == GemSubType.Bomb)
         {
             m_countText.gameObject.SetActive(true);

@@ -30,8 +30,7 @@ public class ChatBubble : MonoBehaviour
 			return;
 
 		string[] lines = (m_control == UnitControl.Player) ? m_humanLines : m_trollLines;
-		if (m_text && lines.Length > 0)
-			m_text.text = lines[Random.Range(0, lines.Length)];
+		m_text.text = lines[Random.Range(0, lines.Length)];
 
 		m_hideTime = Time.time + m_showTime;
 		m_showing = true;

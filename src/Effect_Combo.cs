@@ -10,9 +10,6 @@ public class Effect_Combo : MonoBehaviour
 
     public void SetCombo(int combo)
     {
-        if (m_text != null)
-        {
-            m_text.text = combo.ToString();
-        }
+        m_text.text = combo.ToString();
     }
 }

@@ -1,14 +1,10 @@
 using UnityEngine;
 
 /// <summary>
-/// The game's analytics log. Here the events go to the game's own log; the figures of the round
-/// in play (time on the gem board, the victors' army size) are kept for the events that follow.
+/// The game's analytics log. Here the events go to the game's own log.
 /// </summary>
 public static class GameLogger
 {
-	public static float GemboardTime { get; private set; }
-	public static int VictorsArmySize { get; private set; }
-
 	public static void LogEvent(string eventName)
 	{
 		TDebug.Log("[GameLogger] " + eventName);
@@ -31,13 +27,11 @@ public static class GameLogger
 
 	public static void SetGemboardTime(float seconds)
 	{
-		GemboardTime = seconds;
 		LogEvent("Battle:GemboardTime", seconds);
 	}
 
 	public static void SetVictorsArmySize(int size)
 	{
-		VictorsArmySize = size;
 		LogEvent("Battle:VictorsArmySize", size);
 	}
 }

@@ -112,8 +112,7 @@ public class GameManager : MonoBehaviour
 	public float m_transitionTime = 0.5f;			// seconds from a screen change to GameStateTransitionComplete
 
 	private eState m_state = eState.MainMenu;
-	private bool m_changingState = false;
-	private Coroutine m_transition = null;
+	private Coroutine m_transition = null;	// the change of state running, if any
 	private EventManager m_eventManager = null;
 	private GameObject m_board = null;
 	private float m_timeScaleBeforePause = 1f;
@@ -225,15 +224,15 @@ public class GameManager : MonoBehaviour
 	/// state, unless forced (a forced change to the same state runs it again: BattleGems then
 	/// makes a new board for the next round).
 	/// </summary>
-	public bool TryChangeState( eState newState, bool force )
+	public void TryChangeState( eState newState, bool force )
 	{
-		if( force == false && ( m_changingState || newState == m_state ) )
+		if( force == false && ( m_transition != null || newState == m_state ) )
 		{
 			if( Settings.Instance.m_logMessages )
 			{
 				TDebug.LogWarning( "GameManager: change from " + m_state + " to " + newState + " refused." );
 			}
-			return false;
+			return;
 		}
 
 		if( m_transition != null )
@@ -241,12 +240,10 @@ public class GameManager : MonoBehaviour
 			StopCoroutine( m_transition );
 		}
 		m_transition = StartCoroutine( ChangeState( newState ) );
-		return true;
 	}
 
 	private IEnumerator ChangeState( eState newState )
 	{
-		m_changingState = true;
 		eState oldState = m_state;
 
 		if( Settings.Instance.m_logMessages )
@@ -321,7 +318,6 @@ public class GameManager : MonoBehaviour
 		yield return new WaitForSeconds( m_transitionTime );
 
 		m_eventManager.AddEvent( new Event( eEvent.GameStateTransitionComplete ) );
-		m_changingState = false;
 		m_transition = null;
 
 		if( newState == eState.Reload )
@@ -334,9 +330,6 @@ public class GameManager : MonoBehaviour
 	{
 		switch( oldState )
 		{
-		case eState.MainMenu:
-			break;
-
 		case eState.Prebattle:
 			if( newState != eState.Prebattle )
 			{
@@ -355,9 +348,6 @@ public class GameManager : MonoBehaviour
 			{
 				m_playerInfo.SetInBattleDisplay( false );
 			}
-			break;
-
-		case eState.Reload:
 			break;
 		}
 	}
@@ -553,11 +543,7 @@ public class GameManager : MonoBehaviour
 		coin.SetActive( true );
 		coin.transform.position = spawn + new Vector3( Random.Range( offsets.x, offsets.y ), Random.Range( offsets.z, offsets.w ), 0f );
 
-		tk2dBaseSprite sprite = coin.GetComponent<tk2dBaseSprite>();
-		if( sprite != null )
-		{
-			sprite.SetSprite( "Icon_" + coinName );
-		}
+		coin.GetComponent<tk2dBaseSprite>().SetSprite( "Icon_" + coinName );
 		return coin.transform;
 	}
 

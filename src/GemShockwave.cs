@@ -17,20 +17,9 @@ public class GemShockwave : MonoBehaviour
     public GameObject m_horizontal;
     public GameObject m_vertical;
 
-    private Mode m_mode = Mode.Horizontal;
-
     public void SetMode(Mode mode)
     {
-        m_mode = mode;
-
-        if (m_horizontal != null)
-        {
-            m_horizontal.SetActive(m_mode == Mode.Horizontal || m_mode == Mode.Cross);
-        }
-
-        if (m_vertical != null)
-        {
-            m_vertical.SetActive(m_mode == Mode.Vertical || m_mode == Mode.Cross);
-        }
+        m_horizontal.SetActive(mode == Mode.Horizontal || mode == Mode.Cross);
+        m_vertical.SetActive(mode == Mode.Vertical || mode == Mode.Cross);
     }
 }

@@ -1,5 +1,5 @@
 /// <summary>
-/// The pools of InstanceManager. None is the unset value of an InstanceObject.
+/// The pools of PoolManager. None is the unset value of a PoolObject.
 /// </summary>
 public enum InstanceType
 {

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 /// <summary>
 /// Local notifications (the reminders for a knocked-out hero and for a player away for days).
-/// Each is kept under its id with the time it falls due; a new one under an id that is pending
-/// replaces it. The device's notification tray is not part of the game: a notification that falls
+/// Each is kept under its id with the time it falls due; CancelID drops the pending ones of an
+/// id. The device's notification tray is not part of the game: a notification that falls
 /// due while the game runs is written to the game log.
 /// </summary>
 public class NotificationManager : MonoBehaviour
@@ -47,12 +47,10 @@ public class NotificationManager : MonoBehaviour
 
 	public void LocalNotification( int id, int delayInSeconds, string title, string body )
 	{
-		if( User.Instance != null && User.Instance.PlayerPrefsNotificationsEnabled == false )
+		if( User.Instance.PlayerPrefsNotificationsEnabled == false )
 		{
 			return;
 		}
-
-		CancelID( id );
 
 		Notification notification = new Notification();
 		notification.m_id = id;

@@ -89,7 +89,7 @@ public class Projectile : MonoBehaviour
 		m_hit = true;
 		m_returnTime = Time.time + m_hitTime;
 
-		if (m_spriteHit != null && m_sprite != null)
+		if (m_spriteHit != null)
 			m_sprite.sprite = m_spriteHit;
 
 		Unit unit = target.GetComponentInParent<Unit>();
@@ -99,7 +99,7 @@ public class Projectile : MonoBehaviour
 		unit.Damage(new Damage(m_damage, m_accuracy, DamageSource.Projectile, m_owner));
 
 		if (m_fire)
-			unit.Effectable.ApplyEffect(new Effect(eEffect.Burn, Vector3.zero, 1.0f, m_burnTime, OwnerControl), transform.position);
+			unit.Effectable.ApplyEffect(new Effect(eEffect.Burn, Vector3.zero, 1.0f, m_burnTime, m_owner.Unit.Controller), transform.position);
 
 		if (m_explosive)
 		{
@@ -183,10 +183,5 @@ public class Projectile : MonoBehaviour
 			m_hit = true;
 			m_returnTime = Time.time + m_hitTime;
 		}
-	}
-
-	private UnitControl OwnerControl
-	{
-		get { return (m_owner != null && m_owner.Unit != null) ? m_owner.Unit.Controller : UnitControl.None; }
 	}
 }

@@ -55,10 +55,7 @@ public class ScreenMap : GameScreen
 		BindNodes();
 		for( int i = 0; i < m_nodes.Length; i++ )
 		{
-			if( m_nodes[i] != null )
-			{
-				m_nodes[i].Refresh();
-			}
+			m_nodes[i].Refresh();
 		}
 	}
 
@@ -73,7 +70,7 @@ public class ScreenMap : GameScreen
 		m_boundBattles = battleManager.battles;
 		for( int i = 0; i < m_nodes.Length; i++ )
 		{
-			if( m_nodes[i] != null && i < battleManager.battleLookup.Length )
+			if( i < battleManager.battleLookup.Length )
 			{
 				m_nodes[i].m_battle = battleManager.battles[battleManager.battleLookup[i]];
 			}

@@ -4,7 +4,7 @@ using Briteto;
 /// <summary>
 /// The root of a unit's model (the pooled per-class prefab): its sprites, the pivots effects and
 /// projectiles hang from, its animator, collider and shadow. SetupVisuals dresses the model for a
-/// unit: sorting layer, colour, and the weapon art of the unit's level and side.
+/// unit: sorting layer, colour, and the weapon art of the unit's level.
 /// </summary>
 public class Skeleton : MonoBehaviour
 {
@@ -21,10 +21,8 @@ public class Skeleton : MonoBehaviour
 	public SpriteRenderer m_armL2;		// the archer's bow arm, whose sprite is its arrow
 	public SpriteRenderer m_weapon1;	// the weapon (a thrower throws it)
 
-	// Weapon art per tier (SpriteManager.WEAPON1LEVELS): for the player's side, and for the
-	// enemy (troll) side when it has its own.
+	// Weapon art per tier (SpriteManager.WEAPON1LEVELS).
 	public Sprite[] m_weapon1Levels;
-	public Sprite[] m_trollWeapon1Levels;
 
 	// What the unit's projectile looks like in flight and where it sticks.
 	public Sprite m_projectile;
@@ -69,7 +67,7 @@ public class Skeleton : MonoBehaviour
 
 	/// <summary>
 	/// Dresses the model (root) for the stats' unit: the renderers go on the sorting layer, the
-	/// weapon shows the tier of the unit's level for its side, and the colour is set. With
+	/// weapon shows the tier of the unit's level, and the colour is set. With
 	/// flipped the sprites are ordered for a model turned around. Hero models carry their own art,
 	/// so the same is done for them.
 	/// </summary>
@@ -187,9 +185,6 @@ public class Skeleton : MonoBehaviour
 			return;
 
 		Sprite[] tiers = m_weapon1Levels;
-		if (stats.m_control != UnitControl.Player && m_trollWeapon1Levels != null && m_trollWeapon1Levels.Length > 0)
-			tiers = m_trollWeapon1Levels;
-
 		if (tiers == null || tiers.Length == 0)
 			return;
 

@@ -47,9 +47,6 @@ public class SkillManager : MonoBehaviour
 	/// </summary>
 	public IEnumerator FadeScreen(float fadeIn, float hold, float fadeOut)
 	{
-		if (m_screenFade == null)
-			yield break;
-
 		m_screenFade.gameObject.SetActive(true);
 
 		yield return StartCoroutine(FadeAlpha(0.0f, m_fadeAlpha, fadeIn));

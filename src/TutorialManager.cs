@@ -54,7 +54,6 @@ public class TutorialManager : MonoBehaviour
 
 	private Queue<Tutorial> m_queue = new Queue<Tutorial>();
 	private Tutorial m_current;
-	private GameObject m_message = null;
 	private EventManager m_eventManager = null;
 
 	/// <summary>
@@ -213,11 +212,11 @@ public class TutorialManager : MonoBehaviour
 
 		LocalisationManager localisation = LocalisationManager.Instance;
 		string key = tutorial.ToString();
-		m_message = uiPopupMessage.CreatePopupMessage( localisation.GetString( key + "_title" ), localisation.GetString( key ), m_messagePosition, Close );
-		if( m_message != null )
+		GameObject message = uiPopupMessage.CreatePopupMessage( localisation.GetString( key + "_title" ), localisation.GetString( key ), m_messagePosition, Close );
+		if( message != null )
 		{
 			// The message's own button stays usable through the lock.
-			m_message.GetComponent<uiPopupMessage>().m_acceptButton.IgnoreNextDisable();
+			message.GetComponent<uiPopupMessage>().m_acceptButton.IgnoreNextDisable();
 		}
 
 		m_eventManager.AddEvent( new Event( eEvent.TutorialShow ) );
@@ -245,7 +244,6 @@ public class TutorialManager : MonoBehaviour
 			break;
 		}
 
-		m_message = null;
 		m_showing = false;
 		m_eventManager.AddEvent( new Event( eEvent.TutorialHide ) );
 	}

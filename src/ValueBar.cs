@@ -51,8 +51,6 @@ public class ValueBar : MonoBehaviour
 	/// </summary>
 	public void Initialise(float in_maxValue)
 	{
-		CacheFullSize();
-
 		m_maxValue = in_maxValue;
 		m_value = in_maxValue;
 		m_shownFraction = 1.0f;

@@ -11,12 +11,9 @@ public class uiGoldRushBar : MonoBehaviour
     public GameObject m_goldRush;   // shown while a gold rush runs
     public GameObject m_idle;       // shown otherwise
 
-    private bool m_isGoldRush = false;
-
     void Awake()
     {
         Instance = this;
-        SetGoldRush(false);
     }
 
     void OnDestroy()
@@ -29,16 +26,7 @@ public class uiGoldRushBar : MonoBehaviour
 
     public void SetGoldRush(bool goldRush)
     {
-        m_isGoldRush = goldRush;
-
-        if (m_goldRush != null)
-        {
-            m_goldRush.SetActive(m_isGoldRush);
-        }
-
-        if (m_idle != null)
-        {
-            m_idle.SetActive(!m_isGoldRush);
-        }
+        m_goldRush.SetActive(goldRush);
+        m_idle.SetActive(!goldRush);
     }
 }

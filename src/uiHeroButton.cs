@@ -63,7 +63,7 @@ public class uiHeroButton : uiButton
 	/// </summary>
 	void LateUpdate()
 	{
-		if( m_refresh && m_user != null )
+		if( m_refresh )
 		{
 			m_refresh = false;
 			Refresh();

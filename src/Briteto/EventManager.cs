@@ -45,11 +45,6 @@ namespace Briteto
 
 		public void AddEvent(Event in_event)
 		{
-			if (in_event == null)
-			{
-				return;
-			}
-
 			List<PostedEvent> list = GetList(in_event.m_type);
 			PostedEvent posted = new PostedEvent();
 			posted.m_event = in_event;

@@ -37,11 +37,6 @@ namespace Briteto
 
 		public static void SetLayerRecursively(GameObject in_object, int in_layer)
 		{
-			if (in_object == null)
-			{
-				return;
-			}
-
 			in_object.layer = in_layer;
 			foreach (Transform child in in_object.transform)
 			{

@@ -114,10 +114,6 @@ namespace Briteto
 		/// </summary>
 		private void ReadServerEvents()
 		{
-			if( m_eventManager == null )
-			{
-				m_eventManager = EventManager.Instance;
-			}
 			while( m_eventManager.HasEvent( eEvent.GameMaintenance, GetInstanceID() ) )
 			{
 				m_eventManager.NextEvent( eEvent.GameMaintenance, GetInstanceID() );
@@ -141,8 +137,7 @@ namespace Briteto
 				LoginFailed();
 				yield break;
 			}
-			string clientVersion = VersionManager.Instance != null ? VersionManager.Instance.version : string.Empty;
-			TDebug.Log( "NetworkManager: server version " + web.json["Version"].Value + ", client version " + clientVersion );
+			TDebug.Log( "NetworkManager: server version " + web.json["Version"].Value + ", client version " + VersionManager.Instance.version );
 
 			string uniqId = SystemInfo.deviceUniqueIdentifier;
 
@@ -235,10 +230,7 @@ namespace Briteto
 			if( network == Network.Online )
 			{
 				network = Network.FakeOffline;
-				if( uiConnectMessage.Instance != null )
-				{
-					uiConnectMessage.Instance.BeginAttempts( string.Empty, string.Empty );
-				}
+				uiConnectMessage.Instance.BeginAttempts( string.Empty, string.Empty );
 			}
 		}
 
@@ -269,10 +261,7 @@ namespace Briteto
 			{
 				result = NetworkResult.Success;
 			}
-			if( in_callback != null )
-			{
-				in_callback( result );
-			}
+			in_callback( result );
 		}
 
 		/// <summary>

@@ -1,5 +1,4 @@
 using UnityEngine;
-using System.Collections.Generic;
 
 namespace Briteto
 {
@@ -11,8 +10,6 @@ namespace Briteto
 	public class StoreManager : MonoBehaviour
 	{
 		public static StoreManager Instance { get; private set; }
-
-		private List<string> m_transactionData = new List<string>();
 
 		private void Awake()
 		{
@@ -29,7 +26,7 @@ namespace Briteto
 		/// </summary>
 		public void ClearTransactionData()
 		{
-			m_transactionData.Clear();
+			// No billing service: no receipt is ever held, so there is nothing to clear.
 		}
 	}
 }

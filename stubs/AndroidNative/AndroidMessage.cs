@@ -4,15 +4,8 @@ using UnityEngine;
 
 public class AndroidMessage
 {
-	public string title;
-	public string message;
-
-	public static AndroidMessage Create(string title, string message)
+	public static void Create(string title, string message)
 	{
 		Debug.Log("AndroidMessage: " + title + ": " + message);
-		AndroidMessage popup = new AndroidMessage();
-		popup.title = title;
-		popup.message = message;
-		return popup;
 	}
 }

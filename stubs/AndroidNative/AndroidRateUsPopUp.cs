@@ -9,20 +9,12 @@ public class AndroidRateUsPopUp : MonoBehaviour
 	// Host-facing: the answer the next dialogs get.
 	public static AndroidDialogResult NextResult = AndroidDialogResult.REMIND;
 
-	public string title;
-	public string message;
-	public string url;
-
 	[field: NonSerialized] public event Action<AndroidDialogResult> OnComplete;
 
 	public static AndroidRateUsPopUp Create(string title, string message, string url)
 	{
 		Debug.Log("AndroidRateUsPopUp: " + title + ": " + message + " (" + url + ")");
-		AndroidRateUsPopUp popup = new GameObject("AndroidRateUsPopUp").AddComponent<AndroidRateUsPopUp>();
-		popup.title = title;
-		popup.message = message;
-		popup.url = url;
-		return popup;
+		return new GameObject("AndroidRateUsPopUp").AddComponent<AndroidRateUsPopUp>();
 	}
 
 	void Update()

@@ -1,10 +1,9 @@
 // Stand-in for SimpleJSON: JSONArray. An index out of range gives a missing node (see JSONNode).
-using System.Collections;
 using System.Collections.Generic;
 
 namespace SimpleJSON
 {
-	public class JSONArray : JSONNode, IEnumerable<JSONNode>
+	public class JSONArray : JSONNode
 	{
 		internal List<JSONNode> m_list = new List<JSONNode>();
 
@@ -18,16 +17,6 @@ namespace SimpleJSON
 			}
 		}
 
-		public override int Count { get { return m_list.Count; } }
-
-		public IEnumerator<JSONNode> GetEnumerator()
-		{
-			return m_list.GetEnumerator();
-		}
-
-		IEnumerator IEnumerable.GetEnumerator()
-		{
-			return m_list.GetEnumerator();
-		}
+		public int Count { get { return m_list.Count; } }
 	}
 }

@@ -16,7 +16,5 @@ namespace SimpleJSON
 				return m_dict.TryGetValue(aKey, out node) ? node : new JSONMissing();
 			}
 		}
-
-		public override int Count { get { return m_dict.Count; } }
 	}
 }

@@ -11,10 +11,5 @@ namespace SimpleJSON
 		}
 
 		public override string Value { get { return m_data; } }
-
-		public override string ToString()
-		{
-			return m_data;
-		}
 	}
 }

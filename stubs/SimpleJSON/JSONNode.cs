@@ -14,7 +14,6 @@ namespace SimpleJSON
 
 		// The text of a string, number or bool; "" for arrays, objects and missing nodes.
 		public virtual string Value { get { return string.Empty; } }
-		public virtual int Count { get { return 0; } }
 
 		public virtual JSONArray AsArray { get { return this as JSONArray; } }
 

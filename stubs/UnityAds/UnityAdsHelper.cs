@@ -26,7 +26,6 @@ public class UnityAdsHelper
 		AdResult result = s_nextResult;
 		s_nextResult = AdResult.Failed;
 		Debug.Log("UnityAdsHelper: no ad shown, " + result);
-		if (onFinish != null)
-			onFinish(result);
+		onFinish(result);
 	}
 }

@@ -8,7 +8,6 @@
 // parameters, as Unity does.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -96,7 +95,6 @@ namespace UnityEngine
 		// ---- states -----------------------------------------------------------------------------
 
 		public void Play(string stateName) { Play(stateName, -1, float.NegativeInfinity); }
-		public void Play(string stateName, int layer) { Play(stateName, layer, float.NegativeInfinity); }
 
 		public void Play(string stateName, int layer, float normalizedTime)
 		{
@@ -107,7 +105,7 @@ namespace UnityEngine
 		{
 			EnsureState();
 			float len = m_clip != null ? m_clip.length : 0f;
-			return new AnimatorStateInfo(m_state, len);
+			return new AnimatorStateInfo(len);
 		}
 
 		public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex)
@@ -255,20 +253,12 @@ namespace UnityEngine
 			}
 		}
 
-		// Sends the event as Unity does: the receiving method gets the event's parameter of its own type.
+		// Sends the event as Unity does; a receiver that takes a parameter gets the event's float (the only
+		// kind the game's receivers take).
 		// False when the event left the Animator unable to go on (another clip, object off or destroyed).
 		bool Fire(AnimationEvent e, AnimationClip clip)
 		{
-			object arg = null;
-			foreach (Component c in gameObject.GetComponents<MonoBehaviour>())
-			{
-				MethodInfo m = MonoBehaviour.FindMethod(c.GetType(), e.functionName);
-				if (m == null) continue;
-				ParameterInfo[] ps = m.GetParameters();
-				if (ps.Length == 1) arg = e.ArgumentFor(ps[0].ParameterType);
-				break;
-			}
-			gameObject.SendMessage(e.functionName, arg, SendMessageOptions.RequireReceiver);
+			gameObject.SendMessage(e.functionName, e.floatParameter, SendMessageOptions.RequireReceiver);
 			return !m_destroyed && isActiveAndEnabled && m_clip == clip;
 		}
 	}
@@ -284,35 +274,18 @@ namespace UnityEngine
 	{
 		public string functionName;
 		public float time;
-		public string stringParameter;
-		public int intParameter;
 		public float floatParameter;
-		public Object objectReferenceParameter;
-
-		internal object ArgumentFor(Type type)
-		{
-			if (type == typeof(float)) return floatParameter;
-			if (type == typeof(int)) return intParameter;
-			if (type == typeof(string)) return stringParameter;
-			if (type == typeof(AnimationEvent)) return this;
-			if (type.IsEnum) return Enum.ToObject(type, intParameter);
-			if (typeof(Object).IsAssignableFrom(type)) return objectReferenceParameter;
-			return null;
-		}
 	}
 
 	public partial struct AnimatorStateInfo
 	{
-		readonly string m_name;
 		readonly float m_length;
 
-		internal AnimatorStateInfo(string name, float length)
+		internal AnimatorStateInfo(float length)
 		{
-			m_name = name;
 			m_length = length;
 		}
 
-		public bool IsName(string name) { return m_name != null && (name == m_name || name == "Base Layer." + m_name); }
 		public float length { get { return m_length; } }
 	}
 

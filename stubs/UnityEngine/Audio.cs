@@ -1,6 +1,6 @@
 // Plain stand-in for Unity's engine: AudioSource and AudioClip as holders with the least time logic. Nothing is
-// heard. A source plays its clip for the clip's length (a placeholder lasts 1 s unless the host sets another;
-// a clip of length 0 ends at once), on real (unscaled) time as Unity's audio does; a looping source plays until stopped.
+// heard. A source plays its clip for the clip's length (a placeholder lasts 1 s), on real (unscaled) time as
+// Unity's audio does; a looping source plays until stopped.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -74,7 +74,7 @@ namespace UnityEngine
 
 	public partial class AudioClip : Object
 	{
-		// Seconds; a placeholder clip is one second of silence unless the host sets another length.
-		public float length { get; set; } = 1f;
+		// Seconds; a placeholder clip is one second of silence.
+		public float length { get; } = 1f;
 	}
 }

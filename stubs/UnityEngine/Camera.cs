@@ -1,6 +1,6 @@
 // Plain stand-in for Unity's engine: Camera with a plain orthographic mapping (screen (0..Screen.width,
 // 0..Screen.height) covers the camera's position ± (orthographicSize * aspect, orthographicSize); a screen
-// point's z is its distance in front of the camera, along +z), and Screen, whose size the host may set.
+// point's z is its distance in front of the camera, along +z), and Screen (a 1280x720 landscape phone).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -24,7 +24,7 @@ namespace UnityEngine
 				foreach (Camera c in s_live)
 				{
 					if (!c.isActiveAndEnabled) continue;
-					if (c.CompareTag("MainCamera")) return c;
+					if (c.gameObject.tag == "MainCamera") return c;
 					if (first == null) first = c;
 				}
 				return first;
@@ -57,23 +57,8 @@ namespace UnityEngine
 
 	public static partial class Screen
 	{
-		const int DefaultWidth = 1280, DefaultHeight = 720; // a landscape phone: the armies face each other across x
-		static int s_width = DefaultWidth, s_height = DefaultHeight;
-
-		public static int width { get { return s_width; } }
-		public static int height { get { return s_height; } }
-
-		// The host sets the device's screen size with it (as Unity's SetResolution).
-		public static void SetResolution(int width, int height, bool fullscreen)
-		{
-			s_width = width;
-			s_height = height;
-		}
-
-		internal static void ResetSize()
-		{
-			s_width = DefaultWidth;
-			s_height = DefaultHeight;
-		}
+		// A landscape phone: the armies face each other across x.
+		public static int width { get { return 1280; } }
+		public static int height { get { return 720; } }
 	}
 }

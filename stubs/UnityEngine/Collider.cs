@@ -1,11 +1,10 @@
 // Plain stand-in for Unity's engine: 3D and 2D colliders as boxes (world bounds from the transform), and the
 // 3D trigger messages (no script has 2D ones): each frame, every pair of enabled colliders on active objects, at least one a trigger,
-// whose world bounds overlap gets OnTriggerEnter(Collider) once when the overlap begins, OnTriggerStay while it
-// lasts (only to scripts that have it) and OnTriggerExit when the two part, sent to both objects' components.
+// whose world bounds overlap gets OnTriggerEnter(Collider) once when the overlap begins and OnTriggerExit when
+// the two part (no script has OnTriggerStay), sent to both objects' components.
 // As in Unity, a collider switched off or destroyed leaves its pairs without OnTriggerExit.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -49,31 +48,15 @@ namespace UnityEngine
 		public override Bounds bounds { get { return WorldBox(transform, center, size); } }
 	}
 
-	public partial class Collider2D : Behaviour
-	{
-		internal static readonly List<Collider2D> s_live = new List<Collider2D>();
-
-		public Collider2D()
-		{
-			s_live.Add(this);
-		}
-
-		public Vector2 offset { get; set; }
-
-		internal virtual Bounds bounds { get { return Collider.WorldBox(transform, offset, Vector3.zero); } }
-
-		public bool OverlapPoint(Vector2 point)
-		{
-			Bounds b = bounds;
-			return point.x >= b.min.x && point.x <= b.max.x && point.y >= b.min.y && point.y <= b.max.y;
-		}
-	}
-
-	public partial class BoxCollider2D : Collider2D
+	public partial class BoxCollider2D : Behaviour
 	{
 		public Vector2 size { get; set; } = Vector2.one;
 
-		internal override Bounds bounds { get { return Collider.WorldBox(transform, offset, size); } }
+		public bool OverlapPoint(Vector2 point)
+		{
+			Bounds b = Collider.WorldBox(transform, Vector3.zero, size);
+			return point.x >= b.min.x && point.x <= b.max.x && point.y >= b.min.y && point.y <= b.max.y;
+		}
 	}
 
 	public static partial class Physics
@@ -86,7 +69,6 @@ namespace UnityEngine
 		}
 
 		static HashSet<Pair> s_touching = new HashSet<Pair>();
-		static readonly Dictionary<Type, bool> s_hasStay = new Dictionary<Type, bool>();
 
 		internal static void StepTriggers()
 		{
@@ -113,41 +95,16 @@ namespace UnityEngine
 			var exited = new List<Pair>();
 			foreach (Pair p in s_touching)
 				if (!now.Contains(p) && p.a.Live && p.b.Live) exited.Add(p);
-			HashSet<Pair> stayed = new HashSet<Pair>(s_touching);
-			stayed.IntersectWith(now);
 			s_touching = now;
 
 			foreach (Pair p in entered) Send(p, "OnTriggerEnter");
-			foreach (Pair p in stayed) Send(p, "OnTriggerStay");
 			foreach (Pair p in exited) Send(p, "OnTriggerExit");
 		}
 
 		static void Send(Pair p, string message)
 		{
-			if (p.a.Live && p.b.Live) To(p.a, p.b, message);
-			if (p.a.Live && p.b.Live) To(p.b, p.a, message);
-		}
-
-		static void To(Collider self, Collider other, string message)
-		{
-			if (message == "OnTriggerStay" && !HasStay(self.gameObject)) return;
-			self.gameObject.SendMessage(message, other, SendMessageOptions.DontRequireReceiver);
-		}
-
-		static bool HasStay(GameObject go)
-		{
-			foreach (MonoBehaviour mb in go.GetComponents<MonoBehaviour>())
-			{
-				Type t = mb.GetType();
-				bool has;
-				if (!s_hasStay.TryGetValue(t, out has))
-				{
-					has = t.GetMethod("OnTriggerStay", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null;
-					s_hasStay[t] = has;
-				}
-				if (has) return true;
-			}
-			return false;
+			if (p.a.Live && p.b.Live) p.a.gameObject.SendMessage(message, p.b, SendMessageOptions.DontRequireReceiver);
+			if (p.a.Live && p.b.Live) p.b.gameObject.SendMessage(message, p.a, SendMessageOptions.DontRequireReceiver);
 		}
 
 		internal static void ResetTriggers()

@@ -11,8 +11,6 @@ namespace UnityEngine
 
 		public override string name { get { return m_gameObject.name; } set { m_gameObject.name = value; } }
 
-		public bool CompareTag(string t) { return m_gameObject.tag == t; }
-
 		public T GetComponent<T>() { return m_gameObject.GetComponent<T>(); }
 		public T GetComponentInChildren<T>() { return m_gameObject.GetComponentInChildren<T>(false); }
 		public T GetComponentInChildren<T>(bool includeInactive) { return m_gameObject.GetComponentInChildren<T>(includeInactive); }
@@ -20,6 +18,10 @@ namespace UnityEngine
 		public T[] GetComponentsInChildren<T>(bool includeInactive) { return m_gameObject.GetComponentsInChildren<T>(includeInactive); }
 
 		public void SendMessage(string methodName) { m_gameObject.SendMessage(methodName); }
+
+		// How the engine's activation tells the non-script components (Animator, AudioSource ...) that their
+		// object or they themselves were switched on or off.
+		internal virtual void OnEngineActive(bool active) { }
 	}
 
 	public partial class Behaviour : Component

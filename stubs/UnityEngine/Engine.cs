@@ -78,8 +78,7 @@ namespace UnityEngine
 			s_behaviours.RemoveAll(b => b.m_destroyed);
 
 			RunStarts();
-			Call("FixedUpdate");
-			Resume(Phase.Fixed);
+			Resume(Phase.Fixed); // no script has FixedUpdate; WaitForFixedUpdate coroutines go on here
 
 			RunStarts();
 			Call("Update");
@@ -258,7 +257,7 @@ namespace UnityEngine
 
 		internal static bool IsInvoking(MonoBehaviour owner, string method)
 		{
-			return s_invokes.Exists(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
+			return s_invokes.Exists(i => ReferenceEquals(i.owner, owner) && i.method == method);
 		}
 
 		static void RunInvokes()

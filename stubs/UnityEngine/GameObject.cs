@@ -26,10 +26,9 @@ namespace UnityEngine
 		}
 
 		public string tag { get; set; } = "Untagged";
+		public int layer { get; set; }
 		public Transform transform { get { return m_transform; } }
 		public GameObject gameObject { get { return this; } }
-
-		public bool CompareTag(string t) { return tag == t; }
 
 		public bool activeSelf { get { return m_activeSelf; } }
 

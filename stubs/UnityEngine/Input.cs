@@ -21,10 +21,8 @@ namespace UnityEngine
 
 		public static int touchCount { get { return s_touches.Length; } }
 		public static Touch[] touches { get { return (Touch[])s_touches.Clone(); } }
-		public static Touch GetTouch(int index) { return s_touches[index]; }
 
-		// A pressed key is down (and held) for the next frame, and up the frame after.
-		public static bool GetKey(KeyCode key) { return s_keysDown.Contains(key); }
+		// A pressed key is down for the next frame, and up the frame after.
 		public static bool GetKeyDown(KeyCode key) { return s_keysDown.Contains(key); }
 		public static bool GetKeyUp(KeyCode key) { return s_keysUp.Contains(key); }
 
@@ -80,14 +78,12 @@ namespace UnityEngine
 	{
 		Began = 0,
 		Moved = 1,
-		Stationary = 2,
 		Ended = 3,
 		Canceled = 4
 	}
 
 	public enum KeyCode
 	{
-		None = 0,
 		Escape = 27
 	}
 }

@@ -17,9 +17,7 @@ namespace UnityEngine
 			AudioSource.s_live.Clear();
 			Camera.s_live.Clear();
 			Collider.s_live.Clear();
-			Collider2D.s_live.Clear();
 			Physics.ResetTriggers();
-			Screen.ResetSize();
 		}
 	}
 }

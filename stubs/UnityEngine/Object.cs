@@ -58,19 +58,8 @@ namespace UnityEngine
 		{
 			if (IsNull(original))
 				throw new ArgumentException("The Object you want to instantiate is null.");
-			GameObject srcGo = original as GameObject;
-			Component srcComp = original as Component;
-			if (srcGo == null && srcComp != null) srcGo = srcComp.gameObject;
-			if (srcGo == null)
-			{
-				// A plain asset: a member-wise copy.
-				Object copy = (Object)Activator.CreateInstance(original.GetType(), true);
-				var map1 = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
-				CopyFields(original, copy, map1);
-				copy.name = original.name + "(Clone)";
-				return copy;
-			}
-
+			// The game only clones GameObjects (its prefabs).
+			GameObject srcGo = (GameObject)original;
 			var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
 			GameObject clone = CloneTree(srcGo, map);
 			clone.name = srcGo.name + "(Clone)";
@@ -89,7 +78,7 @@ namespace UnityEngine
 			// Messages only after the whole tree is built, as in Unity.
 			if (clone.activeInHierarchy)
 				GameObject.Activate(clone);
-			return srcComp != null ? map[srcComp] : clone;
+			return clone;
 		}
 
 		static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
@@ -248,25 +237,17 @@ namespace UnityEngine
 
 		// ---- Find --------------------------------------------------------------------------------
 
-		public static Object[] FindObjectsOfType(Type type)
+		// The game looks up components only.
+		public static T[] FindObjectsOfType<T>() where T : Object
 		{
-			var found = new List<Object>();
+			var found = new List<T>();
 			foreach (GameObject go in Engine.AllGameObjects())
 			{
 				if (!go.activeInHierarchy) continue;
-				if (type.IsAssignableFrom(typeof(GameObject))) found.Add(go);
 				foreach (Component c in go.m_components)
-					if (type.IsInstanceOfType(c)) found.Add(c);
+					if (c is T) found.Add((T)(Object)c);
 			}
 			return found.ToArray();
-		}
-
-		public static T[] FindObjectsOfType<T>() where T : Object
-		{
-			Object[] all = FindObjectsOfType(typeof(T));
-			T[] typed = new T[all.Length];
-			for (int i = 0; i < all.Length; i++) typed[i] = (T)all[i];
-			return typed;
 		}
 	}
 }

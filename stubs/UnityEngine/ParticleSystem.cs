@@ -15,18 +15,14 @@ namespace UnityEngine
 			foreach (ParticleSystem ps in Systems(withChildren)) ps.m_playing = true;
 		}
 
-		public void Stop() { Stop(true); }
-
 		public void Stop(bool withChildren)
 		{
 			foreach (ParticleSystem ps in Systems(withChildren)) ps.m_playing = false;
 		}
 
-		public void Clear() { Clear(true); }
-
-		public void Clear(bool withChildren)
+		public void Clear()
 		{
-			foreach (ParticleSystem ps in Systems(withChildren)) ps.m_particleCount = 0;
+			foreach (ParticleSystem ps in Systems(true)) ps.m_particleCount = 0;
 		}
 
 		public void Emit(int count)

@@ -1,6 +1,5 @@
 // A plain stand-in for Unity's engine (UnityEngine.Resources, TextAsset, AsyncOperation): text assets
-// are read from Engine.ResourcesPath; art and audio come back as blank placeholders of the asked type.
-using System;
+// are read from Engine.ResourcesPath; any other path is audio and comes back as a blank AudioClip.
 using System.IO;
 using System.Text;
 
@@ -8,36 +7,20 @@ namespace UnityEngine
 {
 	public static partial class Resources
 	{
-		static readonly string[] s_textExtensions = { ".txt", ".csv", ".json", ".bytes" };
+		static readonly string[] s_textExtensions = { ".txt", ".csv" };
 
 		// Unity's untyped Load returns whatever asset sits at the path. Here only text files exist; any
 		// other path is missing art or audio, and the only kind the game loads without naming a type is
 		// audio (AudioEventPackage: `Load(path) as AudioClip`), so a blank AudioClip stands in for it.
 		public static Object Load(string path)
 		{
-			return (Object)LoadText(path) ?? Load(path, typeof(AudioClip));
+			return (Object)LoadText(path) ?? new AudioClip { name = Path.GetFileName(path) };
 		}
 
-		public static Object Load(string path, Type systemTypeInstance)
-		{
-			if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset))) return LoadText(path);
-			if (!typeof(Object).IsAssignableFrom(systemTypeInstance) || systemTypeInstance.IsAbstract) return null;
-			Object placeholder;
-			try
-			{
-				placeholder = (Object)Activator.CreateInstance(systemTypeInstance, true);
-			}
-			catch (MissingMethodException)
-			{
-				return null;
-			}
-			placeholder.name = Path.GetFileName(path);
-			return placeholder;
-		}
-
+		// Only text assets are loaded by type (a test's TextAsset).
 		public static T Load<T>(string path) where T : Object
 		{
-			return Load(path, typeof(T)) as T;
+			return Load(path) as T;
 		}
 
 		static TextAsset LoadText(string path)
@@ -70,7 +53,6 @@ namespace UnityEngine
 		internal TextAsset(byte[] bytes) { m_bytes = bytes; }
 
 		public string text { get { return Encoding.UTF8.GetString(m_bytes); } }
-		public byte[] bytes { get { return m_bytes; } }
 	}
 
 	// Loads here finish at once.

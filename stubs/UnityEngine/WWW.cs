@@ -48,8 +48,7 @@ namespace UnityEngine
 
 		public bool isDone { get { return m_isDone; } }
 		public string error { get { return m_isDone ? m_error : null; } }
-		public byte[] bytes { get { return m_isDone ? m_bytes : new byte[0]; } }
-		public string text { get { return Encoding.UTF8.GetString(bytes); } }
+		public string text { get { return m_isDone ? Encoding.UTF8.GetString(m_bytes) : ""; } }
 
 		public void Dispose() { }
 	}

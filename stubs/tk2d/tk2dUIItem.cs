@@ -12,12 +12,10 @@ public class tk2dUIItem : MonoBehaviour
 	[field: NonSerialized] public event Action OnClick;
 	[field: NonSerialized] public event Action<tk2dUIItem> OnClickUIItem;
 
-	// The item that also owns presses on this one (a scrollable area holding buttons).
-	tk2dUIItem m_parentUIItem;
-
+	// Names the item that also owns presses on this one (a scrollable area holding buttons). Presses
+	// here come straight to the item, so nothing is passed on to the parent.
 	public void ManuallySetParent(tk2dUIItem newParentUIItem)
 	{
-		m_parentUIItem = newParentUIItem;
 	}
 
 	// A full press and release on the item.

@@ -18,19 +18,16 @@ public class tk2dUIScrollableArea : MonoBehaviour
 		set
 		{
 			m_value = Mathf.Clamp01(value);
-			if (contentContainer != null)
-			{
-				Vector3 p = contentContainer.transform.localPosition;
-				p.y = m_value * Mathf.Max(0f, ContentLength - VisibleAreaLength);
-				contentContainer.transform.localPosition = p;
-			}
+			Vector3 p = contentContainer.transform.localPosition;
+			p.y = m_value * Mathf.Max(0f, ContentLength - VisibleAreaLength);
+			contentContainer.transform.localPosition = p;
 		}
 	}
 
 	// Height from the top of the content container down to the lowest sprite below it.
 	public float MeasureContentLength()
 	{
-		Transform content = contentContainer != null ? contentContainer.transform : transform;
+		Transform content = contentContainer.transform;
 		float top = content.position.y;
 		float lowest = top;
 		foreach (tk2dBaseSprite sprite in content.GetComponentsInChildren<tk2dBaseSprite>())

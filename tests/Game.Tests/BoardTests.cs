@@ -180,17 +180,12 @@ public class BoardTests : SceneTest
 		{
 			m_watch = new GameObject("BoardWatch").AddComponent<BoardWatch>();
 			Engine.RunSeconds(3f);
-			Program.Click("ScreenMap/Nodes/Node_0");
-			Engine.RunFrames(5);
-			Program.Click("uiBattleInspect/Content/Button_Start");
-			Engine.RunSeconds(1f);
+			Accept(0);
 			Program.Click("ScreenPrebattle/Button_Battle");
 		}
 		Engine.RunSeconds(1f);
 		m_board = BoardManager.Instance;
-		for (int i = 0; i < 600 && !m_board.CanInput(); i++)
-			Engine.Step();
-		Assert.True(m_board.CanInput());
+		Assert.True(RunUntil(m_board.CanInput, 20f));
 	}
 
 	// Every cell gets its Base colour (plain), then the given cells their type; the board's gem
@@ -217,15 +212,14 @@ public class BoardTests : SceneTest
 	void Swipe(int r1, int c1, int r2, int c2)
 	{
 		m_explosionsSeen = m_watch.Explosions.Count;
-		Program.Drag(Point(r1, c1).x, Point(r1, c1).y, Point(r2, c2).x, Point(r2, c2).y);
+		DragCells(r1, c1, r2, c2);
 	}
 
 	// Runs frames until the board blows gems up (takes them back to the top to fall in again);
 	// the cells and types they had.
 	List<(int r, int c, GemType type)> Exploded()
 	{
-		for (int i = 0; i < 300 && m_watch.Explosions.Count == m_explosionsSeen; i++)
-			Engine.Step();
+		RunUntil(() => m_watch.Explosions.Count > m_explosionsSeen);
 		return m_watch.Explosions[m_explosionsSeen];
 	}
 
@@ -237,8 +231,7 @@ public class BoardTests : SceneTest
 	void Settle()
 	{
 		Engine.RunSeconds(0.5f);
-		for (int i = 0; i < 600 && !m_board.CanInput(); i++)
-			Engine.Step();
+		RunUntil(m_board.CanInput, 20f);
 		Engine.RunSeconds(2f);
 	}
 
@@ -252,9 +245,8 @@ public class BoardTests : SceneTest
 		return Gems().Single(g => g.m_row == r && g.m_column == c);
 	}
 
-	// board-scene.md: cell (r, c) at world (-3.5 + c, 3.5 - r, -29), on screen (388 + 72c, 612 - 72r).
+	// board-scene.md: cell (r, c) at world (-3.5 + c, 3.5 - r, -29).
 	static Vector3 Centre(int r, int c) { return new Vector3(-3.5f + c, 3.5f - r, -29f); }
-	static Vector2 Point(int r, int c) { return new Vector2(388 + 72 * c, 612 - 72 * r); }
 
 	int BoardEnds() { return m_watch.Of<EventGameState>().Count(e => e.m_state == EventGameState.eGameState.BoardEnd); }
 }

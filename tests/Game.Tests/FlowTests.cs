@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Threading;
 using Briteto;
 using UnityEngine;
 using Xunit;
@@ -40,21 +38,7 @@ public class FlowTests : SceneTest
 		}
 		Scene.Build(null);
 		// Offline (nothing listens at the scene's server) the profile loads once the login fails.
-		Stopwatch clock = Stopwatch.StartNew();
-		while (!User.Instance.Loggedin && clock.ElapsedMilliseconds < 10000)
-		{
-			Engine.Step();
-			Thread.Sleep(1);
-		}
-		Assert.True(User.Instance.Loggedin, "no offline load");
-		Engine.RunSeconds(1);
-	}
-
-	// A map node clicked, then the inspect popup's Start: the prebattle of that battle.
-	static void Accept(int node)
-	{
-		Program.Run("click ScreenMap/Nodes/Node_" + node);
-		Program.Run("click uiBattleInspect/Content/Button_Start");
+		Assert.True(RunUntil(() => User.Instance.Loggedin), "no offline load");
 		Engine.RunSeconds(1);
 	}
 
@@ -97,7 +81,7 @@ public class FlowTests : SceneTest
 					(g[r1, c1], g[r2, c2]) = (g[r2, c2], g[r1, c1]);
 					if (match)
 					{
-						Program.Drag(388 + 72 * c1, 612 - 72 * r1, 388 + 72 * c2, 612 - 72 * r2);
+						DragCells(r1, c1, r2, c2);
 						Engine.RunSeconds(2);
 						return;
 					}
@@ -121,9 +105,7 @@ public class FlowTests : SceneTest
 	static void RunUntilResults()
 	{
 		GameObject results = GameObject.Find("ScreenPostRound/BattleResults").GetComponent<BattleResultManager>().m_content;
-		for (int i = 0; i < 100 && !results.activeInHierarchy; i++)
-			Engine.RunSeconds(1);
-		Assert.True(results.activeInHierarchy, "no results");
+		Assert.True(RunUntil(() => results.activeInHierarchy, 100), "no results");
 	}
 
 	[Fact]
@@ -302,8 +284,7 @@ public class FlowTests : SceneTest
 		Assert.True(user.HeroDownTime(UnitClass.Swordman) > 0);
 
 		// Started again from what was saved, the hero is still down: the battle cannot be started.
-		Engine.Reset();
-		Web.QueryQueue.Clear();
+		ResetEngine();
 		Start();
 		user = User.Instance;
 		Assert.True(user.HeroDownTime(UnitClass.Swordman) > 0);

@@ -161,21 +161,13 @@ public class MiscOnlineTests : SceneTest
 		Assert.NotEqual(Network.Online, NetworkManager.Instance.network);
 		Assert.Empty(recorded);
 
-		System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
-		while (!(NetworkManager.Instance.network == Network.Online && User.Instance.Loggedin) && clock.ElapsedMilliseconds < 10000)
-		{
-			Engine.Step();
-			System.Threading.Thread.Sleep(2);
-		}
-		Assert.Equal(Network.Online, NetworkManager.Instance.network);
+		Assert.True(RunUntil(() => NetworkManager.Instance.network == Network.Online && User.Instance.Loggedin), "no login");
 		Engine.RunSeconds(1f);
 
 		// In a battle (the first map node accepted), a won battle adds a step to the three victory
 		// achievements; an enemy hero killed by a spell unlocks "Magical Misfortune", one killed by
 		// a sword does not; a lost battle records nothing.
-		Program.Click("ScreenMap/Nodes/Node_0");
-		Program.Click("uiBattleInspect/Content/Button_Start");
-		Engine.RunSeconds(1f);
+		Accept(0);
 		Assert.NotNull(User.Instance.m_currentBattle);
 		events.AddEvent(new EventBattleResult(eResult.Won));
 		events.AddEvent(new EventHeroDied(UnitClass.Archer, UnitControl.AI, new Damage(10f, 1f, DamageSource.Slash)));

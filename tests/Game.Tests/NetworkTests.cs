@@ -21,19 +21,6 @@ public class NetworkTests : SceneTest
 		File.Delete(m_secondPrefs);
 	}
 
-	// Frames until done() holds, for at most maxSeconds of game time.
-	static bool RunUntil(Func<bool> done, float maxSeconds = 10f)
-	{
-		float start = Time.unscaledTime;
-		while (!done())
-		{
-			if (Time.unscaledTime - start > maxSeconds)
-				return false;
-			Engine.Step();
-		}
-		return true;
-	}
-
 	static void Join(string url)
 	{
 		Scene.Build(url);
@@ -74,8 +61,7 @@ public class NetworkTests : SceneTest
 		Assert.Equal(Network.Online, NetworkManager.Instance.NetworkMode);
 
 		// The same device on a fresh engine with empty PlayerPrefs: everything comes from the server.
-		Engine.Reset();
-		Web.QueryQueue.Clear();
+		ResetEngine();
 		PlayerPrefs.FilePath = m_secondPrefs;
 		Join(m_server.Url);
 		Assert.True(RunUntil(Loaded), "no second login");

@@ -12,8 +12,7 @@ public abstract class SceneTest : IDisposable
 
 	protected SceneTest(bool buildScene = true)
 	{
-		Engine.Reset();
-		Web.QueryQueue.Clear();
+		ResetEngine();
 		Engine.ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
 		PlayerPrefs.FilePath = m_prefs;
 		if (buildScene)
@@ -27,8 +26,42 @@ public abstract class SceneTest : IDisposable
 
 	public virtual void Dispose()
 	{
+		ResetEngine();
+		File.Delete(m_prefs);
+	}
+
+	// A fresh engine, no requests waiting: the device started again.
+	protected static void ResetEngine()
+	{
 		Engine.Reset();
 		Web.QueryQueue.Clear();
-		File.Delete(m_prefs);
+	}
+
+	// Frames until done() holds, for at most maxSeconds of game time.
+	protected static bool RunUntil(Func<bool> done, float maxSeconds = 10f)
+	{
+		float start = Time.unscaledTime;
+		while (!done())
+		{
+			if (Time.unscaledTime - start > maxSeconds)
+				return false;
+			Engine.Step();
+		}
+		return true;
+	}
+
+	// A map node clicked, then the inspect popup's Start: the prebattle of that battle.
+	protected static void Accept(int node)
+	{
+		Program.Click("ScreenMap/Nodes/Node_" + node);
+		Program.Click("uiBattleInspect/Content/Button_Start");
+		Engine.RunSeconds(1);
+	}
+
+	// A drag between the centres of two board cells: cell (r, c) is on screen at (388 + 72c, 612 - 72r)
+	// (board-scene.md).
+	protected static void DragCells(int r1, int c1, int r2, int c2)
+	{
+		Program.Drag(388 + 72 * c1, 612 - 72 * r1, 388 + 72 * c2, 612 - 72 * r2);
 	}
 }

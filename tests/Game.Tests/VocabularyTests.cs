@@ -8,7 +8,7 @@ public class VocabularyTests : SceneTest
 	public VocabularyTests() : base(false) { }
 
 	[Fact]
-	public void EachListenerReadsEveryEventOnceInOrder()
+	public void EachListenerReadsEveryEventOnceInOrderUntilTheNextFrameDropsIt()
 	{
 		EventManager events = new GameObject("EventManager").AddComponent<EventManager>();
 		events.AddEvent(new EventGemCombo(GemType.Red, 3, 1, true, false, false, 0).AsEvent);
@@ -24,12 +24,8 @@ public class VocabularyTests : SceneTest
 			Assert.False(events.HasEvent(eEvent.GemCombo, listener));
 		}
 		Assert.False(events.HasEvent(eEvent.GemMatched, 1));
-	}
 
-	[Fact]
-	public void EventsAreDroppedAfterTheNextFrame()
-	{
-		EventManager events = new GameObject("EventManager").AddComponent<EventManager>();
+		// An event is dropped after the next frame.
 		events.AddEvent(new Event(eEvent.BoardTimeFinish));
 		Engine.RunFrames(1);
 		Assert.True(events.HasEvent(eEvent.BoardTimeFinish, 1));

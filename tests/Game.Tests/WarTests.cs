@@ -24,10 +24,7 @@ public class WarTests : SceneTest
 	static void EnterBattle()
 	{
 		LoadProfile();
-		Program.Click("ScreenMap/Nodes/Node_0");
-		Engine.RunFrames(5);
-		Program.Click("uiBattleInspect/Content/Button_Start");
-		Engine.RunSeconds(1);
+		Accept(0);
 		Program.Click("ScreenPrebattle/Button_Battle");
 		Engine.RunSeconds(5);
 	}

@@ -1,6 +1,6 @@
 // A plain stand-in for Unity's engine (UnityEngine.SystemInfo): the device id NetworkManager logs in
-// with. Host-facing: a test or the player may set it; by default it is made from the machine and
-// user name, so it stays the same from one run to the next on one machine, as a device's id does.
+// with, made from the machine and user name, so it stays the same from one run to the next on one
+// machine, as a device's id does.
 using System;
 using System.Security.Cryptography;
 using System.Text;
@@ -9,7 +9,7 @@ namespace UnityEngine
 {
 	public static partial class SystemInfo
 	{
-		public static string deviceUniqueIdentifier { get; set; } = Convert.ToHexString(
+		public static string deviceUniqueIdentifier { get; } = Convert.ToHexString(
 			SHA1.HashData(Encoding.UTF8.GetBytes(Environment.MachineName + "/" + Environment.UserName))).ToLowerInvariant();
 	}
 }
