@@ -298,3 +298,65 @@ public class BoardWatch : MonoBehaviour
 		m_parked = parked;
 	}
 }
+
+// The rewarded-ad offer before a round is made only online: this scene is built against the server
+// stand-in.
+public class BoardOnlineTests : SceneTest
+{
+	readonly GameServer.Server m_server = GameServer.Server.Start(0);
+	BoardWatch m_watch;
+
+	public BoardOnlineTests() : base(false) { }
+
+	public override void Dispose()
+	{
+		base.Dispose();
+		m_server.Dispose();
+	}
+
+	[Fact]
+	public void OnlineAnAdOfferOpensTheRoundAndOnlyAFinishedAdGivesItsExtraTime()
+	{
+		Scene.Build(m_server.Url);
+		Assert.True(RunUntil(() => NetworkManager.Instance.network == Network.Online && User.Instance.Loggedin), "no login");
+		m_watch = new GameObject("BoardWatch").AddComponent<BoardWatch>();
+		// The scene's settings as an inspector sets them: an offer before every round, always extra time.
+		ImpulseAdvertisementSettings ads = ImpulseAdvertisementSettings.Instance;
+		ads.m_chanceToAppearGemboard = 100;
+		ads.m_chanceToOfferUnitBuffs = ads.m_chanceToOfferGoldBuff = ads.m_chanceToOfferAdditionalHero = ads.m_chanceToOfferIncreaseUnitCap = 0;
+		Battle battle = ScreenMap.Instance.GetNode(6).m_battle;
+		Assert.True(battle.m_id > ads.m_noOffersOnNodesUnderThisId);
+		battle.m_rounds[0].m_roundTime = 2;	// 2 s rounds, for both boards
+		// Battle 6 accepted as its inspect popup's Start posts it (a new player's map has it locked).
+		Engine.RunSeconds(1f);
+		EventManager.Instance.AddEvent(new EventInspectBattle(battle, uiEventAction.Accepted, null).AsEvent);
+		Engine.RunSeconds(1f);
+		Program.Click("ScreenPrebattle/Button_Battle");
+
+		// Accepted, the stand-in shows no ad: no reward, the round starts with its own time.
+		AcceptOffer();
+		Assert.Equal(2f, BoardManager.Instance.matchTime);
+
+		// The round over, the next round's board offers again; a finished ad adds 20% to its time.
+		Assert.True(RunUntil(() => m_watch.Of<EventGameState>().Any(e => e.m_state == EventGameState.eGameState.BoardEnd)), "no round end");
+		EventManager.Instance.AddEvent(new EventGameState(EventGameState.eGameState.WarEnd).AsEvent);
+		UnityAdsHelper.SetNextResultForTest(UnityAdsHelper.AdResult.Finished);
+		AcceptOffer();
+		Assert.Equal(2.4f, BoardManager.Instance.matchTime, 4);
+	}
+
+	// The offer shown (the countdown waits for the answer), then taken with its Accept button.
+	void AcceptOffer()
+	{
+		int countdowns = Countdowns();
+		Assert.True(RunUntil(() => GameObject.Find("uiPopupMessage(Clone)") != null), "no offer");
+		Assert.Equal("Watch an ad for 20% more time.", GameObject.Find("uiPopupMessage(Clone)").GetComponent<uiPopupMessage>().m_body.text);
+		Engine.RunSeconds(1f);
+		Assert.Equal(countdowns, Countdowns());
+		Program.Click("uiPopupMessage(Clone)/Button_Accept");
+		Assert.True(RunUntil(BoardManager.Instance.CanInput, 20f), "no round");
+		Assert.Equal(countdowns + 1, Countdowns());
+	}
+
+	int Countdowns() { return m_watch.Of<EventGameState>().Count(e => e.m_state == EventGameState.eGameState.BoardCountDown); }
+}
