@@ -50,12 +50,7 @@ public static partial class Scene
 		Root( "VersionManager", typeof( VersionManager ) ).GetComponent<VersionManager>().version = "1.0";
 		Root( "ConnectionChecker", typeof( ConnectionChecker ) );
 		Root( "NetworkManager", typeof( Briteto.NetworkManager ) );
-		// The scene's User counts all six heroes as available until the profile load sets their levels:
-		// ScreenPrebattle.Awake makes one hero button per available hero, and a gate brings every
-		// hero the player owns, so it needs a button for each.
-		User sceneUser = Root( "User", typeof( User ) ).GetComponent<User>();
-		sceneUser.m_redHeroLevel = sceneUser.m_greenHeroLevel = sceneUser.m_blueHeroLevel = 1;
-		sceneUser.m_purpleHeroLevel = sceneUser.m_yellowHeroLevel = sceneUser.m_cyanHeroLevel = 1;
+		Root( "User", typeof( User ) );
 		BuildBattleManager();
 		BuildUnitManager();
 		BuildFragments();
@@ -214,7 +209,7 @@ public static partial class Scene
 			List<string> names = new List<string>
 			{
 				"SFX/UI/Click", "SFX/UI/Beep", "SFX/UI/Battle/ReinforcementsHorn", "SFX/UI/PostBattleScreen/ObjectiveComplete",
-				"SFX/Gems/Break", "SFX/Gems/Smash", "SFX/Gems/Reward", "SFX/Gems/RainbowColourBreak", "SFX/Gems/DoubleRainbow",
+				"SFX/Gems/Break", "SFX/Gems/Smash", "SFX/Gems/LineBreak", "SFX/Gems/LineBreakLightning", "SFX/Gems/FiveMatchBreak", "SFX/Gems/Reward", "SFX/Gems/RainbowColourBreak", "SFX/Gems/DoubleRainbow",
 				"SFX/Gems/GooSpread", "SFX/Gems/BombExplosion", "SFX/GoldRush/Event", "SFX/Coins/Cascade", "SFX/Coins/SmallExplosion",
 				"SFX/Stings/PostBattleBigReward", "SFX/Stings/PostBattleReward", "SFX/Characters/Attack/Shoot",
 				"SFX/Characters/Attack/Clang", "SFX/Characters/Spawn/Skeleton", "SFX/Spells/Gravity/ImpactHeavy",
@@ -224,7 +219,7 @@ public static partial class Scene
 			};
 			foreach( string side in new[] { "Human", "Troll" } )
 			{
-				foreach( string line in new[] { "BattleCry", "Happy", "Hurt", "Dead", "FewShoutOneShot" } )
+				foreach( string line in new[] { "BattleCry", "Happy", "Hurt", "Dead", "FewShoutOneShot", "ManyShoutOneShot" } )
 				{
 					names.Add( "Dialog/Battle/" + side + "/" + line );
 				}
@@ -234,6 +229,7 @@ public static partial class Scene
 				names.Add( "Music/" + region + "/Gemboard/Start" );
 				names.Add( "Music/" + region + "/Gemboard/End" );
 				names.Add( "Music/" + region + "/Battle" );
+				names.Add( "Music/" + region + "/Battle_Gate" );
 			}
 			return names.ToArray();
 		}

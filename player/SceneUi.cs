@@ -113,10 +113,12 @@ public static partial class Scene
 
 		uiPopupSpellEquip se = Prefab( "Popup_SpellEquipMenu" ).AddComponent<uiPopupSpellEquip>();
 		PopupMenu( se, out se.m_purchaseGroup, out se.m_buyButton, out se.m_purchaseIcon );
+		se.m_menuTitleString = "ui_title_spells";
 
 		uiPopupFragmentEquip fe = Prefab( "Popup_FragmentEquipMenu" ).AddComponent<uiPopupFragmentEquip>();
 		PopupMenu( fe, out fe.m_purchaseGroup, out fe.m_buyButton, out fe.m_purchaseIcon );
 		fe.fragmentScroll = fe.m_scrollArea;
+		fe.m_menuTitleString = "ui_title_fragments";
 	}
 
 	// An equip popup, pooled once: the menu's parts and its purchase group (a buy button and an icon).
@@ -170,6 +172,11 @@ public static partial class Scene
 			}
 			map.m_nodes[i] = b;
 		}
+
+		// A troll standing on the map; tapping him counts towards "Fed Up" (ACH_011).
+		GameObject jerk = Make( "Figure_Troll", go.transform, typeof( tk2dUIItem ), typeof( BoxCollider ), typeof( TapJerk ) );
+		jerk.transform.localPosition = new Vector3( -8f, 4f, 0f );
+		Sprite( jerk.transform, "Sprite", "Icon_Troll" );
 	}
 
 	// ---- battle inspect ----
@@ -319,7 +326,9 @@ public static partial class Scene
 
 	static void BuildPostRound()
 	{
-		GameObject go = Root( "ScreenPostRound" );
+		// Part of the board prefab: made with each board and destroyed with it (its OnDestroy takes
+		// the results along), so every battle has fresh results.
+		GameObject go = Make( "ScreenPostRound", s_roots.Find( r => r.name == "GameManager" ).GetComponent<GameManager>().m_boardPrefab.transform );
 		ScreenPostRound pr = go.AddComponent<ScreenPostRound>();
 		Transform t = go.transform;
 
@@ -335,9 +344,10 @@ public static partial class Scene
 		Transform r = pr.m_goBattleResults.transform;
 		br.m_content = Make( "Content", r );
 		Transform c = br.m_content.transform;
-		br.m_animator = Anim( br.m_content );
-		Clip( br.m_animator, "Idle", 1f, true );
-		Clip( br.m_animator, "ShowRewards", 0.5f, false );
+		// The panel's Animator sits on the BattleResultManager's object, which hears its clips' events.
+		br.m_animator = Anim( pr.m_goBattleResults );
+		Clip( br.m_animator, "Entry", 1f, false, "EntryAnimFinished@1.0" );
+		Clip( br.m_animator, "ShowRewards", 0.5f, false, "UnlockEntryAnimFinished@0.5" );
 		br.m_bannerAnimator = Anim( Make( "Banner", c ) );
 		Clip( br.m_bannerAnimator, "BannerIn", 0.5f, false );
 		br.m_sBannerMiddle = Sprite( br.m_bannerAnimator.transform, "BannerMiddle" );
@@ -395,6 +405,11 @@ public static partial class Scene
 	static void BuildCredits()
 	{
 		Credits cr = Root( "Credits" ).AddComponent<Credits>();
+		// The map (the main menu) has the button that rolls them.
+		tk2dUIItem open = Button( s_roots.Find( r => r.name == "ScreenMap" ).transform, "Button_Credits", "Credits" ).GetComponent<tk2dUIItem>();
+		open.transform.localPosition = new Vector3( 8f, 4f, 0f );
+		open.sendMessageTarget = cr.gameObject;
+		open.SendMessageOnClickMethodName = "StartCreditsRolling";
 		cr.credits = Resources.Load( "Credits" ) as TextAsset;
 		cr.creditsScrollSpeed = 2f;
 		cr.creditsGroup = Make( "CreditsGroup", cr.transform );

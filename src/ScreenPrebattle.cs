@@ -89,9 +89,9 @@ public class ScreenPrebattle : GameScreen
 
         GameObject newObject = null;
 
-        // One button is made per available hero at Awake; UpdateHeroButtons later turns on only as
-        // many as the user's Heroes list holds, which must not be longer than this.
-        m_heroSelectBtns = new uiPrebattleHeroSelectButton[ list.Length ];
+        // One button is made per hero class at Awake (the heroes owned are loaded later);
+        // UpdateHeroButtons turns on only as many as the user's Heroes list holds.
+        m_heroSelectBtns = new uiPrebattleHeroSelectButton[ (int)UnitClass.HeroUnitClassCount ];
         for( int i = 0; i < m_heroSelectBtns.Length; ++i )
         {
             // clone the default mouse input as a start

@@ -12,6 +12,18 @@ public class uiFragmentButton : uiButton
 	public tk2dSprite m_fragmentIcon;
 	public tk2dSprite m_fragmentBack;
 
+	protected override void UpdateEvents()
+	{
+		base.UpdateEvents();
+
+		// Entering the prebattle screen shows the selected hero's slot.
+		while( m_eventManager.HasEvent( eEvent.EnterPrebattle, m_instanceID ) )
+		{
+			m_eventManager.NextEvent( eEvent.EnterPrebattle, m_instanceID );
+			UpdateFragment( User.Instance.m_selectedHero );
+		}
+	}
+
 	public void UpdateFragment( UnitClass in_heroClass )
 	{
 		Fragment frag = User.Instance.GetEquippedFragment( in_heroClass, m_fragmentType );

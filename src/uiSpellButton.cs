@@ -17,6 +17,18 @@ public class uiSpellButton : uiButton
 	public GameObject m_lockedGroup;
 	public tk2dTextMesh m_costText;
 
+	protected override void UpdateEvents()
+	{
+		base.UpdateEvents();
+
+		// Entering the prebattle screen shows the selected hero's slot.
+		while( m_eventManager.HasEvent( eEvent.EnterPrebattle, m_instanceID ) )
+		{
+			m_eventManager.NextEvent( eEvent.EnterPrebattle, m_instanceID );
+			UpdateSpell( User.Instance.m_selectedHero );
+		}
+	}
+
 	public void UpdateSpell( UnitClass in_heroClass )
 	{
 		User user = User.Instance;

@@ -178,6 +178,7 @@ namespace Briteto
 				m_fragments[i].transform.parent = m_contentParent;
 				m_fragments[i].transform.localPosition = new Vector3(1.75f + (2.8f * (column % segments)), -1.55f - (2.8f * row), -0.01f);
 
+				m_fragments[i].m_libraryType = uiLibraryButton.LibraryType.Fragment;	// the pool's buttons are shared with the spell popup
 				m_fragments[i].SetColor(frag.color.AsFragColor());
 				m_fragments[i].longID = frags[i].longID;
 				m_fragments[i].SetNew(frags[i].isNew);

@@ -18,6 +18,11 @@ public class tk2dUIItem : MonoBehaviour
 	{
 	}
 
+	// The inspector's message on click: the method named is sent to the target object (a scene
+	// button calling a script on another object).
+	public GameObject sendMessageTarget;
+	public string SendMessageOnClickMethodName = "";
+
 	// A full press and release on the item.
 	public void SimulateClick()
 	{
@@ -25,6 +30,7 @@ public class tk2dUIItem : MonoBehaviour
 		if (OnUp != null) OnUp();
 		if (OnClick != null) OnClick();
 		if (OnClickUIItem != null) OnClickUIItem(this);
+		if (sendMessageTarget != null && SendMessageOnClickMethodName != "") sendMessageTarget.SendMessage(SendMessageOnClickMethodName);
 	}
 
 	// Host-facing: a tap on the item. Like a real touch it reaches the item only while its object is

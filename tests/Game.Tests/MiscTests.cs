@@ -95,7 +95,8 @@ public class MiscTests : SceneTest
 	[Fact]
 	public void UnlockSplashShowsTheModelUntilTappedThenGivesItBack()
 	{
-		GameObject postRound = Engine.RootObjects.First(r => r.name == "ScreenPostRound");
+		GameObject postRound = (GameObject)Object.Instantiate(GameManager.Instance.m_boardPrefab.transform.Find("ScreenPostRound").gameObject);
+		Engine.RunFrames(1);	// the results panel is made with each board
 		uiUnlockBig unlock = postRound.GetComponentInChildren<BattleResultManager>(true).m_unlockBig;
 		bool finished = false;
 		unlock.OnFinish += () => finished = true;

@@ -1,0 +1,71 @@
+using Briteto;
+using UnityEngine;
+using Xunit;
+
+// The scene's credits button and the results panel: its clip events count it up, and each battle
+// has its own panel.
+public class ResultsTests : SceneTest
+{
+	[Fact]
+	public void TheMapsCreditsButtonRollsTheCredits()
+	{
+		Engine.RunSeconds(3);
+		Program.Run("click ScreenMap/Button_Credits");
+		Engine.RunSeconds(2);
+		Assert.True(Credits.Instance.creditsGroup.activeSelf);
+		Assert.True(Credits.Instance.scrollableContent.transform.childCount > 0);
+	}
+
+	// Node 0 from the map to its results, won (the war's end as ArmyManager posts it); once the
+	// Archer unit is won, a tutorial message comes first.
+	static BattleResultManager WinNode0(bool tutorial = false)
+	{
+		Accept(0);
+		Program.Run("click ScreenPrebattle/Button_Battle");
+		if (tutorial)
+		{
+			Program.Run("click uiPopupMessage(Clone)/Button_Accept");
+			Engine.RunFrames(3);
+			Program.Run("click ScreenPrebattle/Button_Battle");
+		}
+		Engine.RunSeconds(5);
+		EventManager events = EventManager.Instance;
+		events.AddEvent(new EventRoundResult(BattleProgressionManager.CurrentBase, eResult.Won).AsEvent);
+		events.AddEvent(new EventGameState(EventGameState.eGameState.WarPost, 0, 3).AsEvent);
+		BattleResultManager results = GameObject.Find("ScreenPostRound/BattleResults").GetComponent<BattleResultManager>();
+		Assert.True(RunUntil(() => results.m_content.activeInHierarchy, 10));
+		return results;
+	}
+
+	[Fact]
+	public void TheResultsCountUpWithoutATap()
+	{
+		Engine.RunSeconds(3);
+		BattleResultManager results = WinNode0();
+		Engine.RunSeconds(10);
+		Assert.True(int.Parse(results.m_goldText.text) > 0);
+		Assert.Equal("0", results.m_medallionText.text);
+	}
+
+	[Fact]
+	public void TheSecondBattleOfASessionHasFreshResults()
+	{
+		Engine.RunSeconds(3);
+		WinNode0();
+		Engine.RunSeconds(10);
+		Assert.True(RunUntil(() =>
+		{
+			Program.Run("key Escape");
+			return GameManager.Instance.GameState == GameManager.eState.MainMenu;
+		}, 20));
+		Engine.RunSeconds(2);
+
+		// A tap on the new panel while it counts skips the count; it does not leave the battle.
+		BattleResultManager results = WinNode0(true);
+		Assert.Equal("", results.m_goldText.text);
+		Program.Run("key Escape");
+		Engine.RunSeconds(1);
+		Assert.Equal(GameManager.eState.BattleGems, GameManager.Instance.GameState);
+		Assert.True(int.Parse(results.m_goldText.text) > 0);
+	}
+}
