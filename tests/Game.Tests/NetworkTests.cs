@@ -32,12 +32,15 @@ public class NetworkTests : SceneTest
 		return User.Instance.Loggedin;
 	}
 
-	// Node 0 won, through the events the battle and the map post (the results screen grants its gold).
+	// Node 0 won, through the events the battle posts (the results screen, made with the board,
+	// grants its gold).
 	static void WinFirstBattle()
 	{
+		Engine.RunSeconds(2);	// the map up
+		Accept(0);
+		Program.Run("click ScreenPrebattle/Button_Battle");
+		Engine.RunSeconds(1);
 		EventManager events = EventManager.Instance;
-		events.AddEvent(new EventInspectBattle(ScreenMap.Instance.GetNode(0).m_battle, uiEventAction.Accepted, null));
-		Engine.RunFrames(2);
 		events.AddEvent(new EventBattleResult(eResult.Won));
 		Engine.RunFrames(2);
 		events.AddEvent(new Event(eEvent.GameCanSave));
@@ -100,8 +103,7 @@ public class NetworkTests : SceneTest
 		m_server.Stop();
 
 		WinFirstBattle();
-		Assert.True(RunUntil(() => NetworkManager.Instance.NetworkMode == Network.FakeOffline), "no lost connection");
-		Assert.Equal(200, PlayerPrefs.GetInt("gold"));
+		Assert.True(RunUntil(() => NetworkManager.Instance.NetworkMode == Network.FakeOffline && PlayerPrefs.GetInt("gold") == 200), "no lost connection");
 		Assert.Contains("0,0002", User.Instance.mapSaves);
 		Assert.True(uiConnectMessage.Instance.content.activeSelf);
 
