@@ -42,7 +42,7 @@ public class ResultsTests : SceneTest
 	{
 		Engine.RunSeconds(3);
 		BattleResultManager results = WinNode0();
-		Engine.RunSeconds(10);
+		Engine.RunSeconds(8);
 		Assert.True(int.Parse(results.m_goldText.text) > 0);
 		Assert.Equal("0", results.m_medallionText.text);
 	}
@@ -52,7 +52,6 @@ public class ResultsTests : SceneTest
 	{
 		Engine.RunSeconds(3);
 		WinNode0();
-		Engine.RunSeconds(10);
 		Assert.True(RunUntil(() =>
 		{
 			Program.Run("key Escape");
