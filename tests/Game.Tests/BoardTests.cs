@@ -189,7 +189,7 @@ public class BoardTests : SceneTest
 	}
 
 	// Every cell gets its Base colour (plain), then the given cells their type; the board's gem
-	// lists are kept as the board keeps them. A spare move at the bottom right (P P Y under a P)
+	// type lists and hints follow. A spare move at the bottom right (P P Y under a P)
 	// keeps the board from being scrambled after a test's match.
 	void Layout(params (int r, int c, GemType type)[] cells)
 	{
@@ -199,9 +199,8 @@ public class BoardTests : SceneTest
 		{
 			int k = Array.FindIndex(cells, x => x.r == g.m_row && x.c == g.m_column);
 			GemType type = k >= 0 ? cells[k].type : Base(g.m_row, g.m_column);
-			foreach (string list in new[] { "red", "green", "blue", "yellow", "purple", "orange", "time", "rainbow",
-				"frozen", "destructible", "goo", "gold", "medallion", "buff", "bomb", "highlight" })
-				m_board.GetGemList(list).Remove(g);
+			m_board.GetGemList(g.m_gemType.ToString().ToLower()).Remove(g);
+			m_board.GetGemList("highlight").Remove(g);
 			g.m_matches = type == GemType.Frozen ? 9 : 0;
 			g.AssignGemType(type, GemSubType.Standard);
 			g.ConfirmGemType();
@@ -301,24 +300,15 @@ public class BoardWatch : MonoBehaviour
 
 // The rewarded-ad offer before a round is made only online: this scene is built against the server
 // stand-in.
-public class BoardOnlineTests : SceneTest
+public class BoardOnlineTests : OnlineSceneTest
 {
-	readonly GameServer.Server m_server = GameServer.Server.Start(0);
 	BoardWatch m_watch;
-
-	public BoardOnlineTests() : base(false) { }
-
-	public override void Dispose()
-	{
-		base.Dispose();
-		m_server.Dispose();
-	}
 
 	[Fact]
 	public void OnlineAnAdOfferOpensTheRoundAndOnlyAFinishedAdGivesItsExtraTime()
 	{
-		Scene.Build(m_server.Url);
-		Assert.True(RunUntil(() => NetworkManager.Instance.network == Network.Online && User.Instance.Loggedin), "no login");
+		Join(m_server.Url);
+		Assert.True(RunUntil(Online), "no login");
 		m_watch = new GameObject("BoardWatch").AddComponent<BoardWatch>();
 		// The scene's settings as an inspector sets them: an offer before every round, always extra time.
 		ImpulseAdvertisementSettings ads = ImpulseAdvertisementSettings.Instance;

@@ -142,6 +142,29 @@ public class FlowTests : SceneTest
 		Assert.Empty(m_exceptions);
 	}
 
+	// A spell won since the last battle (as the results unlock it): the prebattle's Battle shows the
+	// spell's tutorial instead; its OK marks it seen, and the next Battle goes to the board.
+	[Fact]
+	public void ANewSpellsTutorialShowsOnceBeforeTheBattle()
+	{
+		Start();
+		User.Instance.UnlockSpell(Spell.Lightning);
+		Accept(0);
+		Program.Run("click ScreenPrebattle/Button_Battle");
+		Engine.RunFrames(2);
+		Assert.True(TutorialManager.IsActive());
+		Assert.Equal(GameManager.eState.Prebattle, GameManager.Instance.GameState);
+
+		Program.Run("click uiPopupMessage(Clone)/Button_Accept");
+		Assert.False(TutorialManager.IsActive());
+		Assert.Equal(1, TutorialManager.GetTutorialFlag(TutorialManager.Tutorial.Tutorial_10));
+		Program.Run("click ScreenPrebattle/Button_Battle");
+		Engine.RunFrames(2);
+		Assert.False(TutorialManager.IsActive());
+		Assert.NotEqual(GameManager.eState.Prebattle, GameManager.Instance.GameState);
+		Assert.Empty(m_exceptions);
+	}
+
 	[Fact]
 	public void AGateBringsEveryReadyHeroToThePrebattleToChooseFrom()
 	{

@@ -135,22 +135,11 @@ public class MiscTests : SceneTest
 
 // The achievements reach Google Play only while the game is online: this scene is built against the
 // server stand-in.
-public class MiscOnlineTests : SceneTest
+public class MiscOnlineTests : OnlineSceneTest
 {
-	GameServer.Server m_server;
-
-	public MiscOnlineTests() : base(false) { }
-
-	public override void Dispose()
-	{
-		base.Dispose();
-		m_server.Dispose();
-	}
-
 	[Fact]
 	public void AchievementsAreRecordedFromTheGamesEventsWhileOnline()
 	{
-		m_server = GameServer.Server.Start(0);
 		Scene.Build(m_server.Url);
 		EventManager events = EventManager.Instance;
 		Dictionary<string, int> recorded = SA_Singleton<GooglePlayManager>.instance.Achievements;
@@ -161,7 +150,7 @@ public class MiscOnlineTests : SceneTest
 		Assert.NotEqual(Network.Online, NetworkManager.Instance.network);
 		Assert.Empty(recorded);
 
-		Assert.True(RunUntil(() => NetworkManager.Instance.network == Network.Online && User.Instance.Loggedin), "no login");
+		Assert.True(RunUntil(Online), "no login");
 		Engine.RunSeconds(1f);
 
 		// In a battle (the first map node accepted), a won battle adds a step to the three victory

@@ -6,25 +6,15 @@ using Xunit;
 using Event = Briteto.Event;
 using Server = GameServer.Server;
 
-// The game against its server stand-in on a free loopback port, as the player's `--server URL` joins it.
-public class NetworkTests : SceneTest
+// The game against its server stand-in: login, saves, a lost server and its error replies.
+public class NetworkTests : OnlineSceneTest
 {
-	Server m_server = Server.Start(0);
 	readonly string m_secondPrefs = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N") + ".json");
-
-	public NetworkTests() : base(false) { }
 
 	public override void Dispose()
 	{
-		m_server.Dispose();
 		base.Dispose();
 		File.Delete(m_secondPrefs);
-	}
-
-	static void Join(string url)
-	{
-		Scene.Build(url);
-		Engine.RunFrames(2);
 	}
 
 	static bool Loaded()

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Briteto;
 using UnityEngine;
 using Xunit;
 
@@ -63,5 +64,30 @@ public abstract class SceneTest : IDisposable
 	protected static void DragCells(int r1, int c1, int r2, int c2)
 	{
 		Program.Drag(388 + 72 * c1, 612 - 72 * r1, 388 + 72 * c2, 612 - 72 * r2);
+	}
+}
+
+// A scene built against the server stand-in on a free loopback port, as the player's `--server URL` joins it.
+public abstract class OnlineSceneTest : SceneTest
+{
+	protected GameServer.Server m_server = GameServer.Server.Start(0);
+
+	protected OnlineSceneTest() : base(false) { }
+
+	public override void Dispose()
+	{
+		base.Dispose();
+		m_server.Dispose();
+	}
+
+	protected static void Join(string url)
+	{
+		Scene.Build(url);
+		Engine.RunFrames(2);
+	}
+
+	protected static bool Online()
+	{
+		return NetworkManager.Instance.network == Network.Online && User.Instance.Loggedin;
 	}
 }

@@ -3,14 +3,13 @@ using UnityEngine;
 using Xunit;
 using Event = Briteto.Event;
 
+// The events and the enum orders the game's parts share, in the player's scene.
 public class VocabularyTests : SceneTest
 {
-	public VocabularyTests() : base(false) { }
-
 	[Fact]
 	public void EachListenerReadsEveryEventOnceInOrderUntilTheNextFrameDropsIt()
 	{
-		EventManager events = new GameObject("EventManager").AddComponent<EventManager>();
+		EventManager events = EventManager.Instance;
 		events.AddEvent(new EventGemCombo(GemType.Red, 3, 1, true, false, false, 0).AsEvent);
 		events.AddEvent(new EventGemCombo(GemType.Blue, 4, 2, false, false, false, 0));
 
@@ -36,7 +35,7 @@ public class VocabularyTests : SceneTest
 	[Fact]
 	public void HeroClassesAreTheUsersAlliedHeroBits()
 	{
-		User user = new GameObject("User").AddComponent<User>();
+		User user = User.Instance;
 		UnitClass[] heroes = { UnitClass.Swordman, UnitClass.Archer, UnitClass.Infantry, UnitClass.Lancer, UnitClass.Thrower, UnitClass.Heavy };
 		foreach (UnitClass hero in heroes)
 		{
