@@ -92,6 +92,7 @@ public static partial class Scene
 		BuildPostRound();
 		BuildShop();
 		BuildCredits();
+		BuildUnitInspect();
 
 		// Switched on in creation order: Awake and OnEnable run now, Start at the first frame.
 		foreach( GameObject root in s_roots )
