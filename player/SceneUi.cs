@@ -216,6 +216,25 @@ public static partial class Scene
 		{
 			bi.m_objectives[i] = Objective( bi.m_objectivesParent.transform, "Objective" + i );
 		}
+		BuildRevive( bi );
+	}
+
+	// The inspect's revive button (its label shows the price) and the revive popup it opens.
+	static void BuildRevive( uiBattleInspect bi )
+	{
+		bi.m_revive = Button( bi.m_content.transform, "Button_Revive", "Revive" );
+		GameObject go = Root( "uiPopupReviveHero" );
+		uiPopupReviveHero rp = go.AddComponent<uiPopupReviveHero>();
+		rp.m_content = Make( "Content", go.transform );
+		Transform t = rp.m_content.transform;
+		rp.m_reviveBtn = Button( t, "Button_Revive", "Revive" );
+		rp.m_askFriendsBtn = Button( t, "Button_AskFriends", "Ask friends" );
+		rp.m_closeBtn = Button( t, "Button_Close", "Close" );
+		rp.m_screenFadeBtn = Button( t, "ScreenFade" );
+		rp.m_heroNameText = Shadow( t, "HeroName" );
+		rp.m_heroIcon = Sprite( t, "HeroIcon" );
+		rp.m_downTimeText = Text( t, "Text - DownTime" );
+		rp.m_costText = Text( t, "Text - Cost" );
 	}
 
 	static UIObjective Objective( Transform parent, string name )

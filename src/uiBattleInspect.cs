@@ -11,6 +11,7 @@ public class uiBattleInspect : MonoBehaviour
 	public uiButton m_back = null; // back button
 	public uiButton m_unlock = null; // unlock button
 	public uiButton m_fadeBtn = null; // button to fade screen out
+	public uiButton m_revive = null; // revive button, shown while the selected hero is down
 
 	public DropShadowText m_title = null; // title
 	public DropShadowText m_heroTitle = null; // text to say what the buttons represent
@@ -59,6 +60,7 @@ public class uiBattleInspect : MonoBehaviour
 		m_back.Button.OnClick += BackClicked;
 		m_fadeBtn.Button.OnClick += BackClicked;
 		m_unlock.Button.OnClick += UnlockClicked;
+		m_revive.Button.OnClick += ReviveClicked;
 
 		// Hidden until an InspectBattle Opened event arrives.
 		m_content.SetActive(false);
@@ -222,6 +224,7 @@ public class uiBattleInspect : MonoBehaviour
 				m_start.Disable();
 				m_back.Disable();
 				m_fadeBtn.Disable();
+				m_revive.Disable();
 
                 if (m_battleInfo != null && m_battleInfo.m_isGate == true)
                 {
@@ -268,6 +271,11 @@ public class uiBattleInspect : MonoBehaviour
 			// for the frame.
 			if( m_battleInfo == null ) return;
 			
+            if (_event.m_allyHero == false)
+            {
+                UpdateReviveButton(_event.m_class);
+            }
+
             if (_event.m_allyHero == true)
             {
                 // ally clicked it shouldnt do shit here...
@@ -280,6 +288,20 @@ public class uiBattleInspect : MonoBehaviour
 			{
 				m_start.Enable();
 			}
+		}
+	}
+
+	/// <summary>
+	/// The revive button shows while the hero is knocked out, with the medallions reviving it costs.
+	/// </summary>
+	private void UpdateReviveButton( UnitClass in_hero )
+	{
+		bool down = in_hero != UnitClass.None && m_user.HeroDownTime( in_hero ) > 0.0f;
+		m_revive.gameObject.SetActive( down );
+		if( down )
+		{
+			m_revive.Enable();
+			m_revive.m_btnText.text = m_user.HeroReviveCost( in_hero ).ToString( "#,##0" );
 		}
 	}
 	
@@ -342,6 +364,8 @@ public class uiBattleInspect : MonoBehaviour
 	{
 		if( m_battleInfo == null ) return;
 		
+		UpdateReviveButton( m_user.m_selectedHero );
+
 		// Localisation key is "node_title_" plus the battle id, e.g. id 12 gives "node_title_12".
 		m_title.text = LocalisationManager.Instance.GetString( "node_title_" + m_battleInfo.m_id.ToString() );
 		
