@@ -69,6 +69,7 @@ public static partial class Scene
 		SpriteRenderer fade = Child<SpriteRenderer>( skills.transform, "ScreenFade" );
 		fade.localBounds = new Bounds( Vector3.zero, new Vector3( 40f, 24f, 0f ) );
 		skills.GetComponent<SkillManager>().m_screenFade = fade;	// darkens the screen while a spell is aimed
+		SpellButtons( skills.GetComponent<SkillManager>() );
 		Root( "ImpulseAdvertisementSettings", typeof( ImpulseAdvertisementSettings ) );
 
 		// The game manager before every uiObject (they anchor themselves in Awake).

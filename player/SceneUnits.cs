@@ -253,6 +253,22 @@ public static partial class Scene
 		return sk;
 	}
 
+	// The war's spell buttons along the bottom of the screen ("SkillManager/Spells/Spell_i"), hidden
+	// until the war offers a spell; one for each player spell.
+	static void SpellButtons( SkillManager sm )
+	{
+		Transform spells = Make( "Spells", sm.transform ).transform;
+		sm.m_spellButtons = new uiButton[(int)global::Spell.None];
+		sm.m_spellIcons = new tk2dSprite[sm.m_spellButtons.Length];
+		for( int i = 0; i < sm.m_spellButtons.Length; i++ )
+		{
+			sm.m_spellButtons[i] = Button( spells, "Spell_" + i );
+			sm.m_spellButtons[i].transform.localPosition = new Vector3( -7.5f + 1.3f * i, -4.2f, 0f );
+			sm.m_spellIcons[i] = Sprite( sm.m_spellButtons[i].transform, "SpellIcon" );
+			sm.m_spellButtons[i].gameObject.SetActive( false );
+		}
+	}
+
 	static void BuildSpells()
 	{
 		SkillWhirlwindParent ww = MakeSpell<SkillWhirlwindParent>( "Spell_Whirlwind", global::Spell.Whirlwind, 3f, 1.5f, 4f, new Effect[0] );

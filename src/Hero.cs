@@ -81,7 +81,7 @@ public class Hero : Unit
 	public override void NewUpdate()
 	{
 		base.NewUpdate();
-		if ((Controller != UnitControl.None) && m_target)
+		if ((Controller == UnitControl.AI) && m_target)
 		{
 			UpdateEnemyHeroCastingAI();
 		}
@@ -128,7 +128,7 @@ public class Hero : Unit
 		EventHeroSpawned battleEvent = new EventHeroSpawned(this);
 		m_eventManager.AddEvent(battleEvent.AsEvent);
 
-		if (Controller != UnitControl.None)
+		if (Controller == UnitControl.AI)
 		{
 			// An AI hero first casts between 5 and 10 seconds after spawning.
 			m_enemyHeroCastTimer = UnityEngine.Random.Range(5.0f, 10.0f);
@@ -140,7 +140,7 @@ public class Hero : Unit
 		m_healthBar.transform.position = m_skeleton.m_spellCastIconPivot.transform.position;
 
 		// adjust the bar style based on if we're friendly or enemy type unit
-		m_healthBar.m_barValue.GetComponent<tk2dBaseSprite>().SetSprite(Controller == UnitControl.None ? "Bar_ProgressionUnit" : "Bar_Boss");
+		m_healthBar.m_barValue.GetComponent<tk2dBaseSprite>().SetSprite(Controller == UnitControl.Player ? "Bar_ProgressionUnit" : "Bar_Boss");
 
 		// initialise the bar
 		m_healthBar.Initialise(m_stats.m_healthM);

@@ -1,11 +1,15 @@
 using UnityEngine;
 using System.Collections;
+using System.Collections.Generic;
 using Briteto;
 
 /// <summary>
 /// Screen-wide spell presentation: darkens the battle screen behind a spell cast (or a gold rush)
 /// and keeps the casters drawn in front of the dark, and holds the time scale the game runs at,
 /// which spells restore once their intro is over.
+/// In the war it offers the player the spells equipped by the living player heroes, one a button:
+/// a tap takes the spell's skill from the pool to follow the pointer, the release queues it on a
+/// hero that has the spell, and the button waits the skill's cooldown.
 /// </summary>
 public class SkillManager : MonoBehaviour
 {
@@ -17,6 +21,17 @@ public class SkillManager : MonoBehaviour
 	public float m_fadeAlpha = 0.6f;
 	// The layer the casters are put on while the screen is dark (drawn by the front camera).
 	public int m_frontLayer = 0;
+	// The war's spell buttons and their icons (the scene's).
+	public uiButton[] m_spellButtons = new uiButton[0];
+	public tk2dSprite[] m_spellIcons = new tk2dSprite[0];
+
+	// The spell on each shown button, and when each spell's cooldown ends.
+	private List<Spell> m_offered = new List<Spell>();
+	private Dictionary<Spell, float> m_readyTime = new Dictionary<Spell, float>();
+	// The skill following the pointer from its button's tap to the release, and the tap's frame
+	// (whose own release is not the aim's).
+	private Skill m_aimed = null;
+	private int m_aimedFrame = 0;
 
 	/// <summary>
 	/// The game's time scale outside spell targetting.
@@ -36,10 +51,78 @@ public class SkillManager : MonoBehaviour
 			m_screenFade.gameObject.SetActive(false);
 	}
 
+	void Start()
+	{
+		for (int i = 0; i < m_spellButtons.Length; i++)
+		{
+			int index = i;
+			m_spellButtons[i].GetComponent<tk2dUIItem>().OnClick += () => SpellTapped(index);
+		}
+	}
+
 	void OnDestroy()
 	{
 		if (Instance == this)
 			Instance = null;
+	}
+
+	void Update()
+	{
+		ArmyManager army = ArmyManager.Instance;
+		m_offered.Clear();
+		if (army != null && army.InWar)
+		{
+			foreach (Hero hero in army.m_playerHeroes)
+			{
+				if (hero.Alive)
+				{
+					foreach (Spell spell in User.Instance.GetSpellLoadout(hero.Class))
+					{
+						if (spell != Spell.None && !m_offered.Contains(spell))
+							m_offered.Add(spell);
+					}
+				}
+			}
+		}
+		else if (m_aimed != null)
+		{
+			PoolManager.Instance.Return(m_aimed.gameObject);
+			m_aimed = null;
+		}
+
+		for (int i = 0; i < m_spellButtons.Length; i++)
+		{
+			bool offered = i < m_offered.Count;
+			if (m_spellButtons[i].gameObject.activeSelf != offered)
+				m_spellButtons[i].gameObject.SetActive(offered);
+			if (!offered)
+				continue;
+
+			m_spellIcons[i].SetSprite(m_offered[i].AsSpriteName());
+			bool ready = Ready(m_offered[i]);
+			if (ready != m_spellButtons[i].GetComponent<Collider>().enabled)
+			{
+				if (ready)
+					m_spellButtons[i].Enable();
+				else
+					m_spellButtons[i].DisableGreyOut();
+			}
+		}
+
+		if (m_aimed != null && Time.frameCount > m_aimedFrame && Input.GetMouseButtonUp(0))
+		{
+			Hero caster = Caster(m_aimed.m_spell);
+			if (caster != null)
+			{
+				caster.QueueHeroSpell(m_aimed.gameObject);
+				m_readyTime[m_aimed.m_spell] = Time.time + m_aimed.m_cooldownTime;
+			}
+			else
+			{
+				PoolManager.Instance.Return(m_aimed.gameObject);
+			}
+			m_aimed = null;
+		}
 	}
 
 	/// <summary>
@@ -82,6 +165,38 @@ public class SkillManager : MonoBehaviour
 			if (orderers[i])
 				orderers[i].PositionOffset = orderers[i].PositionOffset;
 		}
+	}
+
+	private void SpellTapped(int index)
+	{
+		if (m_aimed != null || index >= m_offered.Count || !Ready(m_offered[index]))
+			return;
+
+		GameObject skillObject = PoolManager.Instance.Get(m_offered[index].AsPoolName());
+		if (!skillObject)
+			return;
+
+		m_aimed = skillObject.GetComponent<Skill>();
+		m_aimed.m_controller = UnitControl.Player;
+		skillObject.SetActive(true);
+		m_aimedFrame = Time.frameCount;
+	}
+
+	private bool Ready(Spell spell)
+	{
+		float readyTime;
+		return !m_readyTime.TryGetValue(spell, out readyTime) || Time.time >= readyTime;
+	}
+
+	// The first living player hero with the spell in its loadout.
+	private Hero Caster(Spell spell)
+	{
+		foreach (Hero hero in ArmyManager.Instance.m_playerHeroes)
+		{
+			if (hero.Alive && System.Array.IndexOf(User.Instance.GetSpellLoadout(hero.Class), spell) >= 0)
+				return hero;
+		}
+		return null;
 	}
 
 	private IEnumerator FadeAlpha(float from, float to, float duration)
