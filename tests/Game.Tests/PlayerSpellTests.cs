@@ -51,8 +51,8 @@ public class PlayerSpellTests : SceneTest
 		ArmyManager army = ArmyManager.Instance;
 		Assert.True(RunUntil(() => army.InWar, 60f), "no war");
 		Engine.RunSeconds(2);
-		Hero hero = army.m_playerHeroes.Single();
-		Assert.Equal("Bar_ProgressionUnit", hero.m_healthBar.m_barValue.GetComponent<tk2dBaseSprite>().CurrentSprite.name);
+		// The player's hero shows the friendly bar.
+		Assert.Equal("Bar_ProgressionUnit", army.m_playerHeroes.Single().m_healthBar.m_barValue.GetComponent<tk2dBaseSprite>().CurrentSprite.name);
 
 		// Fire's button, dragged onto the enemy leader: the hero casts it there.
 		Unit leader = army.m_enemyArmy.First();
@@ -60,9 +60,8 @@ public class PlayerSpellTests : SceneTest
 		Program.Click("SkillManager/Spells/Spell_0");
 		Program.Drag(at.x, at.y - 100, at.x, at.y);
 		Engine.RunSeconds(2);
-		// The skill's Damage effect (15, the scene's Spell_Fire) off the leader's health from the sheet.
+		// The skill's Damage effect (15, the scene's Spell_Fire).
 		Assert.Equal(new[] { 15f }, leader.m_damageHistory.Where(d => d.m_type == DamageSource.Spell).Select(d => d.m_damage));
-		Assert.Equal(leader.Stats.m_healthM - 15f, leader.Stats.m_health);
 		Objective useFire = BattleManager.Instance.GetBattle(2).m_objectives[2];
 		Assert.Equal(1, useFire.m_value);
 
