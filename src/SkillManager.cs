@@ -32,6 +32,8 @@ public class SkillManager : MonoBehaviour
 	// (whose own release is not the aim's).
 	private Skill m_aimed = null;
 	private int m_aimedFrame = 0;
+	// The released skills, by the hero they are queued on, until cast.
+	private Dictionary<Skill, Hero> m_queued = new Dictionary<Skill, Hero>();
 
 	/// <summary>
 	/// The game's time scale outside spell targetting.
@@ -68,6 +70,22 @@ public class SkillManager : MonoBehaviour
 
 	void Update()
 	{
+		// A skill whose hero died before casting it, and that Hero.Kill kept because another living
+		// hero has the spell, is the player's to aim again.
+		foreach (Skill skill in new List<Skill>(m_queued.Keys))
+		{
+			if (!skill.gameObject.activeSelf || skill.m_curState != Skill.State.Targetting)
+			{
+				m_queued.Remove(skill);
+			}
+			else if (!m_queued[skill].Alive && m_aimed == null)
+			{
+				m_queued.Remove(skill);
+				m_aimed = skill;
+				m_aimedFrame = Time.frameCount;
+			}
+		}
+
 		ArmyManager army = ArmyManager.Instance;
 		m_offered.Clear();
 		if (army != null && army.InWar)
@@ -115,6 +133,7 @@ public class SkillManager : MonoBehaviour
 			if (caster != null)
 			{
 				caster.QueueHeroSpell(m_aimed.gameObject);
+				m_queued[m_aimed] = caster;
 				m_readyTime[m_aimed.m_spell] = Time.time + m_aimed.m_cooldownTime;
 			}
 			else
