@@ -30,16 +30,19 @@ public static partial class Scene
 		prefabs.SetActive( false );
 		s_prefabs = prefabs.transform;
 
-		// Cameras: the map/battle camera (Camera.main, tk2dCamera) and the UI camera holding the
-		// nine screen anchors.
-		GameObject mainCam = Root( "tk2dMapCamera", typeof( Camera ), typeof( tk2dCamera ) );
+		// Cameras: the battle's camera (Camera.main), the map's camera that PanZoom finds by name and
+		// moves and scales, and the UI camera holding the nine screen anchors.
+		GameObject mainCam = Root( "Main Camera", typeof( Camera ), typeof( tk2dCamera ) );
 		mainCam.tag = "MainCamera";
 		mainCam.transform.position = new Vector3( 0f, 0f, -50f );
 		mainCam.GetComponent<Camera>().orthographicSize = 5f;
+		GameObject mapCam = Root( "tk2dMapCamera", typeof( Camera ), typeof( tk2dCamera ) );
+		mapCam.transform.position = new Vector3( 0f, 0f, -50f );
+		mapCam.GetComponent<Camera>().orthographicSize = 5f;
 		GameObject uiCam = Root( "tk2dUICamera", typeof( Camera ), typeof( tk2dCamera ) );
 		uiCam.transform.position = new Vector3( 0f, 0f, -100f );
 		uiCam.GetComponent<Camera>().orthographicSize = 5f;
-		uiCam.GetComponent<Camera>().enabled = false;	// Camera.main is the map's
+		uiCam.GetComponent<Camera>().enabled = false;	// Camera.main is the battle's
 
 		// Managers whose Instance others cache in Awake come first.
 		BuildSettings();
@@ -105,7 +108,7 @@ public static partial class Scene
 	static void BuildSettings()
 	{
 		Settings s = Root( "Settings", typeof( Settings ) ).GetComponent<Settings>();
-		// The board's values (board-scene.md §7).
+		// The board's inspector values: gem motion, strict moves, rainbow and medallion gem limits.
 		s.m_gemSwapSpeed = 8f;
 		s.m_gemFallSpeed = 10f;
 		s.m_gemAccelerate = 30f;

@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using Briteto;
 
-// The gem board (board-scene.md): the template GameManager clones per round, and the board's pools.
+// The gem board: the template GameManager clones per round, and the board's pools.
 public static partial class Scene
 {
 	static GameObject BoardPrefab()

@@ -1,25 +1,22 @@
 // Stand-in for the Android native plug-in: AndroidRateUsPopUp, the native "rate this app" dialog.
-// Prints the dialog, then on its first frame answers it with NextResult, which the host (a test or
-// the player) chooses; by default the player asks to be reminded later.
+// Prints the dialog and its buttons, and stays open until the host (the player's user, or a test)
+// answers it with Answer.
 using System;
 using UnityEngine;
 
 public class AndroidRateUsPopUp : MonoBehaviour
 {
-	// Host-facing: the answer the next dialogs get.
-	public static AndroidDialogResult NextResult = AndroidDialogResult.REMIND;
-
 	[field: NonSerialized] public event Action<AndroidDialogResult> OnComplete;
 
 	public static AndroidRateUsPopUp Create(string title, string message, string url)
 	{
-		Debug.Log("AndroidRateUsPopUp: " + title + ": " + message + " (" + url + ")");
+		Debug.Log("AndroidRateUsPopUp: " + title + ": " + message + " (" + url + ") buttons: RATED, REMIND, DECLINED");
 		return new GameObject("AndroidRateUsPopUp").AddComponent<AndroidRateUsPopUp>();
 	}
 
-	void Update()
+	// Host-facing: the button the user pressed; the dialog closes.
+	public void Answer(AndroidDialogResult result)
 	{
-		AndroidDialogResult result = NextResult;
 		Debug.Log("AndroidRateUsPopUp: answered " + result);
 		if (OnComplete != null)
 			OnComplete(result);

@@ -6,7 +6,7 @@ using UnityEngine;
 using Xunit;
 using Event = Briteto.Event;
 
-// The gem board (issue 6), reached as a new player does: the map's first node, Start, Battle.
+// The gem board, reached as a new player does: the map's first node, Start, Battle.
 // Layouts are set on the board's own gems; every swipe is a drag at the cell's screen point.
 public class BoardTests : SceneTest
 {
@@ -245,7 +245,7 @@ public class BoardTests : SceneTest
 		return Gems().Single(g => g.m_row == r && g.m_column == c);
 	}
 
-	// board-scene.md: cell (r, c) at world (-3.5 + c, 3.5 - r, -29).
+	// Cell (r, c) at world (-3.5 + c, 3.5 - r, -29): the 8x8 cells one unit apart about the origin.
 	static Vector3 Centre(int r, int c) { return new Vector3(-3.5f + c, 3.5f - r, -29f); }
 
 	int BoardEnds() { return m_watch.Of<EventGameState>().Count(e => e.m_state == EventGameState.eGameState.BoardEnd); }

@@ -12,7 +12,8 @@ public class MiscTests : SceneTest
 	public void AfterHalfAnHourTheRatePromptOpensAndARemindWaitsAWeek()
 	{
 		// Half an hour of play in 30 s frames: the achievement manager's once-a-second check
-		// (every 60th frame) opens the native rate dialog, which the player answers "remind me".
+		// (every 60th frame) opens the native rate dialog, which stays open until the player answers
+		// "remind me".
 		float frame = Engine.FrameTime;
 		Engine.FrameTime = 30f;
 		try
@@ -23,6 +24,8 @@ public class MiscTests : SceneTest
 		{
 			Engine.FrameTime = frame;
 		}
+		Object.FindObjectsOfType<AndroidRateUsPopUp>().Single().Answer(AndroidDialogResult.REMIND);
+		Engine.RunFrames(1);
 		Assert.Equal(NetworkManager.Instance.serverTime + 604800, PlayerPrefs.GetInt("needsRate", -1));
 		Assert.Empty(Object.FindObjectsOfType<AndroidRateUsPopUp>());
 	}

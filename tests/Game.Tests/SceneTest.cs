@@ -59,7 +59,7 @@ public abstract class SceneTest : IDisposable
 	}
 
 	// A drag between the centres of two board cells: cell (r, c) is on screen at (388 + 72c, 612 - 72r)
-	// (board-scene.md).
+	// (world (-3.5 + c, 3.5 - r) through the battle's camera, 72 px a unit).
 	protected static void DragCells(int r1, int c1, int r2, int c2)
 	{
 		Program.Drag(388 + 72 * c1, 612 - 72 * r1, 388 + 72 * c2, 612 - 72 * r2);

@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using Event = Briteto.Event;
 
-// The war (issue 5): armies spawned through ArmyManager's events fight on the frame loop to a
+// The war: armies spawned through ArmyManager's events fight on the frame loop to a
 // result; then the rules the fights rest on.
 public class WarTests : SceneTest
 {
