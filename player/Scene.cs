@@ -32,7 +32,7 @@ public static partial class Scene
 
 		// Cameras: the battle's camera (Camera.main), the map's camera that PanZoom finds by name and
 		// moves and scales, and the UI camera holding the nine screen anchors.
-		GameObject mainCam = Root( "Main Camera", typeof( Camera ), typeof( tk2dCamera ) );
+		GameObject mainCam = Root( "BattleCamera", typeof( Camera ), typeof( tk2dCamera ) );
 		mainCam.tag = "MainCamera";
 		mainCam.transform.position = new Vector3( 0f, 0f, -50f );
 		mainCam.GetComponent<Camera>().orthographicSize = 5f;
