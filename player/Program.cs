@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using UnityEngine;
 
@@ -175,7 +176,7 @@ public static class Program
 
 	static Transform[] Roots ()
 	{
-		return System.Linq.Enumerable.ToArray (System.Linq.Enumerable.Select (Engine.RootObjects, g => g.transform));
+		return Engine.RootObjects.Select (g => g.transform).ToArray ();
 	}
 
 	// The tk2dUIItem on the object at PATH is clicked, as 2D Toolkit's UI manager delivers it.
