@@ -244,7 +244,8 @@ public static class Program
 	}
 
 	// The renderer's and the speaker's stand-in: the active objects below PATH with their texts,
-	// sprite names, cameras, sounds, tap points and bars; "#n" marks the n-th of same-named siblings.
+	// sprite names, cameras, sounds, tap points and bars; a line ending "#n" is the n-th active
+	// sibling of its name (n from 2), "Name#n" in a PATH.
 	public static string Show (string path)
 	{
 		StringBuilder sb = new StringBuilder ();
@@ -254,7 +255,7 @@ public static class Program
 		{
 			GameObject go = Find (path);
 			if (go)
-				Show (go.transform, path.Substring (path.LastIndexOf ('/') + 1), 0, sb);
+				Show (go.transform, 0, sb);
 			else
 				sb.AppendLine ("nothing active at " + path);
 		}
@@ -263,21 +264,14 @@ public static class Program
 
 	static void ShowAll (Transform[] among, int depth, StringBuilder sb)
 	{
-		for (int i = 0; i < among.Length; i++)
-		{
-			if (!among[i] || !among[i].gameObject.activeSelf)
-				continue;
-			int n = 1;
-			for (int j = 0; j < i; j++)
-				if (among[j] && among[j].gameObject.activeSelf && among[j].name == among[i].name)
-					n++;
-			Show (among[i], n > 1 ? among[i].name + "#" + n : among[i].name, depth, sb);
-		}
+		foreach (Transform t in among)
+			if (t && t.gameObject.activeSelf)
+				Show (t, depth, sb);
 	}
 
-	static void Show (Transform t, string label, int depth, StringBuilder sb)
+	static void Show (Transform t, int depth, StringBuilder sb)
 	{
-		sb.Append (' ', depth * 2).Append (label);
+		sb.Append (' ', depth * 2).Append (t.name);
 		tk2dTextMesh text = t.GetComponent<tk2dTextMesh> ();
 		if (text)
 			sb.Append (" \"").Append (text.text).Append ('"');
@@ -308,6 +302,16 @@ public static class Program
 		ValueBar bar = t.GetComponent<ValueBar> ();
 		if (bar && bar.m_barValue)
 			sb.Append (" fill ").Append (N (bar.m_barValue.localScale.x));
+		int n = 0;
+		foreach (Transform c in t.parent != null ? Children (t.parent) : Roots ())
+		{
+			if (c.name == t.name && c.gameObject.activeSelf)
+				n++;
+			if (c == t)
+				break;
+		}
+		if (n > 1)
+			sb.Append (" #").Append (n);
 		sb.AppendLine ();
 		ShowAll (Children (t), depth + 1, sb);
 	}
