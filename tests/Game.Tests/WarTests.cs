@@ -171,4 +171,31 @@ public class WarTests : SceneTest
 		Assert.Equal(strength[1], u[1].Stats.Strength);
 		Assert.Equal(strength[2], u[2].Stats.Strength);
 	}
+
+	// A fallen unit drops its skull; a tap on an enemy's skull pays one gold, once; a player's skull
+	// pays nothing.
+	[Fact]
+	public void ATapOnAFallenEnemysSkullPaysOneGoldOnce()
+	{
+		LoadProfile();
+		Unit[] u = Spawn((false, UnitClass.Swordman), (true, UnitClass.Archer));
+		u[0].transform.position = new Vector3(3f, -1f, 0f);
+		u[1].transform.position = new Vector3(-3f, -1f, 0f);
+		foreach (Unit unit in u)
+			unit.Damage(new Damage(10000f, 100f, DamageSource.Slash));
+		Assert.True(RunUntil(() => ArmyManager.Instance.m_corpses.Count == 2), "no skulls");
+		int gold = User.Instance.m_gold;
+
+		// Taps at the skulls' screen points, as the battle camera maps them.
+		Vector3 min = Camera.main.ScreenToWorldPoint(Vector3.zero), max = Camera.main.ScreenToWorldPoint(new Vector3(Screen.width, Screen.height, 0f));
+		foreach (Corpse skull in ArmyManager.Instance.m_corpses.ToArray())
+			for (int tap = 0; tap < 2; tap++)
+			{
+				Vector3 p = skull.transform.position;
+				float x = (p.x - min.x) / (max.x - min.x) * Screen.width, y = (p.y - min.y) / (max.y - min.y) * Screen.height;
+				Program.Drag(x, y, x, y);
+				Engine.RunFrames(2);
+			}
+		Assert.Equal(gold + 1, User.Instance.m_gold);
+	}
 }
