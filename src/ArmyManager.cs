@@ -1383,10 +1383,10 @@ public class ArmyManager : MonoBehaviour
 		{
 			bool skirmishCompleted = true;
 			// The face-off ends only when every hero counted on entering LeaderFaceOff is Idle on
-			// both sides. The counts are cached, so a hero added afterwards is not waited for.
+			// both sides. A hero that dies leaves the list; one added afterwards is not waited for.
 			for(int i = 0; i < maxLeaders && skirmishCompleted; ++i)
 			{
-				if(i < numPlayerHeroes)
+				if(i < Mathf.Min(numPlayerHeroes, m_playerHeroes.Count))
 				{
 					if (m_playerHeroes[i].m_curState != Unit.State.Idle) skirmishCompleted = false;
 				}

@@ -572,6 +572,7 @@ public class BoardManager : MonoBehaviour
                     List<BattleGem> tempCheckList = gemLists["check"];
                     for(int i = 0; i < tempCheckList.Count; i++)
                     {
+                        if(tempCheckList[i].m_flag != 0) continue;
                         if(!RegisterGemCombos(tempCheckList[i], true))
                         {
                             tempCheckList[i].m_flag = 0;
@@ -613,7 +614,7 @@ public class BoardManager : MonoBehaviour
                         {
                             // No scramble in the last 0.2 seconds of a timed round. The scramble
                             // adds time and would otherwise keep extending a round that is ending.
-                            if (!useTime || useTime && timer > 0.2f)
+                            if (!useTime || useTime && timer - Time.time > 0.2f)
                             {
                                 if (!isBoardScrambling)
                                 {
@@ -636,6 +637,7 @@ public class BoardManager : MonoBehaviour
             List<BattleGem> tempCheckList = gemLists["check"];
             for(int i = 0; i < tempCheckList.Count; i++)
             {
+                if(tempCheckList[i].m_flag != 0) continue;
                 if(!RegisterGemCombos(tempCheckList[i], true))
                 {
                     tempCheckList[i].m_flag = 0;
@@ -666,7 +668,7 @@ public class BoardManager : MonoBehaviour
             // Always scramble the board to be sure it is completely ok
             if (!BoardHasPotentialCombinations())
             {
-                if (!useTime || useTime && timer > 0.2f)
+                if (!useTime || useTime && timer - Time.time > 0.2f)
                 {
                     if (!isBoardScrambling)
                     {
@@ -1915,6 +1917,7 @@ public class BoardManager : MonoBehaviour
                     if (endGoldRushAudio && displayedTime < 1f)
                     {
                         eventM.AddEvent(new EventAudio("SFX/GoldRush/Event", null).AsEvent);
+                        endGoldRushAudio = false;
                     }
                 }
                 else
@@ -2538,7 +2541,8 @@ public class BoardManager : MonoBehaviour
             scramblePopup.gameObject.SetActive(true);
             boardCover.gameObject.SetActive(true);
             scramblePopup.Play("GoldRush_SlideCompile", 0, 0);
-            boardLock.Play("BoardGate Pause", 0, 0);
+            if (curState == State.Playing)
+                boardLock.Play("BoardGate Pause", 0, 0);
             boardCover.Play("BoardGate_Transition", 0, 0);
             boardStatues.Play("BoardStatue_Collapse", 0, 0);
 
@@ -2584,7 +2588,7 @@ public class BoardManager : MonoBehaviour
                         gemLists[gem.m_gemType.ToString().ToLower()].Add(gem);
                     }
                 }
-            } while (movingGems <= 0 && !BoardHasPotentialCombinations() && (!useTime || (useTime && timer > 0.2f)));
+            } while (movingGems <= 0 && !BoardHasPotentialCombinations() && (!useTime || curState != State.Playing || timer - Time.time > 0.2f));
             scrambleDuration = Time.realtimeSinceStartup - scrambleDuration;
 
             // The closed gate stays shut for at least 0.3 real seconds, however quickly the reroll
@@ -2594,7 +2598,8 @@ public class BoardManager : MonoBehaviour
             else
                 yield return new WaitForEndOfFrame();
 
-            boardLock.Play("BoardGate Pause", 0, 0);
+            if (curState == State.Playing)
+                boardLock.Play("BoardGate Pause", 0, 0);
             boardCover.Play("BoardGate_Transition", 0, 0.55f);
             boardStatues.Play("BoardStatue_Expand", 0, 0);
 
@@ -4472,6 +4477,7 @@ public class BoardManager : MonoBehaviour
                 }
 
                 recurseList.AddUnique(gem);
+                gem.m_flag = 1;
                 for (int j = 0; j < horiz[i].Length; j++)
                 {
                     if (settings.m_logMessages)
@@ -4507,6 +4513,7 @@ public class BoardManager : MonoBehaviour
 
                 cacheList[lengthH + i] = true;
                 recurseList.AddUnique(gem);
+                gem.m_flag = 1;
 
                 for (int j = 0; j < verti[i].Length; j++)
                 {
@@ -6130,7 +6137,7 @@ public class BoardManager : MonoBehaviour
         {
             if (!BoardHasPotentialCombinations())
             {
-                if (useTime && timer > 0.2f)
+                if (useTime && timer - Time.time > 0.2f)
                 {
                     if (!isBoardScrambling)
                     {

@@ -208,7 +208,7 @@ public class Boss : Unit
     {
         // The timer is frozen while disabled, idle, charging, or while a cast animation is still
         // playing, so casts never overlap.
-        if (m_effectable.Disabled || m_curState == State.Idle || m_curState == State.Charge || AnimatorOnline && Animator.GetBool("Cast"))
+        if (!m_armyManager.InWar || m_effectable.Disabled || m_curState == State.Idle || m_curState == State.Charge || AnimatorOnline && Animator.GetBool("Cast"))
         {
             return;
         }

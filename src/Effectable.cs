@@ -604,12 +604,12 @@ public class Effectable : MonoBehaviour
 		case eEffect.Freeze:
 			Frozen = false;
 
+			m_poolManager.Return(m_efxFreeze);
+			m_efxFreeze = null;
+
 			d = new Damage(e.m_potency, 100.0f, DamageSource.Spell, null);
             if (m_master.Unit)
 			    m_master.Unit.Damage(d);
-
-			m_poolManager.Return(m_efxFreeze);
-			m_efxFreeze = null;
 
             if (!m_masterSkeleton)
             {
@@ -1541,7 +1541,7 @@ public class Effectable : MonoBehaviour
         // Player units are pushed toward -X and other units toward +X.
         if (m_master.Unit.Controller == UnitControl.Player)
 			pushBackDirection = -pushBackDirection;
-		Vector3 toApply = new Vector3(e.m_potency * Time.deltaTime, 0, 0);
+		Vector3 toApply = pushBackDirection * (e.m_potency * Time.deltaTime);
 
 		// Movement stops once a boss is dead.
 		if(m_master.Boss && !m_master.Boss.Alive) return;

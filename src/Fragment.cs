@@ -382,12 +382,15 @@ public class CombatEffect
 	}
 
 	/// <summary>
-	/// Rejects null and dead units. It also rejects the caster itself unless canBeOnSelf is set.
+	/// Rejects null and dead units. It also rejects the caster itself unless canBeOnSelf is set or
+	/// the effect is a passive (its caster is still spawning).
 	/// </summary>
 	bool UnitCheck(Unit unit, Unit caster, bool canBeOnSelf = false)
 	{
 		if ((unit == null))
 			return false;
+		if (unit == caster && condition == Fragment.Condition.Passive)
+			return true;
 		if (unit == caster && !canBeOnSelf)
 			return false;
 		if (!unit.Alive)
@@ -445,6 +448,10 @@ public class CombatEffect
 				break;
 		}
 		
+		// A passive without a range is given once, to the unit that spawns.
+		if(condition == Fragment.Condition.Passive && conditionType != DataType.Range)
+			mult = new Unit[]{caster};
+
 		int w = 0;
 		
 		if(mult != null) {

@@ -728,12 +728,12 @@ public class Unit : Entity
         m_stats.m_control = in_control;
         m_stats.m_comboLevel = in_combo;
 
-        UnitSpawned();
-
         m_stats = UnitManager.GetStats(in_class, m_stats.m_level, in_combo, in_control, IsHero);
         // Units notice enemies 1.5 beyond their attack distance.
         m_stats.m_viewDistance = m_stats.m_attackDistance + 1.5f;
         m_stats.m_colour = Color.white;
+
+        UnitSpawned();
 
         SetupVisuals();
 

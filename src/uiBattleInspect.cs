@@ -253,7 +253,7 @@ public class uiBattleInspect : MonoBehaviour
         {
             EventCashShop _event = (EventCashShop)m_eventManager.NextEvent(eEvent.CashShop, GetInstanceID());
 
-            if (_event.m_action == uiEventAction.Opened)
+            if (_event.m_action == uiEventAction.Opened && m_battleInfo != null)
             {
                 // Opening the cash shop closes this popup through the normal Closed path.
                 m_eventManager.AddEvent(new EventInspectBattle(m_battleInfo, uiEventAction.Closed, null).AsEvent);

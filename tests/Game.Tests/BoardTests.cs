@@ -8,7 +8,7 @@ using Event = Briteto.Event;
 
 // The gem board (issue 6), reached as a new player does: the map's first node, Start, Battle.
 // Layouts are set on the board's own gems; every swipe is a drag at the cell's screen point.
-public class BoardTests : SceneTest
+public partial class BoardTests : SceneTest
 {
 	// Every cell's colour is (row + 2 * column) mod 6: no line of three anywhere, and no swap
 	// makes one (any three cells in a line hold three colours, and one swap changes one of them).

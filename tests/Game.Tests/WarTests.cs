@@ -7,7 +7,7 @@ using Event = Briteto.Event;
 
 // The war (issue 5): armies spawned through ArmyManager's events fight on the frame loop to a
 // result; then the rules the fights rest on.
-public class WarTests : SceneTest
+public partial class WarTests : SceneTest
 {
 	const int Listener = 5005;
 
@@ -158,17 +158,13 @@ public class WarTests : SceneTest
 	}
 
 	[Fact]
-	public void AnEquippedCombatFragmentBuffsTheArmyAsUnitsSpawn()
+	public void AnEquippedPassiveFragmentBuffsEachOfItsUnitsOnce()
 	{
 		LoadProfile();
 		// Fragments.csv C001 "Sharpened Blades": passive, strength 20%, received by the player's swordsmen.
 		User.Instance.EquipFragment(FragmentManager.Instance.GetFragment("C001"));
-		Unit[] u = Spawn((true, UnitClass.Swordman), (true, UnitClass.Archer), (false, UnitClass.Swordman));
-		float[] strength = u.Select(x => x.Stats.Strength).ToArray();
-
-		Spawn((true, UnitClass.Infantry));
-		Assert.Equal(strength[0] * 1.2f, u[0].Stats.Strength, 3);
-		Assert.Equal(strength[1], u[1].Stats.Strength);
-		Assert.Equal(strength[2], u[2].Stats.Strength);
+		Unit[] u = Spawn((true, UnitClass.Swordman), (true, UnitClass.Archer), (false, UnitClass.Swordman), (true, UnitClass.Swordman));
+		float[] buff = u.Select(x => x.Stats.Strength / UnitManager.GetStats(x.Class, x.Stats.m_level, 3, x.Controller).Strength).ToArray();
+		Assert.Equal(new[] { 1.2f, 1f, 1f, 1.2f }, buff.Select(b => (float)System.Math.Round(b, 3)));
 	}
 }
