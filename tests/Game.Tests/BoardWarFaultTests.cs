@@ -12,10 +12,11 @@ public partial class WarTests
 	public void ABossBattleEndsInAResultWhenThePlayersHeroFallsInTheFaceOff()
 	{
 		LoadProfile();
-		// The first battle led by the Forest Gate's boss.
+		// The first battle led by the Forest Gate's boss; the player's hero dies as the boss comes out.
 		Battle battle = ScreenMap.Instance.GetNode(0).m_battle;
 		battle.m_hero.m_class = UnitClass.BossWarlord;
 		battle.m_hero.m_level = 2;
+		battle.m_rounds[0].m_roundTime = 5;
 		Accept(0);
 		Program.Click("ScreenPrebattle/Button_Battle");
 
@@ -79,8 +80,9 @@ public partial class BoardTests
 	[Fact]
 	public void ABoardLeftWithoutAMoveInTheRoundsLastMomentIsNotScrambled()
 	{
+		ScreenMap.Instance.GetNode(0).m_battle.m_rounds[0].m_roundTime = 5;
 		StartBoard();
-		float end = Time.time + User.Instance.m_currentBattle.m_rounds[0].m_roundTime;
+		float end = Time.time + 5;
 		m_spareMove = false;
 		// The layout of ABoardLeftWithoutAMoveIsScrambledAndItsSpecialGemsStay, swiped 0.3 s before the end.
 		Layout((0, 0, GemType.Red), (0, 1, GemType.Red), (0, 2, GemType.Time), (1, 2, GemType.Red),
