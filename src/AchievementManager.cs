@@ -26,6 +26,8 @@ public class AchievementManager : MonoBehaviour
 
     //Checker for rate us. -1 on checks, skip updates. 
     private int needsRate;
+    // The sixth start of a day, recorded once the platform is connected.
+    private bool addictPending;
 
     void Start()
     {
@@ -40,7 +42,7 @@ public class AchievementManager : MonoBehaviour
             PlayerPrefs.SetInt("appOpens", numOpens);
             if (numOpens >= 6)
             {
-                IncreaseAchievemen("ACH_008", 1);
+                addictPending = true;
             }
         }
         else
@@ -163,6 +165,11 @@ public class AchievementManager : MonoBehaviour
             }
         }
 
+        if (addictPending && NetworkManager.Instance.PlatformConnected())
+        {
+            addictPending = false;
+            IncreaseAchievemen("ACH_008", 1);
+        }
         //Hero died checker
         while (eventM.HasEvent(eEvent.HeroDied, GetInstanceID()))
         {

@@ -336,6 +336,9 @@ public class BattleGem : MonoBehaviour
         {
             m_burst = true;
             ShowArt(false);
+            // The battle's BreakGem objectives count each broken gem.
+            if (User.Instance.m_currentBattle != null)
+                User.Instance.m_currentBattle.OnGemBreak(m_gemType, m_subType);
 
             if (m_explodeAudio != string.Empty)
             {

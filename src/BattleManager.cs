@@ -34,6 +34,9 @@ public class BattleManager : MonoBehaviour {
     
     //Reads a battle from data
     private void ReadLevel(string[][] data) {
+        // A sheet read again (a download, or the bundled copy when it fails) keeps the map's progress.
+        Battle[] before = battles;
+        int[] beforeLookup = battleLookup;
         // Each column is one battle, and each row is one field.
         battles = new Battle[data[0].Length];
         battleLookup = new int[battles.Length];
@@ -150,6 +153,10 @@ public class BattleManager : MonoBehaviour {
             // throws, and a repeated id makes the later column win. A cell that fails to parse
             // gives id 0.
             battleLookup[_battle.m_id] = i;
+        }
+        for (int i = 0; before != null && i < battles.Length; i++) {
+            if (battles[i].m_id < beforeLookup.Length)
+                battles[i].Load(before[beforeLookup[battles[i].m_id]].GetSaveRaw());
         }
     }
 

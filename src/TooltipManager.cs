@@ -39,8 +39,9 @@ public class TooltipManager : MonoBehaviour
 		{
 			EventShowTooltip tooltip = (EventShowTooltip)m_eventManager.NextEvent( eEvent.ShowTooltip, GetInstanceID() );
 
-			// A code with no entry comes back unchanged, so text already localised shows as given.
-			m_text.text = LocalisationManager.Instance.GetString( tooltip.m_text );
+			// A code with no entry comes back lower-cased: text already localised shows as given.
+			string text = LocalisationManager.Instance.GetString( tooltip.m_text );
+			m_text.text = text == tooltip.m_text.ToLower() ? tooltip.m_text : text;
 			m_tooltip.transform.position = tooltip.m_position;
 			m_tooltip.SetActive( true );
 			m_hideTime = Time.unscaledTime + m_displayTime;

@@ -1492,9 +1492,9 @@ public class User : MonoBehaviour {
 		string[] nodes = Instance.m_mapNodeData.ToArray();
 		int lastPlayableNode = -1;
 		for (int i = nodes.Length-1; 0 <= i ; i--) {
-			// A node whose string contains nine zeros in a row is treated as not playable. The
-			// last node without that run is returned, or -1 if none.
-			if( nodes[i].Contains("000000000") == false ) {
+			// A locked node (status character '0') is not playable. The last node that is not
+			// locked is returned, or -1 if none.
+			if( nodes[i][3] != '0' ) {
 				lastPlayableNode = i;
 				break;
 			}
@@ -1599,6 +1599,7 @@ public class User : MonoBehaviour {
 		TDebug.Log( "User: Saveing (offline)" );
 		string frag = string.Empty;
 		string data = string.Empty;
+		int[] downTimes = { m_redDownTime, m_greenDownTime, m_blueDownTime, m_cyanDownTime, m_yellowDownTime, m_purpleDownTime };
 		for( int i = 0; i < 6; i++) {
 			UnitClass c = (UnitClass)i;
 			// A missing combat fragment is saved as "000".
@@ -1607,9 +1608,9 @@ public class User : MonoBehaviour {
 			} else {
 				frag = GetEquippedFragment( c, Fragment.Type.Combat ).longID;
 			}
-			// The third field is the down-time timestamp that LoadClass reads back (as the web save
-			// sends it): now plus the remaining seconds, or 0 for a hero who is up.
-			data = ClassToLevel( c ) + "," + HeroToLevel( c )+ "," + ( HeroDownTime( c ) > 0 ? Briteto.NetworkManager.Instance.GetCurrentTime() + HeroDownTime( c ) : 0 ) + "," +
+			// The third field is the down-time timestamp that LoadClass reads back, as the web save
+			// sends it.
+			data = ClassToLevel( c ) + "," + HeroToLevel( c )+ "," + downTimes[i] + "," +
 				(int)GetSpell( 0, c ) + "," +
 				(int)GetSpell( 1, c ) + "," +
 				(int)GetSpell( 2, c ) + "," +
@@ -1796,7 +1797,10 @@ public class User : MonoBehaviour {
 		string[] saveData = new string[maps.Count];
 		for (int i = 0; i < maps.Count; i++)
 			saveData [i] = maps [i];
-		
+		// The server copy replaces progress loaded before it (an offline start): Load only moves a node up.
+		if( Loggedin ) {
+			foreach( Battle b in BattleManager.Instance.battles ) { b.Reset(); }
+		}
 		LoadMapData(saveData);
 		FragmentManager.Instance.UpdateDropList();
 	}
