@@ -1797,6 +1797,7 @@ public class User : MonoBehaviour {
 		string[] saveData = new string[maps.Count];
 		for (int i = 0; i < maps.Count; i++)
 			saveData [i] = maps [i];
+		
 		// The server copy replaces progress loaded before it (an offline start): Load only moves a node up.
 		if( Loggedin ) {
 			foreach( Battle b in BattleManager.Instance.battles ) { b.Reset(); }
