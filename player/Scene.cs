@@ -30,16 +30,19 @@ public static partial class Scene
 		prefabs.SetActive( false );
 		s_prefabs = prefabs.transform;
 
-		// Cameras: the map/battle camera (Camera.main, tk2dCamera) and the UI camera holding the
-		// nine screen anchors.
-		GameObject mainCam = Root( "tk2dMapCamera", typeof( Camera ), typeof( tk2dCamera ) );
+		// Cameras: the battle's camera (Camera.main), the map's camera that PanZoom finds by name and
+		// moves and scales, and the UI camera holding the nine screen anchors.
+		GameObject mainCam = Root( "BattleCamera", typeof( Camera ), typeof( tk2dCamera ) );
 		mainCam.tag = "MainCamera";
 		mainCam.transform.position = new Vector3( 0f, 0f, -50f );
 		mainCam.GetComponent<Camera>().orthographicSize = 5f;
+		GameObject mapCam = Root( "tk2dMapCamera", typeof( Camera ), typeof( tk2dCamera ) );
+		mapCam.transform.position = new Vector3( 0f, 0f, -50f );
+		mapCam.GetComponent<Camera>().orthographicSize = 5f;
 		GameObject uiCam = Root( "tk2dUICamera", typeof( Camera ), typeof( tk2dCamera ) );
 		uiCam.transform.position = new Vector3( 0f, 0f, -100f );
 		uiCam.GetComponent<Camera>().orthographicSize = 5f;
-		uiCam.GetComponent<Camera>().enabled = false;	// Camera.main is the map's
+		uiCam.GetComponent<Camera>().enabled = false;	// Camera.main is the battle's
 
 		// Managers whose Instance others cache in Awake come first.
 		BuildSettings();
@@ -50,12 +53,7 @@ public static partial class Scene
 		Root( "VersionManager", typeof( VersionManager ) ).GetComponent<VersionManager>().version = "1.0";
 		Root( "ConnectionChecker", typeof( ConnectionChecker ) );
 		Root( "NetworkManager", typeof( Briteto.NetworkManager ) );
-		// The scene's User counts all six heroes as available until the profile load sets their levels:
-		// ScreenPrebattle.Awake makes one hero button per available hero, and a gate brings every
-		// hero the player owns, so it needs a button for each.
-		User sceneUser = Root( "User", typeof( User ) ).GetComponent<User>();
-		sceneUser.m_redHeroLevel = sceneUser.m_greenHeroLevel = sceneUser.m_blueHeroLevel = 1;
-		sceneUser.m_purpleHeroLevel = sceneUser.m_yellowHeroLevel = sceneUser.m_cyanHeroLevel = 1;
+		Root( "User", typeof( User ) );
 		BuildBattleManager();
 		BuildUnitManager();
 		BuildFragments();
@@ -69,6 +67,7 @@ public static partial class Scene
 		SpriteRenderer fade = Child<SpriteRenderer>( skills.transform, "ScreenFade" );
 		fade.localBounds = new Bounds( Vector3.zero, new Vector3( 40f, 24f, 0f ) );
 		skills.GetComponent<SkillManager>().m_screenFade = fade;	// darkens the screen while a spell is aimed
+		SpellButtons( skills.GetComponent<SkillManager>() );
 		Root( "ImpulseAdvertisementSettings", typeof( ImpulseAdvertisementSettings ) );
 
 		// The game manager before every uiObject (they anchor themselves in Awake).
@@ -106,7 +105,7 @@ public static partial class Scene
 	static void BuildSettings()
 	{
 		Settings s = Root( "Settings", typeof( Settings ) ).GetComponent<Settings>();
-		// The board's values (board-scene.md §7).
+		// The board's inspector values: gem motion, strict moves, rainbow and medallion gem limits.
 		s.m_gemSwapSpeed = 8f;
 		s.m_gemFallSpeed = 10f;
 		s.m_gemAccelerate = 30f;
@@ -215,7 +214,7 @@ public static partial class Scene
 			List<string> names = new List<string>
 			{
 				"SFX/UI/Click", "SFX/UI/Beep", "SFX/UI/Battle/ReinforcementsHorn", "SFX/UI/PostBattleScreen/ObjectiveComplete",
-				"SFX/Gems/Break", "SFX/Gems/Smash", "SFX/Gems/Reward", "SFX/Gems/RainbowColourBreak", "SFX/Gems/DoubleRainbow",
+				"SFX/Gems/Break", "SFX/Gems/Smash", "SFX/Gems/LineBreak", "SFX/Gems/LineBreakLightning", "SFX/Gems/FiveMatchBreak", "SFX/Gems/Reward", "SFX/Gems/RainbowColourBreak", "SFX/Gems/DoubleRainbow",
 				"SFX/Gems/GooSpread", "SFX/Gems/BombExplosion", "SFX/GoldRush/Event", "SFX/Coins/Cascade", "SFX/Coins/SmallExplosion",
 				"SFX/Stings/PostBattleBigReward", "SFX/Stings/PostBattleReward", "SFX/Characters/Attack/Shoot",
 				"SFX/Characters/Attack/Clang", "SFX/Characters/Spawn/Skeleton", "SFX/Spells/Gravity/ImpactHeavy",
@@ -225,7 +224,7 @@ public static partial class Scene
 			};
 			foreach( string side in new[] { "Human", "Troll" } )
 			{
-				foreach( string line in new[] { "BattleCry", "Happy", "Hurt", "Dead", "FewShoutOneShot" } )
+				foreach( string line in new[] { "BattleCry", "Happy", "Hurt", "Dead", "FewShoutOneShot", "ManyShoutOneShot" } )
 				{
 					names.Add( "Dialog/Battle/" + side + "/" + line );
 				}
@@ -235,6 +234,7 @@ public static partial class Scene
 				names.Add( "Music/" + region + "/Gemboard/Start" );
 				names.Add( "Music/" + region + "/Gemboard/End" );
 				names.Add( "Music/" + region + "/Battle" );
+				names.Add( "Music/" + region + "/Battle_Gate" );
 			}
 			return names.ToArray();
 		}
