@@ -5,7 +5,7 @@ using Briteto;
 /// The campaign map: its nodes, one uiBattleButton per battle, indexed by the battle's id. Each
 /// node is given its battle from BattleManager (again whenever BattleManager has read the sheet
 /// anew), and the nodes are redrawn once the player's data is loaded and whenever RefreshNodes is
-/// called.
+/// called. Shown, it moves the map camera to the player's furthest node.
 /// </summary>
 public class ScreenMap : GameScreen
 {
@@ -23,12 +23,34 @@ public class ScreenMap : GameScreen
 		BindNodes();
 	}
 
+	protected override void OnEnable()
+	{
+		base.OnEnable();
+		if( m_dataShown )
+		{
+			MoveToFurthestNode();
+		}
+	}
+
 	private void Update()
 	{
 		if( m_dataShown == false && User.Instance.Loggedin )
 		{
 			m_dataShown = true;
 			RefreshNodes();
+			MoveToFurthestNode();
+		}
+	}
+
+	// The map camera (PanZoom) goes to the player's furthest node whenever the map is shown.
+	private void MoveToFurthestNode()
+	{
+		uiBattleButton node = GetNode( User.Instance.GetFurthestNodeId() );
+		if( node != null )
+		{
+			EventMapMove move = new EventMapMove();
+			move.m_target = node.transform;
+			m_eventManager.AddEvent( move.AsEvent );
 		}
 	}
 

@@ -10,11 +10,14 @@ public class PanZoomTests : SceneTest
 	{
 		Engine.RunSeconds(3);
 		Transform map = GameObject.Find("tk2dMapCamera").transform;
+		// The map opens at the player's furthest node, a new player's first.
+		float start = GameObject.Find("ScreenMap/Nodes/Node_0").transform.position.x;
+		Assert.Equal(start, map.position.x, 2);
 
 		// 120 px left: panning starts past `dist`, five steps of 20 px, then the release's fling.
 		Program.Drag(900, 360, 780, 360);
 		Engine.RunSeconds(2);
-		Assert.Equal(4.141f, map.position.x, 2);
+		Assert.Equal(start + 4.141f, map.position.x, 2);
 
 		// Past the left and bottom edges: the view stops at the background's edge.
 		Program.Drag(100, 360, 1200, 360);
