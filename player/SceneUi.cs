@@ -160,7 +160,7 @@ public static partial class Scene
 		for( int i = 0; i < count; i++ )
 		{
 			uiBattleButton b = Button<uiBattleButton>( nodes, "Node_" + i );
-			b.transform.localPosition = new Vector3( -8f + ( i % 10 ) * 1.6f, -2f + ( i / 10 ) * 2f, 0f );
+			b.transform.localPosition = new Vector3( ( i % 10 ) * 1.6f, ( i / 10 ) * 2f, 0f );	// a new player's map opens on Node_0
 			b.m_mapNode = Make( "MapNode", b.transform );
 			GameObject burst = Make( "Effect_StarBurst", b.m_mapNode.transform );
 			burst.SetActive( false );
