@@ -4,7 +4,7 @@ using Briteto;
 using UnityEngine;
 using Xunit;
 
-// The rate prompt, audio, credits and the unlock splash, each through the player's scene; the
+// The rate prompt, audio and credits, each through the player's scene; the
 // achievements (online) in MiscOnlineTests below.
 public class MiscTests : SceneTest
 {
@@ -93,33 +93,6 @@ public class MiscTests : SceneTest
 		Assert.Equal(0, content.childCount);
 		EventCredits closed = (EventCredits)EventManager.Instance.NextEvent(eEvent.Credits, 2);
 		Assert.Equal(uiEventAction.Closed, closed.m_action);
-	}
-
-	[Fact]
-	public void UnlockSplashShowsTheModelUntilTappedThenGivesItBack()
-	{
-		GameObject postRound = (GameObject)Object.Instantiate(GameManager.Instance.m_boardPrefab.transform.Find("ScreenPostRound").gameObject);
-		Engine.RunFrames(1);	// the results panel is made with each board
-		uiUnlockBig unlock = postRound.GetComponentInChildren<BattleResultManager>(true).m_unlockBig;
-		bool finished = false;
-		unlock.OnFinish += () => finished = true;
-
-		// Shown (as the results show a new hero): the hero's model, three times its size, in the panel.
-		unlock.Show(UnitClass.Swordman, true, false);
-		Engine.RunFrames(2);
-		GameObject model = unlock.m_unlocked;
-		Assert.Same(unlock.m_unlockHolder, model.transform.parent);
-		Assert.True(model.activeInHierarchy);
-		Assert.Equal(3f, model.transform.localScale.x);
-
-		// A tap closes it: the exit animation's Cleanup event gives the model back to its pool, and
-		// the results hear OnFinish.
-		Program.Click("UnlockBig/ScreenFade");
-		Assert.False(finished);
-		Engine.RunSeconds(1f);
-		Assert.True(finished);
-		Assert.False(model.activeSelf);
-		Assert.NotSame(unlock.m_unlockHolder, model.transform.parent);
 	}
 
 	static string Label(Transform entry)

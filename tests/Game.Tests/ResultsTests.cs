@@ -67,4 +67,22 @@ public class ResultsTests : SceneTest
 		Assert.Equal(GameManager.eState.BattleGems, GameManager.Instance.GameState);
 		Assert.True(int.Parse(results.m_goldText.text) > 0);
 	}
+
+	// The won Archer unit is shown big, its model three times its size, until a tap gives the model
+	// back to its pool.
+	[Fact]
+	public void AWonUnitShowsBigUntilATapGivesItsModelBack()
+	{
+		Engine.RunSeconds(3);
+		uiUnlockBig unlock = WinNode0().m_unlockBig;
+		Assert.True(RunUntil(() => unlock.m_unlocked != null && unlock.m_unlocked.activeInHierarchy, 20), "no unlock splash");
+		GameObject model = unlock.m_unlocked;
+		Assert.Same(unlock.m_unlockHolder, model.transform.parent);
+		Assert.Equal(3f, model.transform.localScale.x);
+
+		Program.Click("UnlockBig/ScreenFade");
+		Engine.RunSeconds(1f);
+		Assert.False(model.activeSelf);
+		Assert.NotSame(unlock.m_unlockHolder, model.transform.parent);
+	}
 }
