@@ -181,6 +181,7 @@ public static partial class Scene
 		if( boss )
 		{
 			Clip( a, "Cast", 0.6f, false, "StartSpellCast@0.1", "CastSpell@0.5" );
+			a.AddTransition( "Idle", "Cast", "Cast", true );
 			a.AddTransition( "Cast", "Idle", "Cast", false );
 			AnimationClip knock = Clip( a, "Attack02", 0.6f, false, "DoKnockback@0.4" );
 			knock.events[0].floatParameter = 3f;

@@ -297,6 +297,10 @@ public class BattleResultManager : MonoBehaviour {
             m_bannerAnimator.enabled = true;
         }
 
+        // A tap during the entry has already skipped to the end.
+        if (m_state != VisualStates.SlideIn)
+            return;
+
         // set state
         m_timer = m_timeBetweenStates;
         if (m_user.m_currentBattle.m_isGate)

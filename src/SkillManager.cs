@@ -132,6 +132,8 @@ public class SkillManager : MonoBehaviour
 			Hero caster = Caster(m_aimed.m_spell);
 			if (caster != null)
 			{
+				// Skills that do not follow the pointer are put down where it let go.
+				m_aimed.UpdateCastPositioning(Camera.main.ScreenToWorldPoint(Input.mousePosition));
 				caster.QueueHeroSpell(m_aimed.gameObject);
 				m_queued[m_aimed] = caster;
 				m_readyTime[m_aimed.m_spell] = Time.time + m_aimed.m_cooldownTime;

@@ -159,11 +159,6 @@ public class UnitInspectManager : MonoBehaviour
 		UnitClass c = m_selected.m_class;
 		bool hero = m_mode == Mode.Hero;
 		int price = UnitManager.LevelToUpgrade( m_user.UnitToLevel( c, hero ), false );
-		if( m_user.m_gold < price )
-		{
-			return;
-		}
-
 		GameLogger.LogPurchaseEvent( "Upgrade: " + ( hero ? c.AsHeroNameString() : c.AsString() ), "Gold spent", price, string.Empty );
 		m_user.m_gold -= price;
 		m_user.LevelupClass( c, hero );

@@ -1736,6 +1736,8 @@ public class User : MonoBehaviour {
 			string d = (i == 0) ? "1,1,0": "0,0,0";
 			LoadClass( PlayerPrefs.GetString( "class_" + i, d ), c );
 		}
+		// Again, now that the owned heroes are known: each has its first spell unlocked.
+		LoadSpellData( PlayerPrefs.GetString( "spellData", "1.1.1.1.1.1.1" ) );
 		
 		GemManager.Instance.LoadGems( PlayerPrefs.GetString( "gemData", "000000" ) );
 		if( TutorialManager.Instance != null ) {
@@ -1787,6 +1789,7 @@ public class User : MonoBehaviour {
 		LoadClass( data.json["UserData"]["playerData"][6], UnitClass.Heavy );
 		LoadClass( data.json["UserData"]["playerData"][7], UnitClass.Thrower );
 		LoadClass( data.json["UserData"]["playerData"][8], UnitClass.Lancer );
+		LoadSpellData( data.json["UserData"]["playerData"][12] );
 		GemManager.Instance.LoadGems( data.json["UserData"]["playerData"][13] );
 		if( TutorialManager.Instance != null ) {
 			TutorialManager.Instance.LoadFlags( data.json["UserData"]["playerData"][14] );

@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using Event = Briteto.Event;
 
-// Issue 13: faults of the war and the board, each through the code that went wrong.
+// Faults of the war and the board, each through the code that went wrong.
 public partial class WarTests
 {
 	[Fact]

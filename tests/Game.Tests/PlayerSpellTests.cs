@@ -3,7 +3,7 @@ using Briteto;
 using UnityEngine;
 using Xunit;
 
-// The player's spells in the war (issue 14): the spell equipped on the prebattle screen is offered
+// The player's spells in the war: the spell equipped on the prebattle screen is offered
 // on a war button, aimed with the pointer and cast by the player's hero.
 public class PlayerSpellTests : SceneTest
 {
@@ -30,27 +30,41 @@ public class PlayerSpellTests : SceneTest
 		return new Vector2(Screen.width / 2f + (world.x - cam.x) * perUnit, Screen.height / 2f + (world.y - cam.y) * perUnit);
 	}
 
-	[Fact]
-	public void TheFireEquippedOnThePrebattleIsCastFromItsWarButtonAndWaitsItsCooldown()
+	// Node 2 started with the Archer hero; on the prebattle, `equip` may pick its spell.
+	static void StartWithTheArcher(System.Action equip)
 	{
-		// The Archer hero (whose own spell is the gale force winds) is given Fire on the prebattle.
 		Program.Click("ScreenMap/Nodes/Node_2");
 		Program.Click("uiBattleInspect/Content/Heroes/Hero_Archer");
 		Program.Click("uiBattleInspect/Content/Button_Start");
 		Engine.RunSeconds(1);
-		Program.Click("ScreenPrebattle/HeroSelect/Button_PrebattleHero(Clone)");
-		Program.Click("ScreenPrebattle/Spells/Spell_0");
-		// The spell list's first entry is Fire.
-		Program.Click("tk2dUICamera/Anchor_MiddleCenter/Popup_SpellEquipMenu(Clone)/ScrollArea/Content/UI_LibraryButton(Clone)");
-		Program.Click("tk2dUICamera/Anchor_MiddleCenter/Popup_SpellEquipMenu(Clone)/Button_Accept");
-		Assert.Equal(Spell.Fire, User.Instance.GetSpell(0, UnitClass.Archer));
+		equip();
 		Program.Click("ScreenPrebattle/Button_Battle");
 		Engine.RunSeconds(5);
 		for (int i = 0; i < 4; i++)
 			EventManager.Instance.AddEvent(new EventGemCombo(GemType.Red, 4, 0, true, false, false, 1));
-		ArmyManager army = ArmyManager.Instance;
-		Assert.True(RunUntil(() => army.InWar, 60f), "no war");
+		Assert.True(RunUntil(() => ArmyManager.Instance.InWar, 60f), "no war");
 		Engine.RunSeconds(2);
+	}
+
+	[Fact]
+	public void AnOwnedHerosFirstSpellIsUnlockedOnAnOfflineStart()
+	{
+		Assert.True(User.Instance.IsSpellUnlocked(User.Instance.GetSpell(0, UnitClass.Archer)));
+	}
+
+	[Fact]
+	public void TheFireEquippedOnThePrebattleIsCastFromItsWarButtonAndWaitsItsCooldown()
+	{
+		// The Archer hero (whose own spell is the gale force winds) is given Fire on the prebattle.
+		StartWithTheArcher(() => {
+			Program.Click("ScreenPrebattle/HeroSelect/Button_PrebattleHero(Clone)");
+			Program.Click("ScreenPrebattle/Spells/Spell_0");
+			// The spell list's first entry is Fire.
+			Program.Click("tk2dUICamera/Anchor_MiddleCenter/Popup_SpellEquipMenu(Clone)/ScrollArea/Content/UI_LibraryButton(Clone)");
+			Program.Click("tk2dUICamera/Anchor_MiddleCenter/Popup_SpellEquipMenu(Clone)/Button_Accept");
+			Assert.Equal(Spell.Fire, User.Instance.GetSpell(0, UnitClass.Archer));
+		});
+		ArmyManager army = ArmyManager.Instance;
 		// The player's hero shows the friendly bar.
 		Assert.Equal("Bar_ProgressionUnit", army.m_playerHeroes.Single().m_healthBar.m_barValue.GetComponent<tk2dBaseSprite>().CurrentSprite.name);
 
@@ -70,5 +84,21 @@ public class PlayerSpellTests : SceneTest
 		Program.Drag(at.x, at.y - 100, at.x, at.y);
 		Engine.RunSeconds(2);
 		Assert.Equal(1, useFire.m_value);
+	}
+
+	[Fact]
+	public void AChainLightningThatDoesNotFollowThePointerIsPutDownWhereItIsReleased()
+	{
+		StartWithTheArcher(() => {
+			User.Instance.UnlockSpell(Spell.ChainLightning);
+			User.Instance.EquipSpellToHero(0, Spell.ChainLightning, UnitClass.Archer);
+		});
+		Unit leader = ArmyManager.Instance.m_enemyArmy.First();
+		Vector2 at = OnScreen(leader.transform.position);
+		Program.Click("SkillManager/Spells/Spell_0");
+		Program.Drag(at.x, at.y - 100, at.x, at.y);
+		Engine.RunSeconds(4);
+		// The zap of the scene's Spell_ChainLightning (10) reaches the leader, the closest enemy.
+		Assert.Equal(new[] { 10f }, leader.m_damageHistory.Where(d => d.m_type == DamageSource.Spell).Select(d => d.m_damage));
 	}
 }

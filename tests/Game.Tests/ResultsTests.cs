@@ -59,13 +59,22 @@ public class ResultsTests : SceneTest
 		}, 20));
 		Engine.RunSeconds(2);
 
-		// A tap on the new panel while it counts skips the count; it does not leave the battle.
+		// A tap on the new panel before its entry clip ends skips the count for good; it does not
+		// leave the battle, the next tap does.
 		BattleResultManager results = WinNode0(true);
 		Assert.Equal("", results.m_goldText.text);
 		Program.Run("key Escape");
 		Engine.RunSeconds(1);
 		Assert.Equal(GameManager.eState.BattleGems, GameManager.Instance.GameState);
-		Assert.True(int.Parse(results.m_goldText.text) > 0);
+		string gold = results.m_goldText.text;
+		Assert.True(int.Parse(gold) > 0);
+		for (int i = 0; i < 16; i++)
+		{
+			Engine.RunSeconds(0.5f);
+			Assert.Equal(gold, results.m_goldText.text);
+		}
+		Program.Run("key Escape");
+		Assert.True(RunUntil(() => GameManager.Instance.GameState == GameManager.eState.MainMenu, 5));
 	}
 
 	// The won Archer unit is shown big, its model three times its size, until a tap gives the model

@@ -3,7 +3,7 @@ using Briteto;
 using UnityEngine;
 using Xunit;
 
-// The unit inspect screen (issue 18): opened from the map, a class picked, upgraded for gold.
+// The unit inspect screen: opened from the map, a class picked, upgraded for gold.
 public class UnitInspectTests : SceneTest
 {
 	const string Screen = "UnitInspect/Content/";
