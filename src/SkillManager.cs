@@ -116,7 +116,10 @@ public class SkillManager : MonoBehaviour
 			if (!offered)
 				continue;
 
-			m_spellIcons[i].SetSprite(m_offered[i].AsSpriteName());
+			// Set only when the button's spell changes: setting a sprite rebuilds its mesh.
+			string icon = m_offered[i].AsSpriteName();
+			if (m_spellIcons[i].CurrentSprite.name != icon)
+				m_spellIcons[i].SetSprite(icon);
 			bool ready = Ready(m_offered[i]);
 			if (ready != m_spellButtons[i].GetComponent<Collider>().enabled)
 			{
