@@ -176,7 +176,11 @@ public static partial class Scene
 		if( hero )
 		{
 			Clip( a, "Cast", 0.6f, false, "CastSpell@0.4" );
+			a.AddTransition( "Idle", "Cast", "Cast", true );
 			a.AddTransition( "Cast", "Idle", "Cast", false );
+			// An attack, a hit or a walk waits for the cast (its CastSpell event) to end.
+			foreach( string s in new[] { "Attack", "Hit", "Walking" } )
+				a.AddCondition( s, "Cast", false );
 		}
 		if( boss )
 		{

@@ -4,8 +4,9 @@
 // plays the state that a trigger, a bool set true, or Play names; the first clip added is the entry state.
 // Per frame (MediaStep) the clip time advances by deltaTime * speed, and each animation event whose time is
 // passed is sent with SendMessage to the object's components. A non-looping clip that ends stays on its last
-// frame unless the host gave an exit transition. Disabling the Animator or its object resets its state and
-// parameters, as Unity does.
+// frame unless the host gave an exit transition. A condition (AddCondition) holds back a request for its state
+// until the bool has its value, as Unity keeps a trigger until a transition takes it. Disabling the Animator
+// or its object resets its state and parameters, as Unity does.
 using System;
 using System.Collections.Generic;
 
@@ -18,6 +19,7 @@ namespace UnityEngine
 		// What the host sets up (copied by Instantiate).
 		List<AnimationClip> m_clips = new List<AnimationClip>();
 		List<Transition> m_transitions = new List<Transition>();
+		List<Transition> m_conditions = new List<Transition>();
 		float m_speed = 1f;
 
 		// Run-time state (not copied: a clone starts fresh, as a new Animator does).
@@ -31,6 +33,8 @@ namespace UnityEngine
 		[NonSerialized] string m_pendingBool;  // the bool that asked for m_pending (cleared if set false again)
 		[NonSerialized] string m_pendingTrigger;
 		[NonSerialized] float m_pendingTime;   // normalized start time, or NaN = keep playing if already there
+		[NonSerialized] Action m_waiting;      // a request held back by a condition, made again once it holds
+		[NonSerialized] string m_waitingState, m_waitingBool;
 
 		class Transition
 		{
@@ -68,6 +72,19 @@ namespace UnityEngine
 			m_transitions.Add(new Transition { from = from, to = to, parameter = parameter, value = value });
 		}
 
+		// A further condition on every transition into `to`: bool `parameter` must have `value`.
+		public void AddCondition(string to, string parameter, bool value)
+		{
+			m_conditions.Add(new Transition { to = to, parameter = parameter, value = value });
+		}
+
+		bool Waits(string state)
+		{
+			foreach (Transition c in m_conditions)
+				if (c.to == state && GetBool(c.parameter) != c.value) return true;
+			return false;
+		}
+
 		// ---- parameters -----------------------------------------------------------------------
 
 		public void SetTrigger(string name)
@@ -83,6 +100,7 @@ namespace UnityEngine
 			m_bools[name] = value;
 			if (value && !old) Request(name, float.NaN, name, null);
 			else if (!value && m_pendingBool == name) ClearPending();
+			if (!value && m_waitingBool == name) m_waiting = null;
 		}
 
 		public bool GetBool(string name)
@@ -119,6 +137,13 @@ namespace UnityEngine
 		{
 			// A trigger always (re)starts its state; a bool set true or Play without a time keeps a
 			// state that is already playing.
+			if (Waits(state))
+			{
+				m_waiting = () => Request(state, normalizedTime, byBool, byTrigger);
+				m_waitingState = state;
+				m_waitingBool = byBool;
+				return;
+			}
 			m_pending = state;
 			m_pendingTime = byTrigger != null ? 0f : normalizedTime;
 			m_pendingBool = byBool;
@@ -159,6 +184,7 @@ namespace UnityEngine
 			m_bools.Clear();
 			m_triggers.Clear();
 			ClearPending();
+			m_waiting = null;
 			m_state = null;
 			m_clip = null;
 			m_time = 0f;
@@ -176,6 +202,12 @@ namespace UnityEngine
 		void Step(float dt)
 		{
 			EnsureState();
+			if (m_waiting != null && m_pending == null && !Waits(m_waitingState))
+			{
+				Action waiting = m_waiting;
+				m_waiting = null;
+				waiting();
+			}
 			if (m_pending != null)
 			{
 				string state = m_pending;
@@ -192,7 +224,7 @@ namespace UnityEngine
 			{
 				foreach (Transition tr in m_transitions)
 				{
-					if (tr.parameter == null || (tr.from != null && tr.from != m_state) || tr.to == m_state) continue;
+					if (tr.parameter == null || (tr.from != null && tr.from != m_state) || tr.to == m_state || Waits(tr.to)) continue;
 					if (GetBool(tr.parameter) == tr.value)
 					{
 						Enter(tr.to, 0f);

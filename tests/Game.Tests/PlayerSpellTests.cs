@@ -87,6 +87,24 @@ public class PlayerSpellTests : SceneTest
 	}
 
 	[Fact]
+	public void AFireReleasedWhileThePlayersHeroIsHitIsStillCast()
+	{
+		StartWithTheArcher(() => User.Instance.EquipSpellToHero(0, Spell.Fire, UnitClass.Archer));
+		Hero hero = ArmyManager.Instance.m_playerHeroes.Single();
+		Unit leader = ArmyManager.Instance.m_enemyArmy.First();
+		Vector2 at = OnScreen(leader.transform.position);
+		Program.Click("SkillManager/Spells/Spell_0");
+		Program.Drag(at.x, at.y - 100, at.x, at.y);
+		// A blow every 0.1 s for 2 s, each asking for the hero's hit reaction.
+		for (int i = 0; i < 20; i++)
+		{
+			hero.Damage(new Damage(1f, 100f, DamageSource.Blunt));
+			Engine.RunSeconds(0.1f);
+		}
+		Assert.Contains(15f, leader.m_damageHistory.Where(d => d.m_type == DamageSource.Spell).Select(d => d.m_damage));
+	}
+
+	[Fact]
 	public void AChainLightningThatDoesNotFollowThePointerIsPutDownWhereItIsReleased()
 	{
 		StartWithTheArcher(() => {
