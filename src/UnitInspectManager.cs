@@ -162,6 +162,8 @@ public class UnitInspectManager : MonoBehaviour
 		GameLogger.LogPurchaseEvent( "Upgrade: " + ( hero ? c.AsHeroNameString() : c.AsString() ), "Gold spent", price, string.Empty );
 		m_user.m_gold -= price;
 		m_user.LevelupClass( c, hero );
+		// A purchase is saved even when the login's save has used up the map's allowance.
+		m_user.ForceSave();
 
 		m_selected.UpdateUnitVisuals( hero );
 		UpdateDetails();
