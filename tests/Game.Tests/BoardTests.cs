@@ -173,13 +173,16 @@ public partial class BoardTests : SceneTest
 	// ---- the way to the board, and the board's cells ------------------------------------------
 
 	// A new player's first battle, played until the countdown is over and the board takes input.
-	void StartBoard(bool fromMap = true)
+	// `setUp` changes the battle once the offline sheet downloads have failed and the bundled
+	// battles have been read again.
+	void StartBoard(bool fromMap = true, Action setUp = null)
 	{
 		UnityEngine.Random.InitState(1);
 		if (fromMap)
 		{
 			m_watch = new GameObject("BoardWatch").AddComponent<BoardWatch>();
 			Engine.RunSeconds(3f);
+			setUp?.Invoke();
 			Accept(0);
 			Program.Click("ScreenPrebattle/Button_Battle");
 		}

@@ -63,11 +63,11 @@ public partial class BoardTests
 	[Fact]
 	public void AnOpeningBoardWithoutAMoveIsScrambledAndTheRoundStillStarts()
 	{
+		m_watch = new GameObject("BoardWatch").AddComponent<BoardWatch>();
+		Engine.RunSeconds(3f);	// the offline sheet downloads failed: the bundled battles read again
 		Round round = ScreenMap.Instance.GetNode(0).m_battle.m_rounds[0];
 		round.m_pFreeze = 100;
 		round.m_mFreeze = 36;
-		m_watch = new GameObject("BoardWatch").AddComponent<BoardWatch>();
-		Engine.RunSeconds(3f);
 		Accept(0);
 		UnityEngine.Random.InitState(2);	// a board of 36 ice without a move
 		Program.Click("ScreenPrebattle/Button_Battle");
@@ -80,8 +80,7 @@ public partial class BoardTests
 	[Fact]
 	public void ABoardLeftWithoutAMoveInTheRoundsLastMomentIsNotScrambled()
 	{
-		ScreenMap.Instance.GetNode(0).m_battle.m_rounds[0].m_roundTime = 5;
-		StartBoard();
+		StartBoard(true, () => ScreenMap.Instance.GetNode(0).m_battle.m_rounds[0].m_roundTime = 5);
 		float end = Time.time + 5;
 		m_spareMove = false;
 		// The layout of ABoardLeftWithoutAMoveIsScrambledAndItsSpecialGemsStay, swiped 0.3 s before the end.
