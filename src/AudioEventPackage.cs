@@ -193,23 +193,30 @@ public class AudioEventPackage
                 volume += variance;
             }
 
+            float groupVolume = 1f;
             switch (m_audioGroup)
             {
                 case AudioGroup.Music:
-                    volume *= AudioManager.MusicVolume;
+                    groupVolume = AudioManager.MusicVolume;
                     break;
                 case AudioGroup.SFX:
-                    volume *= AudioManager.SFXVolume;
+                    groupVolume = AudioManager.SFXVolume;
                     break;
                 case AudioGroup.Narrator:
-                    volume *= AudioManager.NarratorVolume;
+                    groupVolume = AudioManager.NarratorVolume;
                     break;
             }            
+            volume *= groupVolume;
 
             // Fields the event already set win; only fields still at -1 are filled from this
-            // package, with volume already scaled by the group.
+            // package, with volume already scaled by the group. A volume the event set is scaled
+            // by the group too, so a muted group stays silent.
             if (evnt.m_overrideParams != null)
             {
+                    if (evnt.m_overrideParams.m_volume != -1)
+                    {
+                        evnt.m_overrideParams.m_volume *= groupVolume;
+                    }
                     UpdateOverrideParams(ref evnt.m_overrideParams,
                                          new AudioParams(volume,
                                                          m_volumeVariance, 
@@ -250,9 +257,9 @@ public class AudioEventPackage
             return;
         }
 
-        // StopPlaying can pool a source without a fade and the pooled callback removes it from
-        // m_instances during this loop, so some entries can be skipped.
-        for(int counter = 0; counter < m_instances.Count;++counter)
+        // Backwards, because StopPlaying can pool a source without a fade and the pooled callback
+        // then removes it from m_instances during this loop.
+        for(int counter = m_instances.Count - 1; counter >= 0; --counter)
         {
             m_instances[counter].StopPlaying();
         }
@@ -404,12 +411,14 @@ public class AudioEventPackage
         if(m_instances != null && m_instances.Count > 0)
         {
             int counter = m_instances.Count;
+            float groupVolume = m_audioGroup == AudioGroup.Music ? AudioManager.MusicVolume
+                              : m_audioGroup == AudioGroup.SFX ? AudioManager.SFXVolume : AudioManager.NarratorVolume;
             for(int i = 0; i < counter; ++i)
             {
                 if (m_instances[i] != null){
-                    // Restores the unscaled m_volume, not the group-scaled volume used at play
-                    // time, and overwrites the source's instance volume too.
-                    m_instances[i].Volume = active == true ? m_volume : 0.0f;                
+                    // Restores m_volume scaled by the group, as at play time, and overwrites the
+                    // source's instance volume too.
+                    m_instances[i].Volume = active == true ? m_volume * groupVolume : 0.0f;                
                 }
             }
         }

@@ -36,7 +36,7 @@ public class AudioParams
 public class AudioManager : MonoBehaviour
 {
     
-    public Dictionary<string, AudioEventPackage> m_audioEventDictionary;
+    public Dictionary<string, AudioEventPackage> m_audioEventDictionary = new Dictionary<string, AudioEventPackage>();
 
     public int m_numPooledAudioSourcePackages = 50;
 
@@ -263,7 +263,6 @@ public class AudioManager : MonoBehaviour
     {
         AudioEventPackage aep = null;
 
-        // Throws if the dictionary has not been created yet, before Start has begun the load.
         foreach (KeyValuePair<string, AudioEventPackage> kvp in m_audioEventDictionary)
         {
             aep = kvp.Value;

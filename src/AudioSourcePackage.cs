@@ -25,6 +25,7 @@ public class AudioSourcePackage : MonoBehaviour
     private eAudioState m_stateBeforePause = eAudioState.Pooled;
     private Transform m_parentTransform = null;
     private float m_stateTimer = 0;
+    private float m_stateTimerBeforePause = 0;
     private float m_audioClipLength = 0;
     private float m_instanceVolume = 1.0f;
     AudioSourcePackagePooledCallback m_onPooledCallback = null;
@@ -151,6 +152,7 @@ public class AudioSourcePackage : MonoBehaviour
         if (m_state != eAudioState.Pooled)
         {
             m_stateBeforePause = m_state;
+            m_stateTimerBeforePause = m_stateTimer;
             ChangeState(eAudioState.Pause);
         }
     }
@@ -160,6 +162,12 @@ public class AudioSourcePackage : MonoBehaviour
         if (m_state == eAudioState.Pause)
         {
             ChangeState(m_stateBeforePause);
+            // A fade goes on from where it was paused; Play measures its end again from the clip's
+            // time.
+            if (m_state != eAudioState.Play)
+            {
+                m_stateTimer = m_stateTimerBeforePause;
+            }
         }       
     }
 
@@ -216,7 +224,7 @@ public class AudioSourcePackage : MonoBehaviour
         }
 
         // The timer resets on every change, so each fade and the Play end check measure from the
-        // state's start.
+        // state's start (Resume gives a paused fade its time back).
         m_state = newState;
         m_stateTimer = 0f;
 
@@ -262,8 +270,10 @@ public class AudioSourcePackage : MonoBehaviour
             m_audioSource.volume = m_instanceVolume;
             m_audioClipLength = m_audioSource.clip.length;
             // Time left before the fade-out must begin: a 10 s clip at 0 s with a 2 s fade-out
-            // gives 8 s, after which StopPlaying starts the fade.
+            // gives 8 s (3 s at pitch 2, which plays the clip twice as fast), after which
+            // StopPlaying starts the fade.
             m_audioClipLength -= m_audioSource.time;
+            m_audioClipLength /= Mathf.Abs(m_audioSource.pitch);
             m_audioClipLength -= m_audioParams.m_fadeOutTime;
         }
         else
@@ -288,14 +298,17 @@ public class AudioSourcePackage : MonoBehaviour
     }
 
     /// <summary>
-    /// If the source is already playing the package is pooled instead of fading in.
+    /// A source already playing (resumed from a pause) goes on with its clip; one without a clip is pooled.
     /// </summary>
     void StateFadeIn_OnEnter()
     {
         m_audioSource.volume = 0;
-        if (m_audioSource.clip != null && !m_audioSource.isPlaying)
+        if (m_audioSource.clip != null)
         {
-            m_audioSource.Play();
+            if (!m_audioSource.isPlaying)
+            {
+                m_audioSource.Play();
+            }
         }
         else
         {
