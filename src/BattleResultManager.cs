@@ -593,6 +593,7 @@ public class BattleResultManager : MonoBehaviour {
 						// The pitch is raised by 0.1 for each reward shown.
 						AudioParams p = new AudioParams();
 						p.m_pitch = 1f + m_rewardStingPitch;
+						audio.m_overrideParams = p;
 						m_eventManager.AddEvent(audio.AsEvent);
 						m_rewardStingPitch += 0.1f;
 	
@@ -629,6 +630,7 @@ public class BattleResultManager : MonoBehaviour {
                         Briteto.EventAudio audio = new Briteto.EventAudio("SFX/Stings/PostBattleReward");
                         AudioParams p = new AudioParams();
                         p.m_pitch = 1f + m_rewardStingPitch;
+                        audio.m_overrideParams = p;
                         m_eventManager.AddEvent(audio.AsEvent);
                         m_rewardStingPitch += 0.1f;
 
@@ -660,6 +662,7 @@ public class BattleResultManager : MonoBehaviour {
                     Briteto.EventAudio audio = new Briteto.EventAudio("SFX/Stings/PostBattleReward");
                     AudioParams p = new AudioParams();
                     p.m_pitch = 1f + m_rewardStingPitch;
+                    audio.m_overrideParams = p;
                     m_eventManager.AddEvent(audio.AsEvent);
                     m_rewardStingPitch += 0.1f;
 
@@ -679,6 +682,7 @@ public class BattleResultManager : MonoBehaviour {
                     Briteto.EventAudio audio = new Briteto.EventAudio("SFX/Stings/PostBattleReward");
                     AudioParams p = new AudioParams();
                     p.m_pitch = 1f + m_rewardStingPitch;
+                    audio.m_overrideParams = p;
                     m_eventManager.AddEvent(audio.AsEvent);
                     m_rewardStingPitch += 0.1f;
 

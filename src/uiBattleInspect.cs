@@ -220,7 +220,8 @@ public class uiBattleInspect : MonoBehaviour
 			case uiEventAction.Opened:
 			
 				// While the revive popup is open, nothing here can start or close the battle;
-				// Closed and Revived give back Back and fade, and UpdateVisuals decides Start.
+				// Closed, Requested and Revived give back Back, fade and a gate's usable heroes, and
+				// UpdateVisuals decides Start.
 				m_start.Disable();
 				m_back.Disable();
 				m_fadeBtn.Disable();
@@ -237,10 +238,22 @@ public class uiBattleInspect : MonoBehaviour
 				break;
 
 			case uiEventAction.Closed:
+			case uiEventAction.Requested:
 			case uiEventAction.Revived:
 
 				m_back.Enable();
 				m_fadeBtn.Enable();
+
+                if (m_battleInfo != null && m_battleInfo.m_isGate == true)
+                {
+                    for (int i = 0; i < m_heroButtons.Length; i++)
+                    {
+                        if (m_user.HeroToLevel(m_heroButtons[i].m_class) > 0 && m_user.HeroDownTime(m_heroButtons[i].m_class) <= 0.0f)
+                        {
+                            m_heroButtons[i].Enable();
+                        }
+                    }
+                }
 
 				UpdateVisuals();
 
@@ -284,7 +297,7 @@ public class uiBattleInspect : MonoBehaviour
 			{
 				m_start.DisableGreyOut();
 			}
-            else if (m_battleInfo.m_isGate == false || (m_battleInfo.m_isGate == true && m_user.m_stars >= m_battleInfo.m_requiredStars))
+            else if (m_battleInfo.m_isGate == false || (m_battleInfo.m_isGate == true && m_user.m_stars >= m_battleInfo.m_requiredStars && m_battleInfo.m_gateUnlocked))
 			{
 				m_start.Enable();
 			}
@@ -486,7 +499,10 @@ public class uiBattleInspect : MonoBehaviour
         if( m_user.m_stars >= m_battleInfo.m_requiredStars )
         {
             m_unlock.gameObject.SetActive( false );
-            m_start.Enable();
+            if( m_user.m_selectedHero != UnitClass.None && m_user.HeroDownTime(m_user.m_selectedHero) <= 0.0f )
+            {
+                m_start.Enable();
+            }
 
             uiBattleButton m_node = ScreenMap.Instance.GetNode(m_battleInfo.m_id);
             if (m_node)

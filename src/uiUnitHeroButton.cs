@@ -121,7 +121,8 @@ public class uiUnitHeroButton : uiButton
                     }
                     else
                     {
-                        // Hero mode only clears the lock flag. Unit mode calls Enable instead.
+                        // Hero mode enables only a button that was locked. Unit mode calls Enable
+                        // instead.
                         if (m_locked)
                         {
                             Unlock();
@@ -149,6 +150,7 @@ public class uiUnitHeroButton : uiButton
     void Lock()
     {
         // Locked entries stay visible as a black silhouette instead of being hidden.
+        m_locked = true;
         Disable();
         // set unit colour
         if(m_unit != null)
@@ -161,6 +163,7 @@ public class uiUnitHeroButton : uiButton
     void Unlock()
     {
         m_locked = false;
+        Enable();
     }
 
     /// <summary>

@@ -144,12 +144,15 @@ public class uiUnitHolder : MonoBehaviour
                     return;
                 }
                 
-                m_thisIcon.enabled = false;
-                m_weakIcon.enabled = false;
+                if (m_thisIcon)
+                {
+                    m_thisIcon.enabled = false;
+                    m_weakIcon.enabled = false;
 
-                // The backgrounds are dimmed to black at about 39% opacity (100/255).
-                m_back1.color = new Color(0f, 0f, 0f, 0.392156899f);
-                m_back2.color = new Color(0f, 0f, 0f, 0.392156899f);
+                    // The backgrounds are dimmed to black at about 39% opacity (100/255).
+                    m_back1.color = new Color(0f, 0f, 0f, 0.392156899f);
+                    m_back2.color = new Color(0f, 0f, 0f, 0.392156899f);
+                }
             }
             else
             {

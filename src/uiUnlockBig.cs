@@ -92,12 +92,12 @@ public class uiUnlockBig : MonoBehaviour
                     sprite.sortingLayerID = GameManager.SORTING_LAYER_ID_DEFAULT;
                 }
             }
-        }
 
-        // The model is enlarged threefold for the big panel.
-        m_unlocked.transform.localScale = new Vector3(3, 3, 3);
-        m_unlocked.transform.parent = m_unlockHolder;
-        m_unlocked.transform.localPosition = Vector3.zero;
+            // The model is enlarged threefold for the big panel.
+            m_unlocked.transform.localScale = new Vector3(3, 3, 3);
+            m_unlocked.transform.parent = m_unlockHolder;
+            m_unlocked.transform.localPosition = Vector3.zero;
+        }
 
         m_backgroundAnim.gameObject.SetActive(true);
         m_panelAnim.gameObject.SetActive(true);
@@ -151,6 +151,9 @@ public class uiUnlockBig : MonoBehaviour
 
     void Cleanup()
     { 
-        m_poolM.Return(m_unlocked);
+        if (m_unlocked != null)
+        {
+            m_poolM.Return(m_unlocked);
+        }
     }
 }
