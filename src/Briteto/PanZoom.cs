@@ -86,10 +86,6 @@ namespace Briteto
 					screenOpen = false;
 					break;
 				}
-				// While the shop is open the rest of the frame is skipped, so no input or camera
-				// move runs behind it.
-				if( screenOpen )
-					return;
 			}
 
 			while( eventM.HasEvent( eEvent.InspectBattle, GetInstanceID() ) )
@@ -134,7 +130,7 @@ namespace Briteto
 				if( moveEvent.m_transitionTime == 0f )
 				{
 					TeleportCamera( moveEvent.m_position );
-					if( moveEvent.m_lockTime != 0f )
+					if( moveEvent.m_lockTime != 0f || moveEvent.m_moveEndCallback != null )
 						StartCoroutine( OnEnd_CameraPan( moveEvent.m_lockTime, moveEvent.m_moveEndCallback, moveEvent.m_callbackDelay ) );
 				}
 				else
@@ -146,6 +142,10 @@ namespace Briteto
 				return;
 			}
 
+			// While the shop is open no touch input or camera move runs behind it.
+			if( screenOpen )
+				return;
+
 			UpdateInput();
 			UpdateZoomFactor();
 			UpdateCameraPosition();
@@ -154,12 +154,17 @@ namespace Briteto
 
 		void UpdateInput()
 		{
-			if( InputLocks > 0 )
-				return;
-
-			float deltaTime = Time.deltaTime;
 			// Zero means no pinch this frame; UpdateZoomFactor only acts on a nonzero value.
 			zoomMultiplier = 0f;
+			if( InputLocks > 0 )
+			{
+				// No pan delta either, so the last unlocked frame's drag does not keep moving the
+				// camera.
+				touchPositionLast = touchPositionCurr;
+				return;
+			}
+
+			float deltaTime = Time.deltaTime;
 			touchCount = Input.touchCount;
 
 			if( touchCount <= 0 )
