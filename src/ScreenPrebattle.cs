@@ -62,10 +62,11 @@ public class ScreenPrebattle : GameScreen
         }
         set
         {
-            // The previous hero model goes back to the pool before the new one is fetched, so only
-            // one player hero model is out at a time.
+            // The previous hero model goes back to the pool, with the scale saved in SetUpHero,
+            // before the new one is fetched, so only one player hero model is out at a time.
             if( m_playerHero != null )
             {
+                m_playerHero.transform.localScale = c_playerLocalScale;
                 m_poolManager.Return( m_playerHero );
             }
             m_currentHero = value;
@@ -313,8 +314,8 @@ public class ScreenPrebattle : GameScreen
                 }
 
                 // Clears the old selection and marks the new one; if old and new are the same
-                // hero, the first test wins and the button is left deselected.
-                if( temp.HeroClass == m_currentHero )
+                // hero, its button stays selected.
+                if( temp.HeroClass == m_currentHero && temp.HeroClass != newHeroClass )
                 {
                     temp.SetSelectedHeroSprite( false );
                 }
@@ -407,6 +408,8 @@ public class ScreenPrebattle : GameScreen
                 case uiEventAction.Closed:
                     if( m_equipPopup != null )
                     {
+                        // Closed by Back, the popup has not given its buttons back to the pool yet.
+                        m_equipPopup.GetComponent<uiPopupFragmentEquip>().ReturnButtons();
                         m_poolManager.Return( m_equipPopup );
                         m_equipPopup = null;
                     }

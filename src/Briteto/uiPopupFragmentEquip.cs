@@ -154,12 +154,6 @@ namespace Briteto
 			m_fragments = new uiLibraryButton[frags.Length];
 			for(int i = 0; i < frags.Length; ++i)
 			{
-				// The row only advances for placed buttons, because column is not incremented for
-				// skipped fragments.
-				if(column != 0 && column % segments == 0 )
-				{
-					row++;
-				}
 				Fragment frag = frags[i];
 
 				if(showAllFragments == false)
@@ -170,6 +164,12 @@ namespace Briteto
 					{
 						continue;
 					}
+				}
+
+				// The row only advances for placed buttons: skipped fragments never reach here.
+				if(column != 0 && column % segments == 0 )
+				{
+					row++;
 				}
 
 				m_fragments[i] = m_poolManager.Get("UI_LibraryButton").GetComponent<uiLibraryButton>();
@@ -186,8 +186,7 @@ namespace Briteto
 				bool isEquipped = frags[i].equips > 0 ? true : false;
 				m_fragments[i].SetEquipped(isEquipped);
 
-				// Pooled buttons may come back with this handler still attached, since it is never
-				// removed here.
+				// ReturnButtons removes this handler again, so a pooled button never carries two.
 				m_fragments[i].Button.OnClickUIItem += FragmentClicked;
 				m_fragments[i].SetLocked(frag.Locked);
 				m_fragments[i].SetupAttributes();
@@ -261,13 +260,14 @@ namespace Briteto
 		/// </summary>
 		public void ReturnButtons()
 		{
-			// Returns every placed button to the pool and clears the slot, so a second call does
-			// nothing.
+			// Returns every placed button to the pool without its click handler and clears the
+			// slot, so a second call does nothing.
 			int count = m_fragments.Length;
 			for(int i = 0; i < count; ++i)
 			{
 				if(m_fragments[i] != null)
 				{
+					m_fragments[i].Button.OnClickUIItem -= FragmentClicked;
 					m_poolManager.Return(m_fragments[i].gameObject);
 					m_fragments[i] = null;
 				}
