@@ -138,7 +138,7 @@ public class Credits : MonoBehaviour
 		tk2dTextMesh creditTextMesh = null;
 		GameObject newCreditObject = null;
 		
-		if(creditLineIndex >= (creditLineList.Count - 1))
+		if(creditLineIndex >= creditLineList.Count)
 		{
 			return;
 		}
@@ -302,7 +302,7 @@ public class Credits : MonoBehaviour
 			
 			
 			// Check for end of scrolling
-			if (creditLineIndex >= (creditLineList.Count - 1) && (creditObjectCount == 0))
+			if (creditLineIndex >= creditLineList.Count && (creditObjectCount == 0))
 			{
 				creditRollingFinished = true;
 			}			
