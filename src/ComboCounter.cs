@@ -64,6 +64,7 @@ public class ComboCounter : MonoBehaviour {
 			m_count.text = count.ToString();
 
 			loop = true;
+			time = Time.time;
 			while(loop){
 				float t = (Time.time - time) * speed;
 				m_count.transform.localScale = Vector3.Lerp(dScale, new Vector3(1f, 1f, 1f), t);

@@ -82,7 +82,7 @@ public class uiButton : uiObject
             {
                 c_colour = m_sliceSprite.color;
             }
-            else
+            else if (m_sprite != null)
             {
                 c_colour = m_sprite.color;
             }
