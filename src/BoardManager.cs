@@ -4906,9 +4906,8 @@ public class BoardManager : MonoBehaviour
             return;
         }
 
-        // Random.Range with ints excludes the top value. With one candidate this is Range(0, 0),
-        // which returns 0.
-        int roll = Random.Range(0, filteredGoos.Count - 1);
+        // Random.Range with ints excludes the top value, so every candidate can be rolled.
+        int roll = Random.Range(0, filteredGoos.Count);
         BattleGem gem = filteredGoos[roll];
 
         int row = gem.m_row;
@@ -5010,7 +5009,7 @@ public class BoardManager : MonoBehaviour
                 }
 
                 // Redo a new round
-                roll = Random.Range(0, filteredGoos.Count - 1);
+                roll = Random.Range(0, filteredGoos.Count);
                 gem = filteredGoos[roll];
 
                 row = gem.m_row;

@@ -345,7 +345,7 @@ public class Entity : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Returns every attachment to the pool but leaves the list unchanged.
+	/// Returns every attachment to the pool and empties the list.
 	/// </summary>
 	public void RemoveAttachments()
 	{
@@ -353,6 +353,7 @@ public class Entity : MonoBehaviour
 		{
 			m_poolManager.Return(m_attachments[i]);
 		}
+		m_attachments.Clear();
 	}
 
 	protected virtual void UpdateLayers()

@@ -106,7 +106,7 @@ public class Hero : Unit
 			// Identity rotation keeps the bar readable when the hero is flipped by 180 degrees.
 			m_healthBar.gameObject.transform.rotation = Quaternion.identity;
 
-			m_lastFrameEffected = true;
+			m_lastFrameEffected = Effectable.Any;
 		}
 		else
 		{

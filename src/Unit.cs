@@ -407,8 +407,9 @@ public class Unit : Entity
     {
         while (m_eventManager.HasEvent(eEvent.UnitBuff, m_instanceID))
         {
+            // Only the player's units take buffs; the others read past them.
             if (Controller != UnitControl.Player)
-            {   return; }
+            {   m_eventManager.NextEvent(eEvent.UnitBuff, m_instanceID); continue; }
 
             // m_value is a percentage, so a value of 20 buffs every stat by 0.2.
             EventUnitBuff bKillBuff = (EventUnitBuff)m_eventManager.NextEvent(eEvent.UnitBuff, m_instanceID);

@@ -300,7 +300,7 @@ public class UnitManager : MonoBehaviour
             }
             else
             {
-                atkSpeed += statData.attackSpeedM * (difLvl - (difLvl % 5));
+                atkSpeed += statData.attackSpeedM * Mathf.Max(0, difLvl - in_level % 5);
                 stats.m_attackSpeed.SetValue(atkSpeed);
             }
         }

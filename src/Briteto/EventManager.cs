@@ -19,7 +19,7 @@ namespace Briteto
 	///   is switched on in the frame its BattleResult is posted;
 	/// - nothing old is handed on: a pooled unit or a screen coming back later does not replay the
 	///   GameState and buff events of earlier rounds, and a loop that stops without reading
-	///   (Unit's UnitBuff loop for an AI unit) holds up that listener for those frames only.
+	///   holds up that listener for those frames only.
 	/// </summary>
 	public class EventManager : MonoBehaviour
 	{

@@ -821,8 +821,8 @@ namespace Briteto
             List<Unit> sortedUnits = new List<Unit>();
 
             // Units are regrouped in a fixed class order, keeping their relative order within each
-            // class. Units of any class not listed here, such as None or HeroUnitClassCount, are
-            // dropped from the list.
+            // class. Units of any class not listed here, such as None or HeroUnitClassCount, follow
+            // in their own order.
             foreach( Unit u in list.GetClass( UnitClass.Swordman ) ) {
                 sortedUnits.Add( u );
             }
@@ -855,6 +855,11 @@ namespace Briteto
             }
             foreach( Unit u in list.GetClass( UnitClass.BossWarlord ) ) {
                 sortedUnits.Add( u );
+            }
+            foreach( Unit u in list ) {
+                if( !sortedUnits.Contains( u ) ) {
+                    sortedUnits.Add( u );
+                }
             }
 
             // The list is cleared and refilled in place so that callers holding the same list
@@ -999,8 +1004,8 @@ namespace Briteto
         /// <returns></returns>
         public static Dictionary<string, GameObject> ChildMap(this Transform target)
         {
-            // Dictionary.Add throws ArgumentException when two objects in the hierarchy share a
-            // name, the root included.
+            // Where two objects in the hierarchy share a name, the first met (the root, then
+            // depth first) keeps it.
             Dictionary<string, GameObject> dict = new Dictionary<string, GameObject>();
             //first add this transform to the list
             dict.Add(target.name, target.gameObject);
@@ -1021,7 +1026,8 @@ namespace Briteto
 
         static void GenerateChildMap(this Transform target, Dictionary<string, GameObject> dictionary)
         {
-            dictionary.Add(target.name, target.gameObject);
+            if (!dictionary.ContainsKey(target.name))
+                dictionary.Add(target.name, target.gameObject);
 
             Transform[] children = new Transform[target.childCount];
             for (int i = 0; i < children.Length; i++)
