@@ -85,6 +85,8 @@ public class ConnectionChecker : MonoBehaviour
 					EventManager.Instance.AddEvent(new Event(eEvent.ConnectionOffline));
 				connected = false;
 			}
+			// A request still pending at the timeout is aborted here.
+			web.Dispose();
 			// SheetFetcher is initialised once, after the first result is known, whether online or
 			// not.
 			if (firstCheck)

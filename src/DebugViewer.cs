@@ -55,7 +55,8 @@ public class DebugViewer : MonoBehaviour {
 			debugText += "Log:\n" + logString;
 		if (stackTrace != null && stackTrace != string.Empty)
 			debugText += "\n\nTrace:\n" + stackTrace;
-		m_debugLog.Add(debugText);
+		lock (m_debugLog)
+			m_debugLog.Add(debugText);
 	}
 
 	void OnGUI(){
@@ -81,7 +82,8 @@ public class DebugViewer : MonoBehaviour {
 			GUI.Box(frame, GUIContent.none);
 			
 			// m_debugView must stay within 0 to Count-1. Each button below wraps it back into
-			// range.
+			// range. The list is locked against HandleLog, which other threads call.
+			lock (m_debugLog)
 			if (m_debugLog.Count > 0 && m_debugLog[m_debugView] != null){
 				
 				GUI.Label(new Rect(frame.x + frame.width - 50, frame.y + 5, 50, 30), (m_debugView + 1) + "/" + m_debugLog.Count);

@@ -46,13 +46,13 @@ public class LocalisationManager : MonoBehaviour
     {
         dictionaryStrings = new Dictionary<string, string>();
         string[] entry;
-        // Column 1 is the fallback when the header row has no exact, case-sensitive match for
+        // Column 1 is the fallback when the header row has no match (in any letter case) for
         // languageSelected.
         int amount = data.Length, identifierLocation = 1;
         entry = data[0];
         for (int i = 1, max = entry.Length; i < max; i++)
         {
-            if (languageSelected.Equals(entry[i]))
+            if (languageSelected.Equals(entry[i], StringComparison.OrdinalIgnoreCase))
                 identifierLocation = i;
         }
 
@@ -64,9 +64,9 @@ public class LocalisationManager : MonoBehaviour
             {
                 string key = entry[0].ToLower();
                 // Keys are lowercased and the first row for a key wins; later duplicates are
-                // dropped.
+                // dropped. A row whose trailing empty cells were trimmed reads them as empty.
                 if (!dictionaryStrings.ContainsKey(key))
-                    dictionaryStrings.Add(key, entry[identifierLocation]);
+                    dictionaryStrings.Add(key, identifierLocation < entry.Length ? entry[identifierLocation] : string.Empty);
             }
         }
         initialized = true;

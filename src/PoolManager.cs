@@ -347,7 +347,10 @@ public class InstanceHolder
 
         // Sanity checking.
         if (component == null)
+        {
             TDebug.LogError(m_gameObject.name + " is missing an instance object component.");
+            return;
+        }
 
         // Setup data.
         Setup(component.m_type, in_trans, component.m_count);

@@ -99,16 +99,19 @@ public class SheetFetcher : MonoBehaviour
         if (!awakeRan)
             Awake();
         // Only the first non-null callback is stored. Later callers get the current data once and
-        // are not called on updates.
+        // are not called on updates; a null callback hands the data to the stored one.
         if (callback != null && this.callback == null)
             this.callback = callback;
+        else if (callback == null)
+            callback = this.callback;
         if (logData)
             log += "SheetFetcher (" + Name + ") Awake\nReadData Called\n";
         if (!download && data != null && data.Length > 0)
         {
             if (logData)
                 log += "Data already loaded, calling callback";
-            callback(data);
+            if (callback != null)
+                callback(data);
             Log();
             return;
         }
@@ -123,7 +126,8 @@ public class SheetFetcher : MonoBehaviour
         {
             if (logData)
                 log += "We have backup data loaded, Returning data and loading new data.\n";
-            callback(data);
+            if (callback != null)
+                callback(data);
             StartCoroutine(Download());
         }
         else
@@ -150,7 +154,7 @@ public class SheetFetcher : MonoBehaviour
                 commenceDownload = true;
             else
             {
-                TimeSpan tPost = (DateTime.Now - lastUpdate);
+                TimeSpan tPost = (DateTime.UtcNow - lastUpdate);
                 if (tPost.Days > 1)
                     commenceDownload = true;
                 if (logData)
@@ -158,7 +162,7 @@ public class SheetFetcher : MonoBehaviour
 
 
             }
-            commenceDownload = ConnectionChecker.Instance.ConnectedToNet();
+            commenceDownload = commenceDownload && ConnectionChecker.Instance.ConnectedToNet();
             if (commenceDownload)
             {
                 WWW sheet = new WWW(URL);

@@ -351,9 +351,8 @@ public class User : MonoBehaviour {
 				// Toggle away from hero if they're already equipped.
 				temp.m_class = (temp.m_class == m_selectedHero) ? UnitClass.None : temp.m_class;
 				
-				// Any class below HeroUnitClassCount passes here without a level check. The level
-				// check applies only to other values.
-				if(((int)temp.m_class < (int)UnitClass.HeroUnitClassCount ) ||
+				// A hero class must be unlocked; None (the toggle away) passes without a level check.
+				if(((int)temp.m_class >= (int)UnitClass.HeroUnitClassCount ) ||
 				   HeroToLevel( temp.m_class ) >= 1) {
 					
 					m_selectedHero = temp.m_class;
@@ -508,10 +507,12 @@ public class User : MonoBehaviour {
 					}
 
 					m_currentBattle.Complete();
-					// Every node this battle unlocks is written straight into m_mapNodeData. Those
-					// indices must already exist in the list.
+					// Every node this battle unlocks is written into m_mapNodeData, padded up to it.
 					for( int i = 0; i < m_nextBattles.Length; i++ ) {
 						m_nextBattles[i].Unlock(true, true);
+						while( m_mapNodeData.Count <= m_nextBattles[i].m_id ) {
+							m_mapNodeData.Add( "0000" );
+						}
 						m_mapNodeData[m_nextBattles[i].m_id] = m_nextBattles[i].GetSaveRaw();
 					}
 
@@ -1087,7 +1088,7 @@ public class User : MonoBehaviour {
 		}
 		// The shared reminder is cancelled only once no hero is still down. Otherwise it would
 		// drop a reminder for another hero.
-		if( HeroIsKnockedout() == false) {
+		if( HeroIsKnockedout() == false && NotificationManager.Instance != null ) {
 			NotificationManager.Instance.CancelID(133701);
 		}
 		if( changeSelectedHero ) {
@@ -1098,15 +1099,15 @@ public class User : MonoBehaviour {
 	}
 	
 	/// <summary>
-	/// Picks the highest-level hero that is unlocked and whose timer is zero or below. An unexpired
-	/// future timestamp excludes a hero even after it has elapsed. On a tie, the hero checked first
-	/// keeps the spot. Returns None when nobody qualifies.
+	/// Picks the highest-level hero that is unlocked and whose down time has passed (0 after a
+	/// revive). On a tie, the hero checked first keeps the spot. Returns None when nobody qualifies.
 	/// </summary>
 	public UnitClass NextSelectableHero(){
 		UnitClass returnClass = UnitClass.None;
 		int returnClassLevel = 0;
+		int currentTime = Briteto.NetworkManager.Instance.GetCurrentTime();
 		if( m_redHeroLevel >= 1 &&
-		    m_redDownTime <= 0){
+		    m_redDownTime <= currentTime){
 			// returnClassLevel starts at 0 and levels here are at least 1, so the first qualifying
 			// hero always replaces None.
 			if( returnClass == UnitClass.None || m_redHeroLevel > returnClassLevel ){
@@ -1115,35 +1116,35 @@ public class User : MonoBehaviour {
 			}
 		}
 		if( m_greenHeroLevel >= 1 &&
-		    m_greenDownTime <= 0){
+		    m_greenDownTime <= currentTime){
 			if( returnClass == UnitClass.None || m_greenHeroLevel > returnClassLevel ){
 				returnClass = UnitClass.Archer;
 				returnClassLevel = m_greenHeroLevel;
 			}
 		}
 		if( m_blueHeroLevel >= 1 &&
-		    m_blueDownTime <= 0){
+		    m_blueDownTime <= currentTime){
 			if( returnClass == UnitClass.None || m_blueHeroLevel > returnClassLevel ){
 				returnClass = UnitClass.Infantry;
 				returnClassLevel = m_blueHeroLevel;
 			}
 		}
 		if( m_yellowHeroLevel >= 1 &&
-		    m_yellowDownTime <= 0){
+		    m_yellowDownTime <= currentTime){
 			if( returnClass == UnitClass.None || m_yellowHeroLevel > returnClassLevel ){
 				returnClass = UnitClass.Thrower;
 				returnClassLevel = m_yellowHeroLevel;
 			}
 		}
 		if( m_purpleHeroLevel >= 1 &&
-		    m_purpleDownTime <= 0){
+		    m_purpleDownTime <= currentTime){
 			if( returnClass == UnitClass.None || m_purpleHeroLevel > returnClassLevel ){
 				returnClass = UnitClass.Heavy;
 				returnClassLevel = m_purpleHeroLevel;
 			}
 		}
 		if( m_cyanHeroLevel >= 1 &&
-		    m_cyanDownTime <= 0){
+		    m_cyanDownTime <= currentTime){
 			if( returnClass == UnitClass.None || m_cyanHeroLevel > returnClassLevel ){
 				returnClass = UnitClass.Lancer;
 				returnClassLevel = m_cyanHeroLevel;
@@ -1913,12 +1914,12 @@ public class User : MonoBehaviour {
 					for( int j = 0; j < availableSpells.Length && hasNotFoundSpellToSubstitute; j++ ) {
 						hasNotFoundSpellToSubstitute = false;
 						for( int k = 0; k < spells.Length && hasNotFoundSpellToSubstitute == false; k++ ) {
-							if( m_aEquippedHeroSpells[(int)cl, j] == availableSpells[i] ) {
+							if( spells[k] == availableSpells[j].AsSpellIndex() ) {
 								hasNotFoundSpellToSubstitute = true;
 							}
 						}
 						if( hasNotFoundSpellToSubstitute == false ) {
-							spells[i] = availableSpells[i].AsSpellIndex();
+							spells[i] = availableSpells[j].AsSpellIndex();
 						}
 					}
 				}
@@ -2072,7 +2073,7 @@ public class User : MonoBehaviour {
 		if( m_furthestNode == -1 ) {
 			
 			FurthestNode = m_completedNodes;
-			if( mapData[FurthestNode][3] !='1' && mapData[FurthestNode][3] !='2'){
+			if( mapData[FurthestNode + 1][3] !='1' && mapData[FurthestNode + 1][3] !='2'){
 				m_mapNodeData[FurthestNode] = "0001";
 			}
 

@@ -801,6 +801,7 @@ public class Web
 		}
 
 		QueryQueue.Dequeue();
+		httpResponse.Dispose();
 	}
 
 	//--------------------------------------------------------------------------------
