@@ -407,9 +407,9 @@ public class ArmyManager : MonoBehaviour
 
 	void UpdateUnits()
 	{
-		// In War and PostWar, heroes and leaders are already inside the army lists, so they are
+		// From the face-off on, heroes and leaders are already inside the army lists, so they are
 		// not updated separately here. That would double their updates.
-		if (m_curState > eState.LeaderFaceOff)
+		if (m_curState >= eState.LeaderFaceOff)
 		{
 			int numEnemy = m_enemyArmy.Count;
 			int numArmy = m_army.Count;
@@ -1092,13 +1092,19 @@ public class ArmyManager : MonoBehaviour
 			case Fragment.Condition.Time:
 			{
 				// Invoke is by method name, so renaming OnTime or OnTimeRep breaks these timers
-				// silently.
-				Invoke("OnTime", effect.conditionFloat);
+				// silently. One call applies every effect of its condition, so it is invoked once.
+				if (!IsInvoking("OnTime"))
+				{
+					Invoke("OnTime", effect.conditionFloat);
+				}
 				break;
 			}
 			case Fragment.Condition.TimeRep:
 			{
-				Invoke("OnTimeRep", effect.conditionFloat);
+				if (!IsInvoking("OnTimeRep"))
+				{
+					Invoke("OnTimeRep", effect.conditionFloat);
+				}
 				break;
 			}
 			}
@@ -1145,10 +1151,13 @@ public class ArmyManager : MonoBehaviour
 			CombatEffect effect = fragment.effects[i];
 			if (effect.condition == Fragment.Condition.TimeRep)
             {
-                // A TimeRep effect re-arms itself before applying, so it repeats every
-                // conditionFloat seconds until CancelTimeFragments. With several TimeRep effects
-                // each call re-invokes once per effect, so invocations multiply.
-                Invoke("OnTimeRep", effect.conditionFloat);
+                // The first TimeRep effect re-arms the call before applying, and each call applies
+                // every TimeRep effect once, so they repeat every conditionFloat seconds of that
+                // first effect until CancelTimeFragments.
+                if (!IsInvoking("OnTimeRep"))
+                {
+                    Invoke("OnTimeRep", effect.conditionFloat);
+                }
                 effect.DoAttribute(null, null);
             }
 		}
