@@ -185,11 +185,10 @@ public class Battle {
 			return;
 		}
 		
-		// This cuts the string to four characters before the unlock count is read. As a result,
-		// the branch further down that looks at data[4] finds nothing, and m_unlocksGained is set
-		// from IsUnlocked instead.
-		if (data.Length > 4) {
-			data = data.Remove(4);
+		// This cuts the string to the five characters of the layout (objectives, state, unlock
+		// count) before they are read.
+		if (data.Length > 5) {
+			data = data.Remove(5);
 		}
 		for(int i = 0; i < m_objectives.Length; i++) {
 			m_objectives[i].m_complete =  data[i] == '1' ? true : false;
@@ -312,10 +311,9 @@ public class Battle {
 				continue;
 			}
 			if (obj.m_action == Objective.Action.BreakGem) {
-				// This break leaves the whole loop when a timed objective has run out, so any
-				// later objectives in the array are skipped for this gem.
+				// A timed objective that has run out skips this gem; later objectives still count it.
 				if (obj.m_startTime != 0 && Time.time - obj.m_startTime >= obj.m_time) {
-					break;
+					continue;
 				}
 				switch(obj.m_object) {
 				case Objective.Objects.All:
@@ -389,10 +387,9 @@ public class Battle {
 				case Objective.Action.ChainKill:
 					if (in_evnt.m_type == eEvent.UnitDied) {
 						EventUnitDied e = (EventUnitDied)in_evnt;
-						// A player death, or any death once m_startTime has passed, resets an
-						// unfinished chain to zero. Because m_startTime is 0 while idle, this is
-						// true at almost every kill.
-						if (e.m_control == UnitControl.Player || Time.time > obj.m_startTime) {
+						// A player death, or any death once m_time has passed since the chain's
+						// first kill, resets an unfinished chain to zero.
+						if (e.m_control == UnitControl.Player || Time.time - obj.m_startTime > obj.m_time) {
 							if (obj.m_value < obj.m_aim) {
 								obj.m_value = 0;
 								obj.m_startTime = 0;
