@@ -11,17 +11,13 @@ public class BattleManager : MonoBehaviour {
 
     /// <summary>
     /// Parsing is started in Awake so the data may already be read by the time other scripts call
-    /// GetBattle in Start. When it is ready depends on SheetFetcher.
+    /// GetBattle in Start. When it is ready depends on SheetFetcher; loaded tells once it is.
     /// </summary>
     void Awake() {
         Instance = this;
         if (mapFetcher) {
             mapFetcher.ReadData(ReadLevel);
         }
-    }
-
-    void Start() {
-        loaded = true;
     }
 
     /// <summary>
@@ -158,6 +154,7 @@ public class BattleManager : MonoBehaviour {
             if (battles[i].m_id < beforeLookup.Length)
                 battles[i].Load(before[beforeLookup[battles[i].m_id]].GetSaveRaw());
         }
+        loaded = true;
     }
 
     /// <summary>
