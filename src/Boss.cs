@@ -20,6 +20,7 @@ public class Boss : Unit
     
     private bool m_charging;
     private bool m_castingSpell;
+    private bool m_knockbackStarted;
     
     private DamageVolume m_chargeDamageVolume;
     public float m_spikyBeastChargeCooldownTime = 5f;
@@ -121,6 +122,10 @@ public class Boss : Unit
     {
         base.Spawn();
 
+        // The pooled boss fights again from full health, so its knockbacks start over.
+        m_knockbackHealthValue = 100f - m_healthPercentageLostBetweenKnockbacks;
+        m_knockbackStarted = false;
+
         EventBossSpawned eventBossSpawned = new EventBossSpawned(this);
         m_eventManager.AddEvent(eventBossSpawned.AsEvent);
     }
@@ -171,9 +176,11 @@ public class Boss : Unit
         // to Idle could be refused.
         m_canChangeState = true;
         m_charging = false;
-        // This is also reached by the non-spiky classes through the base class, where
-        // m_chargeDamageVolume is never set.
-        m_chargeDamageVolume.SetVolumeEnabled(false);
+        // Only a spiky beast whose model has a damage volume has one to turn off.
+        if (m_chargeDamageVolume != null)
+        {
+            m_chargeDamageVolume.SetVolumeEnabled(false);
+        }
 
         m_chargeCooldownTimer = m_spikyBeastChargeCooldownTime;
 
@@ -187,10 +194,11 @@ public class Boss : Unit
 
     private void UpdateKnockbackAttack()
     {
-		// The check repeats every frame until the Attack02 animation calls DoKnockback and lowers
-		// the threshold, so the growl event can be queued more than once.
-		if (Unit.Alive && Unit.CurrentHealthPercent * 100f <= m_knockbackHealthValue)
+		// A crossing starts the knockback once; the Attack02 animation's DoKnockback then lowers
+		// the threshold and lets the next crossing start another.
+		if (Unit.Alive && !m_knockbackStarted && Unit.CurrentHealthPercent * 100f <= m_knockbackHealthValue)
 		{
+            m_knockbackStarted = true;
             m_effectable.RemoveAllEffects();
 
             if (AnimatorOnline)
@@ -228,7 +236,10 @@ public class Boss : Unit
 
     private void UpdateHealthBar()
     {
-        m_healthBar.SetNewValue(Unit.CurrentHealth);
+        if (m_healthBar != null)
+        {
+            m_healthBar.SetNewValue(Unit.CurrentHealth);
+        }
     }
 
     private void BossUpdate()
@@ -266,6 +277,7 @@ public class Boss : Unit
 		// Clamped at zero so the threshold stays in range; at zero, a live boss with health above
 		// zero no longer triggers.
 		m_knockbackHealthValue = Mathf.Max(m_knockbackHealthValue - m_healthPercentageLostBetweenKnockbacks, 0);
+		m_knockbackStarted = false;
 
         var knockbackDust = m_poolManager.Get("Effect_BossKnockbackDust");
         var dustPosition = transform.position + m_pivotFeet.localPosition;
@@ -553,7 +565,10 @@ public class Boss : Unit
         Destination = screenAnchorTarget;
         
         m_charging = true;
-        m_chargeDamageVolume.SetVolumeEnabled(true);
+        if (m_chargeDamageVolume != null)
+        {
+            m_chargeDamageVolume.SetVolumeEnabled(true);
+        }
 
         ChangeState(State.Charge);
         // Locked after ChangeState so nothing can interrupt the charge until AtChargeEnd unlocks
