@@ -123,7 +123,7 @@ public class Effectable : MonoBehaviour
 			if(value)
 				m_effectFlags |= BITMASK_AIRBORNE;
 			else
-				m_effectFlags ^= BITMASK_AIRBORNE;
+				m_effectFlags &= ~BITMASK_AIRBORNE;
 		}
 	}
 	
@@ -135,7 +135,7 @@ public class Effectable : MonoBehaviour
 			if(value)
 				m_effectFlags |= BITMASK_FEAR;
 			else
-				m_effectFlags ^= BITMASK_FEAR;
+				m_effectFlags &= ~BITMASK_FEAR;
 		}
 	}
 
@@ -147,7 +147,7 @@ public class Effectable : MonoBehaviour
 			if(value)
 				m_effectFlags |= BITMASK_BURN;
 			else
-				m_effectFlags ^= BITMASK_BURN;
+				m_effectFlags &= ~BITMASK_BURN;
 		}
 	}
 
@@ -159,7 +159,7 @@ public class Effectable : MonoBehaviour
 			if(value)
 				m_effectFlags |= BITMASK_ZAP;
 			else
-				m_effectFlags ^= BITMASK_ZAP;
+				m_effectFlags &= ~BITMASK_ZAP;
 		}
 	}
 
@@ -171,7 +171,7 @@ public class Effectable : MonoBehaviour
 			if(value)
 				m_effectFlags |= BITMASK_FREEZE;
 			else
-				m_effectFlags ^= BITMASK_FREEZE;
+				m_effectFlags &= ~BITMASK_FREEZE;
 		}
 	}
 
@@ -183,7 +183,7 @@ public class Effectable : MonoBehaviour
 			if(value)
 				m_effectFlags |= BITMASK_EXPLODE;
 			else
-				m_effectFlags ^= BITMASK_EXPLODE;
+				m_effectFlags &= ~BITMASK_EXPLODE;
 		}
 	}
 
@@ -195,7 +195,7 @@ public class Effectable : MonoBehaviour
 			if(value)
 				m_effectFlags |= BITMASK_STUN;
 			else
-				m_effectFlags ^= BITMASK_STUN;
+				m_effectFlags &= ~BITMASK_STUN;
 		}
 	}
 
@@ -207,7 +207,7 @@ public class Effectable : MonoBehaviour
 			if(value)
 				m_effectFlags |= BITMASK_TAUNT;
 			else
-				m_effectFlags ^= BITMASK_TAUNT;
+				m_effectFlags &= ~BITMASK_TAUNT;
 		}
 	}
 
@@ -219,7 +219,7 @@ public class Effectable : MonoBehaviour
 			if(value)
 				m_effectFlags |= BITMASK_SUCK;
 			else
-				m_effectFlags ^= BITMASK_SUCK;
+				m_effectFlags &= ~BITMASK_SUCK;
 		}
 	}
 
@@ -231,7 +231,7 @@ public class Effectable : MonoBehaviour
 			if(value)
 				m_effectFlags |= BITMASK_GRAVITY;
 			else
-				m_effectFlags ^= BITMASK_GRAVITY;
+				m_effectFlags &= ~BITMASK_GRAVITY;
 		}
 	}
 
@@ -243,7 +243,7 @@ public class Effectable : MonoBehaviour
 			if (value)
 				m_effectFlags |= BITMASK_PUSHBACK;
 			else
-				m_effectFlags ^= BITMASK_PUSHBACK;
+				m_effectFlags &= ~BITMASK_PUSHBACK;
 		}
 	}
 
@@ -255,7 +255,7 @@ public class Effectable : MonoBehaviour
             if (value )
                 m_effectFlags |= BITMASK_RAGE;
             else
-                m_effectFlags ^= BITMASK_RAGE;
+                m_effectFlags &= ~BITMASK_RAGE;
         }
     }
 
@@ -432,7 +432,7 @@ public class Effectable : MonoBehaviour
     {
 		if (!m_master.CanCondition())
         {
-			if (eIn.effect != eEffect.Damage || eIn.effect != eEffect.Rage)
+			if (eIn.effect != eEffect.Damage && eIn.effect != eEffect.Rage)
             {
 				return;
 			}
@@ -532,11 +532,13 @@ public class Effectable : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Marks the entry for removal and undoes its side effects. List removal is left to the caller,
-	/// so this is safe to call while iterating.
+	/// Marks the entry for removal and undoes its side effects, once: an entry already marked is
+	/// left alone. List removal is left to the caller, so this is safe to call while iterating.
 	/// </summary>
 	private void RemoveEffect(Effect e)
     {
+        if (e.m_flagged)
+            return;
         e.m_flagged = true;
 
 		switch (e.effect)
@@ -952,9 +954,8 @@ public class Effectable : MonoBehaviour
         if (m_settings.m_debugDraw)
             m_master.ChangeColour(new Color(0.4f, 0.8f, 0.8f, 1.0f));
         Vector3 dist = ePos - m_myTransform.position;
-        // Z is replaced with the unit's own Z before the magnitude is taken, so the 0.5 threshold
-        // includes that value.
-        dist = new Vector3(dist.x, dist.y, m_myTransform.position.z);
+        // Z is dropped before the magnitude is taken, so the 0.5 threshold is on the ground plane.
+        dist = new Vector3(dist.x, dist.y, 0);
         if (dist.magnitude > 0.50f)
 		{
             Vector3 direction = dist.normalized;
@@ -1426,7 +1427,7 @@ public class Effectable : MonoBehaviour
 		if(e != null)
 		{
             Vector3 dist = m_suckTarget - m_myTransform.position;
-            dist = new Vector3(dist.x, dist.y, m_myTransform.position.z);
+            dist = new Vector3(dist.x, dist.y, 0);
             if (dist.magnitude > 0.50f)
 			{
                 Vector3 direction = dist.normalized;

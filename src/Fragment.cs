@@ -1,4 +1,5 @@
 using UnityEngine;
+using System.Globalization;
 
 [System.Serializable]
 public class Fragment
@@ -470,7 +471,8 @@ public class CombatEffect
 				else
 					eventManager.AddEvent(new Briteto.EventGoldAdd(dataInt).AsEvent);
 				for (int i = 0; i < w; i++) {
-					mult[i].QueueAttribute(attribute, null);
+					if(mult[i] != null)
+						mult[i].QueueAttribute(attribute, null);
 				}
 				break;
 			// Mana goes straight to the event manager and needs no receiving units.
@@ -524,7 +526,7 @@ public class CombatEffect
 					if (!UnitCheck(mult[i], caster))
 						continue;
 					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
-						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(mult[i].Controller + ", " + mult[i].Class + ", " + mult[i].name + " - Adding " + dataFloat + " to Strength buff. (from: " + caster.name + ")");
+						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(mult[i].Controller + ", " + mult[i].Class + ", " + mult[i].name + " - Adding " + dataFloat + " to Strength buff. (from: " + (caster == null ? "none" : caster.name) + ")");
 						mult[i].QueueAttribute(Fragment.Attribute.Strength, null);
 						mult[i].Stats.Buff(Stats.Stat.Strength, dataFloat, delay);
 					}
@@ -537,7 +539,7 @@ public class CombatEffect
 						continue;
 					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
 						mult[i].QueueAttribute(Fragment.Attribute.Range, null);
-						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(mult[i].Controller + ", " + mult[i].Class + ", " + mult[i].name + " - Adding " + dataFloat + " to Range buff. (from: " + caster.name + ")");
+						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(mult[i].Controller + ", " + mult[i].Class + ", " + mult[i].name + " - Adding " + dataFloat + " to Range buff. (from: " + (caster == null ? "none" : caster.name) + ")");
 						mult[i].Stats.Buff(Stats.Stat.Range, dataFloat, delay);
 					}
 				}
@@ -560,6 +562,8 @@ public class CombatEffect
 			case Fragment.Attribute.Transform:
 				if(Settings.Instance.m_logFragmentMessages) TDebug.Log("Should be transforming something!");
 				for(int i = 0; i < w; i++) {
+					if(mult[i] == null)
+						continue;
 					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
 						mult[i].QueueAttribute(Fragment.Attribute.Transform, null);
 						switch(data.ToLower())
@@ -641,6 +645,8 @@ public class CombatEffect
 				eff = new Effect(eEffect.Rage, effectDimentions, 0.0f, dataFloat, UnitControl.Player);
 				if(Settings.Instance.m_logFragmentMessages) TDebug.Log("envoking rage in " + teamReciever + "'s " + reciever);
 				for(int i = 0; i < w; i++) {
+					if(mult[i] == null)
+						continue;
 					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
 						mult[i].QueueAttribute(Fragment.Attribute.Rage, eff);
 					}
@@ -748,7 +754,7 @@ public class CombatEffect
 			case '%':
 				dataType = DataType.Percent;
 				data = data.Remove(data.Length - 1);
-				if(float.TryParse(data, out dataFloat)) {
+				if(float.TryParse(data, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dataFloat)) {
 					dataInt = (int)dataFloat;
 					dataFloat = dataFloat / 100.0f;
 				} else {
@@ -773,7 +779,7 @@ public class CombatEffect
 			case 'r':
 				dataType = DataType.Range;
 				data = data.Remove(data.Length - 1);
-				if(!float.TryParse(data, out dataFloat) && Settings.Instance.m_logFragmentMessages) {
+				if(!float.TryParse(data, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out dataFloat) && Settings.Instance.m_logFragmentMessages) {
 					TDebug.Log("Cannot parse '" + data + "' to a float.");
 				} else {
 					effectDimentions = new Vector3(dataFloat, dataFloat / 2.0f, 0.0f);

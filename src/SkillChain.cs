@@ -251,13 +251,8 @@ public class SkillChain : Skill
         v3Delta.Normalize();
 
         //Rotate Animation
-        float angle = Vector3.Dot( v3Delta, Vector3.right );
-        // Dot with right is 1 at 0 degrees and -1 at 180, so |dot - 1| * 90 maps it to 0..180; for
-        // example dot 0 gives 90. The result is linear in the cosine, so angles in between are
-        // approximate.
-        angle -= 1.0f;
-        angle = Mathf.Abs( angle ) * Mathf.PI / 2;
-        angle *= 180 / Mathf.PI;
+        // The angle from the right, 0..180 degrees; for example straight up gives 90.
+        float angle = Vector3.Angle( v3Delta, Vector3.right );
 
         float dot = Vector3.Dot( v3Delta, Vector3.up );
         // A negative y component mirrors the angle into 180..360, for example 90 becomes 270 when
@@ -364,8 +359,8 @@ public class SkillChain : Skill
             }
         }
 
-        // If no unit is in the area, m_currTarget keeps its previous value, which ends the chain
-        // on the first update only if that value is null.
+        // If no unit is in the area, there is no target and the chain ends on the first update.
+        m_currTarget = null;
         if ( closestUnit != null )
         {
             //Apply effect to unit and store as the current target for jumping

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 /// <summary>
 /// Rolling ball skill: grows from min to max scale while moving horizontally, picks up corpses and
 /// target units it overlaps, spins them around itself, then applies m_postEffect to all of them
-/// when it reaches m_endXValue or touches a boss.
+/// when it reaches m_endXValue, touches a boss or its duration runs out.
 /// </summary>
 public class SkillRollUp : Skill {
 	public float m_rollSpeed = 360f;
@@ -120,6 +120,9 @@ public class SkillRollUp : Skill {
 			UpdateLayer();
 			if(Time.time >= m_timer)
 			{
+				// The duration has run out before the end X or a boss: the roll ends here first,
+				// so the carried entities are let go as at its end.
+				UpdateSkillEnd(true);
 				PreSkillFinish();
 				if(m_star) m_star.GetComponent<Animator>().speed = 1f;
 				if(m_persists)
@@ -132,10 +135,10 @@ public class SkillRollUp : Skill {
 				}
 				else if(GetComponent<PoolObject>())
 					m_poolManager.Return(gameObject);
+				break;
 			}
 
-			// Runs every frame while casted, including the frame the duration timer finishes the
-			// skill.
+			// Runs every frame while casted, until the frame the duration timer finishes the skill.
 			UpdateMove();
 			UpdatePickup();
 			UpdateUnits();
@@ -151,7 +154,7 @@ public class SkillRollUp : Skill {
 		m_hitBoss = null;
 		// Flips back the mirroring applied in SkillStart; the two must stay paired or a reused
 		// pooled object ends up facing the wrong way.
-		if(m_controller != UnitControl.Player)
+		if(m_controller != UnitControl.Player && m_rollingGraphics != null)
 		{
 			var rotation = m_transform.eulerAngles;
 			m_transform.eulerAngles = new Vector3(rotation.x, Mathf.Round(rotation.y + 180), rotation.z);
@@ -395,9 +398,10 @@ public class SkillRollUp : Skill {
 		}
 	}
 
-	private void UpdateSkillEnd()
+	private void UpdateSkillEnd(bool in_timeUp = false)
 	{
-		if( (m_controller == UnitControl.Player && m_transform.position.x > m_endXValue) 
+		if( in_timeUp
+		||  (m_controller == UnitControl.Player && m_transform.position.x > m_endXValue) 
 		||  (m_controller != UnitControl.Player && m_transform.position.x < m_endXValue)
 		||  m_hitBoss != null)
 		{

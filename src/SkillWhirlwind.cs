@@ -191,8 +191,8 @@ public class SkillWhirlwind : Skill
 			Vector3 origPoint = transform.position;
 
 			// suck
-			ww.offset = new Vector3 (ww.offset.x + (ww.direction * m_suckSpeedX * Time.deltaTime), ww.offset.y + (m_suckSpeedY * Time.deltaTime), ww.offset.z);
-			Vector3 suckPoint = new Vector3 (origPoint.x - ww.offset.x, origPoint.y + ww.offset.y, ent.transform.position.z);
+			ww.offset = new Vector3 (ww.offset.x + (ww.direction * m_suckSpeedX * Time.deltaTime), ww.offset.y - (m_suckSpeedY * Time.deltaTime), ww.offset.z);
+			Vector3 suckPoint = new Vector3 (origPoint.x - ww.offset.x, origPoint.y - ww.offset.y, ent.transform.position.z);
 
 			// At a bound the drift rate reverses and direction restarts at 0, so the entity swings
 			// back across.
