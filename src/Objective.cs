@@ -125,12 +125,12 @@ public class Objective
                 objective = string.Format(loc.GetString("Objective_cast"), loc.GetString(ObjToLocalString(m_object)));
                 if (m_aim > 1)
                 {
-                    string num = loc.GetString("Objective_cast_mult");
+                    string castCount = loc.GetString("Objective_cast_mult");
                     // The count is read as the key "Objective_" plus the aim, e.g. an aim of 3
                     // reads "Objective_3", so every multi-cast aim needs such a key in the
                     // localisation data.
-                    num = string.Format(num, loc.GetString("Objective_" + m_aim));
-                    objective = objective + " " + num;
+                    castCount = string.Format(castCount, loc.GetString("Objective_" + m_aim));
+                    objective = objective + " " + castCount;
                 }
 
                 break;
@@ -388,24 +388,24 @@ public class Objective
     /// </summary>
     private string ObjectTypeString(bool plural)
     {
-        string text = string.Empty;
+        string noun = string.Empty;
         if (m_objectType == ObjectType.Unit)
         {
-            text = " unit";
+            noun = " unit";
             if (plural)
             {
-                text += "s";
+                noun += "s";
             }
         }
         else if (m_objectType == ObjectType.Hero)
         {
-            text = " hero";
+            noun = " hero";
             if (plural)
             {
-                text += "s";
+                noun += "s";
             }
         }
-        return text;
+        return noun;
     }
 
     /// <summary>
@@ -415,11 +415,11 @@ public class Objective
     private string GetFormattedString()
     {
         bool plural = false;
-        string text = string.Empty;
-        string text2 = string.Empty;
-        string text3 = string.Empty;
-        string text4 = string.Empty;
-        string text5 = m_aim.ToString();
+        string verb = string.Empty;
+        string suffix = string.Empty;
+        string objectName = string.Empty;
+        string percentOf = string.Empty;
+        string amountString = m_aim.ToString();
         // Plural means an aim of two or more; an aim of 0 or 1 reads singular.
         if (m_aim >= 2)
         {
@@ -428,51 +428,51 @@ public class Objective
         if (m_aimType == ValueType.Percent)
         {
             // A percent aim reads "50% of"; the object name follows after a space.
-            text4 = "% of";
+            percentOf = "% of";
         }
         switch (m_action)
         {
             case Action.Spawn:
-                text = "Create";
-                text2 = ObjectTypeString(plural);
+                verb = "Create";
+                suffix = ObjectTypeString(plural);
                 break;
             case Action.Kill:
-                text = "Kill";
-                text2 = ObjectTypeString(plural);
+                verb = "Kill";
+                suffix = ObjectTypeString(plural);
                 break;
             case Action.ChainKill:
-                text = "Combo kill";
-                text2 = ObjectTypeString(plural);
+                verb = "Combo kill";
+                suffix = ObjectTypeString(plural);
                 break;
             case Action.BreakGem:
-                text = "Break";
+                verb = "Break";
                 break;
             case Action.Survive:
-                text = "Have";
-                text2 = ObjectTypeString(plural);
-                text2 += " survive the battle";
+                verb = "Have";
+                suffix = ObjectTypeString(plural);
+                suffix += " survive the battle";
                 break;
             case Action.Goldrush:
-                text = "Get a Goldrush";
+                verb = "Get a Goldrush";
                 // The count is cleared because a goldrush has no amount.
-                text5 = string.Empty;
+                amountString = string.Empty;
                 break;
             case Action.UseSpell:
-                text = "Cast ";
+                verb = "Cast ";
                 if (plural)
                 {
-                    text2 = " spells";
+                    suffix = " spells";
                 }
                 else
                 {
-                    text2 = " spell";
+                    suffix = " spell";
                 }
                 break;
             case Action.Combo4:
-                text = "Make a 4 combo";
+                verb = "Make a 4 combo";
                 break;
             case Action.Combo5:
-                text = "Make a 5 combo";
+                verb = "Make a 5 combo";
                 break;
         }
         // Objects not listed here, such as Coin, Medallion, Bomb, Time and Buff, leave the name
@@ -482,198 +482,198 @@ public class Objective
             case Objects.Gem_Red:
                 if (plural)
                 {
-                    text3 = "Red Gems";
+                    objectName = "Red Gems";
                 }
                 else
                 {
-                    text3 = "Red Gem";
+                    objectName = "Red Gem";
                 }
                 break;
             case Objects.Gem_Green:
                 if (plural)
                 {
-                    text3 = "Green Gems";
+                    objectName = "Green Gems";
                 }
                 else
                 {
-                    text3 = "Green Gem";
+                    objectName = "Green Gem";
                 }
                 break;
             case Objects.Gem_Blue:
                 if (plural)
                 {
-                    text3 = "Blue Gems";
+                    objectName = "Blue Gems";
                 }
                 else
                 {
-                    text3 = "Blue Gem";
+                    objectName = "Blue Gem";
                 }
                 break;
             case Objects.Gem_Yellow:
                 if (plural)
                 {
-                    text3 = "Yellow Gems";
+                    objectName = "Yellow Gems";
                 }
                 else
                 {
-                    text3 = "Yellow Gem";
+                    objectName = "Yellow Gem";
                 }
                 break;
             case Objects.Gem_Purple:
                 if (plural)
                 {
-                    text3 = "Purple Gems";
+                    objectName = "Purple Gems";
                 }
                 else
                 {
-                    text3 = "Purple Gem";
+                    objectName = "Purple Gem";
                 }
                 break;
             case Objects.Gem_Orange:
                 if (plural)
                 {
-                    text3 = "Orange Gems";
+                    objectName = "Orange Gems";
                 }
                 else
                 {
-                    text3 = "Orange Gem";
+                    objectName = "Orange Gem";
                 }
                 break;
             case Objects.Gem_Frozen:
                 if (plural)
                 {
-                    text3 = "Frozen Gems";
+                    objectName = "Frozen Gems";
                 }
                 else
                 {
-                    text3 = "Frozen Gem";
+                    objectName = "Frozen Gem";
                 }
                 break;
             case Objects.Gem_Goo:
                 if (plural)
                 {
-                    text3 = "Goo Gems";
+                    objectName = "Goo Gems";
                 }
                 else
                 {
-                    text3 = "Goo Gem";
+                    objectName = "Goo Gem";
                 }
                 break;
             case Objects.Gem_Rock:
                 if (plural)
                 {
-                    text3 = "Rock Gems";
+                    objectName = "Rock Gems";
                 }
                 else
                 {
-                    text3 = "Rock Gem";
+                    objectName = "Rock Gem";
                 }
                 break;
             case Objects.Gem_Rainbow:
                 if (plural)
                 {
-                    text3 = "Rainbow Gems";
+                    objectName = "Rainbow Gems";
                 }
                 else
                 {
-                    text3 = "Rainbow Gem";
+                    objectName = "Rainbow Gem";
                 }
                 break;
             case Objects.Class_Swordman:
                 if (plural)
                 {
-                    text3 = "Swordmen";
+                    objectName = "Swordmen";
                 }
                 else
                 {
-                    text3 = "Swordman";
+                    objectName = "Swordman";
                 }
                 break;
             case Objects.Class_Thrower:
                 if (plural)
                 {
-                    text3 = "Throwers";
+                    objectName = "Throwers";
                 }
                 else
                 {
-                    text3 = "Thrower";
+                    objectName = "Thrower";
                 }
                 break;
             case Objects.Class_Lancer:
                 if (plural)
                 {
-                    text3 = "Spearmen";
+                    objectName = "Spearmen";
                 }
                 else
                 {
-                    text3 = "Spearman";
+                    objectName = "Spearman";
                 }
                 break;
             case Objects.Class_Infantry:
                 if (plural)
                 {
-                    text3 = "Infantries";
+                    objectName = "Infantries";
                 }
                 else
                 {
-                    text3 = "Infantry";
+                    objectName = "Infantry";
                 }
                 break;
             case Objects.Class_Heavy:
                 if (plural)
                 {
-                    text3 = "Heavies";
+                    objectName = "Heavies";
                 }
                 else
                 {
-                    text3 = "Heavy";
+                    objectName = "Heavy";
                 }
                 break;
             case Objects.Class_Archer:
                 if (plural)
                 {
-                    text3 = "Archers";
+                    objectName = "Archers";
                 }
                 else
                 {
-                    text3 = "Archer";
+                    objectName = "Archer";
                 }
                 break;
             case Objects.Spell_Blackhole:
-                text3 = "Blackhole";
+                objectName = "Blackhole";
                 break;
             case Objects.Spell_Chainlightning:
-                text3 = "Chainlightning";
+                objectName = "Chainlightning";
                 break;
             case Objects.Spell_Fire:
-                text3 = "Fire";
+                objectName = "Fire";
                 break;
             case Objects.Spell_Firerain:
-                text3 = "Fire Rain";
+                objectName = "Fire Rain";
                 break;
             case Objects.Spell_Freeze:
-                text3 = "Freeze";
+                objectName = "Freeze";
                 break;
             case Objects.Spell_Gravity:
-                text3 = "Gravity";
+                objectName = "Gravity";
                 break;
             case Objects.Spell_Lightning:
-                text3 = "Lightning";
+                objectName = "Lightning";
                 break;
             case Objects.Spell_Meteor:
-                text3 = "Meteor";
+                objectName = "Meteor";
                 break;
             case Objects.Spell_Skeletons:
-                text3 = "Skeleton";
+                objectName = "Skeleton";
                 break;
             case Objects.Spell_Snowball:
-                text3 = "Snowball";
+                objectName = "Snowball";
                 break;
             case Objects.Spell_Whirlwind:
-                text3 = "Whirlwind";
+                objectName = "Whirlwind";
                 break;
             case Objects.Spell_Winds:
-                text3 = "Gale force wind";
+                objectName = "Gale force wind";
                 break;
             case Objects.All:
                 // Goldrush with All gets no name, so its text is just "Get a Goldrush".
@@ -681,25 +681,24 @@ public class Objective
                 {
                     if (plural)
                     {
-                        text3 = "Any";
+                        objectName = "Any";
                     }
                     else
                     {
-                        text3 = "Any";
+                        objectName = "Any";
                     }
                 }
                 break;
         }
         // Parts are joined with single spaces, so an empty part leaves a double space, e.g. "Get a
         // Goldrush  ." from empty count and name.
-        string text6 = text + " " + text5 + text4 + " " + text3 + text2;
+        string sentence = verb + " " + amountString + percentOf + " " + objectName + suffix;
         if (m_time > 0f)
         {
-            string str = text6;
-            text6 = str + " within " + m_time + " Seconds";
+            sentence += " within " + m_time + " Seconds";
         }
-        text6 += ".";
-        return text6;
+        sentence += ".";
+        return sentence;
     }
     /// <summary>
     /// Returns an Icon
