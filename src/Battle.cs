@@ -401,7 +401,7 @@ public class Battle {
 							continue;
 						}
 						// Holds the previous value, so a matching kill can start the chain timer.
-						int max = obj.m_value;
+						int previousValue = obj.m_value;
 						switch(obj.m_object) {
 						case Objective.Objects.Class_Archer:
 							if (e.m_class == UnitClass.Archer) { obj.m_value++; }
@@ -428,7 +428,7 @@ public class Battle {
 							TDebug.LogWarning("Kill action not intended for use with " + obj.m_object + ".");
 							break;
 						}
-						if (obj.m_value != max && obj.m_startTime == 0) {
+						if (obj.m_value != previousValue && obj.m_startTime == 0) {
 							obj.m_startTime = Time.time;
 						}
 					}

@@ -61,11 +61,11 @@ public class GemManager : MonoBehaviour
 
 	public string SaveString()
 	{
-		string str = string.Empty;
+		string save = string.Empty;
 
 		for (int i = 0; i < m_gemClasses.Length; i++)
-			str += ((int)m_gemClasses[i]).ToString();
+			save += ((int)m_gemClasses[i]).ToString();
 
-		return str;
+		return save;
 	}
 }

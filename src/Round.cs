@@ -103,26 +103,26 @@ public class Round
         numUnits = 0;
         // Scans the first six UnitClass values, which requires those to be the six classes served
         // by GetClass.
-        int num = 6;
-        float num2 = 0f;
-        float num3 = 0f;
+        int classCount = 6;
+        float probability = 0f;
+        float bestProbability = 0f;
         // Stays None, with numUnits 0, when no class passes the threshold.
         UnitClass result = UnitClass.None;
-        for (int i = 0; i < num; i++)
+        for (int i = 0; i < classCount; i++)
         {
-            num2 = this.GetClass((UnitClass)i).m_probability;
-            if (num2 > this.m_favouriteUnitPercentageNeeded && num2 > num3)
+            probability = this.GetClass((UnitClass)i).m_probability;
+            if (probability > this.m_favouriteUnitPercentageNeeded && probability > bestProbability)
             {
                 result = (UnitClass)i;
-                num3 = num2;
+                bestProbability = probability;
             }
         }
         if (result != UnitClass.None)
         {
             // Probabilities are percents, so 50 becomes 0.5 and, with 10 enemy units, CeilToInt
             // gives 5; values above 100 clamp to 1.
-            num3 = UnityEngine.Mathf.Clamp01(num3 / 100f);
-            numUnits = UnityEngine.Mathf.CeilToInt((float)this.m_enemyUnits * num3);
+            bestProbability = UnityEngine.Mathf.Clamp01(bestProbability / 100f);
+            numUnits = UnityEngine.Mathf.CeilToInt(this.m_enemyUnits * bestProbability);
         }
         return result;
     }
