@@ -3384,12 +3384,12 @@ public class BoardManager : MonoBehaviour
     {
         List<BattleGem[]> listCombos = new List<BattleGem[]>();
         // Room for 12 per side: up to 7 straight ahead plus perpendicular extras.
-        BattleGem[] list1 = new BattleGem[12];
-        BattleGem[] list2 = new BattleGem[12];
-        GemType type1 = gem.m_gemType;
-        GemType type2 = gem.m_gemType;
-        int index1 = 0;
-        int index2 = 0;
+        BattleGem[] firstSide = new BattleGem[12];
+        BattleGem[] secondSide = new BattleGem[12];
+        GemType firstType = gem.m_gemType;
+        GemType secondType = gem.m_gemType;
+        int firstCount = 0;
+        int secondCount = 0;
         int row = gem.m_row;
         int col = gem.m_column;
         bool mutliCheck = false;
@@ -3401,12 +3401,12 @@ public class BoardManager : MonoBehaviour
                 {
                     for (int i = row - 1; i >= 0; i--)
                     {
-                        BattleGem gem0 = gems[KeyFromCoords(i, col)];
-                        if (CanComboGem(gem0))
+                        BattleGem neighbour = gems[KeyFromCoords(i, col)];
+                        if (CanComboGem(neighbour))
                         {
-                            if (GemCompare(ref type1, gem0))
+                            if (GemCompare(ref firstType, neighbour))
                             {
-                                list1[index1++] = gem0;
+                                firstSide[firstCount++] = neighbour;
                             }
                             else
                             {
@@ -3425,12 +3425,12 @@ public class BoardManager : MonoBehaviour
                 {
                     for (int i = col + 1; i < columns; i++)
                     {
-                        BattleGem gem0 = gems[KeyFromCoords(row, i)];
-                        if (CanComboGem(gem0))
+                        BattleGem neighbour = gems[KeyFromCoords(row, i)];
+                        if (CanComboGem(neighbour))
                         {
-                            if (GemCompare(ref type1, gem0))
+                            if (GemCompare(ref firstType, neighbour))
                             {
-                                list1[index1++] = gem0;
+                                firstSide[firstCount++] = neighbour;
                             }
                             else
                             {
@@ -3449,12 +3449,12 @@ public class BoardManager : MonoBehaviour
                 {
                     for (int i = row + 1; i < rows; i++)
                     {
-                        BattleGem gem0 = gems[KeyFromCoords(i, col)];
-                        if (CanComboGem(gem0))
+                        BattleGem neighbour = gems[KeyFromCoords(i, col)];
+                        if (CanComboGem(neighbour))
                         {
-                            if (GemCompare(ref type1, gem0))
+                            if (GemCompare(ref firstType, neighbour))
                             {
-                                list1[index1++] = gem0;
+                                firstSide[firstCount++] = neighbour;
                             }
                             else
                             {
@@ -3473,12 +3473,12 @@ public class BoardManager : MonoBehaviour
                 {
                     for (int i = col - 1; i >= 0; i--)
                     {
-                        BattleGem gem0 = gems[KeyFromCoords(row, i)];
-                        if (CanComboGem(gem0))
+                        BattleGem neighbour = gems[KeyFromCoords(row, i)];
+                        if (CanComboGem(neighbour))
                         {
-                            if (GemCompare(ref type1, gem0))
+                            if (GemCompare(ref firstType, neighbour))
                             {
-                                list1[index1++] = gem0;
+                                firstSide[firstCount++] = neighbour;
                             }
                             else
                             {
@@ -3511,12 +3511,12 @@ public class BoardManager : MonoBehaviour
                         {
                             if (ind1 >= 0)
                             {
-                                BattleGem gem0 = gems[KeyFromCoords(ind1, col)];
-                                if (CanComboGem(gem0))
+                                BattleGem neighbour = gems[KeyFromCoords(ind1, col)];
+                                if (CanComboGem(neighbour))
                                 {
-                                    if (GemCompare(ref type1, gem0))
+                                    if (GemCompare(ref firstType, neighbour))
                                     {
-                                        list1[index1++] = gem0;
+                                        firstSide[firstCount++] = neighbour;
                                     }
                                     else
                                     {
@@ -3538,12 +3538,12 @@ public class BoardManager : MonoBehaviour
                         {
                             if (ind2 < rows)
                             {
-                                BattleGem gem0 = gems[KeyFromCoords(ind2, col)];
-                                if (CanComboGem(gem0))
+                                BattleGem neighbour = gems[KeyFromCoords(ind2, col)];
+                                if (CanComboGem(neighbour))
                                 {
-                                    if (GemCompare(ref type2, gem0))
+                                    if (GemCompare(ref secondType, neighbour))
                                     {
-                                        list2[index2++] = gem0;
+                                        secondSide[secondCount++] = neighbour;
                                     }
                                     else
                                     {
@@ -3586,12 +3586,12 @@ public class BoardManager : MonoBehaviour
                         {
                             if (ind1 >= 0)
                             {
-                                BattleGem gem0 = gems[KeyFromCoords(row, ind1)];
-                                if (CanComboGem(gem0))
+                                BattleGem neighbour = gems[KeyFromCoords(row, ind1)];
+                                if (CanComboGem(neighbour))
                                 {
-                                    if (GemCompare(ref type1, gem0))
+                                    if (GemCompare(ref firstType, neighbour))
                                     {
-                                        list1[index1++] = gem0;
+                                        firstSide[firstCount++] = neighbour;
                                     }
                                     else
                                     {
@@ -3613,12 +3613,12 @@ public class BoardManager : MonoBehaviour
                         {
                             if (ind2 < columns)
                             {
-                                BattleGem gem0 = gems[KeyFromCoords(row, ind2)];
-                                if (CanComboGem(gem0))
+                                BattleGem neighbour = gems[KeyFromCoords(row, ind2)];
+                                if (CanComboGem(neighbour))
                                 {
-                                    if (GemCompare(ref type2, gem0))
+                                    if (GemCompare(ref secondType, neighbour))
                                     {
-                                        list2[index2++] = gem0;
+                                        secondSide[secondCount++] = neighbour;
                                     }
                                     else
                                     {
@@ -3652,29 +3652,29 @@ public class BoardManager : MonoBehaviour
             FallDirection tDir = (dir == FallDirection.Column ? FallDirection.Row : FallDirection.Column);
 
             // Check validity
-            if (type1 == type2)
+            if (firstType == secondType)
             {
-                int total = index1 + index2;
+                int total = firstCount + secondCount;
 
                 if (total >= 2)
                 {
                     for (int i = 0; i < total; i++)
                     {
-                        BattleGem g = list1[i];
-                        if (i >= index1)
+                        BattleGem g = firstSide[i];
+                        if (i >= firstCount)
                         {
-                            g = list2[i - index1];
+                            g = secondSide[i - firstCount];
                         }
                         BattleGem[] res = GemCheckDirection(g, tDir);
                         for (int j = 0; j < res.Length; j++)
                         {
-                            if (i < index1)
+                            if (i < firstCount)
                             {
-                                list1[index1++] = res[j];
+                                firstSide[firstCount++] = res[j];
                             }
                             else
                             {
-                                list2[index2++] = res[j];
+                                secondSide[secondCount++] = res[j];
                             }
                         }
                     }
@@ -3684,26 +3684,26 @@ public class BoardManager : MonoBehaviour
             else if (gem.m_gemType == GemType.Rainbow)
             {
                 // Scan a index
-                if (index1 >= 2)
+                if (firstCount >= 2)
                 {
-                    for (int i = 0; i < index1; i++)
+                    for (int i = 0; i < firstCount; i++)
                     {
-                        BattleGem[] res = GemCheckDirection(list1[i], tDir);
+                        BattleGem[] res = GemCheckDirection(firstSide[i], tDir);
                         for (int j = 0; j < res.Length; j++)
                         {
-                            list1[index1++] = res[j];
+                            firstSide[firstCount++] = res[j];
                         }
                     }
                 }
 
-                if (index2 >= 2)
+                if (secondCount >= 2)
                 {
-                    for (int i = 0; i < index2; i++)
+                    for (int i = 0; i < secondCount; i++)
                     {
-                        BattleGem[] res = GemCheckDirection(list2[i], tDir);
+                        BattleGem[] res = GemCheckDirection(secondSide[i], tDir);
                         for (int j = 0; j < res.Length; j++)
                         {
-                            list2[index2++] = res[j];
+                            secondSide[secondCount++] = res[j];
                         }
                     }
                 }
@@ -3715,22 +3715,22 @@ public class BoardManager : MonoBehaviour
         {
             // Matching types on both sides join into one run. Two or more neighbours plus the gem
             // make three.
-            if (type1 == type2)
+            if (firstType == secondType)
             {
-                int total = index1 + index2;
+                int total = firstCount + secondCount;
 
                 if (total >= 2)
                 {
                     BattleGem[] comboList = new BattleGem[total];
                     for (int i = 0; i < total; i++)
                     {
-                        if (i < index1)
+                        if (i < firstCount)
                         {
-                            comboList[i] = list1[i];
+                            comboList[i] = firstSide[i];
                         }
                         else
                         {
-                            comboList[i] = list2[i - index1];
+                            comboList[i] = secondSide[i - firstCount];
                         }
 
                         // Gems are flagged so later scans skip them. Rainbows stay unflagged and
@@ -3745,12 +3745,12 @@ public class BoardManager : MonoBehaviour
             }
             else if (gem.m_gemType == GemType.Rainbow)
             {
-                if (index1 >= 2)
+                if (firstCount >= 2)
                 {
-                    BattleGem[] comboList = new BattleGem[index1];
-                    for (int i = 0; i < index1; i++)
+                    BattleGem[] comboList = new BattleGem[firstCount];
+                    for (int i = 0; i < firstCount; i++)
                     {
-                        comboList[i] = list1[i];
+                        comboList[i] = firstSide[i];
                         if (comboList[i].m_gemType != GemType.Rainbow)
                         {
                             comboList[i].m_flag = 1;
@@ -3759,12 +3759,12 @@ public class BoardManager : MonoBehaviour
                     listCombos.Add(comboList);
                 }
 
-                if (index2 >= 2)
+                if (secondCount >= 2)
                 {
-                    BattleGem[] comboList = new BattleGem[index2];
-                    for (int i = 0; i < index2; i++)
+                    BattleGem[] comboList = new BattleGem[secondCount];
+                    for (int i = 0; i < secondCount; i++)
                     {
-                        comboList[i] = list2[i];
+                        comboList[i] = secondSide[i];
                         if (comboList[i].m_gemType != GemType.Rainbow)
                         {
                             comboList[i].m_flag = 1;
@@ -3776,12 +3776,12 @@ public class BoardManager : MonoBehaviour
         }
         else
         {
-            if (index1 >= 2)
+            if (firstCount >= 2)
             {
-                BattleGem[] comboList = new BattleGem[index1];
-                for (int i = 0; i < index1; i++)
+                BattleGem[] comboList = new BattleGem[firstCount];
+                for (int i = 0; i < firstCount; i++)
                 {
-                    comboList[i] = list1[i];
+                    comboList[i] = firstSide[i];
                     if (comboList[i].m_gemType != GemType.Rainbow)
                     {
                         comboList[i].m_flag = 1;
@@ -3802,12 +3802,12 @@ public class BoardManager : MonoBehaviour
     BattleGem[] GemCheckDirection(BattleGem gem, FallDirection dir)
     {
         BattleGem[] combo = new BattleGem[0];
-        BattleGem[] horizontalList = new BattleGem[8];
-        BattleGem[] verticalList = new BattleGem[8];
-        GemType type1 = gem.m_gemType;
-        GemType type2 = gem.m_gemType;
-        int h1 = 0;
-        int v1 = 0;
+        BattleGem[] firstSide = new BattleGem[8];
+        BattleGem[] secondSide = new BattleGem[8];
+        GemType firstType = gem.m_gemType;
+        GemType secondType = gem.m_gemType;
+        int firstCount = 0;
+        int secondCount = 0;
         int row = Mathf.Clamp(gem.m_row, 0, rows - 1);
         int col = Mathf.Clamp(gem.m_column, 0, columns - 1);
         bool mutliCheck = false;
@@ -3819,12 +3819,12 @@ public class BoardManager : MonoBehaviour
                 {
                     for (int i = row - 1; i >= 0; i--)
                     {
-                        BattleGem gem0 = gems[KeyFromCoords(i, col)];
-                        if (CanComboGem(gem0))
+                        BattleGem neighbour = gems[KeyFromCoords(i, col)];
+                        if (CanComboGem(neighbour))
                         {
-                            if (GemCompare(ref type1, gem0))
+                            if (GemCompare(ref firstType, neighbour))
                             {
-                                horizontalList[h1++] = gem0;
+                                firstSide[firstCount++] = neighbour;
                             }
                             else
                             {
@@ -3843,12 +3843,12 @@ public class BoardManager : MonoBehaviour
                 {
                     for (int i = col + 1; i < columns; i++)
                     {
-                        BattleGem gem0 = gems[KeyFromCoords(row, i)];
-                        if (CanComboGem(gem0))
+                        BattleGem neighbour = gems[KeyFromCoords(row, i)];
+                        if (CanComboGem(neighbour))
                         {
-                            if (GemCompare(ref type1, gem0))
+                            if (GemCompare(ref firstType, neighbour))
                             {
-                                horizontalList[h1++] = gem0;
+                                firstSide[firstCount++] = neighbour;
                             }
                             else
                             {
@@ -3867,12 +3867,12 @@ public class BoardManager : MonoBehaviour
                 {
                     for (int i = row + 1; i < rows; i++)
                     {
-                        BattleGem gem0 = gems[KeyFromCoords(i, col)];
-                        if (CanComboGem(gem0))
+                        BattleGem neighbour = gems[KeyFromCoords(i, col)];
+                        if (CanComboGem(neighbour))
                         {
-                            if (GemCompare(ref type1, gem0))
+                            if (GemCompare(ref firstType, neighbour))
                             {
-                                horizontalList[h1++] = gem0;
+                                firstSide[firstCount++] = neighbour;
                             }
                             else
                             {
@@ -3891,12 +3891,12 @@ public class BoardManager : MonoBehaviour
                 {
                     for (int i = col - 1; i >= 0; i--)
                     {
-                        BattleGem gem0 = gems[KeyFromCoords(row, i)];
-                        if (CanComboGem(gem0))
+                        BattleGem neighbour = gems[KeyFromCoords(row, i)];
+                        if (CanComboGem(neighbour))
                         {
-                            if (GemCompare(ref type1, gem0))
+                            if (GemCompare(ref firstType, neighbour))
                             {
-                                horizontalList[h1++] = gem0;
+                                firstSide[firstCount++] = neighbour;
                             }
                             else
                             {
@@ -3929,12 +3929,12 @@ public class BoardManager : MonoBehaviour
                         {
                             if (i1 >= 0)
                             {
-                                BattleGem gem0 = gems[KeyFromCoords(i1, col)];
-                                if (CanComboGem(gem0))
+                                BattleGem neighbour = gems[KeyFromCoords(i1, col)];
+                                if (CanComboGem(neighbour))
                                 {
-                                    if (GemCompare(ref type1, gem0))
+                                    if (GemCompare(ref firstType, neighbour))
                                     {
-                                        horizontalList[h1++] = gem0;
+                                        firstSide[firstCount++] = neighbour;
                                     }
                                     else
                                     {
@@ -3956,12 +3956,12 @@ public class BoardManager : MonoBehaviour
                         {
                             if (i2 < rows)
                             {
-                                BattleGem gem0 = gems[KeyFromCoords(i2, col)];
-                                if (CanComboGem(gem0))
+                                BattleGem neighbour = gems[KeyFromCoords(i2, col)];
+                                if (CanComboGem(neighbour))
                                 {
-                                    if (GemCompare(ref type2, gem0))
+                                    if (GemCompare(ref secondType, neighbour))
                                     {
-                                        verticalList[v1++] = gem0;
+                                        secondSide[secondCount++] = neighbour;
                                     }
                                     else
                                     {
@@ -4004,12 +4004,12 @@ public class BoardManager : MonoBehaviour
                         {
                             if (i1 >= 0)
                             {
-                                BattleGem gem0 = gems[KeyFromCoords(row, i1)];
-                                if (CanComboGem(gem0))
+                                BattleGem neighbour = gems[KeyFromCoords(row, i1)];
+                                if (CanComboGem(neighbour))
                                 {
-                                    if (GemCompare(ref type1, gem0))
+                                    if (GemCompare(ref firstType, neighbour))
                                     {
-                                        horizontalList[h1++] = gem0;
+                                        firstSide[firstCount++] = neighbour;
                                     }
                                     else
                                     {
@@ -4031,12 +4031,12 @@ public class BoardManager : MonoBehaviour
                         {
                             if (i2 < columns)
                             {
-                                BattleGem gem0 = gems[KeyFromCoords(row, i2)];
-                                if (CanComboGem(gem0))
+                                BattleGem neighbour = gems[KeyFromCoords(row, i2)];
+                                if (CanComboGem(neighbour))
                                 {
-                                    if (GemCompare(ref type2, gem0))
+                                    if (GemCompare(ref secondType, neighbour))
                                     {
-                                        verticalList[v1++] = gem0;
+                                        secondSide[secondCount++] = neighbour;
                                     }
                                     else
                                     {
@@ -4066,9 +4066,9 @@ public class BoardManager : MonoBehaviour
         if (mutliCheck)
         {
             // Check both arrays
-            if (type1 == type2)
+            if (firstType == secondType)
             {
-                int total = h1 + v1;
+                int total = firstCount + secondCount;
 
                 if (total >= 2)
                 {
@@ -4076,13 +4076,13 @@ public class BoardManager : MonoBehaviour
                     combo = new BattleGem[total];
                     for (int i = 0; i < total; i++)
                     {
-                        if (i < h1)
+                        if (i < firstCount)
                         {
-                            combo[i] = horizontalList[i];
+                            combo[i] = firstSide[i];
                         }
                         else
                         {
-                            combo[i] = verticalList[i - h1];
+                            combo[i] = secondSide[i - firstCount];
                         }
 
                         if (combo[i].m_gemType != GemType.Rainbow)
@@ -4096,38 +4096,38 @@ public class BoardManager : MonoBehaviour
             // now we check which one is biggest
             else
             {
-                if (h1 > v1 && h1 >= 2)
+                if (firstCount > secondCount && firstCount >= 2)
                 {
                     // Transform into BattleGem[]
-                    combo = new BattleGem[h1];
+                    combo = new BattleGem[firstCount];
                     for (int i = 0; i < combo.Length; i++)
                     {
-                        combo[i] = horizontalList[i];
+                        combo[i] = firstSide[i];
                         if (combo[i].m_gemType != GemType.Rainbow)
                         {
                             combo[i].m_flag = 1;
                         }
                     }
                 }
-                else if (v1 > h1 && v1 >= 2)
+                else if (secondCount > firstCount && secondCount >= 2)
                 {
                     // Transform into BattleGem[]
-                    combo = new BattleGem[v1];
+                    combo = new BattleGem[secondCount];
                     for (int i = 0; i < combo.Length; i++)
                     {
-                        combo[i] = verticalList[i];
+                        combo[i] = secondSide[i];
                         if (combo[i].m_gemType != GemType.Rainbow)
                         {
                             combo[i].m_flag = 1;
                         }
                     }
                 }
-                else if (v1 >= 2 && h1 >= 2)            // ok one is bigger they could be both 3 but different values
+                else if (secondCount >= 2 && firstCount >= 2)            // ok one is bigger they could be both 3 but different values
                 {
-                    combo = new BattleGem[h1];
+                    combo = new BattleGem[firstCount];
                     for (int i = 0; i < combo.Length; i++)
                     {
-                        combo[i] = horizontalList[i];
+                        combo[i] = firstSide[i];
                         if (combo[i].m_gemType != GemType.Rainbow)
                         {
                             combo[i].m_flag = 1;
@@ -4136,13 +4136,13 @@ public class BoardManager : MonoBehaviour
                 }
             }
         }
-        else if (h1 >= 2)
+        else if (firstCount >= 2)
         {
             // Transform into BattleGem[]
-            combo = new BattleGem[h1];
+            combo = new BattleGem[firstCount];
             for (int i = 0; i < combo.Length; i++)
             {
-                combo[i] = horizontalList[i];
+                combo[i] = firstSide[i];
                 if (combo[i].m_gemType != GemType.Rainbow)
                 {
                     combo[i].m_flag = 1;
@@ -4158,13 +4158,13 @@ public class BoardManager : MonoBehaviour
     /// </summary>
     int GemCheckDirectionQuick(BattleGem gem, FallDirection dir)
     {
-        int list1;
-        int list2;
-        list1 = 0;
-        list2 = 0;
+        int firstCount;
+        int secondCount;
+        firstCount = 0;
+        secondCount = 0;
 
-        GemType type1 = gem.m_gemType;
-        GemType type2 = gem.m_gemType;
+        GemType firstType = gem.m_gemType;
+        GemType secondType = gem.m_gemType;
 
         int row = gem.m_row;
         int col = gem.m_column;
@@ -4194,15 +4194,15 @@ public class BoardManager : MonoBehaviour
                         // idx 0
                         if (doLoop)
                         {
-                            if (ind1 >= 0 && list1 < 2)
+                            if (ind1 >= 0 && firstCount < 2)
                             {
                                 check = gems[KeyFromCoords(ind1, col)];
                                 if (CanComboGem(check))
                                 {
-                                    if (GemCompare(ref type1, check))
+                                    if (GemCompare(ref firstType, check))
                                     {
-                                        list1++;
-                                        if (list1 == 2)
+                                        firstCount++;
+                                        if (firstCount == 2)
                                         {
                                             doLoop = false;
                                         }
@@ -4225,15 +4225,15 @@ public class BoardManager : MonoBehaviour
 
                         if (doLoop2)
                         {
-                            if (ind2 < rows && list2 < 2)
+                            if (ind2 < rows && secondCount < 2)
                             {
                                 check = gems[KeyFromCoords(ind2, col)];
                                 if (CanComboGem(check))
                                 {
-                                    if (GemCompare(ref type2, check))
+                                    if (GemCompare(ref secondType, check))
                                     {
-                                        list2++;
-                                        if (list2 == 2)
+                                        secondCount++;
+                                        if (secondCount == 2)
                                         {
                                             doLoop2 = false;
                                         }
@@ -4277,15 +4277,15 @@ public class BoardManager : MonoBehaviour
                         // idx 0
                         if (doLoop)
                         {
-                            if (ind1 >= 0 && list1 < 2)
+                            if (ind1 >= 0 && firstCount < 2)
                             {
                                 check = gems[KeyFromCoords(row, ind1)];
                                 if (CanComboGem(check))
                                 {
-                                    if (GemCompare(ref type1, check))
+                                    if (GemCompare(ref firstType, check))
                                     {
-                                        list1++;
-                                        if (list1 == 2)
+                                        firstCount++;
+                                        if (firstCount == 2)
                                         {
                                             doLoop = false;
                                         }
@@ -4308,15 +4308,15 @@ public class BoardManager : MonoBehaviour
 
                         if (doLoop2)
                         {
-                            if (ind2 < columns && list2 < 2)
+                            if (ind2 < columns && secondCount < 2)
                             {
                                 check = gems[KeyFromCoords(row, ind2)];
                                 if (CanComboGem(check))
                                 {
-                                    if (GemCompare(ref type2, check))
+                                    if (GemCompare(ref secondType, check))
                                     {
-                                        list2++;
-                                        if (list2 == 2)
+                                        secondCount++;
+                                        if (secondCount == 2)
                                         {
                                             doLoop2 = false;
                                         }
@@ -4346,16 +4346,16 @@ public class BoardManager : MonoBehaviour
                 }
         }
 
-        if (type1 == type2)
+        if (firstType == secondType)
         {
-            return list1 + list2;
+            return firstCount + secondCount;
         }
-        else if (list1 > list2)
+        else if (firstCount > secondCount)
         {
-            return list1;
+            return firstCount;
         }
 
-        return list2;
+        return secondCount;
     }
 
     /// <summary>
@@ -5495,21 +5495,21 @@ public class BoardManager : MonoBehaviour
     /// </summary>
     bool CanUseType(BattleGem gem)
     {
-        BattleGem[] list1;
-        BattleGem[] list2;
+        BattleGem[] northRun;
+        BattleGem[] westRun;
 
         if (gem.m_gemType != GemType.Rainbow)
         {
-            list1 = GemCheckDirection(gem, FallDirection.North);
-            CleanFlags(list1);
-            if (list1.Length >= 2)
+            northRun = GemCheckDirection(gem, FallDirection.North);
+            CleanFlags(northRun);
+            if (northRun.Length >= 2)
             {
                 return false;
             }
 
-            list2 = GemCheckDirection(gem, FallDirection.West);
-            CleanFlags(list2);
-            if (list2.Length >= 2)
+            westRun = GemCheckDirection(gem, FallDirection.West);
+            CleanFlags(westRun);
+            if (westRun.Length >= 2)
             {
                 return false;
             }
