@@ -2295,8 +2295,8 @@ public class BoardManager : MonoBehaviour
             if (toggle)
             {
                 track = "Music/GoldRush";
-                EventAudio eGading = new EventAudio("SFX/GoldRush/Event", null);
-                eventM.AddEvent(eGading.AsEvent);
+                EventAudio eGoldRush = new EventAudio("SFX/GoldRush/Event", null);
+                eventM.AddEvent(eGoldRush.AsEvent);
                 endGoldRushAudio = true;
 
                 displayAnim.GetComponent<tk2dSprite>().SetSprite("Board_TimeCounter_Gold");
@@ -2400,7 +2400,7 @@ public class BoardManager : MonoBehaviour
     /// that a combo arriving too late starts a new spree instead. Does nothing when no spree is
     /// running.
     /// </summary>
-    void BreakComboSpree(int arg1 = 0, int arg2 = 0)
+    void BreakComboSpree(int spree = 0, int accumSpree = 0)
     {
         if (comboSpree == 0)
             return;
@@ -2409,11 +2409,11 @@ public class BoardManager : MonoBehaviour
 
         comboToggle = false;
 
-        comboSpree = arg1;
-        accumComboSpree = arg2;
+        comboSpree = spree;
+        accumComboSpree = accumSpree;
         pitchCount = 0;
         comboExpireTime = 0;
-        if (arg1 == 0 && arg2 == 0)
+        if (spree == 0 && accumSpree == 0)
         {
             boardPanelRight.Play("Collapse", 0, 0);
         }
@@ -2472,15 +2472,15 @@ public class BoardManager : MonoBehaviour
     {
         if (!useTime) return 0;
         float timeLeft = timer - Time.time;
-        float floored = Mathf.Ceil(timeLeft);
+        float roundedUp = Mathf.Ceil(timeLeft);
 
         if (timeLeft < 0)
         {
             timeLeft = 0f;
         }
-        CheckTimerDisplay((int)floored, 10);
+        CheckTimerDisplay((int)roundedUp, 10);
 
-        return Mathf.Max(floored, 0);
+        return Mathf.Max(roundedUp, 0);
     }
 
     /// <summary>
