@@ -278,7 +278,7 @@ public class Battle {
 		int favouredClass	= -1;
 		float favoured		= 0;
 		float total			= 0;
-		for (int i = 0; i < 6; i++) {
+		for (int i = 0; i < (int)UnitClass.HeroUnitClassCount; i++) {
 			total = 0;
 			for (int k = 0; k < len; k++) {
 				Round r = m_rounds[k];

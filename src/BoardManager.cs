@@ -1115,7 +1115,7 @@ public class BoardManager : MonoBehaviour
                 impulseAdBonus = 0;
                 for (int i = 0; i < selectedHeroes.Length; ++i)
                 {
-                    impulseAdBonus |= (1 << ((int)selectedHeroes[i] & 31));
+                    impulseAdBonus |= (1 << (int)selectedHeroes[i]);
                 }
             }
         }
@@ -1132,7 +1132,7 @@ public class BoardManager : MonoBehaviour
         int boostChance = 3;
 
         //If upgrades are cheap chance to offer gold buff is higher.
-        int numHeroes = 6;
+        int numHeroes = (int)UnitClass.HeroUnitClassCount;
         int lowestUpgradeCost = int.MaxValue;
 
         //Lowest upgrade is the cheapest upgrade
@@ -1231,7 +1231,7 @@ public class BoardManager : MonoBehaviour
                 List<string> heroStrings = new List<string>();
                 // Reads the same one-bit-per-class packing built in CreateImpulseAdOffer, for the
                 // six hero classes.
-                for (int i = 0, size = 6; i < size; ++i)
+                for (int i = 0, size = (int)UnitClass.HeroUnitClassCount; i < size; ++i)
                 {
                     if ((adReward & (1 << i)) != 0)
                     {
@@ -1306,7 +1306,7 @@ public class BoardManager : MonoBehaviour
                 }
                 break;
             case ImpulseAdReward.AddHero:
-                for (int i = 0, size = 6; i < size; ++i)
+                for (int i = 0, size = (int)UnitClass.HeroUnitClassCount; i < size; ++i)
                 {
                     if ((impulseAdBonus & (1 << i)) != 0)
                     {

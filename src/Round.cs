@@ -103,7 +103,7 @@ public class Round
         numUnits = 0;
         // Scans the first six UnitClass values, which requires those to be the six classes served
         // by GetClass.
-        int classCount = 6;
+        int classCount = (int)UnitClass.HeroUnitClassCount;
         float probability = 0f;
         float bestProbability = 0f;
         // Stays None, with numUnits 0, when no class passes the threshold.
