@@ -3003,7 +3003,7 @@ public class BoardManager : MonoBehaviour
                 GameObject efx = poolM.Get("Effect_GemCombo_Explosion");
                 if (efx != null)
                 {
-                    GemShockwave.Mode mode = (GemShockwave.Mode)(type == ComboType.Horizontal ? 0 : 1);
+                    GemShockwave.Mode mode = type == ComboType.Horizontal ? GemShockwave.Mode.Horizontal : GemShockwave.Mode.Vertical;
                     efx.transform.parent = this.transform;
                     efx.transform.localPosition = new Vector3(removeMe.transform.localPosition.x, removeMe.transform.localPosition.y, zPos - 0.15f);
                     efx.GetComponent<GemShockwave>().SetMode(mode);

@@ -6,7 +6,6 @@ using UnityEngine;
 /// </summary>
 public class GemShockwave : MonoBehaviour
 {
-    // The board casts 0 and 1 to Mode, so Horizontal and Vertical must stay first.
     public enum Mode
     {
         Horizontal,
