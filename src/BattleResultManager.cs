@@ -480,7 +480,7 @@ public class BattleResultManager : MonoBehaviour {
                     // About m_goldToAward is added per second, so the count-up takes roughly one
                     // second whatever the amount. CeilToInt adds at least 1 per frame while the
                     // amount is positive, and a zero amount finishes on the first frame.
-                    m_goldMedallionCount += Mathf.CeilToInt((float)m_goldToAward * Time.deltaTime);
+                    m_goldMedallionCount += Mathf.CeilToInt(m_goldToAward * Time.deltaTime);
 
                     if (m_goldMedallionCount >= m_goldToAward)
                     {
@@ -498,7 +498,7 @@ public class BattleResultManager : MonoBehaviour {
 
             case VisualStates.CollectMedallions:
                 {
-                    m_goldMedallionCount += Mathf.CeilToInt((float)m_medallionsToAward * Time.deltaTime);
+                    m_goldMedallionCount += Mathf.CeilToInt(m_medallionsToAward * Time.deltaTime);
 
                     if (m_goldMedallionCount >= m_medallionsToAward)
                     {
@@ -1100,7 +1100,7 @@ public class BattleResultManager : MonoBehaviour {
     {
         float spacing = 3;
         float fullWidth = spacing * (m_numRewards - 1);
-        float start = (float)m_rewardIndex * spacing - fullWidth / 2;
+        float start = m_rewardIndex * spacing - fullWidth / 2;
         m_rewardLocalPosition = new Vector3(start, 0, 0);
 
         m_rewardIndex++;

@@ -165,7 +165,7 @@ public class Credits : MonoBehaviour
 
 			if(newCreditObject)
 			{
-				creditText = (DropShadowText)newCreditObject.GetComponent<DropShadowText>();
+				creditText = newCreditObject.GetComponent<DropShadowText>();
 				creditText.text = creditLineElements[1];
 				newCreditObject.transform.parent = scrollableContent.transform;
 				newCreditObject.SetActive(true);
@@ -179,7 +179,7 @@ public class Credits : MonoBehaviour
 			
 			if(newCreditObject)
 			{
-				creditText = (DropShadowText)newCreditObject.GetComponent<DropShadowText>();
+				creditText = newCreditObject.GetComponent<DropShadowText>();
 				creditText.text = creditLineElements[1];
 				newCreditObject.transform.parent = scrollableContent.transform;
 				newCreditObject.SetActive(true);
@@ -193,7 +193,7 @@ public class Credits : MonoBehaviour
 			
 			if(newCreditObject)
 			{
-				creditTextMesh = (tk2dTextMesh)newCreditObject.GetComponent<tk2dTextMesh>();
+				creditTextMesh = newCreditObject.GetComponent<tk2dTextMesh>();
 				creditTextMesh.text = creditLineElements[1];
 				creditTextMesh.Commit();
 				newCreditObject.transform.parent = scrollableContent.transform;
@@ -208,7 +208,7 @@ public class Credits : MonoBehaviour
 			
 			if(newCreditObject)
 			{
-				tk2dSprite spriteCredit = (tk2dSprite)newCreditObject.GetComponent<tk2dSprite>();
+				tk2dSprite spriteCredit = newCreditObject.GetComponent<tk2dSprite>();
 				spriteCredit.SetSprite(creditLineElements[1]);
 				Vector3 spritePosition = newCreditObject.transform.position;
 				// Moves the sprite down by half its height, and that half-height becomes the gap

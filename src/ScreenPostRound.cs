@@ -47,7 +47,7 @@ public class ScreenPostRound : GameScreen
 
         m_battleProgressManager = m_goBattleProgression.GetComponent<BattleProgressionManager>( );
         m_battleResultManager = m_goBattleResults.GetComponent<BattleResultManager>();
-        ((Component)m_nextButton).GetComponent<tk2dUIItem>().OnClick += this.NextClicked;
+        m_nextButton.GetComponent<tk2dUIItem>().OnClick += this.NextClicked;
 
         m_goBattleProgression.SetActive( false );
         m_nextButton.Hide();
