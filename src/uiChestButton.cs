@@ -121,13 +121,13 @@ public class uiChestButton : MonoBehaviour
         }
         else
         {
-            GameManager.FlowyCoin _fc = new GameManager.FlowyCoin("Medallion", transform.position,
+            GameManager.FlowyCoin flowyCoin = new GameManager.FlowyCoin("Medallion", transform.position,
                                                                              new Vector4(-0.4f, 0.4f, -0.4f, 0.4f),
                                                                              0f, new Vector2(0.1f, 1f),
                                                                              GameManager.Instance.m_playerInfo.m_medallionParent.transform.position,
                                                                              this.Reset, this.OnCoinsStartMoving);
 
-            StartCoroutine(GameManager.Instance.PurchaseEffects(_fc, m_duration, true));
+            StartCoroutine(GameManager.Instance.PurchaseEffects(flowyCoin, m_duration, true));
         }
 
         // Shown as e.g. "+50" for a value of 50.

@@ -241,11 +241,11 @@ public class uiLibraryButton : uiButton
 
     public void SetLayer(int layer)
     {
-        tk2dBaseSprite[] tr = GetComponentsInChildren<tk2dBaseSprite>();
+        tk2dBaseSprite[] sprites = GetComponentsInChildren<tk2dBaseSprite>();
 
-        foreach(tk2dBaseSprite t in tr)
+        foreach(tk2dBaseSprite sprite in sprites)
         {
-            t.GetComponent<Renderer>().sortingLayerID = layer;
+            sprite.GetComponent<Renderer>().sortingLayerID = layer;
         }
 
         for(int i = 0; i < m_attributes.Length; ++i)

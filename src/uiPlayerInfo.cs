@@ -241,8 +241,8 @@ public class uiPlayerInfo : MonoBehaviour
             case Network.Maintenance:
             case Network.FakeOffline:
             case Network.Offline:
-                TooltipManager t = TooltipManager.Instance;
-                if( t )
+                TooltipManager tooltipManager = TooltipManager.Instance;
+                if( tooltipManager )
                 {
                     Vector3 pos = transform.position;
 
@@ -284,10 +284,10 @@ public class uiPlayerInfo : MonoBehaviour
             m_buyMedallionButton.enabled = false;
             // Sorting layer is switched to default in battle and back to UI afterward so it draws
             // with the battle scene.
-            MeshRenderer[] rderers = m_medallionParent.GetComponentsInChildren<MeshRenderer>();
-            for (int i = 0; i < rderers.Length; i++)
+            MeshRenderer[] renderers = m_medallionParent.GetComponentsInChildren<MeshRenderer>();
+            for (int i = 0; i < renderers.Length; i++)
             {
-                rderers[i].sortingLayerID = GameManager.SORTING_LAYER_ID_DEFAULT;
+                renderers[i].sortingLayerID = GameManager.SORTING_LAYER_ID_DEFAULT;
             }
         }
         else
@@ -308,10 +308,10 @@ public class uiPlayerInfo : MonoBehaviour
                 }
                 
             }
-            MeshRenderer[] rderers = m_medallionParent.GetComponentsInChildren<MeshRenderer>();
-            for (int i = 0; i < rderers.Length; i++)
+            MeshRenderer[] renderers = m_medallionParent.GetComponentsInChildren<MeshRenderer>();
+            for (int i = 0; i < renderers.Length; i++)
             {
-                rderers[i].sortingLayerID = GameManager.SORTING_LAYER_ID_UI;
+                renderers[i].sortingLayerID = GameManager.SORTING_LAYER_ID_UI;
             }
         }
     }
