@@ -267,8 +267,8 @@ public class ScreenPostRound : GameScreen
                 {
                     // Posts WarEnd before resetting so listeners hear the war is over even though
                     // this screen clears its totals straight away.
-                    Briteto.EventGameState eETEvent = new Briteto.EventGameState( Briteto.EventGameState.eGameState.WarEnd, 0, 0 );
-                    m_eventManager.AddEvent( eETEvent.AsEvent );
+                    Briteto.EventGameState warEndEvent = new Briteto.EventGameState( Briteto.EventGameState.eGameState.WarEnd, 0, 0 );
+                    m_eventManager.AddEvent( warEndEvent.AsEvent );
 
                     ResetScreen();
                 }

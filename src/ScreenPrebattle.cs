@@ -145,19 +145,19 @@ public class ScreenPrebattle : GameScreen
 
     void UpdateHeroButtons()
     {
-        UnitClass[] list = m_user.Heroes;
-        int count = list.Length;
-        uiPrebattleHeroSelectButton temp = null;
+        UnitClass[] heroes = m_user.Heroes;
+        int count = heroes.Length;
+        uiPrebattleHeroSelectButton heroButton = null;
         for( int i = 0; i < count; ++i )
         {
-            temp = m_heroSelectBtns[ i ];
-            temp.gameObject.SetActive( true );
-            temp.SetHero( list[ i ] );
+            heroButton = m_heroSelectBtns[ i ];
+            heroButton.gameObject.SetActive( true );
+            heroButton.SetHero( heroes[ i ] );
 
             // Only the first hero button gets the selected sprite here, whatever hero is current.
             if( i == 0 )
             {
-                temp.SetSelectedHeroSprite( true );
+                heroButton.SetSelectedHeroSprite( true );
             }
         }
     }
@@ -304,24 +304,24 @@ public class ScreenPrebattle : GameScreen
 
             UnitClass newHeroClass = psEvent.m_heroClass;
 
-            uiPrebattleHeroSelectButton temp = null;
+            uiPrebattleHeroSelectButton heroButton = null;
             for( int i = 0; i < m_heroSelectBtns.Length; ++i )
             {
-                temp = m_heroSelectBtns[ i ];
-                if( temp.gameObject.activeSelf == false )
+                heroButton = m_heroSelectBtns[ i ];
+                if( heroButton.gameObject.activeSelf == false )
                 {
                     continue;
                 }
 
                 // Clears the old selection and marks the new one; if old and new are the same
                 // hero, its button stays selected.
-                if( temp.HeroClass == m_currentHero && temp.HeroClass != newHeroClass )
+                if( heroButton.HeroClass == m_currentHero && heroButton.HeroClass != newHeroClass )
                 {
-                    temp.SetSelectedHeroSprite( false );
+                    heroButton.SetSelectedHeroSprite( false );
                 }
-                else if( temp.HeroClass == newHeroClass )
+                else if( heroButton.HeroClass == newHeroClass )
                 {
-                    temp.SetSelectedHeroSprite( true );
+                    heroButton.SetSelectedHeroSprite( true );
                 }
             }
 
@@ -548,10 +548,10 @@ public class ScreenPrebattle : GameScreen
                 // Only perform these calcs once we're at the end round, having computed all chance possibilities
                 if( favourites[ i ] > 0f && j == battle.m_rounds.Length - 1 )
                 {
-                    float probability2 = favourites[ i ];
+                    float totalProbability = favourites[ i ];
                     // Only a class whose total meets the last round's threshold can become the
                     // favourite; classes below it are simply appended.
-                    if( probability2 >= round.m_favouriteUnitPercentageNeeded ) // Favourite unit should have a higher chance than the nearest one
+                    if( totalProbability >= round.m_favouriteUnitPercentageNeeded ) // Favourite unit should have a higher chance than the nearest one
                     {
                         if( mostExpectedClass == -1 )
                         {
@@ -572,7 +572,7 @@ public class ScreenPrebattle : GameScreen
                         else
                         {
                             float otherProb = favourites[ mostExpectedClass ];
-                            if( probability2 > otherProb )
+                            if( totalProbability > otherProb )
                             {
                                 mostExpectedClass = i;
                                 UnitClass temp = fClasses[ 0 ];
@@ -836,8 +836,8 @@ public class ScreenPrebattle : GameScreen
             }
 
             // The Opened event goes out even if the pool had no popup to give.
-            EventSpellEquipPopup eEvent = new EventSpellEquipPopup( uiEventAction.Opened, m_spellSlotIndex );
-            m_eventManager.AddEvent( eEvent.AsEvent );
+            EventSpellEquipPopup openEvent = new EventSpellEquipPopup( uiEventAction.Opened, m_spellSlotIndex );
+            m_eventManager.AddEvent( openEvent.AsEvent );
         }
     }
 

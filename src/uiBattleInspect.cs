@@ -504,10 +504,10 @@ public class uiBattleInspect : MonoBehaviour
                 m_start.Enable();
             }
 
-            uiBattleButton m_node = ScreenMap.Instance.GetNode(m_battleInfo.m_id);
-            if (m_node)
+            uiBattleButton node = ScreenMap.Instance.GetNode(m_battleInfo.m_id);
+            if (node)
             {
-                m_node.m_mapNode.transform.FindChild("Effect_StarBurst").gameObject.SetActive(true);
+                node.m_mapNode.transform.FindChild("Effect_StarBurst").gameObject.SetActive(true);
             }
          
             m_battleInfo.m_gateUnlocked = true;
