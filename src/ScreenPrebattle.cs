@@ -525,15 +525,15 @@ public class ScreenPrebattle : GameScreen
         // Find the most expected class
         int mostExpectedClass = -1;
         int numClasses = 0;
-        float[] favourites = new float[ 6 ];
-        UnitClass[] fClasses = new UnitClass[ 6 ];
-        for( int i = 0; i < 6; ++i )
+        float[] favourites = new float[ (int)UnitClass.HeroUnitClassCount ];
+        UnitClass[] fClasses = new UnitClass[ (int)UnitClass.HeroUnitClassCount ];
+        for( int i = 0; i < (int)UnitClass.HeroUnitClassCount; ++i )
         {
             fClasses[ i ] = UnitClass.None;
             favourites[ i ] = 0f;
         }
 
-        for( int i = 0; i < 6; ++i )
+        for( int i = 0; i < (int)UnitClass.HeroUnitClassCount; ++i )
         {
             // Find the favourites of each class, from each round
             for( int j = 0; j < battle.m_rounds.Length; ++j )
@@ -721,7 +721,7 @@ public class ScreenPrebattle : GameScreen
             }
             // Class values below 6 are shown at 3x (Heavy at 2.4x); every other class is shown at
             // 0.8x.
-            if( (int)heroClass < 6 )
+            if( heroClass < UnitClass.HeroUnitClassCount )
             {
                 go.transform.localScale = heroClass == UnitClass.Heavy ? new Vector3( 2.4f, 2.4f, 2.4f ) : new Vector3( 3f, 3f, 3f );
             }

@@ -135,7 +135,7 @@ public class uiBattleInspect : MonoBehaviour
                 {
                     // Casts 0 to 5 to UnitClass, so it relies on the first six enum values being
                     // hero classes.
-                    int length = 6;
+                    int length = (int)UnitClass.HeroUnitClassCount;
                     UnitClass heroClass = UnitClass.None;
                     for (int i = 0; i < length; i++)
                     {
