@@ -54,7 +54,7 @@ public class uiUnlockBig : MonoBehaviour
     }
 
     //------------------------------------------------------------------------
-    public void Show(UnitClass c, bool hero = true, bool quickly = false)
+    public void Show(UnitClass unitClass, bool hero = true, bool quickly = false)
     {
         // Calls made while the panel is already showing are ignored, not queued.
         if (m_showing)
@@ -62,13 +62,13 @@ public class uiUnlockBig : MonoBehaviour
             return;
         }
 
-        if (c >= UnitClass.Count)
+        if (unitClass >= UnitClass.Count)
         {
-            TDebug.LogWarning("Tried calling uiUnlockBig with class: " + c);
+            TDebug.LogWarning("Tried calling uiUnlockBig with class: " + unitClass);
             return;
         }
 
-        m_classUnlock = c;
+        m_classUnlock = unitClass;
 
         // The pool model is requested with the third argument set to false, while the picker
         // buttons pass true.
@@ -80,9 +80,9 @@ public class uiUnlockBig : MonoBehaviour
 
             Stats stats = new Stats();
             // The hero level is used even when hero is false.
-            stats.m_level = User.Instance.HeroToLevel(c);
+            stats.m_level = User.Instance.HeroToLevel(unitClass);
             stats.m_control = UnitControl.Player;
-            stats.m_class = c;
+            stats.m_class = unitClass;
             skeleton.SetupVisuals(stats,m_unlocked.transform,GameManager.SORTING_LAYER_ID_DEFAULT,hero,false);
 
             if (skeleton.m_sprites != null)
