@@ -47,7 +47,7 @@ public class ScreenPostRound : GameScreen
 
         m_battleProgressManager = m_goBattleProgression.GetComponent<BattleProgressionManager>( );
         m_battleResultManager = m_goBattleResults.GetComponent<BattleResultManager>();
-        ((Component)m_nextButton).GetComponent<tk2dUIItem>().OnClick += this.NextClicked;
+        m_nextButton.GetComponent<tk2dUIItem>().OnClick += this.NextClicked;
 
         m_goBattleProgression.SetActive( false );
         m_nextButton.Hide();
@@ -267,8 +267,8 @@ public class ScreenPostRound : GameScreen
                 {
                     // Posts WarEnd before resetting so listeners hear the war is over even though
                     // this screen clears its totals straight away.
-                    Briteto.EventGameState eETEvent = new Briteto.EventGameState( Briteto.EventGameState.eGameState.WarEnd, 0, 0 );
-                    m_eventManager.AddEvent( eETEvent.AsEvent );
+                    Briteto.EventGameState warEndEvent = new Briteto.EventGameState( Briteto.EventGameState.eGameState.WarEnd, 0, 0 );
+                    m_eventManager.AddEvent( warEndEvent.AsEvent );
 
                     ResetScreen();
                 }
