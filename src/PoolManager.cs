@@ -1,8 +1,6 @@
 using UnityEngine;
 using System;
 using System.Collections.Generic;
-// The pooled objects' component is PoolObject; this file knew it as InstanceObject.
-using InstanceObject = PoolObject;
 
 /// <summary>
 /// Owns one fixed-size pool per InstanceType and empties some pools when game state events report
@@ -110,11 +108,10 @@ public class PoolManager : MonoBehaviour
         if (!m_initialized)
             return null;
 
-        GameObject obj = m_dictionary[type].Get();
-        return obj;
+        return m_dictionary[type].Get();
     }
 
-    public void Return(InstanceObject obj)
+    public void Return(PoolObject obj)
     {
         if (obj.gameObject == null)
         {
@@ -134,16 +131,16 @@ public class PoolManager : MonoBehaviour
 
     public void Return(GameObject obj)
     {
-        // An object without an InstanceObject component cannot be matched to a pool, so it is
+        // An object without a PoolObject component cannot be matched to a pool, so it is
         // destroyed instead.
-        InstanceObject instObj = obj.GetComponent<InstanceObject>();
-        if (instObj == null)
+        PoolObject poolObject = obj.GetComponent<PoolObject>();
+        if (poolObject == null)
         {
             Destroy(obj);
             return;
         }
 
-        InstanceHolder holder = HolderOf(instObj);
+        InstanceHolder holder = HolderOf(poolObject);
         if (holder == null)
         {
             Destroy(obj);
@@ -267,7 +264,7 @@ public class PoolManager : MonoBehaviour
         if (m_audioHolder == null)
             return;
 
-        foreach (InstanceObject obj in m_audioHolder.m_usedInstances)
+        foreach (PoolObject obj in m_audioHolder.m_usedInstances)
         {
             if (obj)
                 Destroy(obj.gameObject);
@@ -281,7 +278,7 @@ public class PoolManager : MonoBehaviour
 
     #endregion
 
-    private InstanceHolder HolderOf(InstanceObject obj)
+    private InstanceHolder HolderOf(PoolObject obj)
     {
         InstanceHolder holder;
 
@@ -328,8 +325,8 @@ public class InstanceHolder
     public string m_name;
     public GameObject m_gameObject;
     public Transform m_holder;
-    public List<InstanceObject> m_freeInstances = new List<InstanceObject>();
-    public List<InstanceObject> m_usedInstances = new List<InstanceObject>();
+    public List<PoolObject> m_freeInstances = new List<PoolObject>();
+    public List<PoolObject> m_usedInstances = new List<PoolObject>();
 
     public InstanceHolder()
     {
@@ -337,23 +334,23 @@ public class InstanceHolder
 
     /// <summary>
     /// Builds one pool from a prefab, reading the type and pool size from the prefab's own
-    /// InstanceObject component.
+    /// PoolObject component.
     /// </summary>
     public InstanceHolder(GameObject in_obj, Transform in_trans)
     {
         m_gameObject = in_obj;
         m_name = in_obj.name;
-        InstanceObject component = m_gameObject.GetComponent<InstanceObject>();
+        PoolObject poolObject = m_gameObject.GetComponent<PoolObject>();
 
         // Sanity checking.
-        if (component == null)
+        if (poolObject == null)
         {
             TDebug.LogError(m_gameObject.name + " is missing an instance object component.");
             return;
         }
 
         // Setup data.
-        Setup(component.m_type, in_trans, component.m_count);
+        Setup(poolObject.m_type, in_trans, poolObject.m_count);
         // Every instance is created up front and parked inactive off screen; nothing is
         // instantiated later.
         Populate();
@@ -378,7 +375,7 @@ public class InstanceHolder
         // Create instances.
         for (int i = 0; i < m_count; i++)
         {
-            InstanceObject obj = ((GameObject)UnityEngine.Object.Instantiate(m_gameObject, pos, rot)).GetComponent<InstanceObject>();
+            PoolObject obj = ((GameObject)UnityEngine.Object.Instantiate(m_gameObject, pos, rot)).GetComponent<PoolObject>();
             obj.transform.parent = m_holder;
             obj.m_poolName = m_name;
             obj.Active(false);
@@ -392,7 +389,7 @@ public class InstanceHolder
     public GameObject Grow()
     {
         Vector3 pos = new Vector3(PoolManager.OFF_SCREEN_X, PoolManager.OFF_SCREEN_Y, 0F);
-        InstanceObject obj = ((GameObject)UnityEngine.Object.Instantiate(m_gameObject, pos, Quaternion.identity)).GetComponent<InstanceObject>();
+        PoolObject obj = ((GameObject)UnityEngine.Object.Instantiate(m_gameObject, pos, Quaternion.identity)).GetComponent<PoolObject>();
         obj.transform.parent = m_holder;
         obj.m_poolName = m_name;
         m_count++;
@@ -416,7 +413,7 @@ public class InstanceHolder
 
         // Takes from the front and Return appends to the back, so objects are reused in the order
         // they were returned.
-        InstanceObject obj = m_freeInstances[0];
+        PoolObject obj = m_freeInstances[0];
         obj.Active(true);
         m_usedInstances.Add(obj);
         m_freeInstances.RemoveAt(0);
@@ -426,21 +423,21 @@ public class InstanceHolder
 
     public void ReturnAll()
     {
-        InstanceObject[] instObjs = m_usedInstances.ToArray();
+        PoolObject[] poolObjects = m_usedInstances.ToArray();
         // Iterates over a snapshot because Return removes entries from m_usedInstances; walking
         // the live list would skip items.
-        for (int i = instObjs.Length - 1; i >= 0; i--)
-            Return(instObjs[i]);
+        for (int i = poolObjects.Length - 1; i >= 0; i--)
+            Return(poolObjects[i]);
 
         m_usedInstances.Clear();
     }
 
     public void Return(GameObject obj)
     {
-        Return(obj.GetComponent<InstanceObject>());
+        Return(obj.GetComponent<PoolObject>());
     }
 
-    public void Return(InstanceObject obj)
+    public void Return(PoolObject obj)
     {
         if (m_usedInstances.Contains(obj))
             m_usedInstances.Remove(obj);
