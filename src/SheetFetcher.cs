@@ -154,11 +154,11 @@ public class SheetFetcher : MonoBehaviour
                 commenceDownload = true;
             else
             {
-                TimeSpan tPost = (DateTime.UtcNow - lastUpdate);
-                if (tPost.Days > 1)
+                TimeSpan sinceLastDownload = (DateTime.UtcNow - lastUpdate);
+                if (sinceLastDownload.Days > 1)
                     commenceDownload = true;
                 if (logData)
-                    log += "Download time differance: " + tPost.TotalMinutes + "Minutes.\n";
+                    log += "Download time differance: " + sinceLastDownload.TotalMinutes + "Minutes.\n";
 
 
             }
@@ -236,7 +236,7 @@ public class SheetFetcher : MonoBehaviour
             TDebug.LogError("Cannot CSVToData is CSV is empty or null, " + Name);
             return false;
         }
-        string[][] temp = data;
+        string[][] previousData = data;
         int cY = 0;
         int cX = 0;
         int index = 0;
@@ -280,52 +280,52 @@ public class SheetFetcher : MonoBehaviour
         // cropY must not exceed the row count, or the size goes negative. Example: 5 rows with
         // cropY 1 gives 4.
         data = new string[lines.Length - cY][];
-        string[] temp2;
+        string[] row;
 
         for (int i = cY; i < lines.Length; i++)
         {
-            temp2 = SpiltCsvLine(lines[i]);
+            row = SpiltCsvLine(lines[i]);
             if (cX != 0)
             {
 
                 int idex = 0;
                 // cropX must not exceed the cell count of any kept row.
-                string[] trimedRow = new string[temp2.Length - cX];
-                for (int k = cX; k < temp2.Length; k++)
+                string[] trimedRow = new string[row.Length - cX];
+                for (int k = cX; k < row.Length; k++)
 
-                    trimedRow[idex++] = temp2[k];
-                temp2 = trimedRow;
+                    trimedRow[idex++] = row[k];
+                row = trimedRow;
             }
 
-            data[index++] = temp2;
+            data[index++] = row;
         }
 
         if (logData)
             log += "Data length: " + data.Length + " (" + data[0].Length + ")\n";
         // Returns true only when there was no earlier data or the cells differ, so the callback
         // fires only on change.
-        bool change = temp != null && temp.Length == data.Length;
-        if (change)
+        bool unchanged = previousData != null && previousData.Length == data.Length;
+        if (unchanged)
         {
             for (int i = 0; i < data.Length; i++)
             {
-                if (data[i].Length != temp[i].Length)
+                if (data[i].Length != previousData[i].Length)
                 {
-                    change = false;
+                    unchanged = false;
                     break;
                 }
                 for (int j = 0; j < data[i].Length; j++)
                 {
-                    if (data[i][j] != temp[i][j])
+                    if (data[i][j] != previousData[i][j])
                     {
-                        change = false;
+                        unchanged = false;
                         break;
                     }
                 }
-                if (!change) break;
+                if (!unchanged) break;
             }
         }
-        return !change;
+        return !unchanged;
     }
 
     /// <summary>
