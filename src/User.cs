@@ -314,48 +314,48 @@ public class User : MonoBehaviour {
 		
 		while( m_eventManager.HasEvent( eEvent.GoldAdd, GetInstanceID() ) ){
 			
-			EventGoldAdd temp = (EventGoldAdd)m_eventManager.NextEvent( eEvent.GoldAdd, GetInstanceID() );
+			EventGoldAdd goldAdd = (EventGoldAdd)m_eventManager.NextEvent( eEvent.GoldAdd, GetInstanceID() );
 			// Gold is capped at m_maxUserGold. It is not floored, so negative adds are applied.
-			m_gold = Mathf.Min( m_gold + temp.m_gold, m_settings.m_maxUserGold );
+			m_gold = Mathf.Min( m_gold + goldAdd.m_gold, m_settings.m_maxUserGold );
 		}
 		
 		
 		while( m_eventManager.HasEvent( eEvent.MedallionAdd, GetInstanceID() ) ){
-			EventMedallionAdd temp = (EventMedallionAdd)m_eventManager.NextEvent( eEvent.MedallionAdd, GetInstanceID() );
+			EventMedallionAdd medallionAdd = (EventMedallionAdd)m_eventManager.NextEvent( eEvent.MedallionAdd, GetInstanceID() );
 			// The target-only path leaves m_medallion to tick up in UpdateMedallionCount and
 			// queues no save. The immediate path applies the change at once and saves.
-			if ( temp.m_setTargetMedallions ) {
+			if ( medallionAdd.m_setTargetMedallions ) {
 				// The target is clamped to 0..m_maxUserMedallions. A negative add can lower it,
 				// but the counter only ever adds.
-				m_targetMedallion = Mathf.Clamp(m_medallion + temp.m_medallion, 0, m_settings.m_maxUserMedallions );
+				m_targetMedallion = Mathf.Clamp(m_medallion + medallionAdd.m_medallion, 0, m_settings.m_maxUserMedallions );
 				m_medallionCountSpeed = m_targetMedallion - m_medallion;
 			} else {
-				m_medallion = Mathf.Clamp(m_medallion + temp.m_medallion, 0, m_settings.m_maxUserMedallions );
+				m_medallion = Mathf.Clamp(m_medallion + medallionAdd.m_medallion, 0, m_settings.m_maxUserMedallions );
 				m_targetMedallion = m_medallion;
 				QueueSave();
 			}
 		}
 		
 		while( m_eventManager.HasEvent( eEvent.MedallionSpend, GetInstanceID() ) ){
-			EventMedallionSpend temp = (EventMedallionSpend)m_eventManager.NextEvent( eEvent.MedallionSpend, GetInstanceID() );
-			m_medallion = Mathf.Clamp(m_medallion - temp.m_medallionCost, 0, m_settings.m_maxUserMedallions );
+			EventMedallionSpend medallionSpend = (EventMedallionSpend)m_eventManager.NextEvent( eEvent.MedallionSpend, GetInstanceID() );
+			m_medallion = Mathf.Clamp(m_medallion - medallionSpend.m_medallionCost, 0, m_settings.m_maxUserMedallions );
 			m_targetMedallion = m_medallion;
 			QueueSave();
 		}
 		
 		while( m_eventManager.HasEvent( eEvent.HeroSelect, GetInstanceID() ) ) {
-			EventHeroSelect temp = (EventHeroSelect)m_eventManager.NextEvent( eEvent.HeroSelect, GetInstanceID() );
-			if( temp.m_allyHero ) {
+			EventHeroSelect heroSelect = (EventHeroSelect)m_eventManager.NextEvent( eEvent.HeroSelect, GetInstanceID() );
+			if( heroSelect.m_allyHero ) {
 			} else {
 				
 				// Toggle away from hero if they're already equipped.
-				temp.m_class = (temp.m_class == m_selectedHero) ? UnitClass.None : temp.m_class;
+				heroSelect.m_class = (heroSelect.m_class == m_selectedHero) ? UnitClass.None : heroSelect.m_class;
 				
 				// A hero class must be unlocked; None (the toggle away) passes without a level check.
-				if(((int)temp.m_class >= (int)UnitClass.HeroUnitClassCount ) ||
-				   HeroToLevel( temp.m_class ) >= 1) {
+				if(((int)heroSelect.m_class >= (int)UnitClass.HeroUnitClassCount ) ||
+				   HeroToLevel( heroSelect.m_class ) >= 1) {
 					
-					m_selectedHero = temp.m_class;
+					m_selectedHero = heroSelect.m_class;
 					PlayerPrefsSelectedHero = (int)m_selectedHero;
 					
 					if( Settings.Instance.m_logMessages ) {
@@ -364,23 +364,23 @@ public class User : MonoBehaviour {
 					
 				} else {
 					if( Settings.Instance.m_logMessages ) {
-						TDebug.LogWarning( "Hero class: " + temp.m_class + " is locked." );
+						TDebug.LogWarning( "Hero class: " + heroSelect.m_class + " is locked." );
 					}
 				}
 			}
 		}
 		
 		while( m_eventManager.HasEvent( eEvent.InspectBattle, GetInstanceID() ) ){
-			EventInspectBattle temp = (EventInspectBattle)m_eventManager.NextEvent( eEvent.InspectBattle, GetInstanceID() );
+			EventInspectBattle inspect = (EventInspectBattle)m_eventManager.NextEvent( eEvent.InspectBattle, GetInstanceID() );
 
-			switch( temp.m_action ) {
+			switch( inspect.m_action ) {
 			case uiEventAction.Opened:
 				break;
 			case uiEventAction.Closed:
 				SetBattle( null );
 				break;
 			case Briteto.uiEventAction.Accepted:
-				SetBattle( temp.m_inspected );
+				SetBattle( inspect.m_inspected );
 				// Saving stays off during the battle until a GameCanSave or GameMain state turns
 				// it back on.
 				m_canSave = false;
@@ -399,9 +399,9 @@ public class User : MonoBehaviour {
 		
 		while( m_eventManager.HasEvent( eEvent.RoundResult, GetInstanceID() ) ){
 			
-			EventRoundResult temp = (EventRoundResult)m_eventManager.NextEvent( eEvent.RoundResult, GetInstanceID() );
+			EventRoundResult roundResult = (EventRoundResult)m_eventManager.NextEvent( eEvent.RoundResult, GetInstanceID() );
 			
-			switch( temp.m_result ) {
+			switch( roundResult.m_result ) {
 			case eResult.Won:
 				m_battleRound++;
 				break;
@@ -411,7 +411,7 @@ public class User : MonoBehaviour {
 			}
 
 			if( CanUpdateObjectives() ) {
-				eventCalled(temp.AsEvent);
+				eventCalled(roundResult.AsEvent);
 			}
 
 
@@ -419,7 +419,7 @@ public class User : MonoBehaviour {
 		
 		while( m_eventManager.HasEvent( eEvent.BattleResult, GetInstanceID() ) ){
 			
-			EventBattleResult temp = (EventBattleResult)m_eventManager.NextEvent( eEvent.BattleResult, GetInstanceID() );
+			EventBattleResult battleResult = (EventBattleResult)m_eventManager.NextEvent( eEvent.BattleResult, GetInstanceID() );
 			
 			// Go through non-gate objectives and check results
 			if( m_currentBattle.m_isGate == false ) {
@@ -428,50 +428,50 @@ public class User : MonoBehaviour {
 				}
 
 				for( int i = 0; i < m_currentBattle.m_objectives.Length; i++ ) {
-					Objective obj = m_currentBattle.m_objectives[i];
+					Objective objective = m_currentBattle.m_objectives[i];
 
 					bool forceComplete = false;
-					if( obj.m_complete == false && obj.m_value >= obj.m_aim ) {
+					if( objective.m_complete == false && objective.m_value >= objective.m_aim ) {
 						
-						switch( obj.m_condition ) {
+						switch( objective.m_condition ) {
 						case Objective.GameCondition.Finish:
 							forceComplete = true;
 							break;
 
 						case Objective.GameCondition.Win:
-							if( temp.m_result == eResult.Won ) {
+							if( battleResult.m_result == eResult.Won ) {
 								forceComplete = true;
 							}
 							break;
 
 						case Objective.GameCondition.Lose:
-							if( temp.m_result == eResult.Lost ) {
+							if( battleResult.m_result == eResult.Lost ) {
 								forceComplete = true;
 							}
 							break;
 						}
 
 						if( forceComplete ) {
-							obj.m_value = obj.m_aim;
-							obj.m_complete = true;
+							objective.m_value = objective.m_aim;
+							objective.m_complete = true;
 							// One star per objective completed here. AssertStarCount later
 							// recounts stars from map data, so this value is provisional.
 							m_stars++;
 							m_eventManager.AddEvent( new EventObjectiveCompleted( i ) );
 						} else {
-							obj.m_value = 0;
+							objective.m_value = 0;
 						}
-					}else if( obj.m_complete == false && obj.m_value < obj.m_aim ) {
-						obj.m_value = 0;
+					}else if( objective.m_complete == false && objective.m_value < objective.m_aim ) {
+						objective.m_value = 0;
 					}
 
 					if( m_settings.m_logNodeMessages ) {
-						TDebug.Log( "Objective[" + i + "]: Complete: " + forceComplete + " Value: " + obj.m_value + "/" + obj.m_aim );
+						TDebug.Log( "Objective[" + i + "]: Complete: " + forceComplete + " Value: " + objective.m_value + "/" + objective.m_aim );
 					}
 				}
 			}
 
-			switch( temp.m_result ) {
+			switch( battleResult.m_result ) {
 			case eResult.Won:	
 				m_shouldSave = true; //In case there was no star update this can be used to ask for a save
 				if( m_settings.m_logNodeMessages ) {
@@ -538,7 +538,7 @@ public class User : MonoBehaviour {
 			
 			// This must read the old string before it is overwritten below. A status of '2' means
 			// the node was already completed, so it is counted once.
-			if( m_mapNodeData[m_currentBattle.m_id][3] != '2' && temp.m_result == eResult.Won ) {
+			if( m_mapNodeData[m_currentBattle.m_id][3] != '2' && battleResult.m_result == eResult.Won ) {
 				m_completedNodes++;
 			}
 
@@ -593,14 +593,14 @@ public class User : MonoBehaviour {
 		}
 
 		while( m_eventManager.HasEvent( eEvent.GameState, GetInstanceID() ) ) {
-			EventGameState temp = (EventGameState)m_eventManager.NextEvent( eEvent.GameState, GetInstanceID() );
+			EventGameState gameState = (EventGameState)m_eventManager.NextEvent( eEvent.GameState, GetInstanceID() );
 			
-			if( temp.m_state == EventGameState.eGameState.GameMain ) {
+			if( gameState.m_state == EventGameState.eGameState.GameMain ) {
 				m_canSave = true;	
 			}
 
 			if( CanUpdateObjectives() ) {
-				eventCalled(temp.AsEvent);
+				eventCalled(gameState.AsEvent);
 			}
 		}
 	}
@@ -608,33 +608,33 @@ public class User : MonoBehaviour {
 	private void UpdateObjectiveEvents()
 	{
 		while( m_eventManager.HasEvent( eEvent.GemCombo, GetInstanceID() ) ){
-			Briteto.Event temp = m_eventManager.NextEvent( eEvent.GemCombo, GetInstanceID() );
-			eventCalled( temp );
+			Briteto.Event gemCombo = m_eventManager.NextEvent( eEvent.GemCombo, GetInstanceID() );
+			eventCalled( gemCombo );
 		}
 		
 		while( m_eventManager.HasEvent( eEvent.UnitDied, GetInstanceID() ) ){
-			Briteto.Event temp = m_eventManager.NextEvent( eEvent.UnitDied, GetInstanceID() );
-			eventCalled( temp );
+			Briteto.Event unitDied = m_eventManager.NextEvent( eEvent.UnitDied, GetInstanceID() );
+			eventCalled( unitDied );
 		}
 		
 		while( m_eventManager.HasEvent( eEvent.UnitSpawned, GetInstanceID() ) ){
-			Briteto.Event temp = m_eventManager.NextEvent( eEvent.UnitSpawned, GetInstanceID() );
-			eventCalled( temp );
+			Briteto.Event unitSpawned = m_eventManager.NextEvent( eEvent.UnitSpawned, GetInstanceID() );
+			eventCalled( unitSpawned );
 		}
 		
 		while( m_eventManager.HasEvent( eEvent.GoldRush, GetInstanceID() ) ){
-			Briteto.Event temp = m_eventManager.NextEvent( eEvent.GoldRush, GetInstanceID() );
-			eventCalled( temp );
+			Briteto.Event goldRush = m_eventManager.NextEvent( eEvent.GoldRush, GetInstanceID() );
+			eventCalled( goldRush );
 		}
 		
 		while ( m_eventManager.HasEvent( eEvent.SpellCast, GetInstanceID() ) ) {
-			Briteto.Event temp = m_eventManager.NextEvent( eEvent.SpellCast, GetInstanceID() );
-			eventCalled( temp );
+			Briteto.Event spellCast = m_eventManager.NextEvent( eEvent.SpellCast, GetInstanceID() );
+			eventCalled( spellCast );
 		}
 
 		while ( m_eventManager.HasEvent( eEvent.ExplodeSpecialGem, GetInstanceID() ) ) {
-			Briteto.Event temp = m_eventManager.NextEvent( eEvent.ExplodeSpecialGem, GetInstanceID() );
-			eventCalled( temp );
+			Briteto.Event explodeSpecialGem = m_eventManager.NextEvent( eEvent.ExplodeSpecialGem, GetInstanceID() );
+			eventCalled( explodeSpecialGem );
 		}
 	}
 
@@ -653,14 +653,14 @@ public class User : MonoBehaviour {
 			// second. CeilToInt keeps each step at least 1 while the gap is positive. Example: 10
 			// to 50 at 60 fps gives ceil(40 * 0.0167) = 1 per frame. Min stops the count at the
 			// target.
-			int targetMedal = Mathf.CeilToInt(m_medallionCountSpeed*Time.deltaTime);
-			m_medallion = Mathf.Min(m_medallion + targetMedal, m_targetMedallion);
+			int step = Mathf.CeilToInt(m_medallionCountSpeed*Time.deltaTime);
+			m_medallion = Mathf.Min(m_medallion + step, m_targetMedallion);
 		}
 	}
 	
-	private void NetworkCallback( NetworkManager.NetworkResult r ){
+	private void NetworkCallback( NetworkManager.NetworkResult result ){
 		
-		switch (r) {
+		switch (result) {
 		case NetworkManager.NetworkResult.Success:
 			mapSaves.Clear();
 			if( m_clearTransactionDataOnSave ) {
@@ -680,12 +680,12 @@ public class User : MonoBehaviour {
 	/// The previous battle's handler is removed before the switch. Without that, objective events
 	/// would reach every battle ever inspected.
 	/// </summary>
-	private void SetBattle( Battle in_b ) {
+	private void SetBattle( Battle in_battle ) {
 		if( m_currentBattle != null ) {
 			eventCalled -= new EventCallDelegate( m_currentBattle.ProcessObjectiveEvent );
 		}
 
-		m_currentBattle = in_b;
+		m_currentBattle = in_battle;
 		if( m_currentBattle != null ) {
 
 			// m_nextBattles mirrors m_unlocks and is rebuilt on every switch. It keeps its old
@@ -915,78 +915,78 @@ public class User : MonoBehaviour {
 	}
 	
 	public int LevelupClass( UnitClass in_c, bool hero ){
-		int returnTo = 0;
+		int newLevel = 0;
 		switch( in_c ){
 		case UnitClass.Swordman:
 			//not class isn't hero then dont increase hero level otherwise do
 			if(hero){
 				m_redHeroLevel++;
-				returnTo = m_redHeroLevel;
+				newLevel = m_redHeroLevel;
 			}else{
 				m_redUnitLevel++;
-				returnTo = m_redUnitLevel;
+				newLevel = m_redUnitLevel;
 			}
 			break;
 		case UnitClass.Archer:
 			if(hero){
 				m_greenHeroLevel++;
-				returnTo = m_greenHeroLevel;
+				newLevel = m_greenHeroLevel;
 			}else{
 				m_greenUnitLevel++;
-				returnTo = m_greenUnitLevel;
+				newLevel = m_greenUnitLevel;
 			}
 			break;
 		case UnitClass.Infantry:
 			if(hero){
 				m_blueHeroLevel++;
-				returnTo = m_blueHeroLevel;
+				newLevel = m_blueHeroLevel;
 			}else{
 				m_blueUnitLevel++;
-				returnTo = m_blueUnitLevel;
+				newLevel = m_blueUnitLevel;
 			}
 			break;
 		case UnitClass.Thrower:
 			if(hero){
 				m_yellowHeroLevel++;
-				returnTo = m_yellowHeroLevel;
+				newLevel = m_yellowHeroLevel;
 			}else{
 				m_yellowUnitLevel++;
-				returnTo = m_yellowUnitLevel;
+				newLevel = m_yellowUnitLevel;
 			}
 			break;
 		case UnitClass.Heavy:
 			if(hero){
 				m_purpleHeroLevel++;
-				returnTo = m_purpleHeroLevel;
+				newLevel = m_purpleHeroLevel;
 			}else{
 				m_purpleUnitLevel++;
-				returnTo = m_purpleUnitLevel;
+				newLevel = m_purpleUnitLevel;
 			}
 			break;
 		case UnitClass.Lancer:
 			if(hero){
 				m_cyanHeroLevel++;
-				returnTo = m_cyanHeroLevel;
+				newLevel = m_cyanHeroLevel;
 			}else{
 				m_cyanUnitLevel++;
-				returnTo = m_cyanUnitLevel;
+				newLevel = m_cyanUnitLevel;
 			}
 			break;
 		default:
 			TDebug.LogWarning( "Cannot level up class: " + in_c );
-			returnTo = 0;
+			newLevel = 0;
 			break;
 		}
 		
 		
-		EventUnitLevelUp evnt = new EventUnitLevelUp( in_c, hero, returnTo);
+		EventUnitLevelUp evnt = new EventUnitLevelUp( in_c, hero, newLevel);
 		m_eventManager.AddEvent( evnt.AsEvent );
 		
 
 		QueueSave();
 		
 		
-		return returnTo;
+		return newLevel;
 	}
 	
 	public void KnockoutAllHero() {
@@ -1734,8 +1734,8 @@ public class User : MonoBehaviour {
 		
 		for( int i = 0; i < (int)UnitClass.HeroUnitClassCount; i++ ) {
 			UnitClass c = (UnitClass)i;
-			string d = (i == 0) ? "1,1,0": "0,0,0";
-			LoadClass( PlayerPrefs.GetString( "class_" + i, d ), c );
+			string defaultData = (i == 0) ? "1,1,0": "0,0,0";
+			LoadClass( PlayerPrefs.GetString( "class_" + i, defaultData ), c );
 		}
 		// Again, now that the owned heroes are known: each has its first spell unlocked.
 		LoadSpellData( PlayerPrefs.GetString( "spellData", "1.1.1.1.1.1.1" ) );
@@ -2110,11 +2110,11 @@ public class User : MonoBehaviour {
 			for( int i = 0; i < data.Length; i++) {
 				// '1' means unlocked. m_unlockedFragments is added to, not reset, so repeated
 				// loads accumulate.
-				bool b = data[i] == '1'? false: true;
-				if( b == false ) {
+				bool locked = data[i] != '1';
+				if( locked == false ) {
 					m_unlockedFragments++;
 				}
-				fm.combatFragments[i].Locked = b;
+				fm.combatFragments[i].Locked = locked;
 			}
 		}
 	}
