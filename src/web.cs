@@ -158,11 +158,11 @@ public class Web
 			break;
 		}
 	}
-	void NetworkError(string t, string b)//--------------------------------------------------------------------------------
+	void NetworkError(string title, string body)//--------------------------------------------------------------------------------
 	{
 		NetworkManager.Instance.NetworkError();
 		ConnectionChecker.Instance.AssertConnection(false);
-		uiPopupMessage.CreatePopupMessage(t, b, new Vector3(0f, 0f, -45f));
+		uiPopupMessage.CreatePopupMessage(title, body, new Vector3(0f, 0f, -45f));
 	}
 
 	//--------------------------------------------------------------------------------
@@ -480,8 +480,8 @@ public class Web
 		queryReady = false;
 
 		string[] fragData = new string[6];
-		string str = System.String.Empty;
-		string largeString = System.String.Empty;
+		string unitData = System.String.Empty;
+		string mapString = System.String.Empty;
 		
 		System.String combatF = System.String.Empty;
 		System.String gemF = "0";
@@ -500,7 +500,7 @@ public class Web
 		{
 			foreach(string s in mapData)
 			{
-				largeString += s + ".";
+				mapString += s + ".";
 			}
 		}
 
@@ -516,17 +516,17 @@ public class Web
 			}
 		}
 
-		str += user.m_redUnitLevel + "," + user.m_redHeroLevel + "," + user.m_redDownTime + "," +
+		unitData += user.m_redUnitLevel + "," + user.m_redHeroLevel + "," + user.m_redDownTime + "," +
 			(int)user.GetSpell(0, UnitClass.Swordman) + "," + (int)user.GetSpell(1, UnitClass.Swordman) + "," + (int)user.GetSpell(2, UnitClass.Swordman) + "," + fragData[0] + ".";
-		str += user.m_greenUnitLevel + "," + user.m_greenHeroLevel + "," + user.m_greenDownTime + "," +
+		unitData += user.m_greenUnitLevel + "," + user.m_greenHeroLevel + "," + user.m_greenDownTime + "," +
 			(int)user.GetSpell(0, UnitClass.Archer) + "," + (int)user.GetSpell(1, UnitClass.Archer) + "," + (int)user.GetSpell(2, UnitClass.Archer) + "," + fragData[1] + ".";
-		str += user.m_blueUnitLevel + "," + user.m_blueHeroLevel + "," + user.m_blueDownTime + "," +
+		unitData += user.m_blueUnitLevel + "," + user.m_blueHeroLevel + "," + user.m_blueDownTime + "," +
 			(int)user.GetSpell(0, UnitClass.Infantry) + "," + (int)user.GetSpell(1, UnitClass.Infantry) + "," + (int)user.GetSpell(2, UnitClass.Infantry) + "," + fragData[2] + ".";
-		str += user.m_purpleUnitLevel + "," + user.m_purpleHeroLevel + "," + user.m_purpleDownTime + "," +
+		unitData += user.m_purpleUnitLevel + "," + user.m_purpleHeroLevel + "," + user.m_purpleDownTime + "," +
 			(int)user.GetSpell(0, UnitClass.Heavy) + "," + (int)user.GetSpell(1, UnitClass.Heavy) + "," + (int)user.GetSpell(2, UnitClass.Heavy) + "," + fragData[(int)UnitClass.Heavy] + ".";
-		str += user.m_yellowUnitLevel + "," + user.m_yellowHeroLevel + "," + user.m_yellowDownTime + "," +
+		unitData += user.m_yellowUnitLevel + "," + user.m_yellowHeroLevel + "," + user.m_yellowDownTime + "," +
 			(int)user.GetSpell(0, UnitClass.Thrower) + "," + (int)user.GetSpell(1, UnitClass.Thrower) + "," + (int)user.GetSpell(2, UnitClass.Thrower) + "," + fragData[4] + ".";
-		str += user.m_cyanUnitLevel + "," + user.m_cyanHeroLevel + "," + user.m_cyanDownTime + "," +
+		unitData += user.m_cyanUnitLevel + "," + user.m_cyanHeroLevel + "," + user.m_cyanDownTime + "," +
 			(int)user.GetSpell(0, UnitClass.Lancer) + "," + (int)user.GetSpell(1, UnitClass.Lancer) + "," + (int)user.GetSpell(2, UnitClass.Lancer) + "," + fragData[(int)UnitClass.Lancer] + ".";
 
 		gemData = GemManager.Instance.SaveString();
@@ -545,12 +545,12 @@ public class Web
 		WWWAddFieldCrypt(ref wform, "userId", user.m_playerId);
 		WWWAddFieldCrypt(ref wform, "gold", user.m_gold);
 		WWWAddFieldCrypt(ref wform, "medallion", user.Medallions);
-		WWWAddFieldCrypt(ref wform, "unitData", str);
+		WWWAddFieldCrypt(ref wform, "unitData", unitData);
 		WWWAddFieldCrypt(ref wform, "cfragData", combatF);
 		WWWAddFieldCrypt(ref wform, "gfragData", gemF);
 		WWWAddFieldCrypt(ref wform, "sfragData", spellF);
 		WWWAddFieldCrypt(ref wform, "spellData", spellData);
-		WWWAddFieldCrypt(ref wform, "mapData", largeString);
+		WWWAddFieldCrypt(ref wform, "mapData", mapString);
 		WWWAddFieldCrypt(ref wform, "gemData", gemData);
 
 		WWWAddFieldCrypt(ref wform, "tutData", tutData);
@@ -862,9 +862,9 @@ public class Web
 	
 
 	//--------------------------------------------------------------------------------
-	private void JSONParse(string http)//--------------------------------------------------------------------------------
+	private void JSONParse(string response)//--------------------------------------------------------------------------------
 	{
-		json = JSON.Parse(http);
+		json = JSON.Parse(response);
 
 		if( json != null )
 		{
