@@ -89,7 +89,7 @@ public class AchievementManager : MonoBehaviour
 
     }
 
-    void IncreaseAchievemen(string key, float value)
+    void IncreaseAchievement(string key, float value)
     {
         if (NetworkManager.Instance.PlatformConnected())
         {
@@ -155,20 +155,20 @@ public class AchievementManager : MonoBehaviour
 
             if (Time.unscaledTime >= 7200)//7200 (2 hours)
             {
-                IncreaseAchievemen("ACH_006", 1);
+                IncreaseAchievement("ACH_006", 1);
             }
 
             // 60 * 60 * 48 = 172800 s, which is 48 hours of stored total play time.
             if (PlayerPrefs.GetFloat(User.Instance.m_playerId + "_TotalPlayTime", 0) >= 60 * 60 * 48)
             {
-                IncreaseAchievemen("ACH_007", 1);
+                IncreaseAchievement("ACH_007", 1);
             }
         }
 
         if (addictPending && NetworkManager.Instance.PlatformConnected())
         {
             addictPending = false;
-            IncreaseAchievemen("ACH_008", 1);
+            IncreaseAchievement("ACH_008", 1);
         }
         //Hero died checker
         while (eventM.HasEvent(eEvent.HeroDied, GetInstanceID()))
@@ -179,7 +179,7 @@ public class AchievementManager : MonoBehaviour
             {
                 if (heroDied.m_damage.m_type == DamageSource.Spell)
                 {
-                    IncreaseAchievemen("ACH_012", 1);
+                    IncreaseAchievement("ACH_012", 1);
                 }
             }
         }
@@ -190,7 +190,7 @@ public class AchievementManager : MonoBehaviour
 
             if (TutorialManager.Instance.viewedTutorials <= 30)
             {
-                IncreaseAchievemen("ACH_009", 1);
+                IncreaseAchievement("ACH_009", 1);
             }
         }
         //Tapjerk checker
@@ -198,7 +198,7 @@ public class AchievementManager : MonoBehaviour
         {
             EventTapJerk tapJerk = (EventTapJerk)eventM.NextEvent(eEvent.TapJerk, GetInstanceID());
 
-            IncreaseAchievemen("ACH_011", 1);
+            IncreaseAchievement("ACH_011", 1);
         }
         //Game State
         while (eventM.HasEvent(eEvent.GameState, GetInstanceID()))
@@ -227,7 +227,7 @@ public class AchievementManager : MonoBehaviour
                         // the board.
                         if (inBossBattle && combosThisGame <= 0)
                         {
-                            IncreaseAchievemen("ACH_010", 1);
+                            IncreaseAchievement("ACH_010", 1);
                         }
                     }break;
             }
@@ -239,7 +239,7 @@ public class AchievementManager : MonoBehaviour
             if (gemCombo.m_isPlayer)
             {
                 combosThisGame++;
-                IncreaseAchievemen("ACH_005",1);
+                IncreaseAchievement("ACH_005",1);
             }
         }
         //Unit Died Checker
@@ -248,7 +248,7 @@ public class AchievementManager : MonoBehaviour
             EventUnitDied unitDied = (EventUnitDied)eventM.NextEvent(eEvent.UnitDied, GetInstanceID());
             if (unitDied.m_control != UnitControl.Player)
             {
-                IncreaseAchievemen("ACH_004",1);
+                IncreaseAchievement("ACH_004",1);
             }
         }
         //Battle Won Checker
@@ -258,9 +258,9 @@ public class AchievementManager : MonoBehaviour
             // One win adds progress to all three victory achievements at once.
             if (battleResult.m_result == eResult.Won)
             {
-                IncreaseAchievemen("ACH_001",1);
-                IncreaseAchievemen("ACH_002",1);
-                IncreaseAchievemen("ACH_003",1);
+                IncreaseAchievement("ACH_001",1);
+                IncreaseAchievement("ACH_002",1);
+                IncreaseAchievement("ACH_003",1);
             }
         }
     }
