@@ -87,7 +87,7 @@ public class AudioManager : MonoBehaviour
 
     private bool m_dictionaryLock = false;
 
-    public bool Prepared { get { return (m_dictionaryLock) ? false : true; } }
+    public bool Prepared { get { return !m_dictionaryLock; } }
 
     public static AudioManager Instance { get; private set; }
 

@@ -58,7 +58,7 @@ public class ConnectionChecker : MonoBehaviour
 		{
 			checking = true;
 
-            WWW web = new WWW(Web.serverSite );
+            WWW request = new WWW(Web.serverSite );
 
 			float timeTaken = 0;
 
@@ -69,9 +69,9 @@ public class ConnectionChecker : MonoBehaviour
 			{
 				timeTaken += Time.deltaTime;
 				yield return new WaitForEndOfFrame();
-			} while(!web.isDone && timeTaken < timeout);
+			} while(!request.isDone && timeTaken < timeout);
 
-            if (string.IsNullOrEmpty ( web.error ) && timeTaken < timeout )
+            if (string.IsNullOrEmpty ( request.error ) && timeTaken < timeout )
 			{
 				// Events fire only on a change of state, or on the first check, so listeners
 				// always get one initial status.
@@ -86,7 +86,7 @@ public class ConnectionChecker : MonoBehaviour
 				connected = false;
 			}
 			// A request still pending at the timeout is aborted here.
-			web.Dispose();
+			request.Dispose();
 			// SheetFetcher is initialised once, after the first result is known, whether online or
 			// not.
 			if (firstCheck)
