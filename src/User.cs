@@ -238,7 +238,7 @@ public class User : MonoBehaviour {
 		m_aHeroSpellSlots = new int[numHeroes];
 		m_aEquippedHeroSpells = new Spell[numHeroes, numSpellSlots];
 		// The six loadout slots stay empty until LoadClass or ResetData fills them.
-		m_fragmentLoadouts = new FragmentLoadout[6];
+		m_fragmentLoadouts = new FragmentLoadout[numHeroes];
 		for( int i = 0; i < numHeroes; i++ ){
 			m_aHeroSpellSlots[i] = 1;
 			for ( int j = 0; j < numSpellSlots; j++ ){
@@ -1573,7 +1573,7 @@ public class User : MonoBehaviour {
 
 		
 		// Fragment loadouts are rebuilt, one per hero class.
-		m_fragmentLoadouts = new FragmentLoadout[6];
+		m_fragmentLoadouts = new FragmentLoadout[(int)UnitClass.HeroUnitClassCount];
 		for( int i = 0; i < m_fragmentLoadouts.Length; i++ ) {
 			m_fragmentLoadouts[i] = new FragmentLoadout( (UnitClass)i, string.Empty );
 		}
@@ -1601,7 +1601,7 @@ public class User : MonoBehaviour {
 		string frag = string.Empty;
 		string data = string.Empty;
 		int[] downTimes = { m_redDownTime, m_greenDownTime, m_blueDownTime, m_cyanDownTime, m_yellowDownTime, m_purpleDownTime };
-		for( int i = 0; i < 6; i++) {
+		for( int i = 0; i < (int)UnitClass.HeroUnitClassCount; i++) {
 			UnitClass c = (UnitClass)i;
 			// A missing combat fragment is saved as "000".
 			if( GetEquippedFragment( c, Fragment.Type.Combat ) == null ) {

@@ -479,7 +479,7 @@ public class Web
 		}
 		queryReady = false;
 
-		string[] fragData = new string[6];
+		string[] fragData = new string[(int)UnitClass.HeroUnitClassCount];
 		string unitData = System.String.Empty;
 		string mapString = System.String.Empty;
 		
@@ -504,7 +504,7 @@ public class Web
 			}
 		}
 
-		for(int c = 0; c < 6; ++c)
+		for(int c = 0; c < (int)UnitClass.HeroUnitClassCount; ++c)
 		{
 			if(user.GetEquippedFragment((UnitClass)c, Fragment.Type.Combat) == null)
 			{
