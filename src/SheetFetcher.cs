@@ -61,14 +61,14 @@ public class SheetFetcher : MonoBehaviour
     {
         // ReadData can run Awake before Unity does; this guard keeps the setup from running twice.
         if (awakeRan) return;
-        string result = string.Empty;
+        string csv = string.Empty;
         bool cropData = false;
         if (logData)
             log += "SheetFetcher (" + Name + ") Awake\n";
-        LoadFallBack(ref result, ref cropData);
+        LoadFallBack(ref csv, ref cropData);
         StartCoroutine(Download());
 
-        CSVToData(result, cropData);
+        CSVToData(csv, cropData);
 
         // This stops the Download started above only if that coroutine is still waiting for
         // Initialize.
@@ -146,7 +146,7 @@ public class SheetFetcher : MonoBehaviour
             download = false;
             DateTime lastUpdate = DateTime.Now;
             string lastDownload = PlayerPrefs.GetString("sheetFetcher_" + Name + "_date", "");
-            string result = string.Empty;
+            string csv = string.Empty;
             bool fallBack = true;
             bool cropData = false;
             bool commenceDownload = false; ;
@@ -170,13 +170,13 @@ public class SheetFetcher : MonoBehaviour
                 if (sheet.isDone && string.IsNullOrEmpty(sheet.error))
                 {
                     fallBack = false;
-                    result = sheet.text;
+                    csv = sheet.text;
                     curFile = CurrentFile.Download;
 
                     // The cached copy has each '\r' turned into localChar and each '\n' removed,
                     // so it is one line. That is why cached text is split on localChar, and a
                     // localChar inside a cell would split the row.
-                    string save = result.Replace('\r', localChar);
+                    string save = csv.Replace('\r', localChar);
                     save = save.Replace("\n", string.Empty);
                     PlayerPrefs.SetString("sheetFetcher_" + Name + "_date", DateTime.Now.ToUniversalTime().ToString());
                     PlayerPrefs.SetString("sheetFetcher_" + Name + "_data", save);
@@ -191,25 +191,25 @@ public class SheetFetcher : MonoBehaviour
             // On failure this loads the cache, or the bundled file if there is no cache. curFile
             // then picks the split character used below.
             if (fallBack)
-                LoadFallBack(ref result, ref cropData);
+                LoadFallBack(ref csv, ref cropData);
             if (logData)
                 log += "Loaded data for " + Name + "\nDownloaded: " + !fallBack + "\n";
-            bool doCallback = CSVToData(result, cropData);
+            bool doCallback = CSVToData(csv, cropData);
             if (callback != null && doCallback)
                 callback(data);
             Log();
         }
     }
 
-    void LoadFallBack(ref string result, ref bool cropData)
+    void LoadFallBack(ref string csv, ref bool cropData)
     {
         if (logData)
             log += "Loading fallback using ";
-        result = PlayerPrefs.GetString("sheetFetcher_" + Name + "_data", "");
+        csv = PlayerPrefs.GetString("sheetFetcher_" + Name + "_data", "");
         // fallbackOnly ignores any cached download.
-        if (fallbackOnly || string.IsNullOrEmpty(result))
+        if (fallbackOnly || string.IsNullOrEmpty(csv))
         {
-            result = fallBackFile.text;
+            csv = fallBackFile.text;
             curFile = CurrentFile.Fallback;
             if (logData)
                 log += "fallback file.";
