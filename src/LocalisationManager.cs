@@ -48,12 +48,12 @@ public class LocalisationManager : MonoBehaviour
         string[] entry;
         // Column 1 is the fallback when the header row has no match (in any letter case) for
         // languageSelected.
-        int amount = data.Length, identifierLocation = 1;
+        int amount = data.Length, languageColumn = 1;
         entry = data[0];
         for (int i = 1, max = entry.Length; i < max; i++)
         {
             if (languageSelected.Equals(entry[i], StringComparison.OrdinalIgnoreCase))
-                identifierLocation = i;
+                languageColumn = i;
         }
 
         //Parse Data
@@ -66,7 +66,7 @@ public class LocalisationManager : MonoBehaviour
                 // Keys are lowercased and the first row for a key wins; later duplicates are
                 // dropped. A row whose trailing empty cells were trimmed reads them as empty.
                 if (!dictionaryStrings.ContainsKey(key))
-                    dictionaryStrings.Add(key, identifierLocation < entry.Length ? entry[identifierLocation] : string.Empty);
+                    dictionaryStrings.Add(key, languageColumn < entry.Length ? entry[languageColumn] : string.Empty);
             }
         }
         initialized = true;

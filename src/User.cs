@@ -1017,11 +1017,11 @@ public class User : MonoBehaviour {
 			heroToKnockout = m_selectedHero;
 		}
 
-		int numHeroes = Mathf.Max(AvailableHeroes().Length - 1,0);
+		int extraHeroes = Mathf.Max(AvailableHeroes().Length - 1,0);
 		// Each available hero beyond the first adds 345 seconds. Example: three unlocked heroes
 		// gives 120 + 2 * 345 = 810 seconds.
 		int timeInSeconds = m_baseHeroReviveTimeInSeconds + 
-			(numHeroes * m_heroReviveTimeInSecondsPerAvailableHero);
+			(extraHeroes * m_heroReviveTimeInSecondsPerAvailableHero);
 		int serverTime = Briteto.NetworkManager.Instance.GetCurrentTime();
 		
 		switch( heroToKnockout ){
