@@ -106,8 +106,8 @@ namespace UnityEngine
 			{
 				MonoBehaviour mb = c as MonoBehaviour;
 				if (mb != null && mb.m_awoken) mb.SendMessageToSelf("OnDestroy");
-				Engine.StopCoroutines(c as MonoBehaviour, null);
-				Engine.CancelInvokes(c as MonoBehaviour, null);
+				Engine.StopCoroutines(mb, null);
+				Engine.CancelInvokes(mb, null);
 				c.m_destroyed = true;
 			}
 			go.m_destroyed = true;
