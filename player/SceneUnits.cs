@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using Briteto;
 
-// The war's pooled prefabs (unit-clips.md): unit roots, models with their animator clips, corpses,
+// The war's pooled prefabs: unit roots, models with their animator clips, corpses,
 // projectiles, effects and spells.
 public static partial class Scene
 {
