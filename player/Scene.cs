@@ -281,7 +281,7 @@ public static partial class Scene
 		GameManager gm = go.GetComponent<GameManager>();
 		gm.m_transitionTime = 0.5f;
 		// The nine anchors at the UI camera's corners, edges and centre (screen 1280x720, size 5).
-		float w = 5f * 1280f / 720f, h = 5f;
+		float w = 5f * Screen.width / Screen.height, h = 5f;
 		gm.m_aUpperLeft = Anchor( uiCam, "Anchor_UpperLeft", -w, h );
 		gm.m_aUpperCenter = Anchor( uiCam, "Anchor_UpperCenter", 0f, h );
 		gm.m_aUpperRight = Anchor( uiCam, "Anchor_UpperRight", w, h );

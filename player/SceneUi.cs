@@ -285,8 +285,7 @@ public static partial class Scene
 		sp.m_enemyAnchor = Make( "EnemyHeroAnchor", t ).transform;
 		sp.m_heroSelectAnchor = Make( "HeroSelect", t ).transform;
 
-		GameObject heroBtn = Button<uiPrebattleHeroSelectButton>( s_prefabs, "Button_PrebattleHero" ).gameObject;
-		sp.m_heroSelectBtnPrefab = heroBtn;
+		sp.m_heroSelectBtnPrefab = Button<uiPrebattleHeroSelectButton>( s_prefabs, "Button_PrebattleHero" ).gameObject;
 
 		sp.m_playerArmyDisplay = Make( "PlayerArmy", t );
 		sp.m_playerUI = new uiGemButton[SlotGems.Length];
@@ -396,8 +395,7 @@ public static partial class Scene
 		br.m_fragmentSprite = Sprite( br.m_fragment.transform, "FragmentSprite" );
 		br.m_fragmentNameText = Shadow( br.m_fragment.transform, "FragmentName" );
 
-		GameObject tray = Prefab( "RewardTray", typeof( tk2dSprite ) );
-		br.m_rewardsTrayPrefab = tray;
+		br.m_rewardsTrayPrefab = Prefab( "RewardTray", typeof( tk2dSprite ) );
 
 		br.m_btContinue = Make( "Button_Continue", c, typeof( tk2dUIItem ), typeof( BoxCollider ) ).GetComponent<tk2dUIItem>();
 		Text( br.m_btContinue.transform, "Label", "Continue" );
