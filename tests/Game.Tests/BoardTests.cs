@@ -12,7 +12,7 @@ public partial class BoardTests : SceneTest
 {
 	// Every cell's colour is (row + 2 * column) mod 6: no line of three anywhere, and no swap
 	// makes one (any three cells in a line hold three colours, and one swap changes one of them).
-	static GemType Base(int r, int c) { return (GemType)((r + 2 * c) % 6); }
+	static GemType Base(int r, int c) { return (GemType)((r + 2 * c) % (int)GemType.Count); }
 
 	BoardManager m_board;
 	BoardWatch m_watch;

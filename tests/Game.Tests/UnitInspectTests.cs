@@ -52,7 +52,7 @@ public class UnitInspectTests : SceneTest
 		Accept(0);
 		Program.Click("ScreenPrebattle/Button_Battle");
 		Engine.RunSeconds(5);
-		GemType red = Enumerable.Range(0, 6).Select(g => (GemType)g).First(g => GemManager.Instance.GemToClass(g) == UnitClass.Swordman);
+		GemType red = Enumerable.Range(0, (int)GemType.Count).Select(g => (GemType)g).First(g => GemManager.Instance.GemToClass(g) == UnitClass.Swordman);
 		EventManager.Instance.AddEvent(new EventGemCombo(red, 3, 0, true, false, false, 1).AsEvent);
 		Engine.RunSeconds(1);
 		Unit swordman = ArmyManager.Instance.m_army.First(u => !u.IsHero && u.m_stats.m_class == UnitClass.Swordman);
