@@ -411,7 +411,7 @@ public class CombatEffect
 		Briteto.EventManager eventManager = Briteto.EventManager.Instance;
 
 		Effect eff = null;
-		Unit[] mult = null;
+		Unit[] targets = null;
 		float delay = 0.0f;
 		Vector3 casterPos = caster == null ? Vector3.zero : caster.transform.position;
 
@@ -428,7 +428,7 @@ public class CombatEffect
 			case UnitControl.Player:
 			case UnitControl.AI:
 			case UnitControl.All:
-				mult = armyManager.GetArmy(teamReciever);
+				targets = armyManager.GetArmy(teamReciever);
 				break;
 			default:
 				switch(reciever)
@@ -437,10 +437,10 @@ public class CombatEffect
 					// from GetClass, not as real targets. CanReciever also accepts them as
 					// matching any class.
 					case UnitClass.BossSpikyBeast:
-						mult = new Unit[]{caster};
+						targets = new Unit[]{caster};
 						break;
 					case UnitClass.BossWarlord:
-						mult = new Unit[]{responder};
+						targets = new Unit[]{responder};
 						break;
 					default:
 						
@@ -451,12 +451,12 @@ public class CombatEffect
 		
 		// A passive without a range is given once, to the unit that spawns.
 		if(condition == Fragment.Condition.Passive && conditionType != DataType.Range)
-			mult = new Unit[]{caster};
+			targets = new Unit[]{caster};
 
-		int w = 0;
+		int targetCount = 0;
 		
-		if(mult != null) {
-			w = mult.Length;
+		if(targets != null) {
+			targetCount = targets.Length;
 		}
 		
 		switch(attribute)
@@ -470,9 +470,9 @@ public class CombatEffect
 					eventManager.AddEvent (new Briteto.EventGoldAccum (dataInt, true).AsEvent);
 				else
 					eventManager.AddEvent(new Briteto.EventGoldAdd(dataInt).AsEvent);
-				for (int i = 0; i < w; i++) {
-					if(mult[i] != null)
-						mult[i].QueueAttribute(attribute, null);
+				for (int i = 0; i < targetCount; i++) {
+					if(targets[i] != null)
+						targets[i].QueueAttribute(attribute, null);
 				}
 				break;
 			// Mana goes straight to the event manager and needs no receiving units.
@@ -481,79 +481,79 @@ public class CombatEffect
 				eventManager.AddEvent(new Briteto.EventManaAdd(dataInt).AsEvent);
 				break;
 			case Fragment.Attribute.Health:
-				for(int i = 0; i < w; i++) {
-					if (!UnitCheck(mult[i], caster))
+				for(int i = 0; i < targetCount; i++) {
+					if (!UnitCheck(targets[i], caster))
 						continue;
-					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
-						mult[i].QueueAttribute(Fragment.Attribute.Health, null);
+					if(CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero) && InZone(casterPos, targets[i].transform.position)) {
+						targets[i].QueueAttribute(Fragment.Attribute.Health, null);
 						// The buff scales with the unit's own maximum and raises current health by
 						// the same amount. For example, a maximum of 100 with dataFloat 0.2 adds
 						// 20 to both.
-						float val = mult[i].Stats.m_healthM * dataFloat;
-						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(mult[i].Controller + ", " + mult[i].Class + " - Adding " + val + " to Max Health.");
-						mult[i].Stats.m_healthM += val;
-						mult[i].Stats.m_health += val;
+						float val = targets[i].Stats.m_healthM * dataFloat;
+						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(targets[i].Controller + ", " + targets[i].Class + " - Adding " + val + " to Max Health.");
+						targets[i].Stats.m_healthM += val;
+						targets[i].Stats.m_health += val;
 					}
 				}
 				break;
 			
 			case Fragment.Attribute.Speed:
-				for(int i = 0; i < w; i++) {			
-					if (!UnitCheck(mult[i], caster))
+				for(int i = 0; i < targetCount; i++) {			
+					if (!UnitCheck(targets[i], caster))
 						continue;
-					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
-						mult[i].QueueAttribute(Fragment.Attribute.Speed, null);
-						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(mult[i].Controller + ", " + mult[i].Class + " - Adding " + dataFloat + " to movespeed buff.");
-						mult[i].Stats.Buff(Stats.Stat.MoveSpeed, dataFloat, delay);
+					if(CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero) && InZone(casterPos, targets[i].transform.position)) {
+						targets[i].QueueAttribute(Fragment.Attribute.Speed, null);
+						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(targets[i].Controller + ", " + targets[i].Class + " - Adding " + dataFloat + " to movespeed buff.");
+						targets[i].Stats.Buff(Stats.Stat.MoveSpeed, dataFloat, delay);
 					}
 				}
 				break;
 			
 			case Fragment.Attribute.AttackSpeed:
-				for(int i = 0; i < w; i++) {
-					if (!UnitCheck(mult[i], caster))
+				for(int i = 0; i < targetCount; i++) {
+					if (!UnitCheck(targets[i], caster))
 						continue;
-					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
-						mult[i].QueueAttribute(Fragment.Attribute.AttackSpeed, null);
-						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(mult[i].Controller + ", " + mult[i].Class + " - Adding " + dataFloat + " to attackpeed buff.");
-						mult[i].Stats.Buff(Stats.Stat.AttackSpeed, dataFloat, delay);
+					if(CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero) && InZone(casterPos, targets[i].transform.position)) {
+						targets[i].QueueAttribute(Fragment.Attribute.AttackSpeed, null);
+						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(targets[i].Controller + ", " + targets[i].Class + " - Adding " + dataFloat + " to attackpeed buff.");
+						targets[i].Stats.Buff(Stats.Stat.AttackSpeed, dataFloat, delay);
 					}
 				}
 				break;
 			
 			case Fragment.Attribute.Strength:
-				for(int i = 0; i < w; i++) {
-					if (!UnitCheck(mult[i], caster))
+				for(int i = 0; i < targetCount; i++) {
+					if (!UnitCheck(targets[i], caster))
 						continue;
-					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
-						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(mult[i].Controller + ", " + mult[i].Class + ", " + mult[i].name + " - Adding " + dataFloat + " to Strength buff. (from: " + (caster == null ? "none" : caster.name) + ")");
-						mult[i].QueueAttribute(Fragment.Attribute.Strength, null);
-						mult[i].Stats.Buff(Stats.Stat.Strength, dataFloat, delay);
+					if(CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero) && InZone(casterPos, targets[i].transform.position)) {
+						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(targets[i].Controller + ", " + targets[i].Class + ", " + targets[i].name + " - Adding " + dataFloat + " to Strength buff. (from: " + (caster == null ? "none" : caster.name) + ")");
+						targets[i].QueueAttribute(Fragment.Attribute.Strength, null);
+						targets[i].Stats.Buff(Stats.Stat.Strength, dataFloat, delay);
 					}
 				}
 				break;
 			
 			case Fragment.Attribute.Range:
-				for(int i = 0; i < w; i++) {
-					if (!UnitCheck(mult[i], caster))
+				for(int i = 0; i < targetCount; i++) {
+					if (!UnitCheck(targets[i], caster))
 						continue;
-					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
-						mult[i].QueueAttribute(Fragment.Attribute.Range, null);
-						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(mult[i].Controller + ", " + mult[i].Class + ", " + mult[i].name + " - Adding " + dataFloat + " to Range buff. (from: " + (caster == null ? "none" : caster.name) + ")");
-						mult[i].Stats.Buff(Stats.Stat.Range, dataFloat, delay);
+					if(CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero) && InZone(casterPos, targets[i].transform.position)) {
+						targets[i].QueueAttribute(Fragment.Attribute.Range, null);
+						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(targets[i].Controller + ", " + targets[i].Class + ", " + targets[i].name + " - Adding " + dataFloat + " to Range buff. (from: " + (caster == null ? "none" : caster.name) + ")");
+						targets[i].Stats.Buff(Stats.Stat.Range, dataFloat, delay);
 					}
 				}
 				break;
 			case Fragment.Attribute.Regenerate:
-				for(int i = 0; i < w; i++) {
-					if (!UnitCheck(mult[i], caster))
+				for(int i = 0; i < targetCount; i++) {
+					if (!UnitCheck(targets[i], caster))
 						continue;
-					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
-						mult[i].QueueAttribute(Fragment.Attribute.Regenerate, null);
-						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(mult[i].Controller + ", " + mult[i].Class + " - Healing for " + dataFloat);
+					if(CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero) && InZone(casterPos, targets[i].transform.position)) {
+						targets[i].QueueAttribute(Fragment.Attribute.Regenerate, null);
+						if(Settings.Instance.m_logFragmentMessages) TDebug.Log(targets[i].Controller + ", " + targets[i].Class + " - Healing for " + dataFloat);
 						// This heals by a flat dataFloat and clamps between 0 and the maximum, so
 						// overhealing is dropped.
-						mult[i].Stats.m_health = Mathf.Clamp(mult[i].Stats.m_health + dataFloat, 0, mult[i].Stats.m_healthM);
+						targets[i].Stats.m_health = Mathf.Clamp(targets[i].Stats.m_health + dataFloat, 0, targets[i].Stats.m_healthM);
 					}
 				}
 				break;
@@ -561,34 +561,34 @@ public class CombatEffect
 			// while the other kinds skip them.
 			case Fragment.Attribute.Transform:
 				if(Settings.Instance.m_logFragmentMessages) TDebug.Log("Should be transforming something!");
-				for(int i = 0; i < w; i++) {
-					if(mult[i] == null)
+				for(int i = 0; i < targetCount; i++) {
+					if(targets[i] == null)
 						continue;
-					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
-						mult[i].QueueAttribute(Fragment.Attribute.Transform, null);
+					if(CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero) && InZone(casterPos, targets[i].transform.position)) {
+						targets[i].QueueAttribute(Fragment.Attribute.Transform, null);
 						switch(data.ToLower())
 						{
 							case "bunny":
 								if(Settings.Instance.m_logFragmentMessages) TDebug.Log("bunny!");
-								mult[i].m_toBunny = true;
+								targets[i].m_toBunny = true;
 								break;
 							case "firearrows":
-								if(!mult[i].Alive) continue;
+								if(!targets[i].Alive) continue;
 								if(Settings.Instance.m_logFragmentMessages) TDebug.Log("fire arrows!");
-								mult[i].m_fireArrows = true;
+								targets[i].m_fireArrows = true;
 								break;
 							case "shadow":
-								if(!mult[i].Alive) continue;
+								if(!targets[i].Alive) continue;
 								if(Settings.Instance.m_logFragmentMessages) TDebug.Log("shadow!");
-								mult[i].Stats.m_colour = new Color(0.0f, 0.0f, 0.0f, 0.8f);
-								mult[i].ChangeColour(mult[i].Stats.m_colour);
+								targets[i].Stats.m_colour = new Color(0.0f, 0.0f, 0.0f, 0.8f);
+								targets[i].ChangeColour(targets[i].Stats.m_colour);
 								break;
 							// An empty data string changes the unit's class to this effect's
 							// responder class.
 							case "":
-								if(!mult[i].Alive) continue;
+								if(!targets[i].Alive) continue;
 								if(Settings.Instance.m_logFragmentMessages) TDebug.Log("nothing!");
-								mult[i].Class = this.responder;
+								targets[i].Class = this.responder;
 								break;
 							default:
 								if(Settings.Instance.m_logFragmentMessages) TDebug.Log("No support for transform: " + data.ToLower());
@@ -605,7 +605,7 @@ public class CombatEffect
 				Vector3 effPos = Vector3.zero;
 				Vector3 dir = casterPos;
 				UnitManager unitManager = UnitManager.Instance;
-				for(int i = 0; i < w; i++) {
+				for(int i = 0; i < targetCount; i++) {
 					// Without a caster, each unit gets a random push origin inside the unit
 					// manager's bounds.
 					if(caster == null) {
@@ -615,10 +615,10 @@ public class CombatEffect
 							0.0f
 							);
 					}
-					if (!UnitCheck(mult[i], caster, true))
+					if (!UnitCheck(targets[i], caster, true))
 						continue;
-					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
-						Vector3 unitPos = mult[i].transform.position;
+					if(CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero) && InZone(casterPos, targets[i].transform.position)) {
+						Vector3 unitPos = targets[i].transform.position;
 						fx = PoolManager.Instance.Get("Effect_Explosion");
 						if(fx) {
 							// The effect is pulled 10 units toward the camera on z, so it draws in
@@ -635,7 +635,7 @@ public class CombatEffect
 						// The effect is applied 0.1 units from the unit along the normalized
 						// direction between the push origin and the unit.
 						unitPos = unitPos + (effPos * 0.1f);
-						mult[i].Effectable.ApplyEffect(eff, unitPos);
+						targets[i].Effectable.ApplyEffect(eff, unitPos);
 					}
 				}
 				break;
@@ -644,11 +644,11 @@ public class CombatEffect
 			case Fragment.Attribute.Rage:
 				eff = new Effect(eEffect.Rage, effectDimentions, 0.0f, dataFloat, UnitControl.Player);
 				if(Settings.Instance.m_logFragmentMessages) TDebug.Log("envoking rage in " + teamReciever + "'s " + reciever);
-				for(int i = 0; i < w; i++) {
-					if(mult[i] == null)
+				for(int i = 0; i < targetCount; i++) {
+					if(targets[i] == null)
 						continue;
-					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
-						mult[i].QueueAttribute(Fragment.Attribute.Rage, eff);
+					if(CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero) && InZone(casterPos, targets[i].transform.position)) {
+						targets[i].QueueAttribute(Fragment.Attribute.Rage, eff);
 					}
 				}
 				break;
@@ -656,11 +656,11 @@ public class CombatEffect
 			case Fragment.Attribute.Fear:
 				eff = new Effect(eEffect.Fear, effectDimentions, 0.0f, dataFloat, UnitControl.Player);
 				if(Settings.Instance.m_logFragmentMessages) TDebug.Log("envoking fear in " + teamReciever + "'s " + reciever);
-				for(int i = 0; i < w; i++) {
-					if (!UnitCheck (mult[i], caster))
+				for(int i = 0; i < targetCount; i++) {
+					if (!UnitCheck (targets[i], caster))
 						continue;
-					if(CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero) && InZone(casterPos, mult[i].transform.position)) {
-						mult[i].QueueAttribute(Fragment.Attribute.Fear, eff);
+					if(CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero) && InZone(casterPos, targets[i].transform.position)) {
+						targets[i].QueueAttribute(Fragment.Attribute.Fear, eff);
 					}
 				}
 				break;
@@ -668,22 +668,22 @@ public class CombatEffect
 			case Fragment.Attribute.Burn:
 				eff = new Effect(eEffect.Burn, Vector3.zero, 1.0f, dataFloat, UnitControl.Player);
 				if(Settings.Instance.m_logFragmentMessages) TDebug.Log("envoking burn on " + teamReciever + "'s " + reciever);
-				for(int i = 0; i < w; i++) {
-					if (!UnitCheck (mult[i], caster))
+				for(int i = 0; i < targetCount; i++) {
+					if (!UnitCheck (targets[i], caster))
 						continue;
-					if((CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero)) && InZone(casterPos, mult[i].transform.position)) {
-						mult[i].QueueAttribute(Fragment.Attribute.Burn, eff);
+					if((CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero)) && InZone(casterPos, targets[i].transform.position)) {
+						targets[i].QueueAttribute(Fragment.Attribute.Burn, eff);
 					}
 				}
 				break;
 			case Fragment.Attribute.Freeze:
 				eff = new Effect(eEffect.Freeze, Vector3.zero, 1.0f, dataFloat, UnitControl.Player);
 				if(Settings.Instance.m_logFragmentMessages) TDebug.Log("envoking freeze on " + teamReciever + "'s " + reciever);
-				for(int i = 0; i < w; i++) {
-					if (!UnitCheck (mult[i], caster))
+				for(int i = 0; i < targetCount; i++) {
+					if (!UnitCheck (targets[i], caster))
 						continue;
-					if((CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero)) && InZone(casterPos, mult[i].transform.position)) {
-						mult[i].QueueAttribute(Fragment.Attribute.Freeze, eff);
+					if((CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero)) && InZone(casterPos, targets[i].transform.position)) {
+						targets[i].QueueAttribute(Fragment.Attribute.Freeze, eff);
 					}
 				}
 				break;
@@ -691,11 +691,11 @@ public class CombatEffect
 			case Fragment.Attribute.Zap:
 				eff = new Effect(eEffect.Zap, Vector3.zero, 1.0f, dataFloat, UnitControl.Player);
 				if(Settings.Instance.m_logFragmentMessages) TDebug.Log("envoking zap on " + teamReciever + "'s " + reciever);
-				for(int i = 0; i < w; i++) {
-					if (!UnitCheck (mult[i], caster))
+				for(int i = 0; i < targetCount; i++) {
+					if (!UnitCheck (targets[i], caster))
 						continue;
-					if((CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero)) && InZone(casterPos, mult[i].transform.position)) {
-						mult[i].QueueAttribute(Fragment.Attribute.Zap, eff);
+					if((CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero)) && InZone(casterPos, targets[i].transform.position)) {
+						targets[i].QueueAttribute(Fragment.Attribute.Zap, eff);
 					}
 				}
 				break;
@@ -712,11 +712,11 @@ public class CombatEffect
 			// retreat.
 			case Fragment.Attribute.Retreat:
 				if(Settings.Instance.m_logFragmentMessages) TDebug.Log("envoking retreat on " + teamReciever + "'s " + reciever);
-				for(int i = 0; i < w; i++) {
-					if(mult[i] == null)
+				for(int i = 0; i < targetCount; i++) {
+					if(targets[i] == null)
 						continue;
-					if((CanReciever(mult[i].Controller, mult[i].Class, mult[i].IsHero)) && InZone(casterPos, mult[i].transform.position)) {
-						mult[i].QueueAttribute(Fragment.Attribute.Retreat, eff);
+					if((CanReciever(targets[i].Controller, targets[i].Class, targets[i].IsHero)) && InZone(casterPos, targets[i].transform.position)) {
+						targets[i].QueueAttribute(Fragment.Attribute.Retreat, eff);
 					}
 				}
 				break;
