@@ -253,14 +253,14 @@ public class Fragment
 	/// checks treat as any side.
 	/// </summary>
 	protected UnitControl GetControl(string data) {
-		UnitControl stooge = UnitControl.None;
+		UnitControl control = UnitControl.None;
 		switch (data.ToLower ()) {
-		case "good": stooge = UnitControl.Player; break;
-		case "bad": stooge = UnitControl.AI; break;
-		case "all": stooge = UnitControl.All; break;
-		default: stooge = UnitControl.None; break;
+		case "good": control = UnitControl.Player; break;
+		case "bad": control = UnitControl.AI; break;
+		case "all": control = UnitControl.All; break;
+		default: control = UnitControl.None; break;
 		}
-		return stooge;
+		return control;
 	}
 	
 	/// <summary>
@@ -268,23 +268,23 @@ public class Fragment
 	/// markers. "hero" means All with isHero set, and "skeleton" maps to HeroUnitClassCount.
 	/// </summary>
 	protected UnitClass GetClass(string data, out bool isHero, UnitClass caster = UnitClass.None, UnitClass responder = UnitClass.None) {
-		UnitClass grunt = UnitClass.None;
+		UnitClass unitClass = UnitClass.None;
 		isHero = false;
 		switch (data.ToLower ()) {
-		case "swordsman": grunt = UnitClass.Swordman; break;
-		case "archer": grunt = UnitClass.Archer; break;
-		case "heavy": grunt = UnitClass.Heavy; break;
-		case "infantry": grunt = UnitClass.Infantry; break;
-		case "lancer": grunt = UnitClass.Lancer; break;
-		case "thrower": grunt = UnitClass.Thrower; break;
-		case "skeleton": grunt = UnitClass.HeroUnitClassCount; break;
-		case "hero": grunt = UnitClass.All; isHero = true; break;
-		case "all": grunt = UnitClass.All; break;
-		case "caster": grunt = UnitClass.BossSpikyBeast; break;
-		case "responder": grunt = UnitClass.BossWarlord; break;
-		default: grunt = UnitClass.None; break;
+		case "swordsman": unitClass = UnitClass.Swordman; break;
+		case "archer": unitClass = UnitClass.Archer; break;
+		case "heavy": unitClass = UnitClass.Heavy; break;
+		case "infantry": unitClass = UnitClass.Infantry; break;
+		case "lancer": unitClass = UnitClass.Lancer; break;
+		case "thrower": unitClass = UnitClass.Thrower; break;
+		case "skeleton": unitClass = UnitClass.HeroUnitClassCount; break;
+		case "hero": unitClass = UnitClass.All; isHero = true; break;
+		case "all": unitClass = UnitClass.All; break;
+		case "caster": unitClass = UnitClass.BossSpikyBeast; break;
+		case "responder": unitClass = UnitClass.BossWarlord; break;
+		default: unitClass = UnitClass.None; break;
 		}
-		return grunt;
+		return unitClass;
 	}
 }
 
@@ -602,14 +602,14 @@ public class CombatEffect
 				eff = new Effect(eEffect.Explode, effectDimentions, dataFloat, 0.0f, UnitControl.Player);
 				if(Settings.Instance.m_logFragmentMessages) TDebug.Log("envoking explode in " + teamReciever + "'s " + reciever);
 				GameObject fx = null;
-				Vector3 effPos = Vector3.zero;
-				Vector3 dir = casterPos;
+				Vector3 pushDirection = Vector3.zero;
+				Vector3 pushOrigin = casterPos;
 				UnitManager unitManager = UnitManager.Instance;
 				for(int i = 0; i < targetCount; i++) {
 					// Without a caster, each unit gets a random push origin inside the unit
 					// manager's bounds.
 					if(caster == null) {
-						dir = new Vector3(
+						pushOrigin = new Vector3(
 							UnityEngine.Random.Range(unitManager.m_minX, unitManager.m_maxX),
 							UnityEngine.Random.Range(unitManager.m_minY, unitManager.m_maxY),
 							0.0f
@@ -625,16 +625,16 @@ public class CombatEffect
 							// front of the unit.
 							fx.transform.position = new Vector3(unitPos.x, unitPos.y, unitPos.z - 10f);
 						}
-						// A direction equal to the unit's position would normalize to zero, so it
+						// A push origin equal to the unit's position would normalize to zero, so it
 						// is nudged slightly down and sideways first.
-						if(dir == unitPos) {
-							dir = new Vector3(unitPos.x + UnityEngine.Random.Range(-0.3f, 0.3f), unitPos.y - 0.2f, dir.z);
+						if(pushOrigin == unitPos) {
+							pushOrigin = new Vector3(unitPos.x + UnityEngine.Random.Range(-0.3f, 0.3f), unitPos.y - 0.2f, pushOrigin.z);
 						}
-						effPos = dir - unitPos;
-						effPos.Normalize();
+						pushDirection = pushOrigin - unitPos;
+						pushDirection.Normalize();
 						// The effect is applied 0.1 units from the unit along the normalized
 						// direction between the push origin and the unit.
-						unitPos = unitPos + (effPos * 0.1f);
+						unitPos = unitPos + (pushDirection * 0.1f);
 						targets[i].Effectable.ApplyEffect(eff, unitPos);
 					}
 				}
