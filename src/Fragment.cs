@@ -376,7 +376,7 @@ public class CombatEffect
 				return true;
 			}
 			else {
-				return false;;
+				return false;
 			}
 		}
 		return true;
@@ -388,7 +388,7 @@ public class CombatEffect
 	/// </summary>
 	bool UnitCheck(Unit unit, Unit caster, bool canBeOnSelf = false)
 	{
-		if ((unit == null))
+		if (unit == null)
 			return false;
 		if (unit == caster && condition == Fragment.Condition.Passive)
 			return true;
