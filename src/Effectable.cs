@@ -868,10 +868,10 @@ public class Effectable : MonoBehaviour
 
 	private void AddPickup()
     {
-        int BITMASK_PUTDOWNREJECT = BITMASK_DISABLINGEFFECTS | BITMASK_BURN;
+        int BITMASK_PICKUPREJECT = BITMASK_DISABLINGEFFECTS | BITMASK_BURN;
 
         // Check to see if we are airborne or frozen
-        if ((m_effectFlags & BITMASK_PUTDOWNREJECT) != 0)
+        if ((m_effectFlags & BITMASK_PICKUPREJECT) != 0)
 			return;
 
 		// The rocking phase starts at π/2, where sin is 1, so rocking starts in the positive
@@ -912,8 +912,8 @@ public class Effectable : MonoBehaviour
 		
 		if (Burning)
         {
-			Effect eFear = GetEffect(eEffect.Burn);
-			eFear.m_duration = Mathf.Max(in_e.m_duration, eFear.m_duration);
+			Effect eBurn = GetEffect(eEffect.Burn);
+			eBurn.m_duration = Mathf.Max(in_e.m_duration, eBurn.m_duration);
 		}
 		else {
 			Burn();
