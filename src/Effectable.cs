@@ -353,13 +353,13 @@ public class Effectable : MonoBehaviour
             {
                 // The total spin over the whole flight is flips times 2π. That spin is spread
                 // evenly over t_explodeDur, and the sign follows the facing.
-                float flipDegrees = m_explodeFlips * MathHelper.TWO_PI;
+                float flipRadians = m_explodeFlips * MathHelper.TWO_PI;
                 if (m_master.m_direction == eDirection.Left)
-                    flipDegrees *= -1;
+                    flipRadians *= -1;
 
                 // For example, 2 flips over 1.47s turns about 8.55 units per second, multiplied by
                 // deltaTime.
-                float rotToApply = (flipDegrees / t_explodeDur) * Time.deltaTime;
+                float rotToApply = (flipRadians / t_explodeDur) * Time.deltaTime;
 
                 // Rotating about the skeleton pivot spins the body about its middle rather than
                 // its feet.
@@ -570,20 +570,20 @@ public class Effectable : MonoBehaviour
             {
                 TDebug.LogError("We should really never hit this point, Our master Skeleton should ALWAYS be connected.");
                 SpriteRenderer[] srs = m_master.m_entity.transform.AllRenderers();
-				foreach (SpriteRenderer o in srs)
+				foreach (SpriteRenderer sr in srs)
                 {
 					// Dark tint on the sprites, faded back to the default colour over about 1s.
-					o.color = new Color(0.2f, 0.2f, 0.2f, 1.0f);
-					StartCoroutine(FadeSR(m_master.DefaultColor, o));
+					sr.color = new Color(0.2f, 0.2f, 0.2f, 1.0f);
+					StartCoroutine(FadeSR(m_master.DefaultColor, sr));
 				}
 			}
 			else
             {
-				SpriteRenderer[] list = m_masterSkeleton.GetRenderers();
-                for (int i = 0; i < list.Length - 1; i++)
+				SpriteRenderer[] renderers = m_masterSkeleton.GetRenderers();
+                for (int i = 0; i < renderers.Length - 1; i++)
                 {
-                    list[i].color = new Color(0.2f, 0.2f, 0.2f, 1.0f);
-                    StartCoroutine(FadeSR(m_master.DefaultColor, list[i]));
+                    renderers[i].color = new Color(0.2f, 0.2f, 0.2f, 1.0f);
+                    StartCoroutine(FadeSR(m_master.DefaultColor, renderers[i]));
                 }
 			}
 			break;
@@ -616,20 +616,20 @@ public class Effectable : MonoBehaviour
             if (!m_masterSkeleton)
             {
                 SpriteRenderer[] srs = m_master.m_entity.transform.AllRenderers();
-                foreach (SpriteRenderer o in srs )
+                foreach (SpriteRenderer sr in srs )
                 {
                     // Blue tint, faded back to the default colour in the same way as burn.
-                    o.color = new Color(0.4f, 0.4f, 0.8f, 1.0f);
-                    StartCoroutine(FadeSR(m_master.DefaultColor, o));
+                    sr.color = new Color(0.4f, 0.4f, 0.8f, 1.0f);
+                    StartCoroutine(FadeSR(m_master.DefaultColor, sr));
                 }
             }
             else
             {
-				SpriteRenderer[] list = m_masterSkeleton.GetRenderers();
-                for (int i = 0; i < list.Length - 1; i++)
+				SpriteRenderer[] renderers = m_masterSkeleton.GetRenderers();
+                for (int i = 0; i < renderers.Length - 1; i++)
                 {
-                    list[i].color = new Color(0.4f, 0.4f, 0.8f, 1.0f);
-                    StartCoroutine(FadeSR(m_master.DefaultColor, list[i]));
+                    renderers[i].color = new Color(0.4f, 0.4f, 0.8f, 1.0f);
+                    StartCoroutine(FadeSR(m_master.DefaultColor, renderers[i]));
                 }
             }
 
@@ -1253,31 +1253,31 @@ public class Effectable : MonoBehaviour
 			castPos.Normalize();
 		}
 
-        float handtopHeight = 0.5f;
-        float handtopWidth = 0.5f;
+        float insetHeight = 0.5f;
+        float insetWidth = 0.5f;
 
         if (m_master.Unit != null)
 		{
-			Vector3 shadowDimentions = m_master.Unit.ColliderExtents;
-			handtopWidth = shadowDimentions.x;
-			handtopHeight = shadowDimentions.y * 2;
+			Vector3 colliderExtents = m_master.Unit.ColliderExtents;
+			insetWidth = colliderExtents.x;
+			insetHeight = colliderExtents.y * 2;
 
             EventManager.Instance.AddEvent(new EventAudio("Dialog/Battle/" + ((m_master.Unit.Controller == UnitControl.Player) ? "Human/" : "Troll/") + "Hurt", m_master.m_entity.transform));
 		}
 
 		float distanceToTravel = eIn.m_potency * (1.5f - d);
 
-		float xx = curPos.x + castPos.x * distanceToTravel;
-		float yy = curPos.y + castPos.y * distanceToTravel;
+		float landingX = curPos.x + castPos.x * distanceToTravel;
+		float landingY = curPos.y + castPos.y * distanceToTravel;
 
         // The Z comes from the sort layer for the landing Y.
-        Vector3 unclampedDirectionPos = new Vector3(xx, yy, m_settings.SortLayer(yy));
+        Vector3 unclampedDirectionPos = new Vector3(landingX, landingY, m_settings.SortLayer(landingY));
 
         UnitManager um = UnitManager.Instance;
 		// The landing point is kept inside the unit area, inset by the collider size so the unit
 		// fits.
-		unclampedDirectionPos.x = Mathf.Clamp(unclampedDirectionPos.x, um.m_minX + handtopWidth, um.m_maxX - handtopWidth );
-		unclampedDirectionPos.y = Mathf.Clamp(unclampedDirectionPos.y, um.m_minY + 0.5f, um.m_maxY - handtopHeight );
+		unclampedDirectionPos.x = Mathf.Clamp(unclampedDirectionPos.x, um.m_minX + insetWidth, um.m_maxX - insetWidth );
+		unclampedDirectionPos.y = Mathf.Clamp(unclampedDirectionPos.y, um.m_minY + 0.5f, um.m_maxY - insetHeight );
 
 		m_master.Destination = unclampedDirectionPos;
 		
@@ -1448,24 +1448,24 @@ public class Effectable : MonoBehaviour
 
         if (Time.time < t_gravitySlam)
         {
-            float gravToSubtract = e.m_potency * Time.deltaTime;
+            float rise = e.m_potency * Time.deltaTime;
             // Gradually climb up the screen (limited to a certain height)
             if (m_myTransform.position.y < m_shadowYValue + m_maxGravityHeight)
             {
-                m_myTransform.position += Vector3.up * gravToSubtract;
+                m_myTransform.position += Vector3.up * rise;
             }
 
             if (m_applyAirborneRotation)
 				{
                 int direction = (m_master.m_direction == eDirection.Right) ? 1 : -1;
 					Briteto.Helper.RotateAroundPoint( ref m_myTransform, m_masterSkeleton.m_pivot.position,
-                                                    direction *(gravToSubtract * 20) * Mathf.Deg2Rad ); // go faster than ascent
+                                                    direction *(rise * 20) * Mathf.Deg2Rad ); // go faster than ascent
 				}
 				else
 				{
 				// Without airborne rotation, the unit rocks by ±AIRBORNE_ROCKING_TARGET_ANGLE per
 				// second. The sign of sin(m_rockTimer) decides the direction.
-				m_rockTimer += (gravToSubtract / AIRBORNE_ROCKING_DAMPENING) * Time.deltaTime;
+				m_rockTimer += (rise / AIRBORNE_ROCKING_DAMPENING) * Time.deltaTime;
                 float rotToApply = AIRBORNE_ROCKING_TARGET_ANGLE * Time.deltaTime;
                 rotToApply *= ((Mathf.Sin(m_rockTimer) > 0 ? 1 : -1));
 				m_myTransform.Rotate(Vector3.forward, rotToApply);
