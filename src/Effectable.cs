@@ -1073,8 +1073,7 @@ public class Effectable : MonoBehaviour
             if (m_efxFreeze)
             {
                 m_efxFreeze.SetActive(true);
-                Vector3 pos = m_master.m_entity.transform.position;
-                m_efxFreeze.transform.position = pos;
+                m_efxFreeze.transform.position = m_master.m_entity.transform.position;
             }
         }
         else
@@ -1096,8 +1095,7 @@ public class Effectable : MonoBehaviour
             if (m_efxFreeze)
             {
                 m_efxFreeze.SetActive(true);
-                Vector3 pos = m_master.m_entity.transform.position;
-                m_efxFreeze.transform.position = pos;
+                m_efxFreeze.transform.position = m_master.m_entity.transform.position;
             }
         }
 

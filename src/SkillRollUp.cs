@@ -430,8 +430,7 @@ public class SkillRollUp : Skill {
 				{
 					ent.Effectable.ApplyEffect(m_postEffect[j], pos);
 				}
-				Quaternion newRotation = Quaternion.identity;
-				ent.m_pivotCenter.transform.rotation = newRotation;
+				ent.m_pivotCenter.transform.rotation = Quaternion.identity;
 				m_entities.RemoveAt(i);
 			}
 

@@ -70,7 +70,6 @@ public class SkillWhirlwind : Skill
 		} 
 
 		Vector3 pos = transform.position;
-		pos = new Vector3(pos.x, pos.y, pos.z);
 		// Sorted 0.1 in front of its own layer depth.
 		transform.position = new Vector3(pos.x, pos.y, m_settings.SortLayer(pos) - .1f);
 	}
