@@ -47,9 +47,9 @@ public class SkillChain : Skill
             return;
         }
 
-        int skillCount = m_effect.Length;
+        int effectCount = m_effect.Length;
 
-        for ( int i = 0; i < skillCount; ++i )
+        for ( int i = 0; i < effectCount; ++i )
         {
             target.Effectable.ApplyEffect( m_effect[ i ], transform.position );
         }

@@ -45,10 +45,10 @@ public class SkillGaleForceWind : Skill
             m_affectedProjectiles.Clear();
         }
 
-        foreach ( Projectile projOn in v_allCurrentProjectiles )
+        foreach ( Projectile projectile in v_allCurrentProjectiles )
         {
-            projOn.ApplyWindForce( m_pushbackEffectPotency );
-            m_affectedProjectiles.Add( projOn );
+            projectile.ApplyWindForce( m_pushbackEffectPotency );
+            m_affectedProjectiles.Add( projectile );
         }
     }
 
@@ -93,9 +93,9 @@ public class SkillGaleForceWind : Skill
             return;
         }
 
-        int skillCount = m_effect.Length;
+        int effectCount = m_effect.Length;
 
-        for ( int i = 0; i < skillCount; ++i )
+        for ( int i = 0; i < effectCount; ++i )
         {
             target.Effectable.ApplyEffect( m_effect[ i ], transform.position );
         }

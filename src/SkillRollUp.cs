@@ -217,11 +217,11 @@ public class SkillRollUp : Skill {
 		{
 			if(m_debris != string.Empty)
 			{
-				GameObject obj = m_poolManager.Get(m_debris);
-				if(obj)
+				GameObject debris = m_poolManager.Get(m_debris);
+				if(debris)
 				{
-					obj.SetActive(true);
-					obj.transform.position = new Vector3(m_transform.position.x, m_transform.position.y + .2f, Z_POS_DEBRIS);
+					debris.SetActive(true);
+					debris.transform.position = new Vector3(m_transform.position.x, m_transform.position.y + .2f, Z_POS_DEBRIS);
 				}
 			}
 			if(m_onCastSoundEventName != string.Empty) {
@@ -355,13 +355,13 @@ public class SkillRollUp : Skill {
 
 		// Negated for leftward rolls so entities spin with the ball's direction of travel.
 		float rotationAngle_rad = this.m_rollSpeedRad * Time.deltaTime;
-		// moveDelta is a speed; it is multiplied by deltaTime where it is applied below.
-		float moveDelta = m_moveSpeed;
+		// moveSpeed is multiplied by deltaTime where it is applied below.
+		float moveSpeed = m_moveSpeed;
 
 		if(m_controller != UnitControl.Player)
 		{
 			rotationAngle_rad = -rotationAngle_rad;
-			moveDelta = -moveDelta;
+			moveSpeed = -moveSpeed;
 		}
 
 		float cosTheta = Mathf.Cos(-rotationAngle_rad);
@@ -382,7 +382,7 @@ public class SkillRollUp : Skill {
 			rotatedPoint.z = oldZ;
 
 			// fake forward motion
-			rotatedPoint.x += moveDelta * Time.deltaTime;
+			rotatedPoint.x += moveSpeed * Time.deltaTime;
 
 			// rotation
 			Vector3 radialVector = rotatedPoint - followObjectPosition;
@@ -445,15 +445,15 @@ public class SkillRollUp : Skill {
 
 			if (m_postSkillDebris != string.Empty)
 			{
-				GameObject obj = m_poolManager.Get(m_postSkillDebris);
-				if(obj)
+				GameObject debris = m_poolManager.Get(m_postSkillDebris);
+				if(debris)
 				{
-					obj.SetActive(true);
-					obj.transform.position = new Vector3(m_transform.position.x, m_transform.position.y + .2f, Z_POS_DEBRIS);
+					debris.SetActive(true);
+					debris.transform.position = new Vector3(m_transform.position.x, m_transform.position.y + .2f, Z_POS_DEBRIS);
 
 					if(m_controller == UnitControl.AI) {
 						// AI casts face left, so the debris is mirrored to match.
-						obj.transform.rotation = Quaternion.Euler(Vector3.up * 180);
+						debris.transform.rotation = Quaternion.Euler(Vector3.up * 180);
 					}
 				}
 			}

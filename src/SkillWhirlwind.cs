@@ -99,11 +99,11 @@ public class SkillWhirlwind : Skill
 		{
 			if(m_debris != string.Empty)
 			{
-				GameObject obj = m_poolManager.Get(m_debris);
-				if(obj)
+				GameObject debris = m_poolManager.Get(m_debris);
+				if(debris)
 				{
-					obj.SetActive(true);
-					obj.transform.position = new Vector3(m_transform.position.x, m_transform.position.y + .2f, Z_POS_DEBRIS);
+					debris.SetActive(true);
+					debris.transform.position = new Vector3(m_transform.position.x, m_transform.position.y + .2f, Z_POS_DEBRIS);
 				}
 			}
 			if(m_onCastSoundEventName != string.Empty) {
