@@ -32,7 +32,7 @@ public class Skill : MonoBehaviour
 	public const float Z_POS_DEBRIS = 1.1f;
 
 	// Depth of a skill while it is placed and cast, in front of the units.
-	private const float Z_POS_CAST = -9.0f;
+	protected const float Z_POS_CAST = -9.0f;
 
 	public Spell m_spell = Spell.None;
 	public UnitControl m_controller = UnitControl.Player;

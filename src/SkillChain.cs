@@ -74,7 +74,7 @@ public class SkillChain : Skill
                     mousePos = new Vector3( mousePos.x, m_settings.m_ySkill - m_dimentions.y / 2, mousePos.z );
                 }
 
-                transform.position = new Vector3( mousePos.x, mousePos.y, -9.0f );
+                transform.position = new Vector3( mousePos.x, mousePos.y, Z_POS_CAST );
             }
         }
         else if ( m_curState == State.Star )

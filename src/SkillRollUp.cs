@@ -82,7 +82,7 @@ public class SkillRollUp : Skill {
 		// point where it could finish.
 		newPos.x = Mathf.Clamp(newPos.x, m_unitManager.m_minX, m_unitManager.m_maxX - m_travelDistanceWorld);
 			
-		m_transform.position = new Vector3(newPos.x, newPos.y, -9f);
+		m_transform.position = new Vector3(newPos.x, newPos.y, Z_POS_CAST);
 	}
 
 	public override void SkillUpdate() 
