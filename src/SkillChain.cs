@@ -59,7 +59,7 @@ public class SkillChain : Skill
     {
         if ( m_curState == State.Targetting )
         {
-            if ( m_autoCast == true )
+            if ( m_autoCast )
             {
                 Cast( UnitControl.Player );
             }
