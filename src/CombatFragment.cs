@@ -34,15 +34,15 @@ public class CombatFragment : Fragment
 		if (!int.TryParse(Cell(row, 6), out requiredID))
 			requiredID = -1;
 
-		List<CombatEffect> list = new List<CombatEffect>();
+		List<CombatEffect> effectList = new List<CombatEffect>();
 		for (int start = HEADER_CELLS; start + EFFECT_CELLS <= row.Length; start += EFFECT_CELLS)
 		{
 			if (Cell(row, start) == string.Empty)
 				break;
 
-			list.Add(ReadEffect(row, start));
+			effectList.Add(ReadEffect(row, start));
 		}
-		effects = list.ToArray();
+		effects = effectList.ToArray();
 
 		loaded = true;
 	}

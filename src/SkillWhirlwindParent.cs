@@ -8,17 +8,17 @@ public class SkillWhirlwindParent : Skill
 	{
 		base.SkillUpdate();
 
-		var mp = transform.position;
-		var ww = m_whirlwind.transform.position;
+		var parentPos = transform.position;
+		var whirlwindPos = m_whirlwind.transform.position;
 
 		// Keeps the whirlwind inside this skill's rectangle by allowing movement only back toward
 		// the centre at each edge.
-		if(ww.x >= mp.x + (m_dimentions.x / 2.0f))
+		if(whirlwindPos.x >= parentPos.x + (m_dimentions.x / 2.0f))
 		{
 			m_whirlwind.m_canRight = false;
 			m_whirlwind.m_canLeft = true;
 		}
-		else if(ww.x <= mp.x - (m_dimentions.x / 2.0f))
+		else if(whirlwindPos.x <= parentPos.x - (m_dimentions.x / 2.0f))
 		{
 			m_whirlwind.m_canRight = true;
 			m_whirlwind.m_canLeft = false;
@@ -29,12 +29,12 @@ public class SkillWhirlwindParent : Skill
 			m_whirlwind.m_canLeft = true;
 		}
 
-		if(ww.y <= mp.y - (m_dimentions.y / 2.0f))
+		if(whirlwindPos.y <= parentPos.y - (m_dimentions.y / 2.0f))
 		{
 			m_whirlwind.m_canDown = false;
 			m_whirlwind.m_canUp = true;
 		}
-		else if(ww.y >= mp.y + (m_dimentions.y / 2.0f))
+		else if(whirlwindPos.y >= parentPos.y + (m_dimentions.y / 2.0f))
 		{
 			m_whirlwind.m_canDown = true;
 			m_whirlwind.m_canUp = false;
