@@ -32,7 +32,7 @@ public class Skill : MonoBehaviour
 	public const float Z_POS_DEBRIS = 1.1f;
 
 	// Depth of a skill while it is placed and cast, in front of the units.
-	private const float Z_POS_CAST = -9.0f;
+	protected const float Z_POS_CAST = -9.0f;
 
 	public Spell m_spell = Spell.None;
 	public UnitControl m_controller = UnitControl.Player;
@@ -283,11 +283,11 @@ public class Skill : MonoBehaviour
 
 		if (m_debris != string.Empty)
 		{
-			GameObject obj = m_poolManager.Get(m_debris);
-			if (obj)
+			GameObject debris = m_poolManager.Get(m_debris);
+			if (debris)
 			{
-				obj.SetActive(true);
-				obj.transform.position = new Vector3(m_transform.position.x, m_transform.position.y + .2f, Z_POS_DEBRIS);
+				debris.SetActive(true);
+				debris.transform.position = new Vector3(m_transform.position.x, m_transform.position.y + .2f, Z_POS_DEBRIS);
 			}
 		}
 

@@ -47,9 +47,9 @@ public class SkillChain : Skill
             return;
         }
 
-        int skillCount = m_effect.Length;
+        int effectCount = m_effect.Length;
 
-        for ( int i = 0; i < skillCount; ++i )
+        for ( int i = 0; i < effectCount; ++i )
         {
             target.Effectable.ApplyEffect( m_effect[ i ], transform.position );
         }
@@ -59,7 +59,7 @@ public class SkillChain : Skill
     {
         if ( m_curState == State.Targetting )
         {
-            if ( m_autoCast == true )
+            if ( m_autoCast )
             {
                 Cast( UnitControl.Player );
             }
@@ -74,7 +74,7 @@ public class SkillChain : Skill
                     mousePos = new Vector3( mousePos.x, m_settings.m_ySkill - m_dimentions.y / 2, mousePos.z );
                 }
 
-                transform.position = new Vector3( mousePos.x, mousePos.y, -9.0f );
+                transform.position = new Vector3( mousePos.x, mousePos.y, Z_POS_CAST );
             }
         }
         else if ( m_curState == State.Star )

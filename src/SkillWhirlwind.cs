@@ -70,7 +70,6 @@ public class SkillWhirlwind : Skill
 		} 
 
 		Vector3 pos = transform.position;
-		pos = new Vector3(pos.x, pos.y, pos.z);
 		// Sorted 0.1 in front of its own layer depth.
 		transform.position = new Vector3(pos.x, pos.y, m_settings.SortLayer(pos) - .1f);
 	}
@@ -100,11 +99,11 @@ public class SkillWhirlwind : Skill
 		{
 			if(m_debris != string.Empty)
 			{
-				GameObject obj = m_poolManager.Get(m_debris);
-				if(obj)
+				GameObject debris = m_poolManager.Get(m_debris);
+				if(debris)
 				{
-					obj.SetActive(true);
-					obj.transform.position = new Vector3(m_transform.position.x, m_transform.position.y + .2f, Z_POS_DEBRIS);
+					debris.SetActive(true);
+					debris.transform.position = new Vector3(m_transform.position.x, m_transform.position.y + .2f, Z_POS_DEBRIS);
 				}
 			}
 			if(m_onCastSoundEventName != string.Empty) {
