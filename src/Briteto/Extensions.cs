@@ -1106,25 +1106,25 @@ namespace Briteto
         /// <returns></returns>
         public static Transform[] AllTransforms(this Transform target)
         {
-            List<Transform> renderers = new List<Transform>();
+            List<Transform> transforms = new List<Transform>();
 
             if (target.transform != null)
             {
-                renderers.Add(target.transform);
+                transforms.Add(target.transform);
             }
 
             for (int i = 0; i < target.childCount; i++)
             {
-                Transform[] childrenenderer = AllTransforms(target.GetChild(i));
-                if (childrenenderer != null)
+                Transform[] childTransforms = AllTransforms(target.GetChild(i));
+                if (childTransforms != null)
                 {
-                    foreach (Transform s in childrenenderer)
+                    foreach (Transform s in childTransforms)
                     {
-                        renderers.Add(s);
+                        transforms.Add(s);
                     }
                 }
             }
-            return renderers.ToArray();
+            return transforms.ToArray();
         }
 
         /// <summary>
