@@ -61,18 +61,18 @@ namespace Briteto
 			m_buyBtn.Button.OnClick -= m_onBuyClickAction;
 			m_onBuyClickAction = null;
 
-			EventManager m_eventManager = EventManager.Instance;
+			EventManager eventManager = EventManager.Instance;
 
 			EventPurchasePopup _event = new EventPurchasePopup( uiEventAction.Closed, this );
-			m_eventManager.AddEvent( _event.AsEvent );
+			eventManager.AddEvent( _event.AsEvent );
 		}
 
 		private void Buy()
 		{
-			EventManager m_eventManager = EventManager.Instance;
+			EventManager eventManager = EventManager.Instance;
 		
 			EventPurchasePopup _event = new EventPurchasePopup( uiEventAction.Accepted, this );
-			m_eventManager.AddEvent( _event.AsEvent );
+			eventManager.AddEvent( _event.AsEvent );
 		}
 	}
 }
