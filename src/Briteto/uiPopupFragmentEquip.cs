@@ -498,8 +498,8 @@ namespace Briteto
 		{
 			// With nothing selected, the accept event carries an empty ID.
 			string ID = m_selectedFragment != null ? m_selectedFragment.longID : string.Empty;
-			EventFragmentEquipPopup uiCloseEvent = new EventFragmentEquipPopup(ID, uiEventAction.Accepted);
-			EventManager.Instance.AddEvent(uiCloseEvent.AsEvent);
+			EventFragmentEquipPopup uiAcceptEvent = new EventFragmentEquipPopup(ID, uiEventAction.Accepted);
+			EventManager.Instance.AddEvent(uiAcceptEvent.AsEvent);
 
 			ClosePopUp();
 		}
