@@ -10,7 +10,7 @@ public class Unit : Entity
 
     #region Public
 
-    public static float dmg1 = 0, dmg2 = 0, dmg3 = 0, dmg4 = 0, dmg5 = 0, dmg6 = 0;
+    public static float heavyDamage = 0, infantryDamage = 0, lancerDamage = 0, swordmanDamage = 0, throwerDamage = 0, archerDamage = 0;
 
     public const float DAMAGE_MULTIPLIER_UNIT_STRENGTH = 1.5f;
     public const float DAMAGE_MULTIPLIER_UNIT_WEAKNESS = 0.5f;
@@ -2040,22 +2040,22 @@ public class Unit : Entity
                     switch (unit.Class)
                     {
                         case UnitClass.Heavy:
-                            dmg1 += in_d.m_damage;
+                            heavyDamage += in_d.m_damage;
                             break;
                         case UnitClass.Infantry:
-                            dmg2 += in_d.m_damage;
+                            infantryDamage += in_d.m_damage;
                             break;
                         case UnitClass.Lancer:
-                            dmg3 += in_d.m_damage;
+                            lancerDamage += in_d.m_damage;
                             break;
                         case UnitClass.Swordman:
-                            dmg4 += in_d.m_damage;
+                            swordmanDamage += in_d.m_damage;
                             break;
                         case UnitClass.Thrower:
-                            dmg5 += in_d.m_damage;
+                            throwerDamage += in_d.m_damage;
                             break;
                         case UnitClass.Archer:
-                            dmg6 += in_d.m_damage;
+                            archerDamage += in_d.m_damage;
                             break;
                         default:
                             break;
