@@ -2507,13 +2507,13 @@ public class Unit : Entity
                         {
                             Vector3 vacantPos = vacantUnits[0].Position;
                             float xDis = circleOfDeathDim.x, yDis = circleOfDeathDim.y;
-                            float full4 = 2 * Mathf.PI;
+                            float fullCircle = 2 * Mathf.PI;
 
                             // Slots are spread evenly around an ellipse with half-axes 4 by 2.
                             // With 4 circlers, slot 1 sits at angle pi/2, which is 2 above the
                             // enemy.
-                            float circleDester = (circling != null) ? circling.GerCirclers() : 5; // 5 incase theres a bug.
-                            float slotSize = full4 / circleDester;
+                            float circlerCount = (circling != null) ? circling.GetCirclers() : 5; // 5 incase theres a bug.
+                            float slotSize = fullCircle / circlerCount;
                             float radians = slotSize * m_circleIndex;
 
                             float c = xDis * Mathf.Cos(radians);
@@ -2583,12 +2583,12 @@ public class Unit : Entity
                 {
                     Vector3 vacantPos = vacantUnits[0].Position;
                     float xDis = circleOfDeathDim.x, yDis = circleOfDeathDim.y;
-                    float full4 = 2 * Mathf.PI;
+                    float fullCircle = 2 * Mathf.PI;
 
                     // The ring is sized by the enemy's current number of circlers. The first time
                     // a unit circles, it registers for its slot just below.
-                    float circleDester = (circling != null) ? circling.GerCirclers() : vacantUnits[0].GerCirclers();
-                    float slotSize = full4 / circleDester;
+                    float circlerCount = (circling != null) ? circling.GetCirclers() : vacantUnits[0].GetCirclers();
+                    float slotSize = fullCircle / circlerCount;
                     if (circling != null)
                     {   m_circleIndex = circling.GetCirclerIndex(m_instanceID); }
                     float radians = slotSize * m_circleIndex;
@@ -2688,11 +2688,11 @@ public class Unit : Entity
             // ring closes its gaps.
             List<int> keys = new List<int>(circlerIDs.Keys);
 
-            int Dine = 0;
+            int slot = 0;
             foreach (int key in keys)
             {
-                d_circlerSlots[Dine] = Dine;    // change the slot by the index in the list, not the key value of the circler.
-                circlerIDs[key] = Dine++;
+                d_circlerSlots[slot] = slot;    // change the slot by the index in the list, not the key value of the circler.
+                circlerIDs[key] = slot++;
             }
         }
     }
@@ -2710,7 +2710,7 @@ public class Unit : Entity
         
     }
 
-    public int GerCirclers()
+    public int GetCirclers()
     {
         return circlerIDs.Count;
     }
