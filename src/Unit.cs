@@ -1006,8 +1006,7 @@ public class Unit : Entity
 
     public void PrepareForBattle(ref float heroOffset, bool bossBattle = false)
     {
-        Vector3 bosition = myTransform.position;
-        float xPos = bosition.x;
+        float xPos = myTransform.position.x;
         float delayTime = 0;
         float minTime = float.MaxValue;
         float strideOfDestination = 1.5f;
@@ -1619,13 +1618,13 @@ public class Unit : Entity
     {
         bool checkSuccess = true;
 
-        Unit[] array = checkList.ToArray();
+        Unit[] units = checkList.ToArray();
 
         Vector3 mySelfPosition = m_pivotFeet.position;
 
-        for (int index = 0; index < array.Length; index++)
+        for (int index = 0; index < units.Length; index++)
         {
-            Unit unit = array[index];
+            Unit unit = units[index];
 
             if (unit == this)
                 continue;
@@ -1797,7 +1796,7 @@ public class Unit : Entity
 
         // Sucked must be read before Effectable.Reset clears it, because it picks the smoke death
         // below.
-        bool wasSuccked = Effectable.Sucked;
+        bool wasSucked = Effectable.Sucked;
 
         Effectable.Reset(false);
 
@@ -1838,7 +1837,7 @@ public class Unit : Entity
             {
                 // Units pulled in by a suck effect vanish in smoke and skip the body animation.
                 // Bosses always take the knockback death.
-                if (wasSuccked && !Boss)
+                if (wasSucked && !Boss)
                 {
                     GameObject smoke = m_poolManager.Get("Effect_SmokeDeath");
 
@@ -2783,14 +2782,14 @@ public class Unit : Entity
             return;
         }
 
-        float rand = 0.35f;
+        float jitter = 0.35f;
         Vector2 V2 = Vector2.zero;
 
         // If destination is zero then set a new one
         if (m_destination == V2)
         {
             // Panicking units jitter to random points up to 0.35 away on each axis.
-            Destination = myTransform.position + new Vector3(UnityEngine.Random.Range(-rand, rand), UnityEngine.Random.Range(-rand, rand));
+            Destination = myTransform.position + new Vector3(UnityEngine.Random.Range(-jitter, jitter), UnityEngine.Random.Range(-jitter, jitter));
         }
 
         // Check if we are already there (esting float inaccuracies. we are already there!!)
