@@ -978,7 +978,7 @@ public class Unit : Entity
                 projectile.SetFire();
             }
             // Throwers at or above the given weapon-level threshold throw explosive projectiles.
-            if (Class == UnitClass.Thrower && Stats.m_level >= SpriteManager.WEAPON1LEVELS[4,2])
+            if (Class == UnitClass.Thrower && Stats.m_level >= SpriteManager.WEAPON1LEVELS[(int)UnitClass.Thrower,2])
             {
                 projectile.SetExplosive();
             }
