@@ -984,7 +984,7 @@ public class Unit : Entity
             }
 
             // Right-facing units rotate their projectile one way and left-facing units the other.
-            projectile.m_rotateDir = m_direction == eDirection.Left ? false : true;
+            projectile.m_rotateDir = m_direction != eDirection.Left;
 
             if (Class == UnitClass.Thrower)
             {
@@ -2139,7 +2139,7 @@ public class Unit : Entity
     protected bool FilterChangeState(State newState)
     {
         // Once the victory cheer starts, no state change is accepted, so the unit keeps cheering.
-        if (!m_canChangeState || m_victoryCheer == true)
+        if (!m_canChangeState || m_victoryCheer)
         { return false; }
 
         switch (newState)
