@@ -490,24 +490,24 @@ public class Boss : Unit
         // On the player's left side of the screen
         if (Position.x > 0)
         {
-            int[] arr = {
+            int[] anchors = {
                             1,
                             3,
                             5
                         };
 
-            anchorNum = arr[Random.Range(0, 3)];
+            anchorNum = anchors[Random.Range(0, 3)];
         }
         
         // On the player's right side of the screen
         else {
-            int[] arr = {
+            int[] anchors = {
                             2,
                             4,
                             6
                         };
 
-            anchorNum = arr[Random.Range(0, 3)];
+            anchorNum = anchors[Random.Range(0, 3)];
         }
 
         // Turns the screen anchor point to world position
