@@ -594,7 +594,7 @@ public class Boss : Unit
     {
         List<Spell> spells = new List<Spell>();
         // Boss classes start at enum value 7, so the first boss class maps to row 0.
-        int realClass = ((int)bossClass - 7);
+        int realClass = ((int)bossClass - (int)UnitClass.BossHammerHead);
 
         if (realClass >= 0)
         {
