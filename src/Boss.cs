@@ -261,7 +261,7 @@ public class Boss : Unit
     {
         var enemies = Controller == UnitControl.Player ? m_armyManager.m_enemyArmy : m_armyManager.m_army;
 
-		Effect knockbackEffect = new global::Effect();
+		Effect knockbackEffect = new Effect();
 		knockbackEffect.effect = eEffect.Knockback;
 		// The 20 by 20 area is large enough for the effect to reach every unit on the field; each
 		// is pushed away from the boss position.
@@ -328,7 +328,7 @@ public class Boss : Unit
 
         m_castingSpell = true;
 
-        StartCoroutine(SkillManager.Instance.FadeScreenObjectsInFront(new GameObject[1] { m_entity }, new RenderLayerOrderer[1] { m_spriteOrderer }, 0.1f, 0.3f, 0.5f));
+        StartCoroutine(SkillManager.Instance.FadeScreenObjectsInFront(new GameObject[] { m_entity }, new RenderLayerOrderer[] { m_spriteOrderer }, 0.1f, 0.3f, 0.5f));
 
         GameObject spellCastingIcon = m_poolManager.Get("Effect_Casting_Icon");
 
