@@ -224,14 +224,14 @@ public class ArmyManager : MonoBehaviour
 		while (m_eventManager.HasEvent(eEvent.SpawnSkelly, id))
 		{
 			EventSpawnSkelly eventData = (EventSpawnSkelly)m_eventManager.NextEvent(eEvent.SpawnSkelly, id);
-			bool wouldExceedCap = true;
+			bool belowCap = true;
 
 			UnitBreakdown breakdown = (eventData.m_isPlayer) ? m_playerOverview : m_enemyOverview;
-			// Despite the name, true means there is still room below the skelly limit. The count
+			// True means there is still room below the skelly limit. The count
 			// is raised here as well as by UnitSpawned/UnitDied events.
-			wouldExceedCap = breakdown.skellys < SkillResurrect.m_maxUnits;
+			belowCap = breakdown.skellys < SkillResurrect.m_maxUnits;
 
-			if (wouldExceedCap)
+			if (belowCap)
 			{
 				SpawnSkelly(eventData.m_isPlayer, eventData.m_position);
 				++breakdown.skellys;
@@ -1048,7 +1048,7 @@ public class ArmyManager : MonoBehaviour
 		m_gravityBlastOffUnit.transform.RotateAround(m_gravityBlastOffUnit.m_skeleton.m_pivot.position, Vector3.forward, 90f);
 	}
 
-	void SetHeroHeroHealthBarsVisible(bool visible, float fadeDuration = 0.0f)
+	void SetHeroHealthBarsVisible(bool visible, float fadeDuration = 0.0f)
 	{
 		foreach (Hero hero in m_playerHeroes)
 		{
@@ -1343,7 +1343,7 @@ public class ArmyManager : MonoBehaviour
 					}
 				}
 				
-				SetHeroHeroHealthBarsVisible(true, 0.2f);
+				SetHeroHealthBarsVisible(true, 0.2f);
 				break;
 			}
 			case eState.War:
@@ -1372,7 +1372,7 @@ public class ArmyManager : MonoBehaviour
 				m_eventManager.AddEvent(new EventAudio("Ambience/Battle", EventAudio.AudioAction.Stop, ambienceParams));
 				m_totalUnits = 0;
 
-				SetHeroHeroHealthBarsVisible(false, 0.2f);
+				SetHeroHealthBarsVisible(false, 0.2f);
 				break;
 			}
 		}
@@ -1479,7 +1479,7 @@ public class ArmyManager : MonoBehaviour
 			{
 				int numPlayerCurrent = m_army.Count;
 				int numEnemyCurrent = m_enemyArmy.Count;
-				int totalArmp = numPlayerCurrent + numEnemyCurrent;
+				int totalArmy = numPlayerCurrent + numEnemyCurrent;
 				// One side empty ends the war. Fragment timers are cancelled here and not only on
 				// leaving War, so no timed bonus fires during the cheer.
 				if(numPlayerCurrent <= 0 || numEnemyCurrent <= 0)
@@ -1523,7 +1523,7 @@ public class ArmyManager : MonoBehaviour
 						m_enemyArmy.Remove(m_gravityBlastOffUnit);
 					}
 				}
-				else if(totalArmp < m_totalUnits / 2)
+				else if(totalArmy < m_totalUnits / 2)
 				{
 					m_eventManager.AddEvent(new EventAudio("Ambience/Battle", EventAudio.AudioAction.Stop));
 					m_totalUnits = 0;
