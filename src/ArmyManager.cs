@@ -949,7 +949,7 @@ public class ArmyManager : MonoBehaviour
 				int heroXOffset = m_playerHeroes.Count;
 				newHero.SpawnUnit(in_class, 3, false, in_control, in_level);
 
-				newHero.Destination = new Vector3(m_goPlayerHero.transform.position.x + UnityEngine.Random.Range(1.5f, 2.0f), m_goPlayerHero.transform.position.y + (-2.0f + (float)heroXOffset + UnityEngine.Random.Range(-0.3f, 0.3f)), 0 );
+				newHero.Destination = new Vector3(m_goPlayerHero.transform.position.x + UnityEngine.Random.Range(1.5f, 2.0f), m_goPlayerHero.transform.position.y + (-2.0f + heroXOffset + UnityEngine.Random.Range(-0.3f, 0.3f)), 0 );
 				
 				// During war a hero joins the army list at once, since the face-off merge has
 				// already happened.

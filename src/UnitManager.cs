@@ -661,14 +661,14 @@ public class UnitManager : MonoBehaviour
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j-1].unitClassStrengthsBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValSw));
+                                        m_unitStats[j-1].unitClassStrengthsBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValSw;
                                     }
                                 }
                                 else if (type == 3)
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValSw));
+                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValSw;
                                     }
                                 }
                                 break;
@@ -678,14 +678,14 @@ public class UnitManager : MonoBehaviour
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j - 1].unitClassStrengthsBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValHe));
+                                        m_unitStats[j - 1].unitClassStrengthsBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValHe;
                                     }
                                 }
                                 else if (type == 3)
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValHe));
+                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValHe;
                                     }
                                 }
                                 break;
@@ -695,14 +695,14 @@ public class UnitManager : MonoBehaviour
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j - 1].unitClassStrengthsBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValAr));
+                                        m_unitStats[j - 1].unitClassStrengthsBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValAr;
                                     }
                                 }
                                 else if (type == 3)
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValAr));
+                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValAr;
                                     }
                                 }
                                 break;
@@ -712,14 +712,14 @@ public class UnitManager : MonoBehaviour
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j - 1].unitClassStrengthsBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValLa));
+                                        m_unitStats[j - 1].unitClassStrengthsBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValLa;
                                     }
                                 }
                                 else if (type == 3)
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValLa));
+                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValLa;
                                     }
                                 }
                                 break;
@@ -729,14 +729,14 @@ public class UnitManager : MonoBehaviour
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j - 1].unitClassStrengthsBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValTh));
+                                        m_unitStats[j - 1].unitClassStrengthsBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValTh;
                                     }
                                 }
                                 else if (type == 3)
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValTh));
+                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValTh;
                                     }
                                 }
                                 break;
@@ -746,14 +746,14 @@ public class UnitManager : MonoBehaviour
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j - 1].unitClassStrengthsBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValIn));
+                                        m_unitStats[j - 1].unitClassStrengthsBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValIn;
                                     }
                                 }
                                 else if (type == 3)
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValIn));
+                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValIn;
                                     }
                                 }
                                 break;
@@ -765,14 +765,14 @@ public class UnitManager : MonoBehaviour
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j - 1].unitClassStrengthsBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValSk));
+                                        m_unitStats[j - 1].unitClassStrengthsBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValSk;
                                     }
                                 }
                                 else if (type == 3)
                                 {
                                     for (int j = 1; j < data[i].Length; ++j)
                                     {
-                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= (int)(Mathf.FloorToInt(float.Parse(data[i][j])) << ((int)maskValSk));
+                                        m_unitStats[j - 1].unitClassWeaknessesBitMask |= Mathf.FloorToInt(float.Parse(data[i][j])) << maskValSk;
                                     }
                                 }
                                 break;
