@@ -2716,8 +2716,7 @@ public class Unit : Entity
 
     private Vector3 GetAttackerPosition()
     {
-        Vector3 post = myTransform.position;
-        return post;
+        return myTransform.position;
     }
 
     private void UpdateStateAttacking()

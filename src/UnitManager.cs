@@ -216,9 +216,7 @@ public class UnitManager : MonoBehaviour
 
     public static int ArmyCapForLevel(int level)
     {
-        int value = BASE_PLAYER_ARMY_SIZE + (UNITS_PER_LEVEL * level);
-
-        return value;
+        return BASE_PLAYER_ARMY_SIZE + (UNITS_PER_LEVEL * level);
     }
 
     public void SetScreenPositions()
