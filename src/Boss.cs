@@ -261,7 +261,7 @@ public class Boss : Unit
     {
         var enemies = Controller == UnitControl.Player ? m_armyManager.m_enemyArmy : m_armyManager.m_army;
 
-		Effect knockbackEffect = new global::Effect();
+		Effect knockbackEffect = new Effect();
 		knockbackEffect.effect = eEffect.Knockback;
 		// The 20 by 20 area is large enough for the effect to reach every unit on the field; each
 		// is pushed away from the boss position.
@@ -328,7 +328,7 @@ public class Boss : Unit
 
         m_castingSpell = true;
 
-        StartCoroutine(SkillManager.Instance.FadeScreenObjectsInFront(new GameObject[1] { m_entity }, new RenderLayerOrderer[1] { m_spriteOrderer }, 0.1f, 0.3f, 0.5f));
+        StartCoroutine(SkillManager.Instance.FadeScreenObjectsInFront(new GameObject[] { m_entity }, new RenderLayerOrderer[] { m_spriteOrderer }, 0.1f, 0.3f, 0.5f));
 
         GameObject spellCastingIcon = m_poolManager.Get("Effect_Casting_Icon");
 
@@ -490,24 +490,24 @@ public class Boss : Unit
         // On the player's left side of the screen
         if (Position.x > 0)
         {
-            int[] arr = {
+            int[] anchors = {
                             1,
                             3,
                             5
                         };
 
-            anchorNum = arr[Random.Range(0, 3)];
+            anchorNum = anchors[Random.Range(0, 3)];
         }
         
         // On the player's right side of the screen
         else {
-            int[] arr = {
+            int[] anchors = {
                             2,
                             4,
                             6
                         };
 
-            anchorNum = arr[Random.Range(0, 3)];
+            anchorNum = anchors[Random.Range(0, 3)];
         }
 
         // Turns the screen anchor point to world position
@@ -594,7 +594,7 @@ public class Boss : Unit
     {
         List<Spell> spells = new List<Spell>();
         // Boss classes start at enum value 7, so the first boss class maps to row 0.
-        int realClass = ((int)bossClass - 7);
+        int realClass = ((int)bossClass - (int)UnitClass.BossHammerHead);
 
         if (realClass >= 0)
         {

@@ -10,7 +10,7 @@ public class Unit : Entity
 
     #region Public
 
-    public static float dmg1 = 0, dmg2 = 0, dmg3 = 0, dmg4 = 0, dmg5 = 0, dmg6 = 0;
+    public static float heavyDamage = 0, infantryDamage = 0, lancerDamage = 0, swordmanDamage = 0, throwerDamage = 0, archerDamage = 0;
 
     public const float DAMAGE_MULTIPLIER_UNIT_STRENGTH = 1.5f;
     public const float DAMAGE_MULTIPLIER_UNIT_WEAKNESS = 0.5f;
@@ -978,13 +978,13 @@ public class Unit : Entity
                 projectile.SetFire();
             }
             // Throwers at or above the given weapon-level threshold throw explosive projectiles.
-            if (Class == UnitClass.Thrower && Stats.m_level >= SpriteManager.WEAPON1LEVELS[4,2])
+            if (Class == UnitClass.Thrower && Stats.m_level >= SpriteManager.WEAPON1LEVELS[(int)UnitClass.Thrower,2])
             {
                 projectile.SetExplosive();
             }
 
             // Right-facing units rotate their projectile one way and left-facing units the other.
-            projectile.m_rotateDir = m_direction == eDirection.Left ? false : true;
+            projectile.m_rotateDir = m_direction != eDirection.Left;
 
             if (Class == UnitClass.Thrower)
             {
@@ -1006,8 +1006,7 @@ public class Unit : Entity
 
     public void PrepareForBattle(ref float heroOffset, bool bossBattle = false)
     {
-        Vector3 bosition = myTransform.position;
-        float xPos = bosition.x;
+        float xPos = myTransform.position.x;
         float delayTime = 0;
         float minTime = float.MaxValue;
         float strideOfDestination = 1.5f;
@@ -1619,13 +1618,13 @@ public class Unit : Entity
     {
         bool checkSuccess = true;
 
-        Unit[] array = checkList.ToArray();
+        Unit[] units = checkList.ToArray();
 
         Vector3 mySelfPosition = m_pivotFeet.position;
 
-        for (int index = 0; index < array.Length; index++)
+        for (int index = 0; index < units.Length; index++)
         {
-            Unit unit = array[index];
+            Unit unit = units[index];
 
             if (unit == this)
                 continue;
@@ -1797,7 +1796,7 @@ public class Unit : Entity
 
         // Sucked must be read before Effectable.Reset clears it, because it picks the smoke death
         // below.
-        bool wasSuccked = Effectable.Sucked;
+        bool wasSucked = Effectable.Sucked;
 
         Effectable.Reset(false);
 
@@ -1838,7 +1837,7 @@ public class Unit : Entity
             {
                 // Units pulled in by a suck effect vanish in smoke and skip the body animation.
                 // Bosses always take the knockback death.
-                if (wasSuccked && !Boss)
+                if (wasSucked && !Boss)
                 {
                     GameObject smoke = m_poolManager.Get("Effect_SmokeDeath");
 
@@ -2040,22 +2039,22 @@ public class Unit : Entity
                     switch (unit.Class)
                     {
                         case UnitClass.Heavy:
-                            dmg1 += in_d.m_damage;
+                            heavyDamage += in_d.m_damage;
                             break;
                         case UnitClass.Infantry:
-                            dmg2 += in_d.m_damage;
+                            infantryDamage += in_d.m_damage;
                             break;
                         case UnitClass.Lancer:
-                            dmg3 += in_d.m_damage;
+                            lancerDamage += in_d.m_damage;
                             break;
                         case UnitClass.Swordman:
-                            dmg4 += in_d.m_damage;
+                            swordmanDamage += in_d.m_damage;
                             break;
                         case UnitClass.Thrower:
-                            dmg5 += in_d.m_damage;
+                            throwerDamage += in_d.m_damage;
                             break;
                         case UnitClass.Archer:
-                            dmg6 += in_d.m_damage;
+                            archerDamage += in_d.m_damage;
                             break;
                         default:
                             break;
@@ -2140,7 +2139,7 @@ public class Unit : Entity
     protected bool FilterChangeState(State newState)
     {
         // Once the victory cheer starts, no state change is accepted, so the unit keeps cheering.
-        if (!m_canChangeState || m_victoryCheer == true)
+        if (!m_canChangeState || m_victoryCheer)
         { return false; }
 
         switch (newState)
@@ -2507,13 +2506,13 @@ public class Unit : Entity
                         {
                             Vector3 vacantPos = vacantUnits[0].Position;
                             float xDis = circleOfDeathDim.x, yDis = circleOfDeathDim.y;
-                            float full4 = 2 * Mathf.PI;
+                            float fullCircle = 2 * Mathf.PI;
 
                             // Slots are spread evenly around an ellipse with half-axes 4 by 2.
                             // With 4 circlers, slot 1 sits at angle pi/2, which is 2 above the
                             // enemy.
-                            float circleDester = (circling != null) ? circling.GerCirclers() : 5; // 5 incase theres a bug.
-                            float slotSize = full4 / circleDester;
+                            float circlerCount = (circling != null) ? circling.GetCirclers() : 5; // 5 incase theres a bug.
+                            float slotSize = fullCircle / circlerCount;
                             float radians = slotSize * m_circleIndex;
 
                             float c = xDis * Mathf.Cos(radians);
@@ -2583,12 +2582,12 @@ public class Unit : Entity
                 {
                     Vector3 vacantPos = vacantUnits[0].Position;
                     float xDis = circleOfDeathDim.x, yDis = circleOfDeathDim.y;
-                    float full4 = 2 * Mathf.PI;
+                    float fullCircle = 2 * Mathf.PI;
 
                     // The ring is sized by the enemy's current number of circlers. The first time
                     // a unit circles, it registers for its slot just below.
-                    float circleDester = (circling != null) ? circling.GerCirclers() : vacantUnits[0].GerCirclers();
-                    float slotSize = full4 / circleDester;
+                    float circlerCount = (circling != null) ? circling.GetCirclers() : vacantUnits[0].GetCirclers();
+                    float slotSize = fullCircle / circlerCount;
                     if (circling != null)
                     {   m_circleIndex = circling.GetCirclerIndex(m_instanceID); }
                     float radians = slotSize * m_circleIndex;
@@ -2688,11 +2687,11 @@ public class Unit : Entity
             // ring closes its gaps.
             List<int> keys = new List<int>(circlerIDs.Keys);
 
-            int Dine = 0;
+            int slot = 0;
             foreach (int key in keys)
             {
-                d_circlerSlots[Dine] = Dine;    // change the slot by the index in the list, not the key value of the circler.
-                circlerIDs[key] = Dine++;
+                d_circlerSlots[slot] = slot;    // change the slot by the index in the list, not the key value of the circler.
+                circlerIDs[key] = slot++;
             }
         }
     }
@@ -2710,15 +2709,14 @@ public class Unit : Entity
         
     }
 
-    public int GerCirclers()
+    public int GetCirclers()
     {
         return circlerIDs.Count;
     }
 
     private Vector3 GetAttackerPosition()
     {
-        Vector3 post = myTransform.position;
-        return post;
+        return myTransform.position;
     }
 
     private void UpdateStateAttacking()
@@ -2783,14 +2781,14 @@ public class Unit : Entity
             return;
         }
 
-        float rand = 0.35f;
+        float jitter = 0.35f;
         Vector2 V2 = Vector2.zero;
 
         // If destination is zero then set a new one
         if (m_destination == V2)
         {
             // Panicking units jitter to random points up to 0.35 away on each axis.
-            Destination = myTransform.position + new Vector3(UnityEngine.Random.Range(-rand, rand), UnityEngine.Random.Range(-rand, rand));
+            Destination = myTransform.position + new Vector3(UnityEngine.Random.Range(-jitter, jitter), UnityEngine.Random.Range(-jitter, jitter));
         }
 
         // Check if we are already there (esting float inaccuracies. we are already there!!)
